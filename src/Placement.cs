@@ -1,0 +1,20 @@
+using System;
+using Microsoft.Xna.Framework.Graphics;
+
+#region vertex components
+/// <summary>
+/// A position with an index and a level.
+/// </summary>
+public struct Placement
+{
+    public IntVector3 Position;
+    public int Index;
+    public int Level;
+    public Placement(IntVector3 position, int index, int level)
+    {
+        this.Position = position;
+        this.Index = index;
+        this.Level = level;
+    }
+}
+#endregion

@@ -1,0 +1,23 @@
+namespace SPGame
+{
+    public struct GridOffset
+    {
+        #region 字段
+
+        public int X;
+        public int Y;
+        public int Z;
+
+
+        #endregion
+
+        /// <summary>
+        /// Uses the same text format as GridCoord and GridSize.
+        /// </summary>
+        public override string ToString()
+        {
+            return X + StringTable.bdx(328279941) +
+                Y + StringTable.bdx(328279941) + Z;
+        }
+    }
+}

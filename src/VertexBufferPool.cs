@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+using Microsoft.Xna.Framework.Graphics;
+//
+// An efficient VBO allocator.
+// Buffers are sized in powers of two, with 1/2 unusable worst case.
+public sealed class VertexBufferPool
+{
+    private GraphicsDevice device;
+    private VertexDeclaration vertexDeclaration;
+    /// <summary>
+    /// One free stack per power-of-two level, with 32 levels in all.
+    /// </summary>
+    public Stack<int>[] FreeSlots = new Stack<int>[32];
+    public List<VertexBuffer> Buffers = new List<VertexBuffer>();
+
+    public int TotalCapacity = 0;
+    /// <summary>
+    /// Index 0 is kept for the null placeholder that Reserve adds.
+    /// </summary>
+    public int NextIndex = 1; // start at 1 for 0 null refrence
+    public VertexBufferPool(GraphicsDevice device,VertexDeclaration vertexDeclaration)
+    {
+        this.device = device;
+        this.vertexDeclaration = vertexDeclaration;
+        for(int i =0;i<32;i++)
+        {
+            FreeSlots[i] = new Stack<int>();
+        }
+        Reserve();
+    }
+    /// <summary>
+    /// Rounds the length up to a power of two. For example length 100 reaches level 8 and gets 128
+    /// elements.
+    /// </summary>
+    public BufferSlot Rent(int length)
+    {
+        uint pwoerN2 = 0;
+        // (1<<n)>>1 is 2^(n-1), and 0 when n is 0, so a length of 0 uses level 0 with size 0.
+        while (length > (1 << ((int)pwoerN2) >> 1))
+            pwoerN2++;
+        int finalLength = (1 << ((int)pwoerN2)) >> 1;
+
+        BufferSlot bufref;
+        
+        // A freed buffer at the same level is reused instead of allocating a new one.
+        if (FreeSlots[(int)pwoerN2].Count > 0)
+        {
+            bufref.BufferIndex = FreeSlots[(int)pwoerN2].Pop();
+        
+            bufref.Level = (int)pwoerN2;
+            bufref.RequestedSize = length;
+            return bufref;
+        }
+        else
+        {
+            
+            VertexBuffer vbuffer = new VertexBuffer(device, vertexDeclaration, finalLength,BufferUsage.None);
+            Buffers.Add(vbuffer);
+            BufferSlot ret;
+            ret.BufferIndex = NextIndex;
+            ret.Level = (int)pwoerN2;
+            ret.RequestedSize = length;
+            NextIndex++;
+            // Capacity only grows, because returned buffers are kept for reuse.
+            TotalCapacity += finalLength;
+            return ret;
+        }
+    }
+    /// <summary>
+    /// Clears the caller's slot so a second Return does nothing.
+    /// </summary>
+    public void Return(ref BufferSlot bufref)
+    {
+        if (bufref.BufferIndex > 0)
+        {
+            FreeSlots[bufref.Level].Push(bufref.BufferIndex);
+        }
+        bufref.BufferIndex = 0;
+        bufref.RequestedSize = 0;
+        bufref.Level = 0;
+    }
+    public void Reserve()
+    {
+        Buffers.Add(null);
+    }
+    internal string Describe()
+    {
+        return "VBO alive:" + NextIndex.ToString() + " ents:" + TotalCapacity.ToString();
+    }
+}
