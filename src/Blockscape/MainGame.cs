@@ -10,8 +10,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Graphics.PackedVector;
 
-namespace Blockscape
-{
     public sealed partial class MainGame : Game
     {
         /// <summary>
@@ -846,4 +844,3 @@ namespace Blockscape
             GraphicsDevice.SetRenderTarget(null);
         }
     }
-}

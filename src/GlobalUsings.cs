@@ -1,0 +1,3 @@
+global using Blockscape;
+global using SPGame;
+global using Plane = SPGame.Plane;
