@@ -1,16 +1,16 @@
 /// <summary>
-/// Plain field holder; nothing here keeps Retries within MaxRetries.
+/// Plain field holder for a toolbar or grid slot.
 /// </summary>
 public sealed class Actor
 {
-    public int Retries;
+    public int X;
 
-    public int MaxRetries;
+    public int Y;
 
     /// <summary>
-    /// Starts disabled until set.
+    /// Starts not hovered until set.
     /// </summary>
-    public bool IsEnabled = false;
+    public bool IsHovered = false;
 
-    public Coordinate Policy;
+    public Coordinate bdm;
 }

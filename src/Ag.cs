@@ -1,21 +1,21 @@
 public sealed class Occupancy
 {
-	public byte Tag;
+	public byte Kind;
 
-	public int Value;
+	public int Count;
 }
 public sealed class GridCell3
 {
-	public int Position;
+	public int X;
 
-	public int Length;
+	public int Y;
 
-	public bool IsActive;
+	public bool IsHovered;
 
 	/// <summary>
 	/// Null until assigned, since nothing here creates an Occupancy.
 	/// </summary>
-	public Occupancy Entry;
+	public Occupancy bxs;
 }
 public sealed class Counter
 {

@@ -14,7 +14,10 @@ public sealed class BlockType : ItemDefinition
     public byte Category;
     public AdjacencyRule[] Faces = new AdjacencyRule[3];
     public byte Mode;
-    public LinkedList<ValuePair> Effects = new LinkedList<ValuePair>();
+    public LinkedList<ValuePair> Drops = new LinkedList<ValuePair>();
+    public SurfaceKind Surface;
+
+    public enum SurfaceKind { None, Floor, Ceiling }
 
     /// <summary>
     /// Category is set to 0, and both Layer and Variant take the value type. sailRestore becomes

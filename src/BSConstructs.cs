@@ -6,7 +6,7 @@ using Microsoft.Xna.Framework.Graphics;
 /// </summary>
 public sealed class ElementArrayPool : ArrayPool<CellInfo> {
 }
-public sealed class SecondaryArrayPool : ArrayPool<ActorState> {
+public sealed class SecondaryArrayPool : ArrayPool<EntityRecord> {
 }
 public sealed class StatePool : ObjectPool<EntityRecord> {
 }

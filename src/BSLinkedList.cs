@@ -60,7 +60,7 @@ public class PoolBase<T> where T : new()
     /// An example: with 25,000 allocated and 12,345 in use, the kb branch prints 12 and 25kb at
     /// 49.4%. The integer division truncates.
     /// </summary>
-    public string Describe()
+    public string GetSummary()
     {
         if (AllocatedCount() > 10000000)
         {

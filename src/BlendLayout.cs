@@ -1,77 +1,77 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// Plain data holder. The constructor sets only BaseSize and CurrentSize, both to the same value.
+/// Plain data holder. The constructor sets only bgh and bgi, both to the same value.
 /// The lists start empty, the arrays stay null and every other field keeps its default until
 /// assigned.
 /// </summary>
 public sealed class BlendLayout
 {
-	public int BaseSize;
+	public int bgh;
 
-	public int CurrentSize;
+	public int bgi;
 
-	public int MinWidth;
+	public int bgj;
 
-	public int MinHeight;
+	public int FullMask;
 
-	public int MaxWidth;
+	public int bgl;
 
-	public int MaxHeight;
+	public int bgm;
 
-	public int Spacing;
+	public int bgn;
 
-	public IntVector3 SourceSize;
+	public IntVector3 AxisV;
 
-	public IntVector3 TargetSize;
+	public IntVector3 bgp;
 
-	public IntVector3 PivotSize;
+	public IntVector3 AxisU;
 
-	public IntVector3 ExtentSize;
+	public IntVector3 West;
 
-	public int ColumnCount;
+	public int bgs;
 
-	public int RowCount;
+	public int bgt;
 
-	public int Stride;
+	public int bgu;
 
-	public int Offset;
+	public int bgv;
 
-	public bool IsMirrored;
+	public bool bgw;
 
-	public bool IsLocked;
+	public bool bgx;
 
-	public IntVector3 MinCorner;
+	public IntVector3 bgy;
 
-	public IntVector3 MaxCorner;
+	public IntVector3 SlopeAxis;
 
-	public List<Edge> Points = new List<Edge> ();
+	public List<Edge> bgf = new List<Edge> ();
 
-	public List<Edge> Edges = new List<Edge> ();
-
-	public SingleVector3 Origin;
-
-	public SingleVector3 Axis;
+	public List<Edge> bgg = new List<Edge> ();
 
 	public SingleVector3 Normal;
 
-	public SingleVector3 Tangent;
+	public SingleVector3 bhb;
 
-	public SingleVector3 Center;
+	public SingleVector3 bhc;
 
-	public SingleVector3 Shift;
+	public SingleVector3 bhd;
 
-	public SingleVector3 Scale;
+	public SingleVector3 bhe;
 
-	public SingleVector3 Rotation;
+	public SingleVector3 bhf;
 
-	public Placement[] Segments;
+	public SingleVector3 bhg;
 
-	public Triangle[] Joints;
+	public SingleVector3 bhh;
+
+	public Placement[] Vertices;
+
+	public Triangle[] bhj;
 
 	public BlendLayout (int size)
 	{
-		this.BaseSize = size;
-		this.CurrentSize = size;
+		this.bgh = size;
+		this.bgi = size;
 	}
 }

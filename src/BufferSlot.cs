@@ -17,6 +17,6 @@ public struct BufferSlot
     /// </summary>
     public VertexBuffer GetBuffer()
     {
-        return GameServices.sPipe.Buffers[BufferIndex];
+        return GameServices.BufferPool.Buffers[BufferIndex];
     }
 }

@@ -2,11 +2,11 @@ using System;
 using Microsoft.Xna.Framework;
 
 /// <summary>
-/// X and Y are ints, and Flags is one byte holding 0 to 255.
+/// Pass is the stamp of the pass that filled the entry; Block and Metadata are the cached cell state.
 /// </summary>
 public struct CacheEntry
 {
-    public int X;
-    public int Y;
-    public byte Flags;
+    public int Pass;
+    public int Block;
+    public byte Metadata;
 }

@@ -1,13 +1,13 @@
 /// <summary>
-/// Source starts null and X, Y, Z start at zero until set.
+/// State starts null and the distances start at zero until set.
 /// </summary>
 public sealed class CellData2
 {
-	public ObjectState Source;
+	public ObjectState State;
 
-	public float X;
+	public float Distance;
 
-	public float Y;
+	public float HorizontalDistance;
 
-	public float Z;
+	public float VerticalDistance;
 }

@@ -6,8 +6,8 @@ using Microsoft.Xna.Framework.Graphics;
 /// </summary>
 public struct CellFace
 {
-    public IntVector3 Vertex0;
-    public IntVector3 Vertex1;
-    public IntVector3 Vertex2;
+    public IntVector3 CornerA;
+    public IntVector3 CornerB;
+    public IntVector3 CornerC;
     public SingleVector3 Normal;
 }

@@ -81,7 +81,7 @@ public sealed class ChunkColumn
         try
         {
             if (this.Chunks[index] == (TileChunk)null)
-                this.Chunks[index] = Registry.Resolvers.bzt(index);
+                this.Chunks[index] = Registry.Resolvers.RentWithId(index);
             return this.Chunks[index];
         }
         catch (Exception ex)
@@ -1282,7 +1282,7 @@ public sealed class ChunkColumn
         {
             TileChunk chunk = this.GetChunk((int)position.Y);
             if (chunk != (TileChunk)null)
-                return chunk.IsCellBlocked(position.X, position.Z);
+                return chunk.HasTileAt(position.X, position.Z);
             return true;
         }
         catch (Exception ex)
@@ -1300,7 +1300,7 @@ public sealed class ChunkColumn
         {
             TileChunk chunk = this.GetChunk((int)position.Y);
             if (chunk != (TileChunk)null)
-                return chunk.IsCellUnavailable(position.X, position.Z);
+                return chunk.HasActiveFlag(position.X, position.Z);
             return true;
         }
         catch (Exception ex)

@@ -1,15 +1,15 @@
 /// <summary>
-/// Nothing here sets or checks any field; Owner starts null until assigned.
+/// Nothing here sets or checks any field; Column starts null until assigned.
 /// </summary>
 public sealed class ChunkContext
 {
-	public ChunkColumn Owner;
+	public ChunkColumn Column;
 
-	public float X;
+	public float Distance;
 
-	public float Y;
+	public float HorizontalDistance;
 
-	public float Z;
+	public float VerticalDistance;
 
-	public GridCoord Marker;
+	public GridCoord GridPosition;
 }

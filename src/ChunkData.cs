@@ -10,9 +10,9 @@ using Microsoft.Xna.Framework.Graphics;
 /// </summary>
 public sealed class ChunkData
 {
-	public int Width;
+	public int RotationMode;
 
-	public int Height;
+	public int PlacementMode;
 
 	public ChunkData[] Children;
 
@@ -34,9 +34,9 @@ public sealed class ChunkData
 
 	public LinkedList<BlockEntry2> Boxes = new LinkedList<BlockEntry2> ();
 
-	public VertexBuffer PrimaryBuffer;
+	public VertexBuffer BaseBuffer;
 
-	public VertexBuffer SecondaryBuffer;
+	public VertexBuffer VariantBuffer;
 
 	public bool HasVariant ()
 	{
@@ -66,7 +66,7 @@ public sealed class ChunkData
 	/// Starting from zero, a model with no boxes and no variants yields (0,0,0). Boxes at (2,0,5)
 	/// and (7,3,1) give (8,4,6).
 	/// </summary>
-	public IntVector3 ComputeBounds ()
+	public IntVector3 GetSize ()
 	{
 		IntVector3 bounds = new IntVector3 (0, 0, 0);
 		this.ExpandBounds (ref bounds);
@@ -135,7 +135,7 @@ public sealed class ChunkData
 		box.Extent.X = Convert.ToSByte (array [0]);
 		box.Extent.Y = Convert.ToSByte (array [1]);
 		box.Extent.Z = Convert.ToSByte (array [2]);
-		// Each axis is clamped to 0..31, so ComputeBounds never exceeds 32 on any axis.
+		// Each axis is clamped to 0..31, so GetSize never exceeds 32 on any axis.
 		if (box.Extent.X < 0) {
 			box.Extent.X = 0;
 		}
@@ -221,9 +221,9 @@ public sealed class ChunkData
 			} else if (name == StringTable.DecodeString (328279286)) {
 				chunk.Label = reader.ReadInnerXml ();
 			} else if (name == StringTable.DecodeString (328279168)) {
-				chunk.Width = Convert.ToInt32 (reader.ReadInnerXml ());
+				chunk.RotationMode = Convert.ToInt32 (reader.ReadInnerXml ());
 			} else if (name == StringTable.DecodeString (328279208)) {
-				chunk.Height = Convert.ToInt32 (reader.ReadInnerXml ());
+				chunk.PlacementMode = Convert.ToInt32 (reader.ReadInnerXml ());
 			} else if (name == StringTable.DecodeString (328279230)) {
 				ChunkData display = new ChunkData ();
 				ChunkData.ReadDisplay (reader, display);

@@ -16,7 +16,7 @@ internal sealed class ClientConnection
     public ushort Port;
     public byte Id;
 
-    public byte StreamDirection;
+    public byte MessageType;
     public bool IsOpen = true;
     public bool IsClosing;
     public NetworkStream Stream;

@@ -4,7 +4,7 @@ public sealed class GameServices
     /// Static, so one pool is shared process-wide; null until assigned; constructing GameServices
     /// never sets it.
     /// </summary>
-    public static VertexBufferPool CurrentContext;
+    public static VertexBufferPool BufferPool;
 
     public GameServices()
     {

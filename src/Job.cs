@@ -2,11 +2,11 @@
 /// Pairs a chunk column with the cell grid that belongs to it.
 /// </summary>
 public sealed class Job {
-    public ChunkColumn First;
-    public CellGrid Second;
+    public ChunkColumn Column;
+    public CellGrid Grid;
 
     /// <summary>
-    /// Leaves First and Second null; callers must assign both before use.
+    /// Leaves Column and Grid null; callers must assign both before use.
     /// </summary>
     public Job() {
     }

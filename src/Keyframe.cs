@@ -1,12 +1,12 @@
 using Microsoft.Xna.Framework;
 
 /// <summary>
-/// Time and Anchor use doubles, while Width and Height are floats.
+/// Time and Position use doubles, while Yaw and Pitch are floats.
 /// </summary>
 public struct Keyframe
 {
     public double Time;
-    public DoubleVector3 Anchor;
-    public float Width;
-    public float Height;
+    public DoubleVector3 Position;
+    public float Yaw;
+    public float Pitch;
 }

@@ -5,8 +5,8 @@ using Microsoft.Xna.Framework;
 /// </summary>
 public struct LightCell2
 {
-    public byte Red;
-    public byte Green;
-    public byte Blue;
-    public byte Alpha;
+    public byte Type;
+    public byte Layer;
+    public byte Level;
+    public byte Flag;
 }

@@ -18,7 +18,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
 			// Each shape group chooses its own sampling routine and neighbour offsets. Shapes
 			// outside every listed case get flat lighting in the default branch.
-			switch(layout.Shape) {
+			switch(layout.bgn) {
 				case 0:
 				case 1:
 				case 2:
@@ -26,26 +26,26 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 				case 4: {
 					// The face's own light always enters each corner's blend with a fixed weight
 					// of 1, so the total weight for a corner is never below 1.
-					FloatChannelSet center = new FloatChannelSet(ref faceData.Light);
+					FloatChannelSet center = new FloatChannelSet(ref faceData.bfr);
 					FloatChannelSet northWest = default(FloatChannelSet);
 					// These samples pass offsets relative to the layout, not absolute positions.
 					// Diagonals are the sum of two edge offsets, and a diagonal uses the face of
 					// its north or south edge.
-					float northWestWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.North + layout.West, layout.NorthFace, ref northWest);
+					float northWestWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.bgp + layout.West, layout.bgt, ref northWest);
 					FloatChannelSet north = default(FloatChannelSet);
-					float northWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.North, layout.NorthFace, ref north);
+					float northWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.bgp, layout.bgt, ref north);
 					FloatChannelSet northEast = default(FloatChannelSet);
-					float northEastWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.North + layout.East, layout.NorthFace, ref northEast);
+					float northEastWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.bgp + layout.AxisV, layout.bgt, ref northEast);
 					FloatChannelSet east = default(FloatChannelSet);
-					float eastWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.East, layout.EastFace, ref east);
+					float eastWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.AxisV, layout.bgs, ref east);
 					FloatChannelSet southEast = default(FloatChannelSet);
-					float southEastWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.South + layout.East, layout.SouthFace, ref southEast);
+					float southEastWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.AxisU + layout.AxisV, layout.bgu, ref southEast);
 					FloatChannelSet south = default(FloatChannelSet);
-					float southWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.South, layout.SouthFace, ref south);
+					float southWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.AxisU, layout.bgu, ref south);
 					FloatChannelSet southWest = default(FloatChannelSet);
-					float southWestWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.South + layout.West, layout.SouthFace, ref southWest);
+					float southWestWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.AxisU + layout.West, layout.bgu, ref southWest);
 					FloatChannelSet west = default(FloatChannelSet);
-					float westWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.West, layout.WestFace, ref west);
+					float westWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.West, layout.bgv, ref west);
 					// Each corner takes the centre plus the three samples that touch it: the two
 					// edges and the diagonal between them. The weight argument is the sum of
 					// exactly those four weights.
@@ -59,26 +59,26 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 				case 13:
 				case 14:
 				case 15: {
-					FloatChannelSet center = new FloatChannelSet(ref faceData.Light);
+					FloatChannelSet center = new FloatChannelSet(ref faceData.bfr);
 					FloatChannelSet northWest = default(FloatChannelSet);
 					// The positions here are absolute, taken from record.Header. Diagonals are
-					// shifted by +Normal on the west side and by -Normal on the east side, so the
+					// shifted by +SlopeAxis on the west side and by -SlopeAxis on the east side, so the
 					// samples follow the sloped surface.
-					float northWestWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.North + layout.West + layout.Normal, ref northWest);
+					float northWestWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.bgp + layout.West + layout.SlopeAxis, ref northWest);
 					FloatChannelSet north = default(FloatChannelSet);
-					float northWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.North, ref north);
+					float northWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.bgp, ref north);
 					FloatChannelSet northEast = default(FloatChannelSet);
-					float northEastWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.East + layout.North + -layout.Normal, ref northEast);
+					float northEastWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.AxisV + layout.bgp + -layout.SlopeAxis, ref northEast);
 					FloatChannelSet east = default(FloatChannelSet);
-					float eastWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.East + -layout.Normal, ref east);
+					float eastWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.AxisV + -layout.SlopeAxis, ref east);
 					FloatChannelSet southEast = default(FloatChannelSet);
-					float southEastWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.East + layout.South + -layout.Normal, ref southEast);
+					float southEastWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.AxisV + layout.AxisU + -layout.SlopeAxis, ref southEast);
 					FloatChannelSet south = default(FloatChannelSet);
-					float southWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.South, ref south);
+					float southWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.AxisU, ref south);
 					FloatChannelSet southWest = default(FloatChannelSet);
-					float southWestWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.West + layout.South + layout.Normal, ref southWest);
+					float southWestWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.West + layout.AxisU + layout.SlopeAxis, ref southWest);
 					FloatChannelSet west = default(FloatChannelSet);
-					float westWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.West + layout.Normal, ref west);
+					float westWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.West + layout.SlopeAxis, ref west);
 					faceData.Corner0.Blend(ref northWest, ref north, ref center, ref west, northWestWeight + northWeight + 1f + westWeight);
 					faceData.Corner1.Blend(ref north, ref northEast, ref east, ref center, northWeight + northEastWeight + eastWeight + 1f);
 					faceData.Corner3.Blend(ref west, ref center, ref south, ref southWest, westWeight + 1f + southWeight + southWestWeight);
@@ -102,32 +102,32 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 						pairedKind = 21;
 						break;
 					}
-					FloatChannelSet center = new FloatChannelSet(ref faceData.Light);
+					FloatChannelSet center = new FloatChannelSet(ref faceData.bfr);
 					FloatChannelSet westUp = default(FloatChannelSet);
 					// Samples alternate between the cell's own kind and its paired kind as they go
 					// round the ring of neighbours. Swapping the two would sample the wrong half
 					// of the pair.
-					float westUpWeight = ComputeSideLight(chunk, record, face, record.Header + layout.West + layout.Normal, (int)record.Cell.GetKind(), ref westUp);
+					float westUpWeight = ComputeSideLight(chunk, record, face, record.Header + layout.West + layout.SlopeAxis, (int)record.Cell.GetKind(), ref westUp);
 					FloatChannelSet northWestUp = default(FloatChannelSet);
-					float northWestUpWeight = ComputeSideLight(chunk, record, face, record.Header + layout.West + layout.Normal + layout.North, pairedKind, ref northWestUp);
+					float northWestUpWeight = ComputeSideLight(chunk, record, face, record.Header + layout.West + layout.SlopeAxis + layout.bgp, pairedKind, ref northWestUp);
 					FloatChannelSet northUp = default(FloatChannelSet);
-					float northUpWeight = ComputeSideLight(chunk, record, face, record.Header + layout.North + layout.Normal, (int)record.Cell.GetKind(), ref northUp);
+					float northUpWeight = ComputeSideLight(chunk, record, face, record.Header + layout.bgp + layout.SlopeAxis, (int)record.Cell.GetKind(), ref northUp);
 					FloatChannelSet north = default(FloatChannelSet);
-					float northWeight = ComputeSideLight(chunk, record, face, record.Header + layout.North, pairedKind, ref north);
+					float northWeight = ComputeSideLight(chunk, record, face, record.Header + layout.bgp, pairedKind, ref north);
 					FloatChannelSet northEast = default(FloatChannelSet);
-					float northEastWeight = ComputeSideLight(chunk, record, face, record.Header + layout.North + layout.East, (int)record.Cell.GetKind(), ref northEast);
+					float northEastWeight = ComputeSideLight(chunk, record, face, record.Header + layout.bgp + layout.AxisV, (int)record.Cell.GetKind(), ref northEast);
 					FloatChannelSet northEastDown = default(FloatChannelSet);
-					float northEastDownWeight = ComputeSideLight(chunk, record, face, record.Header + layout.North + layout.East + -layout.Normal, pairedKind, ref northEastDown);
+					float northEastDownWeight = ComputeSideLight(chunk, record, face, record.Header + layout.bgp + layout.AxisV + -layout.SlopeAxis, pairedKind, ref northEastDown);
 					FloatChannelSet eastDown = default(FloatChannelSet);
-					float eastDownWeight = ComputeSideLight(chunk, record, face, record.Header + layout.East + -layout.Normal, (int)record.Cell.GetKind(), ref eastDown);
+					float eastDownWeight = ComputeSideLight(chunk, record, face, record.Header + layout.AxisV + -layout.SlopeAxis, (int)record.Cell.GetKind(), ref eastDown);
 					FloatChannelSet down = default(FloatChannelSet);
-					float downWeight = ComputeSideLight(chunk, record, face, record.Header + -layout.Normal, pairedKind, ref down);
+					float downWeight = ComputeSideLight(chunk, record, face, record.Header + -layout.SlopeAxis, pairedKind, ref down);
 					FloatChannelSet southDown = default(FloatChannelSet);
-					float southDownWeight = ComputeSideLight(chunk, record, face, record.Header + layout.South + -layout.Normal, (int)record.Cell.GetKind(), ref southDown);
+					float southDownWeight = ComputeSideLight(chunk, record, face, record.Header + layout.AxisU + -layout.SlopeAxis, (int)record.Cell.GetKind(), ref southDown);
 					FloatChannelSet southWestDown = default(FloatChannelSet);
-					float southWestDownWeight = ComputeSideLight(chunk, record, face, record.Header + layout.West + layout.South + -layout.Normal, pairedKind, ref southWestDown);
+					float southWestDownWeight = ComputeSideLight(chunk, record, face, record.Header + layout.West + layout.AxisU + -layout.SlopeAxis, pairedKind, ref southWestDown);
 					FloatChannelSet southWest = default(FloatChannelSet);
-					float southWestWeight = ComputeSideLight(chunk, record, face, record.Header + layout.West + layout.South, (int)record.Cell.GetKind(), ref southWest);
+					float southWestWeight = ComputeSideLight(chunk, record, face, record.Header + layout.West + layout.AxisU, (int)record.Cell.GetKind(), ref southWest);
 					FloatChannelSet west = default(FloatChannelSet);
 					float westWeight = ComputeSideLight(chunk, record, face, record.Header + layout.West, pairedKind, ref west);
 					// This shape blends six samples per corner, so each weight argument sums five
@@ -154,53 +154,53 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 						pairedKind = 13;
 						break;
 					}
-					FloatChannelSet center = new FloatChannelSet(ref faceData.Light);
+					FloatChannelSet center = new FloatChannelSet(ref faceData.bfr);
 					FloatChannelSet westUp = default(FloatChannelSet);
-					float westUpWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.West + layout.Normal, (int)record.Cell.GetKind(), ref westUp);
+					float westUpWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.West + layout.SlopeAxis, (int)record.Cell.GetKind(), ref westUp);
 					FloatChannelSet up = default(FloatChannelSet);
-					float upWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.Normal, pairedKind, ref up);
+					float upWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.SlopeAxis, pairedKind, ref up);
 					FloatChannelSet northUp = default(FloatChannelSet);
-					float northUpWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.North + layout.Normal, (int)record.Cell.GetKind(), ref northUp);
+					float northUpWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.bgp + layout.SlopeAxis, (int)record.Cell.GetKind(), ref northUp);
 					FloatChannelSet northEastUp = default(FloatChannelSet);
-					float northEastUpWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.North + layout.East + layout.Normal, pairedKind, ref northEastUp);
+					float northEastUpWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.bgp + layout.AxisV + layout.SlopeAxis, pairedKind, ref northEastUp);
 					FloatChannelSet northEast = default(FloatChannelSet);
-					float northEastWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.North + layout.East, (int)record.Cell.GetKind(), ref northEast);
+					float northEastWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.bgp + layout.AxisV, (int)record.Cell.GetKind(), ref northEast);
 					FloatChannelSet east = default(FloatChannelSet);
-					float eastWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.East, pairedKind, ref east);
+					float eastWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.AxisV, pairedKind, ref east);
 					FloatChannelSet eastDown = default(FloatChannelSet);
-					float eastDownWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.East + -layout.Normal, (int)record.Cell.GetKind(), ref eastDown);
+					float eastDownWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.AxisV + -layout.SlopeAxis, (int)record.Cell.GetKind(), ref eastDown);
 					FloatChannelSet southEastDown = default(FloatChannelSet);
-					float southEastDownWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.East + -layout.Normal + layout.South, pairedKind, ref southEastDown);
+					float southEastDownWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.AxisV + -layout.SlopeAxis + layout.AxisU, pairedKind, ref southEastDown);
 					FloatChannelSet southDown = default(FloatChannelSet);
-					float southDownWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.South + -layout.Normal, (int)record.Cell.GetKind(), ref southDown);
+					float southDownWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.AxisU + -layout.SlopeAxis, (int)record.Cell.GetKind(), ref southDown);
 					FloatChannelSet south = default(FloatChannelSet);
-					float southWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.South, pairedKind, ref south);
+					float southWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.AxisU, pairedKind, ref south);
 					FloatChannelSet southWest = default(FloatChannelSet);
-					float southWestWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.West + layout.South, (int)record.Cell.GetKind(), ref southWest);
+					float southWestWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.West + layout.AxisU, (int)record.Cell.GetKind(), ref southWest);
 					FloatChannelSet southWestUp = default(FloatChannelSet);
-					float southWestUpWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.West + layout.South + layout.Normal, pairedKind, ref southWestUp);
+					float southWestUpWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.West + layout.AxisU + layout.SlopeAxis, pairedKind, ref southWestUp);
 					faceData.Corner1.Blend(ref up, ref northUp, ref northEastUp, ref northEast, ref east, ref center, upWeight + northUpWeight + northEastUpWeight + northEastWeight + eastWeight + 1f);
 					faceData.Corner2.Blend(ref east, ref eastDown, ref southEastDown, ref southDown, ref south, ref center, eastWeight + eastDownWeight + southEastDownWeight + southDownWeight + southWeight + 1f);
 					faceData.Corner3.Blend(ref westUp, ref up, ref center, ref south, ref southWest, ref southWestUp, westUpWeight + upWeight + 1f + southWeight + southWestWeight + southWestUpWeight);
 				} break;
 				case 8: {
-					FloatChannelSet center = new FloatChannelSet(ref faceData.Light);
+					FloatChannelSet center = new FloatChannelSet(ref faceData.bfr);
 					FloatChannelSet northWest = default(FloatChannelSet);
-					// The north samples sit one step along +Normal and the south samples one step
-					// along -Normal. The east and west samples stay in the face's own plane.
-					float northWestWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.North + layout.West + layout.Normal, ref northWest);
+					// The north samples sit one step along +SlopeAxis and the south samples one step
+					// along -SlopeAxis. The east and west samples stay in the face's own plane.
+					float northWestWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.bgp + layout.West + layout.SlopeAxis, ref northWest);
 					FloatChannelSet north = default(FloatChannelSet);
-					float northWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.North + layout.Normal, ref north);
+					float northWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.bgp + layout.SlopeAxis, ref north);
 					FloatChannelSet northEast = default(FloatChannelSet);
-					float northEastWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.North + layout.East + layout.Normal, ref northEast);
+					float northEastWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.bgp + layout.AxisV + layout.SlopeAxis, ref northEast);
 					FloatChannelSet east = default(FloatChannelSet);
-					float eastWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.East, ref east);
+					float eastWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.AxisV, ref east);
 					FloatChannelSet southEast = default(FloatChannelSet);
-					float southEastWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.South + layout.East + -layout.Normal, ref southEast);
+					float southEastWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.AxisU + layout.AxisV + -layout.SlopeAxis, ref southEast);
 					FloatChannelSet south = default(FloatChannelSet);
-					float southWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.South + -layout.Normal, ref south);
+					float southWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.AxisU + -layout.SlopeAxis, ref south);
 					FloatChannelSet southWest = default(FloatChannelSet);
-					float southWestWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.South + layout.West + -layout.Normal, ref southWest);
+					float southWestWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.AxisU + layout.West + -layout.SlopeAxis, ref southWest);
 					FloatChannelSet west = default(FloatChannelSet);
 					float westWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.West, ref west);
 					faceData.Corner0.Blend(ref northWest, ref north, ref center, ref west, northWestWeight + northWeight + 1f + westWeight);
@@ -210,10 +210,10 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 				} break;
 				default: {
 					// With no neighbour blending, all four corners copy the face light unchanged.
-					faceData.Corner0 = faceData.Light;
-					faceData.Corner1 = faceData.Light;
-					faceData.Corner2 = faceData.Light;
-					faceData.Corner3 = faceData.Light;
+					faceData.Corner0 = faceData.bfr;
+					faceData.Corner1 = faceData.bfr;
+					faceData.Corner2 = faceData.bfr;
+					faceData.Corner3 = faceData.bfr;
 				} break;
 			}
 		}
@@ -324,17 +324,17 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	}
 	public int ComputeCellIndex(ChunkColumn Origin, SByteVector BiomePos)
 	{
-		WrapPosition(ref Origin, ref BiomePos);
+		WrapToChunk(ref Origin, ref BiomePos);
 		return  Origin.GetBlockIndex(BiomePos);
 	}
 	public byte GetCornerPattern(ChunkColumn Origin, SByteVector BiomePos, ref byte Type2)
 	{
-		WrapPosition(ref Origin, ref BiomePos);
+		WrapToChunk(ref Origin, ref BiomePos);
 		return Origin.ReadBlockWithRef(BiomePos, ref Type2);
 	}
 	public byte GetTilePattern(ChunkContext chunk, SByteVector BiomePos, ref byte Type2)
 	{
-		WrapPosition(ref chunk, ref BiomePos);
+		WrapToChunk(ref chunk, ref BiomePos);
 		return chunk.Column.ReadBlockWithRef(BiomePos, ref Type2);
 	}
 	public byte ComputeTileIndex(ChunkContext chunk, SByteVector BiomePos, ref byte Type2)
@@ -794,7 +794,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 		try {
 		// The level is stored on the column before the meshes are built, and it is copied into the
 		// state's Flags once building is done.
-		chunk.Column.SkyLightSum = GetLevelFromValue(chunk.Column.Generation, chunk.Height);
+		chunk.Column.SkyLightSum = GetLevelFromValue(chunk.Column.Generation, chunk.Distance);
 		ObjectState state = new ObjectState();
 		state.Target = chunk.Column.ChunkKey;
 		state.Index = chunk.Column.LastIndex;

@@ -10,17 +10,17 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     {
         // Works on a snapshot so the block list cannot change while the mesh is built; the buffers
         // are still written back onto the passed-in chunk.
-        ChunkData data = chunk.CreateSnapshot();
+        ChunkData data = chunk.GetPrimaryVariant();
         // Dense 32x32x32 occupancy grid (32768 cells) indexed Z*1024 + Y*32 + X, so neighbour
         // lookups below are array reads instead of list searches.
         int[] tiles = new int[32768];
         int index;
         for (index = 0; index < tiles.Length; index++) { tiles[index] = 0; }
-        foreach (BlockEntry2 entry in data.Blocks)
+        foreach (BlockEntry2 entry in data.Boxes)
         {
             // Blocks outside the 0..31 cube are dropped from the grid, so they never hide a
             // neighbour's face, though they are still meshed by the loop below.
-            if (entry.Position.X >= 0 && entry.Position.Y >= 0 && entry.Position.Z >= 0 && entry.Position.X < 32 && entry.Position.Y < 32 && entry.Position.Z < 32) { tiles[entry.Position.Z * 32 * 32 + entry.Position.Y * 32 + entry.Position.X] = entry.TileId; }
+            if (entry.Extent.X >= 0 && entry.Extent.Y >= 0 && entry.Extent.Z >= 0 && entry.Extent.X < 32 && entry.Extent.Y < 32 && entry.Extent.Z < 32) { tiles[entry.Extent.Z * 32 * 32 + entry.Extent.Y * 32 + entry.Extent.X] = entry.Layer; }
         }
 
         {
@@ -48,28 +48,28 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             // its own vertex buffer.
             var baseVertices    = new LinkedList<TintedVertex>();
             var variantVertices = new LinkedList<TintedVertex>();
-            foreach (var block in data.Blocks)
+            foreach (var block in data.Boxes)
             {
                 // Tile id 0 is empty space and produces no geometry.
-                if (block.TileId == 0) { continue; }
-                tile = TileTable.Tiles[block.TileId];
+                if (block.Layer == 0) { continue; }
+                tile = TileTable.Tiles[block.Layer];
                 // Tiles whose first byte is 3, and tiles with a nonzero Index, take the per-block
                 // overload that returns ready-made vertices instead of the per-face path below.
                 if (tile.FirstByte == 3)
                 {
-                    specialVertices = this.BuildChunkMesh(block.Position, block.TileId, block.TypeId);
+                    specialVertices = this.BuildChunkMesh(block.Extent, block.Layer, block.Group);
                     for (specialIndex = 0; specialIndex < specialVertices.Length; ++specialIndex)
                     {
-                        if (block.TypeId != 0) { variantVertices.AddLast(specialVertices[specialIndex]); } else { baseVertices.AddLast(specialVertices[specialIndex]); }
+                        if (block.Group != 0) { variantVertices.AddLast(specialVertices[specialIndex]); } else { baseVertices.AddLast(specialVertices[specialIndex]); }
                     }
                     continue;
                 }
                 if (tile.Index != 0)
                 {
-                    indexedVertices = this.BuildChunkMesh(block.Position, block.TileId, block.TypeId);
+                    indexedVertices = this.BuildChunkMesh(block.Extent, block.Layer, block.Group);
                     for (indexedIndex = 0; indexedIndex < indexedVertices.Length; ++indexedIndex)
                     {
-                        if (block.TypeId != 0) { variantVertices.AddLast(indexedVertices[indexedIndex]); } else { baseVertices.AddLast(indexedVertices[indexedIndex]); }
+                        if (block.Group != 0) { variantVertices.AddLast(indexedVertices[indexedIndex]); } else { baseVertices.AddLast(indexedVertices[indexedIndex]); }
                     }
                     continue;
                 }
@@ -83,13 +83,13 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     neighborPart = null;
                     // The neighbour is only looked up inside the 32-cube, so faces on the outer
                     // boundary are always drawn.
-                    neighbor = block.Position + part.NeighborOffset;
+                    neighbor = block.Extent + part.SlopeAxis;
                     if (neighbor.X >= 0 && neighbor.Y >= 0 && neighbor.Z >= 0 && neighbor.X < 32 && neighbor.Y < 32 && neighbor.Z < 32)
                     {
                         neighborTile = tiles[neighbor.Z * 32*32 + neighbor.Y * 32 + neighbor.X];
                         if (neighborTile != 0)
                         {
-                            neighborPart = TileTable.Tiles[neighborTile].Parts[part.OppositeFace];
+                            neighborPart = TileTable.Tiles[neighborTile].Parts[part.bgj];
                             // A face is hidden only when the neighbour has a matching part on the
                             // opposite side and CanConnect reports the two as joined; a neighbour
                             // with no opposite part leaves it visible.
@@ -99,8 +99,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     if (!visible) { continue; }
                     // Projects the block position onto the face's U and V axes; adding 0.5 before
                     // the cast rounds rather than truncates for positive results.
-                    coordU = (int)(block.Position.X * part.AxisU.X + block.Position.Y * part.AxisU.Y + block.Position.Z * part.AxisU.Z + 0.5f);
-                    coordV = (int)(block.Position.X * part.AxisV.X + block.Position.Y * part.AxisV.Y + block.Position.Z * part.AxisV.Z + 0.5f);
+                    coordU = (int)(block.Extent.X * part.AxisU.X + block.Extent.Y * part.AxisU.Y + block.Extent.Z * part.AxisU.Z + 0.5f);
+                    coordV = (int)(block.Extent.X * part.AxisV.X + block.Extent.Y * part.AxisV.Y + block.Extent.Z * part.AxisV.Z + 0.5f);
                     // Keeps only the low three bits, so the texture repeats every 8 blocks along
                     // the face; for example a U coordinate of 13 gives cell 5.
                     cellU = coordU & 7;
@@ -114,14 +114,14 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     if (sideLight > 0) { shade += new SingleVector3(Palette.Level70, Palette.Level60, Palette.Level30) / 0.82f; }
                     for (vertexIndex = 0; vertexIndex < part.Vertices.Length; ++vertexIndex)
                     {
-                        position = part.Vertices[vertexIndex].Position.ToSingleVector() + block.Position.ToVector3();
+                        position = part.Vertices[vertexIndex].Position.ToSingleVector() + block.Extent.ToVector3();
                         texU = cellU + part.Vertices[vertexIndex].U;
                         texV = cellV + part.Vertices[vertexIndex].V;
-                        if (block.TypeId != 0)
+                        if (block.Group != 0)
                         {
-                            blockType = blockTypes[block.TypeId];
-                            texU += blockType.Layers[0].TileCoord.Column * 8;
-                            texV += blockType.Layers[0].TileCoord.Row * 8;
+                            blockType = blockTypes[block.Group];
+                            texU += blockType.Faces[0].Primary.OffsetX * 8;
+                            texV += blockType.Faces[0].Primary.OffsetY * 8;
                         }
                         
                         // Divides by 64 to get 0..1 texture coordinates, assuming an atlas 64
@@ -130,7 +130,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                         texU /= 64;
                         texV /= 64;
                         TintedVertex vertex = new TintedVertex(position, texU, texV, new Microsoft.Xna.Framework.Color(shade.X, shade.Y, shade.Z));
-                        if (block.TypeId != 0) { variantVertices.AddLast(vertex); } else { baseVertices.AddLast(vertex); }
+                        if (block.Group != 0) { variantVertices.AddLast(vertex); } else { baseVertices.AddLast(vertex); }
                     }
                 }
             }
@@ -200,7 +200,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     if (candidate != null && rotatedNormal.Dot(candidate.Normal) > rotatedNormal.Dot(best.Normal)) { best = candidate; }
                 }
 
-                var offset = cell + best.TextureOffset;
+                var offset = cell + best.bgy;
                 var cellU = offset.X * best.AxisU.X + offset.Y * best.AxisU.Y + offset.Z * best.AxisU.Z;
                 var cellV = offset.X * best.AxisV.X + offset.Y * best.AxisV.Y + offset.Z * best.AxisV.Z;
                 // The cell is wrapped to 0..7 within the block type's 8x8 atlas tile, the same way
@@ -215,8 +215,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 if (best.AxisU.SumComponents() < 0) { cornerU += 128; }
                 if (cornerV < 0) { cornerV += 128; }
 
-                texU = (byte)(blockType.Layers[0].TileCoord.Column * 8 + cellU);
-                texV = (byte)(blockType.Layers[0].TileCoord.Row * 8 + cellV);
+                texU = (byte)(blockType.Faces[0].Primary.OffsetX * 8 + cellU);
+                texV = (byte)(blockType.Faces[0].Primary.OffsetY * 8 + cellV);
                 detailU = (byte)cornerU;
                 detailV = (byte)cornerV;
                 return;
@@ -283,7 +283,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 rotated.Z = axisX.Z * local.X + axisY.Z * local.Y + axisZ.Z * local.Z;
                 rotated += 8;
                 
-                this.ComputeFaceTexture(record.Header, corners[cornerIndex], rotated, faces[faceIndex].Normal, normal, record.Cell.GetTileId(), record.Cell.GetVariant(), ref vertex.Value9, ref vertex.Value10, ref vertex.Value25, ref vertex.Value26, rowOffset);
+                this.ComputeFaceTexture(record.Header, corners[cornerIndex], rotated, faces[faceIndex].Normal, normal, record.Cell.GetKind(), record.Cell.GetValue(), ref vertex.Value9, ref vertex.Value10, ref vertex.Value25, ref vertex.Value26, rowOffset);
                 // Positions are stored at 8 units per corner step, so the 0..16 range becomes
                 // 0..128 and fits in a byte.
                 vertex.Value11 = (byte)(rotated.X * 8);
@@ -306,11 +306,11 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     {
                         if (record.Entries[face] != null)
                         {
-                            BlendLayout part = FindBlock(record.Cell.GetTileId(), face);
+                            BlendLayout part = FindBlock(record.Cell.GetKind(), face);
                             if (part.Normal.Dot(normal) > 0.1)
                             {
                                 ++count;
-                                light.Add(ref record.Entries[face].LightB);
+                                light.Add(ref record.Entries[face].Corner1);
                             }
                         }
                     }
@@ -319,7 +319,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 if (count > 1) { light.Add(count); }
 
                 VertexChannels channels = default(VertexChannels);
-                channels.SetFrom(ref light);
+                channels.blp(ref light);
 
                 this.SetVertexColors(ref vertex, ref channels);
 
@@ -330,7 +330,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
     private void EmitNeighborFaces(ChunkContext context, EntityRecord record, byte tileId, CellList output)
     {
-        BlockPosition position = this.ToVoxelPosition(context.Region.Coordinate, record.Header);
+        BlockPosition position = this.ToVoxelPosition(context.Column.ChunkKey, record.Header);
 
         // The base shape 11 is always emitted; shape 12 is added only on the sides where the
         // neighbouring cell has a face mask.
@@ -353,7 +353,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             case 13: shape = 17; break;
             default: shape = 13; break;
         }
-        BlockPosition position = this.ToVoxelPosition(context.Region.Coordinate, record.Header);
+        BlockPosition position = this.ToVoxelPosition(context.Column.ChunkKey, record.Header);
 
         IntVector3 forward = tile.PositionA;
         IntVector3 side = tile.PositionC;
@@ -411,8 +411,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 // has not been stamped in this pass.
                 if (records[j * 8 + i] != null && records[j * 8 + i].Entries[face].Stamp != passStamp)
                 {
-                    light = records[j * 8 + i].Entries[face].LightA;
-                    texture = records[j * 8 + i].Entries[face].TextureIndex;
+                    light = records[j * 8 + i].Entries[face].Corner0;
+                    texture = records[j * 8 + i].Entries[face].Material;
                     ++count;
                 }
             }
@@ -431,20 +431,20 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             // quads.
             if (records[y * 8 + x] != null)
             {
-                light0 = records[y * 8 + x].Entries[face].LightA;
-                texture = records[y * 8 + x].Entries[face].TextureIndex;
+                light0 = records[y * 8 + x].Entries[face].Corner0;
+                texture = records[y * 8 + x].Entries[face].Material;
             }
             if (records[(y + height - 1) * 8 + x] != null)
             {
-                light1 = records[(y + height - 1) * 8 + x].Entries[face].LightB;
+                light1 = records[(y + height - 1) * 8 + x].Entries[face].Corner1;
             }
             if (records[(y + height - 1) * 8 + (x + width - 1)] != null)
             {
-                light2 = records[(y + height - 1) * 8 + (x + width - 1)].Entries[face].LightC;
+                light2 = records[(y + height - 1) * 8 + (x + width - 1)].Entries[face].Corner2;
             }
             if (records[y * 8 + (x + width - 1)] != null)
             {
-                light3 = records[y * 8 + (x + width - 1)].Entries[face].LightD;
+                light3 = records[y * 8 + (x + width - 1)].Entries[face].Corner3;
             }
             this.EmitFaceGeometry(context, grid, start, width, height, face, texture, tileId, typeId, light0, light1, light2, light3, output);
             // Stamping the cells with passStamp marks them as used, so later merges and collectors
@@ -512,7 +512,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             int corner1 = (y + height - 1) * 4 + x;
             int corner2 = (y + height - 1) * 4 + (x + width - 1);
             int corner3 = (y) * 4 + (x + width - 1);
-            this.EmitFaceQuads(grid, first, width, height, face, firstFace, tileId, typeId, this.ApplyCornerOffset(this.ToVoxelPosition(context.Region.Coordinate, records[corner0].Header), records[corner0].Header), this.ApplyCornerOffset(this.ToVoxelPosition(context.Region.Coordinate, records[corner1].Header) + IntVector3.Forward, records[corner1].Header), this.ApplyCornerOffset(this.ToVoxelPosition(context.Region.Coordinate, records[corner2].Header) + IntVector3.Forward + IntVector3.Right, records[corner2].Header), this.ApplyCornerOffset(this.ToVoxelPosition(context.Region.Coordinate, records[corner3].Header) + IntVector3.Right, records[corner3].Header), records[corner0].Entries[face].LightA, records[corner1].Entries[face].LightB, records[corner2].Entries[face].LightC, records[corner3].Entries[face].LightD, output);
+            this.EmitFaceQuads(grid, first, width, height, face, firstFace, tileId, typeId, this.ApplyCornerOffset(this.ToVoxelPosition(context.Column.ChunkKey, records[corner0].Header), records[corner0].Header), this.ApplyCornerOffset(this.ToVoxelPosition(context.Column.ChunkKey, records[corner1].Header) + IntVector3.Forward, records[corner1].Header), this.ApplyCornerOffset(this.ToVoxelPosition(context.Column.ChunkKey, records[corner2].Header) + IntVector3.Forward + IntVector3.Right, records[corner2].Header), this.ApplyCornerOffset(this.ToVoxelPosition(context.Column.ChunkKey, records[corner3].Header) + IntVector3.Right, records[corner3].Header), records[corner0].Entries[face].Corner0, records[corner1].Entries[face].Corner1, records[corner2].Entries[face].Corner2, records[corner3].Entries[face].Corner3, output);
             for (int i = x; i < x + width; ++i)
             {
                 for (int j = y; j < y + height; ++j)
@@ -571,17 +571,17 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                         cell.X = (sbyte)(start.X + i);
                         cell.Y = (sbyte)(start.Y + j);
                         cell.Z = (sbyte)(start.Z + k);
-                        EntityRecord neighbor = context.Region.GetRecord(cell);
+                        EntityRecord neighbor = context.Column.GetBlockModel(cell);
                         if (neighbor != null && neighbor.Entries != null)
                         {
                             FaceData neighborFace = neighbor.Entries[(int)face];
                             if (neighborFace != null)
                             {
-                                Chunk tile = TileTable.Tiles[neighbor.Cell.GetTileId()];
+                                Chunk tile = TileTable.Tiles[neighbor.Cell.GetKind()];
                                 if (tile != null)
                                 {
                                     BlendLayout part = tile.Parts[face];
-                                    if (part != null && neighbor.Cell.GetVariant() == typeId)
+                                    if (part != null && neighbor.Cell.GetValue() == typeId)
                                     {
                                         // The index uses only i and k, so for each (i, k) the last
                                         // j with a match overwrites the earlier ones, and the 4x4
@@ -604,33 +604,33 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         if (faceData.Stamp != this.passStamp)
         {
             SByteVector start = new SByteVector(x, y, z);
-            start += layout.TextureOffset;
+            start += layout.bgy;
             int offsetU = start.X * layout.AxisU.X + start.Y * layout.AxisU.Y + start.Z * layout.AxisU.Z;
             int offsetV = start.X * layout.AxisV.X + start.Y * layout.AxisV.Y + start.Z * layout.AxisV.Z;
             // Aligns the gather to a 4x4 window in the face's own U and V axes, with both offsets
             // measured after the texture offset is added.
             offsetU &= 3;
             offsetV &= 3;
-            start = record.Header + layout.StepU * offsetU + layout.StepV * offsetV;
+            start = record.Header + layout.bgp * offsetU + layout.West * offsetV;
             EntityRecord[] records = new EntityRecord[16];
             for (int i = 0; i < 4; ++i)
             {
                 for (int j = 0; j < 4; ++j)
                 {
                     SByteVector cell = start + layout.AxisU * i + layout.AxisV * j;
-                    EntityRecord neighbor = context.Region.GetRecord(cell);
+                    EntityRecord neighbor = context.Column.GetBlockModel(cell);
                     if (neighbor != null && neighbor.Entries != null)
                     {
                         FaceData neighborFace = neighbor.Entries[face];
                         if (neighborFace != null)
                         {
-                            Chunk tile = TileTable.Tiles[neighbor.Cell.GetTileId()];
+                            Chunk tile = TileTable.Tiles[neighbor.Cell.GetKind()];
                             if (tile != null)
                             {
                                 BlendLayout part = tile.Parts[face];
                                 // Only neighbours with the same variant join, so a merged quad
                                 // never mixes textures.
-                                if (part != null && neighbor.Cell.GetVariant() == typeId) { records[j * 4 + i] = neighbor; }
+                                if (part != null && neighbor.Cell.GetValue() == typeId) { records[j * 4 + i] = neighbor; }
                             }
                         }
                     }
@@ -646,17 +646,17 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         if (faceData.Stamp != this.passStamp)
         {
             SByteVector start = new SByteVector(x, y, z);
-            start += layout.TextureOffset;
+            start += layout.bgy;
             int offsetU = start.X * layout.AxisU.X + start.Y * layout.AxisU.Y + start.Z * layout.AxisU.Z;
             int offsetV = start.X * layout.AxisV.X + start.Y * layout.AxisV.Y + start.Z * layout.AxisV.Z;
             offsetU &= 7;
             offsetV &= 7;
             IntVector3 axisU = layout.AxisU;
             IntVector3 axisV = layout.AxisV;
-            start = record.Header + layout.StepU * offsetU + layout.StepV * offsetV;
+            start = record.Header + layout.bgp * offsetU + layout.West * offsetV;
             // Only faces of shape 0 are gathered into the 8x8 window. Within it, neighbour parts
             // of shapes 0 to 4 on tiles with Index 0 are accepted.
-            if (layout.Shape == 0)
+            if (layout.bgn == 0)
             {
                 EntityRecord[] records = new EntityRecord[64];
                 for (int i = 0; i < 8; ++i)
@@ -664,21 +664,21 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     for (int j = 0; j < 8; ++j)
                     {
                         SByteVector cell = start + layout.AxisU * i + layout.AxisV * j;
-                        EntityRecord neighbor = context.Region.GetRecord(cell);
+                        EntityRecord neighbor = context.Column.GetBlockModel(cell);
                         if (neighbor != null && neighbor.Entries != null)
                         {
                             FaceData neighborFace = neighbor.Entries[face];
                             if (neighborFace != null)
                             {
-                                Chunk tile = TileTable.Tiles[neighbor.Cell.GetTileId()];
+                                Chunk tile = TileTable.Tiles[neighbor.Cell.GetKind()];
                                 if (tile != null && tile.Index == 0)
                                 {
                                     BlendLayout part = tile.Parts[face];
                                     if (part != null)
                                     {
-                                        if (part.Shape == 0 || part.Shape == 3 || part.Shape == 4 || part.Shape == 1 || part.Shape == 2)
+                                        if (part.bgn == 0 || part.bgn == 3 || part.bgn == 4 || part.bgn == 1 || part.bgn == 2)
                                         {
-                                            if (neighbor.Cell.GetVariant() == typeId) { records[j * 8 + i] = neighbor; }
+                                            if (neighbor.Cell.GetValue() == typeId) { records[j * 8 + i] = neighbor; }
                                         }
                                     }
                                 }
@@ -697,7 +697,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         if (faceData.Stamp != this.passStamp)
         {
             SByteVector start = new SByteVector(x, y, z);
-            start += layout.TextureOffset;
+            start += layout.bgy;
             int offsetU = start.X * layout.AxisU.X + start.Y * layout.AxisU.Y + start.Z * layout.AxisU.Z;
             int offsetV = start.X * layout.AxisV.X + start.Y * layout.AxisV.Y + start.Z * layout.AxisV.Z;
             offsetU &= 3;
@@ -706,31 +706,31 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             // Along V the region steps against the neighbour offset, so this collector merges
             // faces that slope across the grid. The start position is moved by the same offset
             // times offsetV.
-            IntVector3 axisV = layout.AxisV - layout.NeighborOffset;
-            start = record.Header + layout.StepU * offsetU + layout.StepV * offsetV + layout.NeighborOffset * offsetV;
-            if (layout.Shape == 5)
+            IntVector3 axisV = layout.AxisV - layout.SlopeAxis;
+            start = record.Header + layout.bgp * offsetU + layout.West * offsetV + layout.SlopeAxis * offsetV;
+            if (layout.bgn == 5)
             {
                 EntityRecord[] records = new EntityRecord[64];
                 for (int i = 0; i < 4; ++i)
                 {
                     for (int j = 0; j < 4; ++j)
                     {
-                        SByteVector cell = start + layout.AxisU * i + layout.AxisV * j + -layout.NeighborOffset * j;
+                        SByteVector cell = start + layout.AxisU * i + layout.AxisV * j + -layout.SlopeAxis * j;
                         // Cells outside the 0..31 chunk are skipped, so a sloped run that reaches
                         // the edge of the chunk stops there.
                         if (cell.X >= 0 && cell.Y >= 0 && cell.Z >= 0 && cell.X < 32 && cell.Y < 32 && cell.Z < 32)
                         {
-                            EntityRecord neighbor = context.Region.GetRecord(cell);
+                            EntityRecord neighbor = context.Column.GetBlockModel(cell);
                             if (neighbor != null && neighbor.Entries != null)
                             {
                                 FaceData neighborFace = neighbor.Entries[face];
                                 if (neighborFace != null)
                                 {
-                                    Chunk tile = TileTable.Tiles[neighbor.Cell.GetTileId()];
+                                    Chunk tile = TileTable.Tiles[neighbor.Cell.GetKind()];
                                     if (tile != null)
                                     {
                                         BlendLayout part = tile.Parts[face];
-                                        if (part != null && part.Shape == 5 && neighbor.Cell.GetVariant() == typeId) { records[j * 8 + i] = neighbor; }
+                                        if (part != null && part.bgn == 5 && neighbor.Cell.GetValue() == typeId) { records[j * 8 + i] = neighbor; }
                                     }
                                 }
                             }

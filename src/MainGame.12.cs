@@ -37,7 +37,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         vertex[0].Value13 = 127;
         vertex[0].Value14 = 254;
         vertex[0].Value15 = 127;
-        SetVertexColors(ref vertex[0], ref face.Color0);
+        SetVertexColors(ref vertex[0], ref face.Corner0);
 
         vertex[1].Value1 = (byte)record.Header.X;
         vertex[1].Value2 = b2;
@@ -48,7 +48,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         vertex[1].Value13 = 127;
         vertex[1].Value14 = 254;
         vertex[1].Value15 = 127;
-        SetVertexColors(ref vertex[1], ref face.Color1);
+        SetVertexColors(ref vertex[1], ref face.Corner1);
 
         vertex[2].Value1 = (byte)(record.Header.X + 1);
         vertex[2].Value2 = b3;
@@ -59,7 +59,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         vertex[2].Value13 = 127;
         vertex[2].Value14 = 254;
         vertex[2].Value15 = 127;
-        SetVertexColors(ref vertex[2], ref face.Color2);
+        SetVertexColors(ref vertex[2], ref face.Corner2);
 
         vertex[3].Value1 = (byte)(record.Header.X + 1);
         vertex[3].Value2 = b4;
@@ -70,7 +70,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         vertex[3].Value13 = 127;
         vertex[3].Value14 = 254;
         vertex[3].Value15 = 127;
-        SetVertexColors(ref vertex[3], ref face.Color3);
+        SetVertexColors(ref vertex[3], ref face.Corner3);
 
         // Each normal component in -1..1 maps to a byte in 0..254, with 127 as zero, so a normal
         // of (0, 1, 0) becomes 127, 254, 127.

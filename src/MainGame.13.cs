@@ -294,8 +294,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         //Lower corners take the light of the cell below
         if (below != null)
         {
-            c0.CopyFrom(below.CenterLight);
-            c3.CopyFrom(below.CenterLight);
+            c0.CopyFrom(below.bfr);
+            c3.CopyFrom(below.bfr);
         }
         SetVertexColors(ref v0, ref c0);
         SetVertexColors(ref v1, ref c1);
@@ -492,7 +492,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             {
                 EntityRecord entity = chunk.Entries[i];
                 if (entity == null || !CellInfo.IsKnownKind(entity.Cell.GetKind()) || !IsFaceVisible(entity.Cell.GetKind(), entity.Cell.GetValue()) || entity.Entries == null) continue;
-                float density = grid.CellAt(entity.Header.X, entity.Header.Z).Density;
+                float density = grid.CellAt(entity.Header.X, entity.Header.Z).weight;
                 for (int faceIndex = 0; faceIndex < entity.Entries.Length; faceIndex++)
                 {
                     BlendLayout layout = FindBlock(entity.Cell.GetKind(), (byte)faceIndex);
@@ -523,9 +523,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             }
         }
 
-        UploadMesh(ref state.Overlays[4], TileTable.Meshes[0].GetItems(), TileTable.Meshes[0].GetCount());
-        UploadMesh(ref state.Overlays[1], TileTable.Meshes[1].GetItems(), TileTable.Meshes[1].GetCount());
-        UploadMesh(ref state.Overlays[0], TileTable.Meshes[2].GetItems(), TileTable.Meshes[2].GetCount());
+        UploadVertices(ref state.Overlays[4], TileTable.Meshes[0].GetItems(), TileTable.Meshes[0].GetCount());
+        UploadVertices(ref state.Overlays[1], TileTable.Meshes[1].GetItems(), TileTable.Meshes[1].GetCount());
+        UploadVertices(ref state.Overlays[0], TileTable.Meshes[2].GetItems(), TileTable.Meshes[2].GetCount());
     }
 
     /// <summary>
@@ -543,12 +543,12 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         {
             if (flgHasCover)
             {
-                AddPlantQuad(column, entity, face, faceIndex, density, 0, layout.Tangent * 0.25f);
+                AddPlantQuad(column, entity, face, faceIndex, density, 0, layout.bhe * 0.25f);
 
                 // The second sprite, offset along Side instead of Tangent, is only added when
                 // SkyLightSum < 2.
                 if (column.SkyLightSum < 2)
-                    AddPlantQuad(column, entity, face, faceIndex, density, 1, layout.Side * 0.25f);
+                    AddPlantQuad(column, entity, face, faceIndex, density, 1, layout.bhc * 0.25f);
             }
         }
     }
@@ -573,15 +573,15 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         SingleVector3 normal = new SingleVector3(0, 1, 0);
         // The normal's length carries face intensity, for example 0.5 for an intensity of 128,
         // before it is packed into Value13..15.
-        normal *= face.Intensity / 255f;
+        normal *= face.Material / 255f;
 
         v2.Value9 = 7; v2.Value10 = 5;
         v3.Value9 = 7; v3.Value10 = 6;
         v0.Value9 = 8; v0.Value10 = 6;
         v1.Value9 = 8; v1.Value10 = 5;
 
-        SingleVector3 binormal = layout.Binormal;
-        SingleVector3 tangent = layout.Tangent;
+        SingleVector3 binormal = layout.bhb;
+        SingleVector3 tangent = layout.bhe;
         SingleVector3 up = layout.Normal;
 
         // Roll ±20, tilt 0..20 and yaw ±5 degrees times the random scale. They apply in that
@@ -617,10 +617,10 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         vv1 += entity.Header.ToVector3();
         vv2 += entity.Header.ToVector3();
         vv3 += entity.Header.ToVector3();
-        vv0 += layout.Origin + layout.Axis * 0.5f + offset;
-        vv1 += layout.Origin + layout.Axis * 0.5f + offset;
-        vv2 += layout.Origin + layout.Axis * 0.5f + offset;
-        vv3 += layout.Origin + layout.Axis * 0.5f + offset;
+        vv0 += layout.bhf + layout.bhb * 0.5f + offset;
+        vv1 += layout.bhf + layout.bhb * 0.5f + offset;
+        vv2 += layout.bhf + layout.bhb * 0.5f + offset;
+        vv3 += layout.bhf + layout.bhb * 0.5f + offset;
 
         EncodeVertexCorner(ref v0, vv0, normal);
         EncodeVertexCorner(ref v1, vv1, normal);
@@ -658,17 +658,17 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         SingleVector3 vv2 = new SingleVector3(1, 0, 2);
         SingleVector3 vv3 = new SingleVector3(1, 0, 0);
         SingleVector3 normal = new SingleVector3(0, 1, 0);
-        normal *= face.Intensity / 255f;
+        normal *= face.Material / 255f;
 
         BlockType type = blockTypes[(int)entity.Cell.GetValue()];
-        v2.Value9 = type.Faces[0].Tile.X; v2.Value10 = type.Faces[0].Tile.Y;
-        v3.Value9 = type.Faces[0].Tile.X; v3.Value10 = (byte)(type.Faces[0].Tile.Y + 1);
-        v0.Value9 = (byte)(type.Faces[0].Tile.X + 1); v0.Value10 = (byte)(type.Faces[0].Tile.Y + 1);
-        v1.Value9 = (byte)(type.Faces[0].Tile.X + 1); v1.Value10 = type.Faces[0].Tile.Y;
+        v2.Value9 = type.Faces[0].Primary.X; v2.Value10 = type.Faces[0].Primary.Y;
+        v3.Value9 = type.Faces[0].Primary.X; v3.Value10 = (byte)(type.Faces[0].Primary.Y + 1);
+        v0.Value9 = (byte)(type.Faces[0].Primary.X + 1); v0.Value10 = (byte)(type.Faces[0].Primary.Y + 1);
+        v1.Value9 = (byte)(type.Faces[0].Primary.X + 1); v1.Value10 = type.Faces[0].Primary.Y;
 
         SingleVector3 up = layout.Normal;
-        SingleVector3 tangent = layout.Tangent;
-        SingleVector3 axis = layout.Axis;
+        SingleVector3 tangent = layout.bhe;
+        SingleVector3 axis = layout.bhb;
 
         float tiltRange = 30;
         float yawRange = 30;
@@ -712,10 +712,10 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         vv1 += entity.Header.ToVector3();
         vv2 += entity.Header.ToVector3();
         vv3 += entity.Header.ToVector3();
-        vv0 += layout.Origin;
-        vv1 += layout.Origin;
-        vv2 += layout.Origin;
-        vv3 += layout.Origin;
+        vv0 += layout.bhf;
+        vv1 += layout.bhf;
+        vv2 += layout.bhf;
+        vv3 += layout.bhf;
 
         EncodeVertexCorner(ref v0, vv0, normal);
         EncodeVertexCorner(ref v1, vv1, normal);
@@ -753,7 +753,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     private bool TryGetChunkByte(ChunkContext world, SByteVector abspos, out byte cx)
     {
         cx = 0;
-        this.ResolveChunk(ref world, ref abspos);
+        this.WrapToChunk(ref world, ref abspos);
         return world == null || world.Column.TryGetBlock(abspos, out cx);
     }
 
@@ -762,7 +762,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         bits3 = 0;
         cx = 0;
 
-        this.ResolveChunk(ref world, ref abspos);
+        this.WrapToChunk(ref world, ref abspos);
 
         return world == null || world.Column.TryGetBlockPair(abspos, out cx, out bits3);
     }
@@ -788,7 +788,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         gvy = 0;
         pso = 0;
 
-        this.ResolveChunk(ref world, ref abspos);
+        this.WrapToChunk(ref world, ref abspos);
 
         if (world != null)
         {
@@ -801,7 +801,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     /// </summary>
     private byte GetChunkByte(ChunkContext world, SByteVector abspos)
     {
-        this.ResolveChunk(ref world, ref abspos);
+        this.WrapToChunk(ref world, ref abspos);
 
         if (world != null) return world.Column.GetBlockByte(abspos);
         return 0;

@@ -15,8 +15,8 @@ public sealed partial class MainGame : Game
     {
         // Both flags are reset here and are only raised when a matching cell is actually found
         // below, so an empty section leaves both false.
-        m.bvf.IsLoaded = false;
-        m.bvf.NeedsRebuild = false;
+        m.Column.IsLoaded = false;
+        m.Column.NeedsRebuild = false;
         TileTable.Meshes[0].Clear();
         TileTable.Meshes[1].Clear();
         TileTable.Meshes[2].Clear();
@@ -27,7 +27,7 @@ public sealed partial class MainGame : Game
         for (int i = 31; i >= 0; i--)
         {
             // get chunk col
-            TileChunk chunkColumn = m.bvf.GetChunk(i);
+            TileChunk chunkColumn = m.Column.GetChunk(i);
             if (chunkColumn != null && chunkColumn.Entries != null)
             {
                 for (int j = 0; j < chunkColumn.Entries.Length; j++)
@@ -54,11 +54,11 @@ public sealed partial class MainGame : Game
                                         FaceData plantFaces = cell.Entries[1];
                                         if (plantFaces != null)
                                         {
-                                            BlockPosition worldPos = this.ToVoxelPosition(m.bvf.ChunkKey, cell.Header);
+                                            BlockPosition worldPos = this.ToVoxelPosition(m.Column.ChunkKey, cell.Header);
                                             TaggedRecord corner = cornerTypes2[(int)tv3];
                                             this.AddPlantSprites(cell, worldPos, plantFaces, corner, TileTable.Meshes[3]);
                                         }
-                                        m.bvf.IsLoaded = true;
+                                        m.Column.IsLoaded = true;
                                         continue;
                                     }
                                 // Only shapes 1 to 5 fall through to corner and wall building; any
@@ -72,7 +72,7 @@ public sealed partial class MainGame : Game
                                 default:
                                     continue;
                             }
-                            m.bvf.NeedsRebuild = true;
+                            m.Column.NeedsRebuild = true;
                             if (cell.Entries != null)
                             {
                                 byte secondtop;
@@ -95,10 +95,10 @@ public sealed partial class MainGame : Game
                                     // Corner order is origin, +Z, +X+Z, +X. The wall quads below
                                     // rely on this order: index 0 is (X,Z), 1 is (X,Z+1), 2 is
                                     // (X+1,Z+1) and 3 is (X+1,Z).
-                                    cornerz[0] = auy(m, cell.Header, ref cnormals[0]);
-                                    cornerz[1] = auy(m, cell.Header + IntVector3.Forward, ref cnormals[1]);
-                                    cornerz[2] = auy(m, cell.Header + IntVector3.Forward + IntVector3.Right, ref cnormals[2]);
-                                    cornerz[3] = auy(m, cell.Header + IntVector3.Right, ref cnormals[3]);
+                                    cornerz[0] = ComputeFluidFlow(m, cell.Header, ref cnormals[0]);
+                                    cornerz[1] = ComputeFluidFlow(m, cell.Header + IntVector3.Forward, ref cnormals[1]);
+                                    cornerz[2] = ComputeFluidFlow(m, cell.Header + IntVector3.Forward + IntVector3.Right, ref cnormals[2]);
+                                    cornerz[3] = ComputeFluidFlow(m, cell.Header + IntVector3.Right, ref cnormals[3]);
                                 }
 
                                 // top
@@ -107,7 +107,7 @@ public sealed partial class MainGame : Game
                                 // on walls but gets no top surface, unlike IsFaceVisible.
                                 if (p21_ != null && IsFaceExposed(cell.Cell.GetKind(), cell.Cell.GetValue(), cell.Cell.GetLevel(), cell.Cell.GetSubLevel()))
                                 {
-                                    this.auy(m.bvf, cell, cornerz, cnormals, p21_, TileTable.Meshes[0]);
+                                    this.MeshQuad(m.Column, cell, cornerz, cnormals, p21_, TileTable.Meshes[0]);
                                 }
 
                                 // w
@@ -123,7 +123,7 @@ public sealed partial class MainGame : Game
                                     temp[1] = new SingleVector3((float)cell.Header.X, cell.Header.Y + cornerz[1], (float)cell.Header.Z + 1);
                                     temp[2] = new SingleVector3((float)cell.Header.X, cell.Header.Y + cornerz[0], (float)cell.Header.Z);
                                     temp[3] = new SingleVector3((float)cell.Header.X, (float)cell.Header.Y, (float)cell.Header.Z);
-                                    this.EmitAmbientQuad(m.bvf, cell, temp, p21_, new IntVector3(-1, 0, 0), TileTable.Meshes[1]);
+                                    this.EmitAmbientQuad(m.Column, cell, temp, p21_, new IntVector3(-1, 0, 0), TileTable.Meshes[1]);
                                 }
 
                                 // north
@@ -135,7 +135,7 @@ public sealed partial class MainGame : Game
                                     temp[1] = new SingleVector3((float)cell.Header.X, cell.Header.Y + cornerz[0], (float)cell.Header.Z);
                                     temp[2] = new SingleVector3((float)cell.Header.X + 1, cell.Header.Y + cornerz[3], (float)cell.Header.Z);
                                     temp[3] = new SingleVector3((float)cell.Header.X + 1, (float)cell.Header.Y, (float)cell.Header.Z);
-                                    this.EmitAmbientQuad(m.bvf, cell, temp, p21_, new IntVector3(0, 0, -1), TileTable.Meshes[1]);
+                                    this.EmitAmbientQuad(m.Column, cell, temp, p21_, new IntVector3(0, 0, -1), TileTable.Meshes[1]);
                                 }
 
                                 // east
@@ -148,7 +148,7 @@ public sealed partial class MainGame : Game
                                     temp[2] = new SingleVector3((float)cell.Header.X + 1, cell.Header.Y + cornerz[2], (float)cell.Header.Z + 1);
                                     temp[3] = new SingleVector3((float)cell.Header.X + 1, (float)cell.Header.Y, (float)cell.Header.Z + 1);
 
-                                    this.EmitAmbientQuad(m.bvf, cell, temp, p21_, new IntVector3(1, 0, 0), TileTable.Meshes[1]);
+                                    this.EmitAmbientQuad(m.Column, cell, temp, p21_, new IntVector3(1, 0, 0), TileTable.Meshes[1]);
                                 }
 
                                 // south
@@ -160,7 +160,7 @@ public sealed partial class MainGame : Game
                                     temp[1] = new SingleVector3((float)cell.Header.X + 1, cell.Header.Y + cornerz[2], (float)cell.Header.Z + 1);
                                     temp[2] = new SingleVector3((float)cell.Header.X, cell.Header.Y + cornerz[1], (float)cell.Header.Z + 1);
                                     temp[3] = new SingleVector3((float)cell.Header.X, (float)cell.Header.Y, (float)cell.Header.Z + 1);
-                                    this.EmitAmbientQuad(m.bvf, cell, temp, p21_, new IntVector3(0, 0, 1), TileTable.Meshes[1]);
+                                    this.EmitAmbientQuad(m.Column, cell, temp, p21_, new IntVector3(0, 0, 1), TileTable.Meshes[1]);
                                 }
                             }
                         }
@@ -174,7 +174,7 @@ public sealed partial class MainGame : Game
         for (int i = 31; i >= 0; i--)
         {
             // get chunk col
-            TileChunk chunkColumn = m.bvf.GetChunk(i);
+            TileChunk chunkColumn = m.Column.GetChunk(i);
             if (chunkColumn != null && chunkColumn.Entries != null)
             {
                 for (int ik = 0; ik < 8; ik++)
@@ -192,8 +192,8 @@ public sealed partial class MainGame : Game
                             if (pvertlist != null && pvertlist.bfw > 0 && ik == 1 && p_chunk.Cell.GetLevel() == 1)
                             {
                                 // make shadow mesh
-                                this.MergeCellFaces(m.bvf, p_chunk, TileTable.Meshes[2]);
-                                m.bvf.NeedsRebuild = true;
+                                this.MergeCellFaces(m.Column, p_chunk, TileTable.Meshes[2]);
+                                m.Column.NeedsRebuild = true;
                             }
                         }
                     }
@@ -202,17 +202,17 @@ public sealed partial class MainGame : Game
         }
         // The order matters only for which overlay slot each buffer lands in: shadow patches go to
         // 8, top faces to 9, wall faces to 7 and plant sprites to 0.
-        this.auy(ref state.Overlays[8], TileTable.Meshes[2].GetItems(), TileTable.Meshes[2].GetCount());
-        this.auy(ref state.Overlays[9], TileTable.Meshes[0].GetItems(), TileTable.Meshes[0].GetCount());
-        this.auy(ref state.Overlays[7], TileTable.Meshes[1].GetItems(), TileTable.Meshes[1].GetCount());
-        this.auy(ref state.Overlays[0], TileTable.Meshes[3].GetItems(), TileTable.Meshes[3].GetCount());
+        this.UploadVertices(ref state.Overlays[8], TileTable.Meshes[2].GetItems(), TileTable.Meshes[2].GetCount());
+        this.UploadVertices(ref state.Overlays[9], TileTable.Meshes[0].GetItems(), TileTable.Meshes[0].GetCount());
+        this.UploadVertices(ref state.Overlays[7], TileTable.Meshes[1].GetItems(), TileTable.Meshes[1].GetCount());
+        this.UploadVertices(ref state.Overlays[0], TileTable.Meshes[3].GetItems(), TileTable.Meshes[3].GetCount());
     }
 
     private void MergeCellFaces(ChunkColumn m, EntityRecord chunkp, CellList shadows)
     {
         // A cell whose top face already carries this pass's stamp was covered by an earlier patch,
         // so the whole 8 by 8 gather is skipped for it.
-        if (chunkp.Entries[1].bfz != passStamp)
+        if (chunkp.Entries[1].Stamp != passStamp)
         {
             // every chunk is divisible by 8
             int offsetX = chunkp.Header.X & 7;
@@ -252,10 +252,10 @@ public sealed partial class MainGame : Game
             // knock out the chunks after the first is built
             for (int k = 0; k < 64; k++)
             {
-                if (shadowlist[k] != null && shadowlist[k].Entries[1].bfz != passStamp)
+                if (shadowlist[k] != null && shadowlist[k].Entries[1].Stamp != passStamp)
                 {
                     this.EmitColumnQuads(m, shadowlist[k], 1, 1, shadows);
-                    shadowlist[k].Entries[1].bfz = passStamp;
+                    shadowlist[k].Entries[1].Stamp = passStamp;
                 }
             }
         }
@@ -296,7 +296,7 @@ public sealed partial class MainGame : Game
         {
             for (int j = startz; j < startz + sizez; j++)
             {
-                if (shadowlist[j * 8 + i] != null && shadowlist[j * 8 + i].Entries[1].bfz != passStamp)
+                if (shadowlist[j * 8 + i] != null && shadowlist[j * 8 + i].Entries[1].Stamp != passStamp)
                 {
                     good_vert++;
                 }
@@ -314,7 +314,7 @@ public sealed partial class MainGame : Game
             {
                 for (int j = startz; j < startz + sizez; j++)
                 {
-                    shadowlist[j * 8 + i].Entries[1].bfz = passStamp;
+                    shadowlist[j * 8 + i].Entries[1].Stamp = passStamp;
                 }
             }
             return true;
@@ -346,7 +346,7 @@ public sealed partial class MainGame : Game
             temp3.Z = 0;
             for (int j = 31; j >= 0; j--)
             {
-                TileChunk p_chunkm = m.bvf.GetChunk(j);
+                TileChunk p_chunkm = m.Column.GetChunk(j);
                 if (p_chunkm != null && p_chunkm.Entries != null)
                 {
                     for (int i = 0; i < p_chunkm.Entries.Length; i++)
@@ -396,7 +396,7 @@ public sealed partial class MainGame : Game
     /// </summary>
     public void BuildShadowMesh(ChunkContext m, ObjectState state)
     {
-        CellGrid mi = GetTile(m.bvf.ChunkKey);
+        CellGrid mi = GetTile(m.Column.ChunkKey);
         SByteVector temp;
         temp.X = 0;
         temp.Y = 0;
@@ -415,28 +415,28 @@ public sealed partial class MainGame : Game
         cellCount++;
         // The slot numbers follow the corner order Lighting.bym expects: bottom corners in 3, 0,
         // 1, 2 and top corners in 7, 4, 5, 6. Keep each position paired with its slot.
-        result.bzo[3] = this.GetCellStateAt(m.bvf, mi, temp, out realv);
+        result.bzo[3] = this.GetCellStateAt(m.Column, mi, temp, out realv);
         result.bzn[3] = temp.ToVector3();
 
-        result.bzo[0] = this.GetCellStateAt(m.bvf, mi, temp2, out realv);
+        result.bzo[0] = this.GetCellStateAt(m.Column, mi, temp2, out realv);
         result.bzn[0] = temp2.ToVector3();
 
-        result.bzo[1] = this.GetCellStateAt(m.bvf, mi, temp3, out realv);
+        result.bzo[1] = this.GetCellStateAt(m.Column, mi, temp3, out realv);
         result.bzn[1] = temp3.ToVector3();
 
-        result.bzo[2] = this.GetCellStateAt(m.bvf, mi, temp4, out realv);
+        result.bzo[2] = this.GetCellStateAt(m.Column, mi, temp4, out realv);
         result.bzn[2] = temp4.ToVector3();
 
-        result.bzo[7] = this.GetCellStateAt(m.bvf, mi, temp5, out realv);
+        result.bzo[7] = this.GetCellStateAt(m.Column, mi, temp5, out realv);
         result.bzn[7] = temp5.ToVector3();
 
-        result.bzo[4] = this.GetCellStateAt(m.bvf, mi, temp6, out realv);
+        result.bzo[4] = this.GetCellStateAt(m.Column, mi, temp6, out realv);
         result.bzn[4] = temp6.ToVector3();
 
-        result.bzo[5] = this.GetCellStateAt(m.bvf, mi, temp7, out realv);
+        result.bzo[5] = this.GetCellStateAt(m.Column, mi, temp7, out realv);
         result.bzn[5] = temp7.ToVector3();
 
-        result.bzo[6] = this.GetCellStateAt(m.bvf, mi, temp8, out realv);
+        result.bzo[6] = this.GetCellStateAt(m.Column, mi, temp8, out realv);
         result.bzn[6] = temp8.ToVector3();
 
         for (int i = 0; i < 8; i++)
@@ -499,7 +499,7 @@ public sealed partial class MainGame : Game
                 temporarysolidvertbuffer.Add(nv3);
                 temporarysolidvertbuffer.Add(nv2);
             }
-            this.auy(ref state.Surfaces[6], temporarysolidvertbuffer.GetItems(), temporarysolidvertbuffer.GetCount());
+            this.UploadVertices(ref state.Surfaces[6], temporarysolidvertbuffer.GetItems(), temporarysolidvertbuffer.GetCount());
         }
     }
 
@@ -511,15 +511,15 @@ public sealed partial class MainGame : Game
     /// </summary>
     public void BuildBlockMeshes(ChunkContext m, ObjectState state)
     {
-        CellGrid mi = GetTile(m.bvf.ChunkKey);
+        CellGrid mi = GetTile(m.Column.ChunkKey);
         int ik = 0;
         for (int ix = 0; ix < TileTable.Meshes.Length; ix++)
             TileTable.Meshes[ix].Clear();
-        if (m.bvf.SkyLightSum >= 1)
+        if (m.Column.SkyLightSum >= 1)
         {
             for (int j = 31; j >= 0; j--)
             {
-                TileChunk p_chunkm = m.bvf.GetChunk(j);
+                TileChunk p_chunkm = m.Column.GetChunk(j);
 
                 if (p_chunkm != null && p_chunkm.Entries != null)
                 {
@@ -578,7 +578,7 @@ public sealed partial class MainGame : Game
 
         for (int j = 31; j >= 0; j--)
         {
-            TileChunk p_chunkm = m.bvf.GetChunk(j);
+            TileChunk p_chunkm = m.Column.GetChunk(j);
             if (p_chunkm != null && p_chunkm.Entries != null)
             {
                 for (int i = 0; i < p_chunkm.Entries.Length; i++)
@@ -606,7 +606,7 @@ public sealed partial class MainGame : Game
                                         // Faces already stamped with passStamp were emitted by the
                                         // merged collectors in the first sweep and are skipped
                                         // here, so they are not drawn twice.
-                                        if (pvertlist != null && pvertlist.bfz != passStamp)
+                                        if (pvertlist != null && pvertlist.Stamp != passStamp)
                                         {
                                             CellList guchunk = null;
                                             guchunk = TileTable.Meshes[ik];
@@ -626,7 +626,7 @@ public sealed partial class MainGame : Game
         for (int i = 0; i < TileTable.Meshes.Length; i++)
         {
             CellList ox = TileTable.Meshes[i];
-            this.auy(ref state.Surfaces[i], ox.GetItems(), ox.GetCount());
+            this.UploadVertices(ref state.Surfaces[i], ox.GetItems(), ox.GetCount());
         }
     }
 
@@ -642,7 +642,7 @@ public sealed partial class MainGame : Game
         {
             int ik = 0;
 
-            CellGrid temporary_iv3 = GetTile(m.bvf.ChunkKey);
+            CellGrid temporary_iv3 = GetTile(m.Column.ChunkKey);
             // Must come before any stamping: every merge check compares against this new value.
             passStamp++;
             BuildBlockMeshes(m, state);
@@ -651,7 +651,7 @@ public sealed partial class MainGame : Game
                 TileTable.Meshes[i].Clear();
             for (int j = 31; j >= 0; j--)
             {
-                TileChunk p_chunkm = m.bvf.GetChunk(j);
+                TileChunk p_chunkm = m.Column.GetChunk(j);
                 if (p_chunkm != null && p_chunkm.Entries != null)
                 {
                     for (int i = 0; i < p_chunkm.Entries.Length; i++)
@@ -692,13 +692,13 @@ public sealed partial class MainGame : Game
                     }
                 }
             }
-            this.auy(ref state.Overlays[3], TileTable.Meshes[6].GetItems(), TileTable.Meshes[6].GetCount());
+            this.UploadVertices(ref state.Overlays[3], TileTable.Meshes[6].GetItems(), TileTable.Meshes[6].GetCount());
 
             for (int j = 0; j < TileTable.Meshes.Length; j++)
                 TileTable.Meshes[j].Clear();
             for (int j = 31; j >= 0; j--)
             {
-                TileChunk p_chunkm = m.bvf.GetChunk(j);
+                TileChunk p_chunkm = m.Column.GetChunk(j);
                 if (p_chunkm != null && p_chunkm.Entries != null)
                 {
                     for (ik = 0; ik < 8; ik++)
@@ -728,13 +728,13 @@ public sealed partial class MainGame : Game
                     }
                 }
             }
-            this.auy(ref state.Overlays[6], TileTable.Meshes[0].GetItems(), TileTable.Meshes[0].GetCount());
+            this.UploadVertices(ref state.Overlays[6], TileTable.Meshes[0].GetItems(), TileTable.Meshes[0].GetCount());
 
             for (int j = 0; j < TileTable.Meshes.Length; j++)
                 TileTable.Meshes[j].Clear();
             for (int j = 31; j >= 0; j--)
             {
-                TileChunk p_chunkm = m.bvf.GetChunk(j);
+                TileChunk p_chunkm = m.Column.GetChunk(j);
                 if (p_chunkm != null && p_chunkm.Entries != null)
                 {
                     for (int i = 0; i < p_chunkm.Entries.Length; i++)
@@ -759,13 +759,13 @@ public sealed partial class MainGame : Game
                     }
                 }
             }
-            this.auy(ref state.Overlays[5], TileTable.Meshes[0].GetItems(), TileTable.Meshes[0].GetCount());
+            this.UploadVertices(ref state.Overlays[5], TileTable.Meshes[0].GetItems(), TileTable.Meshes[0].GetCount());
 
             for (int j = 0; j < TileTable.Meshes.Length; j++)
                 TileTable.Meshes[j].Clear();
             for (int j = 31; j >= 0; j--)
             {
-                TileChunk p_chunkm = m.bvf.GetChunk(j);
+                TileChunk p_chunkm = m.Column.GetChunk(j);
                 if (p_chunkm != null && p_chunkm.Entries != null)
                 {
                     // for each level
@@ -796,7 +796,7 @@ public sealed partial class MainGame : Game
                     }
                 }
             }
-            this.auy(ref state.Overlays[2], TileTable.Meshes[0].GetItems(), TileTable.Meshes[0].GetCount());
+            this.UploadVertices(ref state.Overlays[2], TileTable.Meshes[0].GetItems(), TileTable.Meshes[0].GetCount());
             this.BuildChunkMesh(temporary_iv3, m, state);
             // Runs last because it clears four of the shared buffers itself.
             this.BuildChunkMeshes(m, state);
@@ -822,15 +822,15 @@ public sealed partial class MainGame : Game
     /// </summary>
     private bool IsEmptyAt(ChunkContext m, SByteVector pos)
     {
-        this.auy(ref m, ref pos);
-        return (m.bvf.GetBlockIndex(pos) == (byte)0 || m.bvf.GetBlockIndex(pos) == (byte)32);
+        this.WrapToChunk(ref m, ref pos);
+        return (m.Column.GetBlockIndex(pos) == (byte)0 || m.Column.GetBlockIndex(pos) == (byte)32);
     }
 
     private void ResetChunkData(ChunkContext m)
     {
         for (sbyte i = 0; i < 32; i++)
         {
-            TileChunk chunkp = m.bvf.GetChunk(i);
+            TileChunk chunkp = m.Column.GetChunk(i);
             if (chunkp != null)
             {
                 for (sbyte k = 0; k < 32; k++)
@@ -1061,19 +1061,19 @@ public sealed partial class MainGame : Game
                                 SByteVector pos10 = wp;
                                 // The neighbour offset comes from the layout's bgz vector and is
                                 // narrowed to sbyte before it is added.
-                                pos10.X += (sbyte)textest2.bgz.X;
-                                pos10.Y += (sbyte)textest2.bgz.Y;
-                                pos10.Z += (sbyte)textest2.bgz.Z;
+                                pos10.X += (sbyte)textest2.SlopeAxis.X;
+                                pos10.Y += (sbyte)textest2.SlopeAxis.Y;
+                                pos10.Z += (sbyte)textest2.SlopeAxis.Z;
 
                                 // make pos10
-                                this.auy(ref chunkm3, ref pos10);
+                                this.WrapToChunk(ref chunkm3, ref pos10);
                                 if (chunkm3 != null)
                                 {
                                     byte typ;
                                     byte dat;
                                     byte layer;
                                     byte nodat;
-                                    chunkm3.bvf.GetBlockQuad(pos10, out dat, out typ, out layer, out nodat);
+                                    chunkm3.Column.GetBlockQuad(pos10, out dat, out typ, out layer, out nodat);
                                     if (dat == 2)
                                     {
                                         flag1 = false;
@@ -1116,14 +1116,14 @@ public sealed partial class MainGame : Game
                     {
                         if (chunkm == null)
                         {
-                            chunkm = Registry.Parsers.bzr();
+                            chunkm = Registry.Parsers.Rent();
                             chunkm.Code = -1;
                             chunkm.Flags = 0;
                             chunkm.Cell = default(CellInfo);
                             chunkm.Header = wp;
-                            chunkm.Entries = Registry.Validators.bzl(8);
+                            chunkm.Entries = Registry.Validators.RentArray(8);
                         }
-                        FaceData pv31 = Registry.Importers.bzr();
+                        FaceData pv31 = Registry.Importers.Rent();
                         pv31.bfq = default(VertexChannels);
                         pv31.bfw = 1;
                         chunkm.Entries[p] = pv31;

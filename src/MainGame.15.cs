@@ -107,7 +107,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                             // Layouts holds up to eight faces; a null slot means
                                             // this block kind has no geometry on that face and the
                                             // face is skipped.
-                                            layout = this.ResolveDefinition(blockKind, blockFlag, (float)blockLevel).Layouts[face];
+                                            layout = this.ResolveDefinition(blockKind, blockFlag, (float)blockLevel).Parts[face];
                                             if (layout != null)
                                             {
                                                 neighbourLayout = null;
@@ -117,14 +117,14 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                                 neighbourLevel = 0;
                                                 neighbourContext = context;
                                                 neighbourPosition = position;
-                                                neighbourPosition.X += (sbyte)(layout.Offset.X);
-                                                neighbourPosition.Y += (sbyte)(layout.Offset.Y);
-                                                neighbourPosition.Z += (sbyte)(layout.Offset.Z);
+                                                neighbourPosition.X += (sbyte)(layout.SlopeAxis.X);
+                                                neighbourPosition.Y += (sbyte)(layout.SlopeAxis.Y);
+                                                neighbourPosition.Z += (sbyte)(layout.SlopeAxis.Z);
                                                 // The offset can step outside this column;
-                                                // WrapPosition moves both the context and the
+                                                // WrapToChunk moves both the context and the
                                                 // position into the neighbour, and may leave a null
                                                 // column at the world edge.
-                                                this.WrapPosition(ref neighbourContext, ref neighbourPosition);
+                                                this.WrapToChunk(ref neighbourContext, ref neighbourPosition);
                                                 neighbourChunk = null;
                                                 if (neighbourContext.Column != null)
                                                 {
@@ -141,7 +141,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                                         // The neighbour is looked up from the opposite side,
                                                         // so the two touching faces are compared with each
                                                         // other.
-                                                        neighbourLayout = TileTable.Tiles[(int)neighbourKind].Layouts[layout.OppositeFace];
+                                                        neighbourLayout = TileTable.Tiles[(int)neighbourKind].Parts[layout.bgj];
                                                     }
                                                 }
 
@@ -168,7 +168,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                                         // by a 0 neighbour; 1 and 3 hide each other, as do 2
                                                         // and 4, and any of them is also hidden by a
                                                         // neighbour of shape 0.
-                                                        switch (layout.Shape)
+                                                        switch (layout.bgn)
                                                         {
                                                             case 5:
                                                             case 6:
@@ -181,31 +181,31 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                                             case 13:
                                                                 break;
                                                             case 0:
-                                                                if (neighbourLayout.Shape == 0)
+                                                                if (neighbourLayout.bgn == 0)
                                                                 {
                                                                     visible = false;
                                                                 }
                                                                 break;
                                                             case 3:
-                                                                if (neighbourLayout.Shape == 1 || neighbourLayout.Shape == 0)
+                                                                if (neighbourLayout.bgn == 1 || neighbourLayout.bgn == 0)
                                                                 {
                                                                     visible = false;
                                                                 }
                                                                 break;
                                                             case 1:
-                                                                if (neighbourLayout.Shape == 3 || neighbourLayout.Shape == 0)
+                                                                if (neighbourLayout.bgn == 3 || neighbourLayout.bgn == 0)
                                                                 {
                                                                     visible = false;
                                                                 }
                                                                 break;
                                                             case 4:
-                                                                if (neighbourLayout.Shape == 2 || neighbourLayout.Shape == 0)
+                                                                if (neighbourLayout.bgn == 2 || neighbourLayout.bgn == 0)
                                                                 {
                                                                     visible = false;
                                                                 }
                                                                 break;
                                                             case 2:
-                                                                if (neighbourLayout.Shape == 4 || neighbourLayout.Shape == 0)
+                                                                if (neighbourLayout.bgn == 4 || neighbourLayout.bgn == 0)
                                                                 {
                                                                     visible = false;
                                                                 }
@@ -221,20 +221,20 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                                     // face culled allocate nothing.
                                                     if (record == null)
                                                     {
-                                                        record = Registry.Parsers.Take();
+                                                        record = Registry.Parsers.Rent();
                                                         // Code -1 means the record has no entity; it is
                                                         // replaced below only for masked kinds.
                                                         record.Code = -1; record.Flags = 0;
                                                         record.Cell = new CellInfo();
                                                         record.Header = position;
-                                                        record.Entries = Registry.Validators.TakeArray(8);
+                                                        record.Entries = Registry.Validators.RentArray(8);
                                                     }
 
                                                     if (record.Entries[face] == null)
                                                     {
-                                                        record.Entries[face] = Registry.Importers.Take();
-                                                        record.Entries[face].Intensity = 0;
-                                                        record.Entries[face].Colors = default(VertexChannels);
+                                                        record.Entries[face] = Registry.Importers.Rent();
+                                                        record.Entries[face].bfw = 0;
+                                                        record.Entries[face].bfq = default(VertexChannels);
                                                     }
                                                 }
                                             }
@@ -312,7 +312,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     }
                     if (this.faceCount > 0)
                     {
-                        chunk.Entries = Registry.Items.TakeArray(this.faceCount);
+                        chunk.Entries = Registry.Items.RentArray(this.faceCount);
                         for (index = 0u; index < (long)this.faceCount; index++)
                         {
                             stored = this.entitySlots[index];
@@ -529,7 +529,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 int dz;
                 for (dz = 0; dz < 3; dz++)
                 {
-                    GridCoord coord = context.Coord;
+                    GridCoord coord = context.GridPosition;
                     coord.X += (sbyte)(dx - 1);
                     coord.Z += (sbyte)(dz - 1);
                     ChunkContext neighbour = this.GetCellAt(coord);
@@ -552,7 +552,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 int dz;
                 for (dz = 0; dz < 3; dz++)
                 {
-                    GridCoord coord = context.Coord;
+                    GridCoord coord = context.GridPosition;
                     coord.X += (sbyte)(dx - 1);
                     coord.Y += (sbyte)(1);
                     coord.Z += (sbyte)(dz - 1);
@@ -573,7 +573,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 int dz;
                 for (dz = 0; dz < 3; dz++)
                 {
-                    GridCoord coord = context.Coord;
+                    GridCoord coord = context.GridPosition;
                     coord.X += (sbyte)(dx - 1);
                     coord.Y += (sbyte)(-1);
                     coord.Z += (sbyte)(dz - 1);
@@ -839,7 +839,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 upperDirection.Normalize();
             }
 
-            ChunkColumn[] neighbours = this.GetNeighbourColumns(context);
+            ChunkColumn[] neighbours = this.GetNeighborChunks(context);
 
             if (!context.Column.IsActive)
             {
@@ -857,7 +857,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                             {
                                 if (!cached)
                                 {
-                                    this.ResetLighting(context, record);
+                                    this.ComputeSmoothLight(context, record);
                                 }
                                 this.AccumulateDirectionalLight(context, record, lowerStep, lowerDirection, lowerScaled, upperStep, upperDirection, upperScaled);
                                 if (!cached)
@@ -882,14 +882,14 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                         {
                                             if (record.Entries[face] != null)
                                             {
-                                                FloatColor color = new FloatColor(record.Entries[face].Colors.Red);
-                                                color.R += strength * blockType.Glow.X;
-                                                color.G += strength * blockType.Glow.Y;
-                                                color.B += strength * blockType.Glow.Z;
+                                                FloatColor color = new FloatColor(record.Entries[face].bfq.Red);
+                                                color.R += strength * blockType.Effect.X;
+                                                color.G += strength * blockType.Effect.Y;
+                                                color.B += strength * blockType.Effect.Z;
                                                 // Glow is added on top of the red-channel colour and
                                                 // clamped so it cannot overflow.
                                                 color.Clamp();
-                                                record.Entries[face].Colors.Red.Assign(ref color);
+                                                record.Entries[face].bfq.Red.Assign(ref color);
                                             }
                                         }
                                     }
@@ -947,7 +947,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
             SingleVector3 origin = new SingleVector3(record.Header.X, record.Header.Y, record.Header.Z);
             // The ray starts from the face centre, not from the cell corner.
-            origin += layout.Center;
+            origin += layout.bhf;
 
             color = this.TraceLightRay(context, origin, record.Cell.GetKind(), face, sunColor.X, sunColor.Y, sunColor.Z) * intensity;
         }

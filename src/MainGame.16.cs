@@ -28,18 +28,18 @@ public sealed partial class MainGame : Game
                         {
                             // Both rays write into the same bfp of the face, so the secondary call
                             // sees what the primary call left there.
-                            primaryColor = this.ComputeFaceColor(context, record, face, primaryOrigin, primaryDirection, ref record.Entries[face].bfp);
+                            primaryColor = this.ComputeFaceColor(context, record, face, primaryOrigin, primaryDirection, ref record.Entries[face].Material);
                         }
                         if (secondaryCount > 0)
                         {
-                            secondaryColor = this.ComputeFaceColor(context, record, face, secondaryOrigin, secondaryDirection, ref record.Entries[face].bfp);
+                            secondaryColor = this.ComputeFaceColor(context, record, face, secondaryOrigin, secondaryDirection, ref record.Entries[face].Material);
                         }
                         // The primary colour goes to blm and the secondary colour to bln, in both
                         // bfq and bfr, so both halves of the face take the same light.
-                        record.Entries[face].bfq.blm.byc(ref primaryColor);
-                        record.Entries[face].bfq.bln.byc(ref secondaryColor);
-                        record.Entries[face].bfr.blm.byc(ref primaryColor);
-                        record.Entries[face].bfr.bln.byc(ref secondaryColor);
+                        record.Entries[face].bfq.Green.byc(ref primaryColor);
+                        record.Entries[face].bfq.Blue.byc(ref secondaryColor);
+                        record.Entries[face].bfr.Green.byc(ref primaryColor);
+                        record.Entries[face].bfr.Blue.byc(ref secondaryColor);
                     }
                 }
             }
@@ -118,24 +118,24 @@ public sealed partial class MainGame : Game
             byte blockType = 0;
             byte lightA, lightB;
             SingleVector3 previous = position;
-            // auy can move the position and switch the context to another chunk, which is why the
+            // WrapToChunk can move the position and switch the context to another chunk, which is why the
             // sample is read after this call.
-            this.auy(ref context, ref position);
+            this.WrapToChunk(ref context, ref position);
             if (context == null)
             {
                 // Leaving the loaded area counts as an open path, so the light gathered so far is
                 // returned.
                 return result;
             }
-            if (context.bvf == null)
+            if (context.Column == null)
             {
                 return result;
             }
-            // After auy the position is local to the chunk, so each part fits in an sbyte.
+            // After WrapToChunk the position is local to the chunk, so each part fits in an sbyte.
             SByteVector local = new SByteVector((sbyte)position.X, (sbyte)position.Y, (sbyte)position.Z);
             try
             {
-                context.bvf.GetBlockQuad(local, out shape, out blockType, out lightA, out lightB);
+                context.Column.GetBlockQuad(local, out shape, out blockType, out lightA, out lightB);
             }
             catch (Exception ex)
             {
@@ -168,9 +168,9 @@ public sealed partial class MainGame : Game
             {
                 // Plant blocks tint the light by the colour of their block type.
                 BlockType type = this.blockTypes[(int)blockType];
-                result.R = result.R * type.sm.X;
-                result.G = result.G * type.sm.Y;
-                result.B = result.B * type.sm.Z;
+                result.R = result.R * type.Effect.X;
+                result.G = result.G * type.Effect.Y;
+                result.B = result.B * type.Effect.Z;
             }
             if (shape == 31)
             {
@@ -209,7 +209,7 @@ public sealed partial class MainGame : Game
                             {
                                 foreach (SByteVector source in column.PendingPositions)
                                 {
-                                    BlockPosition origin = this.ToVoxelPosition(context.bvf.ChunkKey, record.Header);
+                                    BlockPosition origin = this.ToVoxelPosition(context.Column.ChunkKey, record.Header);
                                     BlockPosition target = this.ToVoxelPosition(column.ChunkKey, source);
                                     // A source in the same block as the face is skipped.
                                     if (origin.X != target.X || origin.Y != target.Y || origin.Z != target.Z)
@@ -217,9 +217,9 @@ public sealed partial class MainGame : Game
                                         EntityRecord sourceRecord = column.GetBlockModel(source);
                                         // World position of the face centre: local block plus
                                         // chunk key times 32 plus the layout offset.
-                                        float fromX = record.Header.X + context.bvf.ChunkKey.X * 32 + layout.bhg.X;
-                                        float fromY = record.Header.Y + context.bvf.ChunkKey.Y * 32 + layout.bhg.Y;
-                                        float fromZ = record.Header.Z + context.bvf.ChunkKey.Z * 32 + layout.bhg.Z;
+                                        float fromX = record.Header.X + context.Column.ChunkKey.X * 32 + layout.bhg.X;
+                                        float fromY = record.Header.Y + context.Column.ChunkKey.Y * 32 + layout.bhg.Y;
+                                        float fromZ = record.Header.Z + context.Column.ChunkKey.Z * 32 + layout.bhg.Z;
                                         // Sources are aimed at the centre of their block, hence
                                         // the 0.5.
                                         float toX = source.X + column.ChunkKey.X * 32 + 0.5f;
@@ -236,7 +236,7 @@ public sealed partial class MainGame : Game
                                             dirX /= distance;
                                             dirY /= distance;
                                             dirZ /= distance;
-                                            float facing = dirX * layout.bha.X + dirY * layout.bha.Y + dirZ * layout.bha.Z;
+                                            float facing = dirX * layout.Normal.X + dirY * layout.Normal.Y + dirZ * layout.Normal.Z;
                                             // Only sources in front of the face count, from the
                                             // dot product with the face normal bha.
                                             if (facing > 0)
@@ -270,7 +270,7 @@ public sealed partial class MainGame : Game
                                                 }
                                                 // The trace starts in local coordinates without the
                                                 // chunk offset, because TraceLight moves between
-                                                // chunks through auy.
+                                                // chunks through WrapToChunk.
                                                 SingleVector3 start = new SingleVector3(record.Header.X + layout.bhg.X, record.Header.Y + layout.bhg.Y, record.Header.Z + layout.bhg.Z);
                                                 FloatColor rayColor = this.TraceLight(context, start, new SingleVector3(stepX, stepY, stepZ), steps);
                                                 // Falloff (1 - d/32)^2 times facing, e.g. d = 16
@@ -284,16 +284,16 @@ public sealed partial class MainGame : Game
                                                 {
                                                     // A shape 31 source tints the ray with its block
                                                     // texture colour.
-                                                    if (sourceRecord.Cell.cgw() == 31)
+                                                    if (sourceRecord.Cell.GetKind() == 31)
                                                     {
-                                                        TintedItem texture = this.BlockTextures[(int)sourceRecord.Cell.bbo()];
-                                                        rayColor.R = rayColor.R * texture.sm.X;
-                                                        rayColor.G = rayColor.G * texture.sm.Y;
-                                                        rayColor.B = rayColor.B * texture.sm.Z;
+                                                        TintedItem texture = this.BlockTextures[(int)sourceRecord.Cell.GetValue()];
+                                                        rayColor.R = rayColor.R * texture.Effect.X;
+                                                        rayColor.G = rayColor.G * texture.Effect.Y;
+                                                        rayColor.B = rayColor.B * texture.Effect.Z;
                                                     }
                                                     else
                                                     {
-                                                        if (this.IsTransparentKind(sourceRecord.Cell.cgw(), (int)sourceRecord.Cell.bbo()))
+                                                        if (this.IsTransparentKind(sourceRecord.Cell.GetKind(), (int)sourceRecord.Cell.GetValue()))
                                                         {
                                                             // A negative Code means no grid entry, so strength
                                                             // stays at 1.
@@ -304,22 +304,22 @@ public sealed partial class MainGame : Game
                                                                 // half strength.
                                                                 strength = gridEntry.Index / 256.0f;
                                                             }
-                                                            BlockType type = this.blockTypes[(int)sourceRecord.Cell.bbo()];
-                                                            rayColor.R = rayColor.R * type.sm.X;
-                                                            rayColor.G = rayColor.G * type.sm.Y;
-                                                            rayColor.B = rayColor.B * type.sm.Z;
+                                                            BlockType type = this.blockTypes[(int)sourceRecord.Cell.GetValue()];
+                                                            rayColor.R = rayColor.R * type.Effect.X;
+                                                            rayColor.G = rayColor.G * type.Effect.Y;
+                                                            rayColor.B = rayColor.B * type.Effect.Z;
                                                         }
                                                     }
                                                     // Blocks with corner kind 8 and a cgt above zero add
                                                     // a further tint from the corner table.
-                                                    if (sourceRecord.Cell.cgr() == 8)
+                                                    if (sourceRecord.Cell.GetLevel() == 8)
                                                     {
-                                                        if (sourceRecord.Cell.cgt() > 0)
+                                                        if (sourceRecord.Cell.GetSubLevel() > 0)
                                                         {
-                                                            TaggedRecord corner = this.cornerTypes2[(int)sourceRecord.Cell.cgr()];
-                                                            rayColor.R = rayColor.R * corner.sm.X;
-                                                            rayColor.G = rayColor.G * corner.sm.Y;
-                                                            rayColor.B = rayColor.B * corner.sm.Z;
+                                                            TaggedRecord corner = this.cornerTypes2[(int)sourceRecord.Cell.GetLevel()];
+                                                            rayColor.R = rayColor.R * corner.Effect.X;
+                                                            rayColor.G = rayColor.G * corner.Effect.Y;
+                                                            rayColor.B = rayColor.B * corner.Effect.Z;
                                                         }
                                                     }
                                                 }
@@ -336,7 +336,7 @@ public sealed partial class MainGame : Game
                     // The sum of several sources can go past 1, so it is clamped before it is
                     // stored.
                     bounce.Clamp();
-                    record.Entries[face].bfq.bll.byc(ref bounce);
+                    record.Entries[face].bfq.Red.byc(ref bounce);
                 }
             }
         }
@@ -367,9 +367,9 @@ public sealed partial class MainGame : Game
 
                                 foreach (SByteVector source in column.PendingPositions)
                                 {
-                                    float fromX = record.Header.X + context.bvf.ChunkKey.X * 32 + layout.bhg.X;
-                                    float fromY = record.Header.Y + context.bvf.ChunkKey.Y * 32 + layout.bhg.Y;
-                                    float fromZ = record.Header.Z + context.bvf.ChunkKey.Z * 32 + layout.bhg.Z;
+                                    float fromX = record.Header.X + context.Column.ChunkKey.X * 32 + layout.bhg.X;
+                                    float fromY = record.Header.Y + context.Column.ChunkKey.Y * 32 + layout.bhg.Y;
+                                    float fromZ = record.Header.Z + context.Column.ChunkKey.Z * 32 + layout.bhg.Z;
                                     float toX = source.X + column.ChunkKey.X * 32 + 0.5f;
                                     float toY = source.Y + column.ChunkKey.Y * 32 + 0.5f;
                                     float toZ = source.Z + column.ChunkKey.Z * 32 + 0.5f;
@@ -382,7 +382,7 @@ public sealed partial class MainGame : Game
                                         dirX /= distance;
                                         dirY /= distance;
                                         dirZ /= distance;
-                                        float facing = dirX * layout.bha.X + dirY * layout.bha.Y + dirZ * layout.bha.Z;
+                                        float facing = dirX * layout.Normal.X + dirY * layout.Normal.Y + dirZ * layout.Normal.Z;
                                         if (facing > 0)
                                         {
                                             BlockPosition hitBlock;
@@ -422,7 +422,7 @@ public sealed partial class MainGame : Game
                     }
                     // This writes to the same bll as GatherBounceLight, so whichever runs last
                     // sets the value.
-                    record.Entries[face].bfq.bll.byc(ref light);
+                    record.Entries[face].bfq.Red.byc(ref light);
                 }
             }
         }
@@ -452,84 +452,84 @@ public sealed partial class MainGame : Game
                         FloatColor sky = default(FloatColor);
                         BlendLayout layout = this.GetCachedBlockRenderInfo(record, (byte)face);
                         // Where this is true, every ray is cast whatever way the face points.
-                        bool always = this.IsFaceVisible(record.Cell.cgw(), record.Cell.bbo());
+                        bool always = this.IsFaceVisible(record.Cell.GetKind(), record.Cell.GetValue());
                         // A ray is only cast when the face normal leans toward it by more than
                         // 0.1.
-                        if (layout.bha.Dot(SingleVector3.Up) > 0.1 || always == true)
+                        if (layout.Normal.Dot(SingleVector3.Up) > 0.1 || always == true)
                         {
-                            sky = sky + this.CastLongLightRay(context, record.Cell.cgw(), face, record.Header, ref rayLength);
+                            sky = sky + this.CastLongLightRay(context, record.Cell.GetKind(), face, record.Header, ref rayLength);
                             if (rayLength > longest)
                             {
                                 longest = rayLength;
                             }
                         }
 
-                        if (layout.bha.Dot(SingleVector3.Up + SingleVector3.Left) > 0.1 || always == true)
+                        if (layout.Normal.Dot(SingleVector3.Up + SingleVector3.Left) > 0.1 || always == true)
                         {
-                            sky = sky + this.CastLightRay(context, record.Cell.cgw(), face, record.Header, -1, 1, 0, ref rayLength);
+                            sky = sky + this.CastLightRay(context, record.Cell.GetKind(), face, record.Header, -1, 1, 0, ref rayLength);
                             if (rayLength > longest)
                             {
                                 longest = rayLength;
                             }
                         }
 
-                        if (layout.bha.Dot(SingleVector3.Up + SingleVector3.Right) > 0.1 || always == true)
+                        if (layout.Normal.Dot(SingleVector3.Up + SingleVector3.Right) > 0.1 || always == true)
                         {
-                            sky = sky + this.CastLightRay(context, record.Cell.cgw(), face, record.Header, 1, 1, 0, ref rayLength);
+                            sky = sky + this.CastLightRay(context, record.Cell.GetKind(), face, record.Header, 1, 1, 0, ref rayLength);
                             if (rayLength > longest)
                             {
                                 longest = rayLength;
                             }
                         }
 
-                        if (layout.bha.Dot(SingleVector3.Up + SingleVector3.Backward) > 0.1 || always == true)
+                        if (layout.Normal.Dot(SingleVector3.Up + SingleVector3.Backward) > 0.1 || always == true)
                         {
-                            sky = sky + this.CastLightRay(context, record.Cell.cgw(), face, record.Header, 0, 1, -1, ref rayLength);
+                            sky = sky + this.CastLightRay(context, record.Cell.GetKind(), face, record.Header, 0, 1, -1, ref rayLength);
                             if (rayLength > longest)
                             {
                                 longest = rayLength;
                             }
                         }
 
-                        if (layout.bha.Dot(SingleVector3.Up + SingleVector3.Forward) > 0.1 || always == true)
+                        if (layout.Normal.Dot(SingleVector3.Up + SingleVector3.Forward) > 0.1 || always == true)
                         {
-                            sky = sky + this.CastLightRay(context, record.Cell.cgw(), face, record.Header, 0, 1, 1, ref rayLength);
+                            sky = sky + this.CastLightRay(context, record.Cell.GetKind(), face, record.Header, 0, 1, 1, ref rayLength);
                             if (rayLength > longest)
                             {
                                 longest = rayLength;
                             }
                         }
 
-                        if (layout.bha.Dot(SingleVector3.Up + SingleVector3.Left + SingleVector3.Forward) > 0.1 || always == true)
+                        if (layout.Normal.Dot(SingleVector3.Up + SingleVector3.Left + SingleVector3.Forward) > 0.1 || always == true)
                         {
-                            sky = sky + this.CastLightRay(context, record.Cell.cgw(), face, record.Header, -1, 1, 1, ref rayLength);
+                            sky = sky + this.CastLightRay(context, record.Cell.GetKind(), face, record.Header, -1, 1, 1, ref rayLength);
                             if (rayLength > longest)
                             {
                                 longest = rayLength;
                             }
                         }
 
-                        if (layout.bha.Dot(SingleVector3.Up + SingleVector3.Left + SingleVector3.Backward) > 0.1 || always == true)
+                        if (layout.Normal.Dot(SingleVector3.Up + SingleVector3.Left + SingleVector3.Backward) > 0.1 || always == true)
                         {
-                            sky = sky + this.CastLightRay(context, record.Cell.cgw(), face, record.Header, -1, 1, -1, ref rayLength);
+                            sky = sky + this.CastLightRay(context, record.Cell.GetKind(), face, record.Header, -1, 1, -1, ref rayLength);
                             if (rayLength > longest)
                             {
                                 longest = rayLength;
                             }
                         }
 
-                        if (layout.bha.Dot(SingleVector3.Up + SingleVector3.Right + SingleVector3.Forward) > 0.1 || always == true)
+                        if (layout.Normal.Dot(SingleVector3.Up + SingleVector3.Right + SingleVector3.Forward) > 0.1 || always == true)
                         {
-                            sky = sky + this.CastLightRay(context, record.Cell.cgw(), face, record.Header, 1, 1, 1, ref rayLength);
+                            sky = sky + this.CastLightRay(context, record.Cell.GetKind(), face, record.Header, 1, 1, 1, ref rayLength);
                             if (rayLength > longest)
                             {
                                 longest = rayLength;
                             }
                         }
 
-                        if (layout.bha.Dot(SingleVector3.Up + SingleVector3.Right + SingleVector3.Backward) > 0.1 || always == true)
+                        if (layout.Normal.Dot(SingleVector3.Up + SingleVector3.Right + SingleVector3.Backward) > 0.1 || always == true)
                         {
-                            sky = sky + this.CastLightRay(context, record.Cell.cgw(), face, record.Header, 1, 1, -1, ref rayLength);
+                            sky = sky + this.CastLightRay(context, record.Cell.GetKind(), face, record.Header, 1, 1, -1, ref rayLength);
                             if (rayLength > longest)
                             {
                                 longest = rayLength;
@@ -546,7 +546,7 @@ public sealed partial class MainGame : Game
                             record.Entries[face].bfy = 1;
                         }
 
-                        record.Entries[face].bfq.blo.byc(ref sky);
+                        record.Entries[face].bfq.Alpha.byc(ref sky);
                     }
                 }
             }
@@ -804,9 +804,9 @@ public sealed partial class MainGame : Game
                     {
                         if (bank.Faces[slot].bxs != null)
                         {
-                            if (bank.Faces[slot].bxs.bxn == blockType)
+                            if (bank.Faces[slot].bxs.Kind == blockType)
                             {
-                                bank.Faces[slot].bxs.bxo++;
+                                bank.Faces[slot].bxs.Count++;
                                 found = true;
                             }
                         }
@@ -820,9 +820,9 @@ public sealed partial class MainGame : Game
 
                             if (bank.Cells[slot].bxs != null)
                             {
-                                if (bank.Cells[slot].bxs.bxn == blockType)
+                                if (bank.Cells[slot].bxs.Kind == blockType)
                                 {
-                                    bank.Cells[slot].bxs.bxo++;
+                                    bank.Cells[slot].bxs.Count++;
                                     found = true;
                                 }
                             }
@@ -834,8 +834,8 @@ public sealed partial class MainGame : Game
                         // throws.
                         GridCell3 freeSlot = this.FindFreeSlot(bank);
                         freeSlot.bxs = new Occupancy();
-                        freeSlot.bxs.bxn = blockType;
-                        freeSlot.bxs.bxo++;
+                        freeSlot.bxs.Kind = blockType;
+                        freeSlot.bxs.Count++;
                     }
 
                 }
@@ -948,7 +948,7 @@ public sealed partial class MainGame : Game
         // The selected item is the leftmost char.
         if (this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].bxs != null)
         {
-            selected = this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].bxs.bxn;
+            selected = this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].bxs.Kind;
         }
         if (selected != 0)
         {

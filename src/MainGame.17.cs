@@ -75,7 +75,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 		// The light kind comes from the current face entry; with no entry, or kind 0, nothing is
 		// queued.
 		if (TopLeftLayout.Faces[TopLeftLayout.Revision].bxs != null)
-			kind = TopLeftLayout.Faces[TopLeftLayout.Revision].bxs.bxn;
+			kind = TopLeftLayout.Faces[TopLeftLayout.Revision].bxs.Kind;
 		if (kind == 0) return;
 		ChunkCoord chunkCoord = VoxelToChunk(position);
 		ChunkColumn column = GetChunkAt(chunkCoord);
@@ -103,7 +103,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	void QueueLightSourceRemove(BlockPosition position, double intensity) {
 		int kind = 0;
 		if (TopLeftLayout.Faces[TopLeftLayout.Revision].bxs != null)
-			kind = TopLeftLayout.Faces[TopLeftLayout.Revision].bxs.bxn;
+			kind = TopLeftLayout.Faces[TopLeftLayout.Revision].bxs.Kind;
 		if (kind == 0) return;
 		ChunkCoord chunkCoord = VoxelToChunk(position);
 		ChunkColumn column = GetChunkAt(chunkCoord);
@@ -141,7 +141,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	void SetVoxelKindInWorld(BlockPosition position, byte bank, byte a, byte b) {
 		ChunkSection section = GetBank(bank);
 		if (section.Faces[section.Revision].bxs != null) {
-			byte kind = section.Faces[section.Revision].bxs.bxn;
+			byte kind = section.Faces[section.Revision].bxs.Kind;
 			QueueVoxelEdit(position, bank, kind, a, b);
 		}
 	}

@@ -24,10 +24,10 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     SByteVector neighborPos = cpos;
                     neighborPos.X += (sbyte)(dx - 1);
                     neighborPos.Z += (sbyte)(dz - 1);
-                    ResolveNeighborChunk(ref neighbor, ref neighborPos);
+                    WrapToChunk(ref neighbor, ref neighborPos);
                     if (neighbor != null)
                     {
-                        neighbor.data.GetBlock(neighborPos, out height, out tex, out shape);
+                        neighbor.Column.ReadBlockLevels(neighborPos, out height, out tex, out shape);
                         // An open cell here means the column steps down by one, so the cell below
                         // decides whether it counts as a wall exit.
                         if (height == 0 || (height == 128 && shape == 11))
@@ -36,8 +36,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                             // chunk below; the result is used without a null check, unlike the
                             // first resolve.
                             neighborPos += IntVector3.Down;
-                            ResolveNeighborChunk(ref neighbor, ref neighborPos);
-                            neighbor.data.GetBlock(neighborPos, out height, out tex, out shape);
+                            WrapToChunk(ref neighbor, ref neighborPos);
+                            neighbor.Column.ReadBlockLevels(neighborPos, out height, out tex, out shape);
                             if (height == 128)
                             {
                                 wallnum++;
@@ -120,21 +120,21 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     /// </summary>
     private void UpdateCells(ChunkContext inChunk)
     {
-        CellGrid grid = GetTile(inChunk.data.Coord);
+        CellGrid grid = GetTile(inChunk.Column.ChunkKey);
         for (int y = 0; y < 32; y++)
         {
-            TileChunk layer = inChunk.data.GetLayer(y);
-            TileChunk neighborLayer = GetNeighborChunk(inChunk.data, y);
+            TileChunk layer = inChunk.Column.GetChunk(y);
+            TileChunk neighborLayer = GetNeighborChunk(inChunk.Column, y);
             for (int x = 0; x < 32; x++)
             {
                 for (int z = 0; z < 32; z++)
                 {
                     SByteVector cellPos = new SByteVector((sbyte)x, (sbyte)y, (sbyte)z);
-                    BlockPosition worldPos = ToVoxelPosition(inChunk.data.Coord, cellPos);
+                    BlockPosition worldPos = ToVoxelPosition(inChunk.Column.ChunkKey, cellPos);
                     // Density and SurfaceY come from the column at (x, z) and are the same for
                     // every y; only worldPos.Y changes the faded result.
-                    float height = grid.CellAt(x, z).Density;
-                    float value = grid.CellAt(x, z).SurfaceY;
+                    float height = grid.CellAt(x, z).weight;
+                    float value = grid.CellAt(x, z).damage;
                     if (worldPos.Y > 128)
                     {
                         // Above world height 128 density fades linearly to fully negative over 64

@@ -155,9 +155,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                         context.HorizontalDistance = (float)Math.Sqrt(dx * dx + dz * dz);
                         context.VerticalDistance = Math.Abs(dy);
 
-                        context.Coordinates.X = x;
-                        context.Coordinates.Y = y;
-                        context.Coordinates.Z = z;
+                        context.GridPosition.X = x;
+                        context.GridPosition.Y = y;
+                        context.GridPosition.Z = z;
 
 
                         cells2[z * ChunkCountPerAxis * ChunkCountPerAxis + y * ChunkCountPerAxis + x] = context;

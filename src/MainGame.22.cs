@@ -84,7 +84,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
             if (this.Heroes[index].Name == name) {
                 Actor slot = this.FindFreeChunk();
                 // Each slot gets location kind 9, and the Y value is the index into Heroes.
-                slot.Location = new Coordinate(9, index);
+                slot.bdm = new Coordinate(9, index);
             }
         }
     }
@@ -99,10 +99,10 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
         this.AddSlotByName(StringTable.Get(328274967));
     }
     private void RebuildSlots() {
-        this.GridCells[0].Location = new Coordinate(7);
-        this.GridCells[1].Location = new Coordinate(8);
-        this.GridCells[2].Location = new Coordinate(10);
-        this.GridCells[3].Location = new Coordinate(11);
+        this.GridCells[0].bdm = new Coordinate(7);
+        this.GridCells[1].bdm = new Coordinate(8);
+        this.GridCells[2].bdm = new Coordinate(10);
+        this.GridCells[3].bdm = new Coordinate(11);
         Dictionary<String, int> remaining = new Dictionary<String, int>();
         for (int index = 0; index < this.Heroes.Length; ++index) {
             // Dictionary.Add throws if two levels share a name, so level names must be unique
@@ -130,7 +130,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
         // Add the other entries.
         foreach (int index in remaining.Values) {
             Actor slot = this.FindFreeChunk();
-            slot.Location = new Coordinate(9, index);
+            slot.bdm = new Coordinate(9, index);
         }
     }
     private void AttachMeshPart(Skeleton skeleton, SkeletonBone bone, SceneNode node) {
@@ -295,7 +295,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
         // Create a new SpriteBatch, which can be used to draw textures.
         this.spriteBatch = new SpriteBatch(GraphicsDevice);
         try {
-            GameServices.VertexPool = new VertexBufferPool(base.GraphicsDevice, TileTable.ColorVertexLayout);
+            GameServices.BufferPool = new VertexBufferPool(base.GraphicsDevice, TileTable.ColorVertexLayout);
             this.PreviousMouse = Mouse.GetState();
             this.PreviousKeyboard = Keyboard.GetState();
             this.BarTexture = Content.Load<Texture2D>(StringTable.Get(328274884));
@@ -328,7 +328,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
         base.Update(gameTime);
     }
     public void DrawSelectedView(GameTime gameTime) {
-        Coordinate location = this.Panels[this.selectedIndex].Location;
+        Coordinate location = this.Panels[this.selectedIndex].bdm;
         if (location != null) {
             int kind = location.X;
             switch (kind) {
@@ -430,7 +430,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
             byte directionCode;
             directionCode = TileTable.GetDirectionCode(face);
             BlendLayout layout = this.FindBlock(2, directionCode);
-            axisV = layout.Facing;
+            axisV = layout.AxisU;
             axisU = IntVector3.Up;
             up = IntVector3.Up;
             right = axisV;
@@ -442,9 +442,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
             if (item.RotationMode == 1) {
                 // With rotation mode 1, looking against the facing turns the item a quarter turn,
                 // so its X and Z extents trade places.
-                if ((-direction).Dot(layout.Facing.ToDoubleVector()) > 0d) {
+                if ((-direction).Dot(layout.AxisU.ToDoubleVector()) > 0d) {
                     right = -face;
-                    forward = layout.Bitangent;
+                    forward = layout.bgp;
                     height = size.Z;
                     depth = size.X;
                 }
@@ -542,13 +542,13 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
     public void BuildSurfaceQuad(DoubleVector3 point, BlendLayout layout, DoubleVector3 position, int length) {
         DoubleVector3 view = cameraPosition - point;
         view.Normalize();
-        DoubleVector3 axisAlong = layout.Facing.ToDoubleVector();
-        DoubleVector3 axisAcross = layout.Tangent.ToDoubleVector();
+        DoubleVector3 axisAlong = layout.AxisU.ToDoubleVector();
+        DoubleVector3 axisAcross = layout.AxisV.ToDoubleVector();
         // When the view lines up more with the facing axis, the tangent and bitangent are used
         // instead, so the strip runs across the surface the camera sees best.
-        if (Math.Abs(view.Dot(layout.Facing.ToDoubleVector())) > Math.Abs(view.Dot(layout.Tangent.ToDoubleVector()))) {
-            axisAlong = layout.Tangent.ToDoubleVector();
-            axisAcross = layout.Bitangent.ToDoubleVector();
+        if (Math.Abs(view.Dot(layout.AxisU.ToDoubleVector())) > Math.Abs(view.Dot(layout.AxisV.ToDoubleVector()))) {
+            axisAlong = layout.AxisV.ToDoubleVector();
+            axisAcross = layout.bgp.ToDoubleVector();
         }
         double along = position.Dot(axisAlong);
         double across = position.Dot(axisAcross);
@@ -574,7 +574,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
         CellGrid grid = this.GetTile(SelectedTarget);
         // LightLevel keeps its previous value when there is no tile.
         if (grid != null) {
-            LightLevel = grid.CellAt(CameraCell.X, CameraCell.Z).Light;
+            LightLevel = grid.CellAt(CameraCell.X, CameraCell.Z).regeneration;
         }
         // The across edge is always one block wide. Only the along edge uses length.
         DoubleVector3 cornerAcross = corner + axisAcross * 1.0f;

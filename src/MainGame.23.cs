@@ -54,10 +54,10 @@ public sealed partial class MainGame : Game
 				switch (num)
 				{
 					case 6:
-						EmitTerrainQuad(sideOffset, face, v3_3, width);
+						BuildSurfaceQuad(sideOffset, face, v3_3, width);
 						break;
 					case 9:
-						EmitCubeFace(ray_dir, d, sideOffset, width, phase);
+						BuildPlacementQuad(ray_dir, d, sideOffset, width, phase);
 						break;
 					default:
 						
@@ -95,7 +95,7 @@ public sealed partial class MainGame : Game
 						
 						if (q != null)
 						{
-							LightLevel = q.CellAt(CameraCell.X, CameraCell.Z).Light;
+							LightLevel = q.CellAt(CameraCell.X, CameraCell.Z).regeneration;
 						}
 						
 						ToIntTriple(ii);
@@ -164,7 +164,7 @@ public sealed partial class MainGame : Game
 				
 				// The second quad is a single unit-sized marker at the hit point, offset a further
 				// 0.01 along the normal so it is drawn above the first quad.
-				DoubleVector3 v3_4 = v3_3 + face.CornerA.ToDoubleVector() * 0.5 + face.CornerB.ToDoubleVector() * 0.5;
+				DoubleVector3 v3_4 = v3_3 + face.bgp.ToDoubleVector() * 0.5 + face.West.ToDoubleVector() * 0.5;
 				
 				v3_4 += (dir_sign * 0.01f);
 				
@@ -374,7 +374,7 @@ public sealed partial class MainGame : Game
 							{
 								BlendLayout layout = FindBlock(c, oct_ctr);
 								
-								DoubleVector3 p1 = abj.ToVector() + layout.Center.ToDoubleVector();
+								DoubleVector3 p1 = abj.ToVector() + layout.bhf.ToDoubleVector();
 								
 								double dist_m2 = (cameraPosition - p1).Length();
 	
@@ -448,7 +448,7 @@ public sealed partial class MainGame : Game
 			{
 				layout = FindBlock(block, poso.Layer);
 				
-				poso.Direction = poso.Mesh.ToVector() + layout.Center.ToDoubleVector();
+				poso.Direction = poso.Mesh.ToVector() + layout.bhf.ToDoubleVector();
 
 				poso.DiffuseColor = (poso.Direction - poso.Position).ToSingleVector();
 
@@ -577,7 +577,7 @@ public sealed partial class MainGame : Game
 			
 			baseColor = rv01.ToVector4();
 			
-			shadowColor = new Vector4(yawSin, yawCos, contrast, brightness);
+			shadowColor = new Vector4(yawSin, yawCos, contrast, contrastScale);
 			rimColor = new Vector4(pitchSin, pitchCos, blurStrength, bloomStrength);
 			outlineColor = new Vector4(0f, 0f, 0f, 0f);
 
@@ -616,7 +616,7 @@ public sealed partial class MainGame : Game
 			ApplyEffectParameters(TerrainEffect, skydata);
 			ApplyEffectParameters(dustEffect, skydata);
 			ApplyEffectParameters(Shader, skydata);
-			ApplyEffectParameters(glareEffect, skydata);
+			ApplyEffectParameters(detailEffect, skydata);
 			ApplyEffectParameters(OverlayEffect2, skydata);
 			
 			skydata = ComputeShaderParams(gameTime, true);
@@ -732,7 +732,7 @@ public sealed partial class MainGame : Game
 
 				if (CurrentMode == 0)
 				{
-					DrawModeLayer(gameTime);
+					DrawSelectedView(gameTime);
 				}
 
 				if (flagSeven == true)

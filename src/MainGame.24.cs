@@ -31,7 +31,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
 	}
 
 	private void DrawTextLine(int x, int y, string text) {
-		DrawTextLine(x, y, text, new Color(255, 255, 255));
+		DrawSmallText(x, y, text, new Color(255, 255, 255));
 	}
 
 	// Used to render text to screen for debugging
@@ -96,8 +96,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
 			CellGrid grid = GetTile(SelectedTarget);
 			if (grid != null) {
 				float density = SampleDensity(PlayerData.X, PlayerData.Y, PlayerData.Z);
-				DrawTextLine(0, oy, StringTable.Get(328274413) + grid.CellAt(CameraCell.X, CameraCell.Z).Elevation.ToString(StringTable.Get(328274428))
-					+ StringTable.Get(328274421) + grid.CellAt(CameraCell.X, CameraCell.Z).Moisture.ToString(StringTable.Get(328274428))
+				DrawTextLine(0, oy, StringTable.Get(328274413) + grid.CellAt(CameraCell.X, CameraCell.Z).damage.ToString(StringTable.Get(328274428))
+					+ StringTable.Get(328274421) + grid.CellAt(CameraCell.X, CameraCell.Z).mass.ToString(StringTable.Get(328274428))
 					+ StringTable.Get(328274313) + density.ToString(StringTable.Get(328284843)));
 				oy += spacing;
 			}
@@ -127,7 +127,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
 				+ StringTable.Get(328274233) + Registry.Importers.GetSummary());
 			oy += spacing;
 
-			DrawTextLine(0, oy, StringTable.Get(328274126) + GameServices.Current.GetSummary());
+			DrawTextLine(0, oy, StringTable.Get(328274126) + GameServices.BufferPool.GetSummary());
 			oy += spacing;
 
 			DrawTextLine(0, oy, StringTable.Get(328274141) + SharedState.CountD.ToString());
@@ -416,7 +416,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
 						spriteBatch.Begin(SpriteSortMode.Immediate, null, null, null, rs);
 						DrawMeterWithShadow(time);
 
-						DrawMenuItems(time);
+						DrawActivePanel(time);
 						spriteBatch.End();
 					}
 					break;
@@ -469,7 +469,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
 							case 10:
 							case 11:
 								DrawMeterWithShadow(time);
-								DrawMenuItems(time);
+								DrawActivePanel(time);
 								break;
 						}
 						if (ShowDebug) {
@@ -668,7 +668,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
 
 	private void DrawRingLayer(DoubleVector3 position, float yaw, float pitch) {
 		GraphicsDevice.RasterizerState = RenderStates.GetRasterizerState();
-		all.CurrentTechnique = all.Techniques[StringTable.Get(328270859)];
+		vignetteEffect.CurrentTechnique = vignetteEffect.Techniques[StringTable.Get(328270859)];
 		GraphicsDevice.SamplerStates[0] = SamplerState.PointWrap;
 		GraphicsDevice.Textures[0] = tileTexture;
 		GraphicsDevice.SamplerStates[1] = SamplerState.PointWrap;
@@ -676,14 +676,14 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
 		GraphicsDevice.BlendState = BlendState.AlphaBlend;
 
 		Vector4 offset = DoubleToVector4(position);
-		all.Parameters[6].SetValue(offset);
+		vignetteEffect.Parameters[6].SetValue(offset);
 
 		Vector4 yawRotation = new Vector4((float)Math.Sin(yaw), (float)Math.Cos(yaw), (float)Math.Sin(-yaw), (float)Math.Cos(-yaw));
 		Vector4 pitchRotation = new Vector4((float)Math.Sin(pitch), (float)Math.Cos(pitch), (float)Math.Sin(-pitch), (float)Math.Cos(-pitch));
-		all.Parameters[14].SetValue(yawRotation);
-		all.Parameters[15].SetValue(pitchRotation);
+		vignetteEffect.Parameters[14].SetValue(yawRotation);
+		vignetteEffect.Parameters[15].SetValue(pitchRotation);
 
-		all.CurrentTechnique.Passes[0].Apply();
+		vignetteEffect.CurrentTechnique.Passes[0].Apply();
 		graphics.GraphicsDevice.SetVertexBuffer(QuadVertexBuffer);
 		graphics.GraphicsDevice.DrawPrimitives(PrimitiveType.TriangleList, 0, QuadVertices3.Length / 3);
 		graphics.GraphicsDevice.SetVertexBuffer(null);

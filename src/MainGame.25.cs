@@ -236,14 +236,14 @@ public sealed partial class MainGame : Game {
 		}
 	}
 	/// <summary>
-	/// Picks the preview style from actor.bdm.bdh. Any value not listed falls through to the prop
+	/// Picks the preview style from actor.bdm.X. Any value not listed falls through to the prop
 	/// preview, and nothing is drawn when bdm is null.
 	/// </summary>
 	void DrawActorIcon(Actor actor, MouseState mouse) {
 		if (actor.bdm != null) {
-			switch (actor.bdm.bdh) {
+			switch (actor.bdm.X) {
 			case 9:
-				this.DrawHeroIcon(actor.bdj, actor.bdk, 64, 64, actor.bdm.bdi, actor == this.DraggedItem, mouse);
+				this.DrawHeroIcon(actor.X, actor.Y, 64, 64, actor.bdm.Y, actor == this.DraggedItem, mouse);
 				break;
 			case 8:
 				this.DrawQuadIcon(actor, mouse);
@@ -275,8 +275,8 @@ public sealed partial class MainGame : Game {
 			(this.graphics.GraphicsDevice).SetVertexBuffer(this.actorBuffer);
 			((this.GraphicsDevice).Textures)[0] = this.gridTexture;
 			((this.GraphicsDevice).SamplerStates)[0] = SamplerState.LinearWrap;
-			int x = actor.bdj;
-			int y = actor.bdk;
+			int x = actor.X;
+			int y = actor.Y;
 			// While the actor is being dragged, the mouse movement since the last frame is added
 			// to the drawn position only. The actor's stored position stays the same.
 			if (actor == this.DraggedItem){
@@ -316,8 +316,8 @@ public sealed partial class MainGame : Game {
 			(this.graphics.GraphicsDevice).SetVertexBuffer(this.actorBuffer);
 			((this.GraphicsDevice).Textures)[0] = this.glowTexture;
 			((this.GraphicsDevice).SamplerStates)[0] = SamplerState.LinearWrap;
-			int x = actor.bdj;
-			int y = actor.bdk;
+			int x = actor.X;
+			int y = actor.Y;
 			if (actor == this.DraggedItem){
 				x = x + (mouse.X - this.LastMouseState.X);
 				y = y + (mouse.Y - this.LastMouseState.Y);
@@ -351,8 +351,8 @@ public sealed partial class MainGame : Game {
 			(this.graphics.GraphicsDevice).SetVertexBuffer(this.quadBuffer);
 			((this.GraphicsDevice).Textures)[0] = this.glowTexture;
 			((this.GraphicsDevice).SamplerStates)[0] = SamplerState.LinearWrap;
-			int x = actor.bdj;
-			int y = actor.bdk;
+			int x = actor.X;
+			int y = actor.Y;
 			if (actor == this.DraggedItem){
 				x = x + (mouse.X - this.LastMouseState.X);
 				y = y + (mouse.Y - this.LastMouseState.Y);
@@ -380,7 +380,7 @@ public sealed partial class MainGame : Game {
 		// preview entirely.
 		int blockType = 84;
 		if ((this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].bxs) != null) {
-			blockType = (this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].bxs).bxn;
+			blockType = (this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].bxs).Kind;
 		}
 		if (blockType != 0) {
 			Vector4 screenSize = new Vector4((float)this.screenWidth, (float)this.screenHeight, 0f, 1f);
@@ -430,7 +430,7 @@ public sealed partial class MainGame : Game {
 	/// </summary>
 	void DrawPropIcon(Actor actor, MouseState mouse) {
 		if (actor.bdm != null && (this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].bxs) != null) {
-			int blockType = (this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].bxs).bxn;
+			int blockType = (this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].bxs).Kind;
 			if (blockType != 0) {
 				Vector4 screenSize = new Vector4((float)this.screenWidth, (float)this.screenHeight, 0f, 1f);
 				(this.BaseEffect.Parameters)[0].SetValue(screenSize);
@@ -440,8 +440,8 @@ public sealed partial class MainGame : Game {
 				(this.graphics.GraphicsDevice).SetVertexBuffer(this.QuadVertices2);
 				((this.GraphicsDevice).Textures)[0] = this.tileTexture;
 				((this.GraphicsDevice).SamplerStates)[0] = SamplerState.PointWrap;
-				int x = actor.bdj;
-				int y = actor.bdk;
+				int x = actor.X;
+				int y = actor.Y;
 				if (actor == this.DraggedItem){
 					x = x + (mouse.X - this.LastMouseState.X);
 					y = y + (mouse.Y - this.LastMouseState.Y);
@@ -454,7 +454,7 @@ public sealed partial class MainGame : Game {
 				this.BaseEffect.CurrentTechnique.Passes[0].Apply();
 				// Each bdh value chooses its own vertex buffer and vertex array. Values 7 and 8
 				// draw the same axis mesh, and any other value only sets up state without drawing.
-				switch (actor.bdm.bdh) {
+				switch (actor.bdm.X) {
 				case 1:
 					(this.graphics.GraphicsDevice).SetVertexBuffer(this.QuadVertices2);
 					(this.graphics.GraphicsDevice).DrawPrimitives(PrimitiveType.TriangleList, 0, (this.Triangles).Length / 3);

@@ -7,7 +7,7 @@ public sealed partial class MainGame : Game
 {
     /// <summary>
     /// Draws one block as a textured quad into a sub-viewport at (x, y); the last two int arguments
-    /// (z, rotation) go on to GetTileViewport, and callers pass a width and height of 64 for grid
+    /// (z, rotation) go on to ClampViewport, and callers pass a width and height of 64 for grid
     /// cells and 176 for the detail panel.
     /// </summary>
     private void DrawTileQuad(int x, int y, int z, int rotation, byte piece, MouseState mouseState)
@@ -39,8 +39,8 @@ public sealed partial class MainGame : Game
         Viewport viewport = graphics.GraphicsDevice.Viewport;
         // The viewport is narrowed to the tile's rectangle so the shared quad buffer fills only
         // that area; the saved viewport is put back after the draw.
-        graphics.GraphicsDevice.Viewport = GetTileViewport(viewport, left, top, z, rotation);
-        ApplyTileEffect(effect, (int)piece);
+        graphics.GraphicsDevice.Viewport = ClampViewport(viewport, left, top, z, rotation);
+        ApplyTileParameters(effect, (int)piece);
         effect.CurrentTechnique.Passes[0].Apply();
         // Primitive count is Triangles.Length / 3, so the bound QuadVertices2 buffer must hold at
         // least as many vertices as Triangles has entries.
@@ -91,7 +91,7 @@ public sealed partial class MainGame : Game
 
     private void DrawItemLabel(Actor x, MouseState mouseState, int offset)
     {
-        if (x.Content != null)
+        if (x.bdm != null)
         {
             int left = x.X;
             int top = x.Y;
@@ -103,11 +103,11 @@ public sealed partial class MainGame : Game
                 top += mouseState.Y - LastMouseState.Y;
             }
             top += offset;
-            // Kind 9 marks a hero entry; Content.Index looks up Heroes, and any other kind draws
+            // Kind 9 marks a hero entry; bdm.Y looks up Heroes, and any other kind draws
             // no label.
-            if (x.Content.Kind == 9)
+            if (x.bdm.X == 9)
             {
-                ChunkData hero = Heroes[x.Content.Index];
+                ChunkData hero = Heroes[x.bdm.Y];
                 string text = string.Concat(new object[]
                 {
                     hero.GetPosition().X,
@@ -118,15 +118,15 @@ public sealed partial class MainGame : Game
                 });
                 // Right-aligns text to the cell: each character is taken as 4 px of half-width, so
                 // a 3-character string starts at left + 54 - 12 = left + 42.
-                DrawText(left + 54 - 4 * text.Length, top + 53, text, Color.White);
-                DrawText(left + 9, top + 5, hero.Name, Color.White);
+                DrawSmallText(left + 54 - 4 * text.Length, top + 53, text, Color.White);
+                DrawSmallText(left + 9, top + 5, hero.Name, Color.White);
             }
         }
     }
 
     private void DrawCellLabel(GridCell3 x, MouseState mouseState, int offset)
     {
-        if (x.Content != null)
+        if (x.bxs != null)
         {
             int left = x.X;
             int top = x.Y;
@@ -138,12 +138,12 @@ public sealed partial class MainGame : Game
                 top += mouseState.Y - LastMouseState.Y;
             }
             top += offset;
-            string text = x.Content.Count.ToString();
-            DrawText(left + 54 - 4 * text.Length, top + 53, text, Color.White);
+            string text = x.bxs.Count.ToString();
+            DrawSmallText(left + 54 - 4 * text.Length, top + 53, text, Color.White);
             // Kind indexes blockTypes directly, so every stored Kind must be a valid index into
             // that array.
-            BlockType blockType = blockTypes[(int)x.Content.Kind];
-            DrawText(left + 9, top + 5, blockType.Title, Color.White);
+            BlockType blockType = blockTypes[(int)x.bxs.Kind];
+            DrawSmallText(left + 9, top + 5, blockType.Title, Color.White);
         }
     }
 
@@ -179,7 +179,7 @@ public sealed partial class MainGame : Game
         GraphicsDevice.RasterizerState = RenderStates.MultisampledRasterizer;
         GraphicsDevice.BlendState = BlendState.AlphaBlend;
         // The square preview passes the same 176 px size for both trailing arguments.
-        DrawTileQuad(GetDetailX(), GetDetailY(), GetDetailSize(), GetDetailSize(), piece.Content.Kind, mouseState);
+        DrawTileQuad(GetDetailX(), GetDetailY(), GetDetailSize(), GetDetailSize(), piece.bxs.Kind, mouseState);
     }
 
     private void DrawSelectionDetails(MouseState mouseState)
@@ -192,7 +192,7 @@ public sealed partial class MainGame : Game
             if (Selection is GridCell3)
             {
                 GridCell3 cell = Selection as GridCell3;
-                if (cell.Content == null)
+                if (cell.bxs == null)
                 {
                     return;
                 }
@@ -202,24 +202,24 @@ public sealed partial class MainGame : Game
                 {
                     case 1:
                         {
-                            BlockType blockType = blockTypes[(int)cell.Content.Kind];
+                            BlockType blockType = blockTypes[(int)cell.bxs.Kind];
                             if (blockType != null)
                             {
-                                DrawText(x, y, blockType.Name, Color.White, 1f);
+                                DrawMediumText(x, y, blockType.Name, Color.White, 1f);
                                 y += 16;
                                 // 16 px for the name line and an 8 px gap before the ingredients
                                 // list.
                                 y += 8;
                                 if (blockType.Ingredients.Count > 0)
                                 {
-                                    DrawText(x, y, StringTable.Get(328274067), Color.White, 1f);
+                                    DrawMediumText(x, y, StringTable.Get(328274067), Color.White, 1f);
                                     y += 18;
                                     // Each ingredient takes one 18 px line, written as weight,
                                     // separator and the ingredient block's name.
                                     foreach (ValuePair ingredient in blockType.Ingredients)
                                     {
                                         string text = ingredient.Weight.ToString() + StringTable.Get(328285052) + blockTypes[ingredient.Index].Name;
-                                        DrawText(x, y, text, Color.White, 1f);
+                                        DrawMediumText(x, y, text, Color.White, 1f);
                                         y += 18;
                                     }
                                 }
@@ -229,20 +229,20 @@ public sealed partial class MainGame : Game
                         }
                     case 2:
                         {
-                            TintedItem texture = BlockTextures[(int)cell.Content.Kind];
+                            TintedItem texture = BlockTextures[(int)cell.bxs.Kind];
                             if (texture != null)
                             {
-                                DrawText(x, y, texture.Name, Color.White, 1f);
+                                DrawMediumText(x, y, texture.Name, Color.White, 1f);
                                 return;
                             }
                             return;
                         }
                     case 3:
                         {
-                            ChunkMesh mesh = BlockTypes[(int)cell.Content.Kind];
+                            ChunkMesh mesh = BlockTypes[(int)cell.bxs.Kind];
                             if (mesh != null)
                             {
-                                DrawText(x, y, mesh.Name, Color.White, 1f);
+                                DrawMediumText(x, y, mesh.Name, Color.White, 1f);
                                 return;
                             }
                             return;
@@ -256,21 +256,21 @@ public sealed partial class MainGame : Game
                 // Any selection that is not a GridCell3 is assumed to be an Actor; a different
                 // type would give null here.
                 Actor actor = Selection as Actor;
-                if (actor.Content != null)
+                if (actor.bdm != null)
                 {
-                    int kind = actor.Content.Kind;
+                    int kind = actor.bdm.X;
                     if (kind != 9)
                     {
                         return;
                     }
-                    ChunkData hero = Heroes[actor.Content.Index];
+                    ChunkData hero = Heroes[actor.bdm.Y];
                     if (hero != null)
                     {
                         IntVector3 position = hero.GetPosition();
-                        DrawText(x, y, hero.Name, Color.White, 1f);
+                        DrawMediumText(x, y, hero.Name, Color.White, 1f);
                         y += 18;
                         // Coordinates use the same separator string between all three axes.
-                        DrawText(x, y, position.X.ToString() + StringTable.Get(328285052) + position.Y.ToString() + StringTable.Get(328285052) + position.Z, Color.White, 1f);
+                        DrawMediumText(x, y, position.X.ToString() + StringTable.Get(328285052) + position.Y.ToString() + StringTable.Get(328285052) + position.Z, Color.White, 1f);
                         y += 18;
                         y += 18;
                     }
@@ -291,7 +291,7 @@ public sealed partial class MainGame : Game
                 GridCell3 cell = Selection as GridCell3;
                 // A 3D preview is drawn only for depth 1 cells; other grids show the name text
                 // alone.
-                if (cell.Content != null && GetActiveGrid().Depth == 1)
+                if (cell.bxs != null && GetActiveGrid().Depth == 1)
                 {
                     DrawCellHighlight(cell, mouseState);
                     return;
@@ -300,14 +300,14 @@ public sealed partial class MainGame : Game
             else
             {
                 Actor actor = Selection as Actor;
-                if (actor.Content != null)
+                if (actor.bdm != null)
                 {
-                    int kind = actor.Content.Kind;
+                    int kind = actor.bdm.X;
                     if (kind != 9)
                     {
                         return;
                     }
-                    DrawActorPreview(left, top, size, size, actor.Content.Index, false, mouseState);
+                    DrawHeroIcon(left, top, size, size, actor.bdm.Y, false, mouseState);
                 }
             }
         }
@@ -315,7 +315,7 @@ public sealed partial class MainGame : Game
 
     private void DrawPanels(MouseState mouseState)
     {
-        DrawPanelFrame(mouseState);
+        DrawActorIcons(mouseState);
         DrawCellGroup(GetActiveGrid(), mouseState);
     }
 
@@ -364,7 +364,7 @@ public sealed partial class MainGame : Game
         {
             return;
         }
-        if (x.Content == null)
+        if (x.bxs == null)
         {
             return;
         }
@@ -376,7 +376,7 @@ public sealed partial class MainGame : Game
             top += mouseState.Y - LastMouseState.Y;
         }
         top += offset;
-        ItemDefinition definition = definitions[(int)x.Content.Kind];
+        ItemDefinition definition = definitions[(int)x.bxs.Kind];
         if (definition == null)
         {
             return;
@@ -387,22 +387,22 @@ public sealed partial class MainGame : Game
             BlockType blockType = definition as BlockType;
             // Blocks with face 2 visible draw from the sprite frame of their first variant; the
             // rest render as a 3D tile quad.
-            if (IsFaceVisible(2, x.Content.Kind))
+            if (IsFaceVisible(2, x.bxs.Kind))
             {
-                DrawSpriteTile(left, top, blockType.Variants[0].Frame.TileX, blockType.Variants[0].Frame.TileY, 64, 64, x.Content.Kind, mouseState);
+                DrawAtlasSprite(left, top, blockType.Variants[0].Frame.TileX, blockType.Variants[0].Frame.TileY, 64, 64, x.bxs.Kind, mouseState);
                 return;
             }
-            DrawTileQuad(left, top, 64, 64, x.Content.Kind, mouseState);
+            DrawTileQuad(left, top, 64, 64, x.bxs.Kind, mouseState);
             return;
         }
         else if (kind == 2)
         {
-            DrawSpriteTile(left, top, definition.BaseLevel, definition.BaseLimit, 64, 64, x.Content.Kind, mouseState);
+            DrawAtlasQuad(left, top, definition.BaseLevel, definition.BaseLimit, 64, 64, x.bxs.Kind, mouseState);
             return;
         }
         else if (kind == 5)
         {
-            DrawLeveledTile(left, top, definition.Level, definition.Limit, 64, 64, x.Content.Kind, mouseState);
+            DrawBlockTypeIcon(left, top, definition.Level, definition.Limit, 64, 64, x.bxs.Kind, mouseState);
             return;
         }
         else
@@ -412,7 +412,7 @@ public sealed partial class MainGame : Game
             {
                 return;
             }
-            DrawLeveledTile(left, top, definition.BaseLevel, definition.BaseLimit, 64, 64, x.Content.Kind, mouseState);
+            DrawBlockTypeIcon(left, top, definition.BaseLevel, definition.BaseLimit, 64, 64, x.bxs.Kind, mouseState);
         }
     }
 
@@ -622,7 +622,7 @@ public sealed partial class MainGame : Game
             {
                 return;
             }
-            DrawText(horizontalPosition, verticalPosition, text, color2, alpha);
+            DrawMediumText(horizontalPosition, verticalPosition, text, color2, alpha);
         }
         else
         {
@@ -638,9 +638,9 @@ public sealed partial class MainGame : Game
                 }
                 prefix += StringTable.Get(328279948);
             }
-            DrawText(horizontalPosition, verticalPosition, prefix, color3, alpha);
+            DrawMediumText(horizontalPosition, verticalPosition, prefix, color3, alpha);
             // Text is offset by 8 px per prefix character, which assumes a fixed-width 8 px font.
-            DrawText(horizontalPosition + prefix.Length * 8, verticalPosition, text, color, alpha);
+            DrawMediumText(horizontalPosition + prefix.Length * 8, verticalPosition, text, color, alpha);
             return;
         }
     }
@@ -658,7 +658,7 @@ public sealed partial class MainGame : Game
         if (CurrentMode == 9)
         {
             fade = false;
-            DrawText(0, verticalPosition, StringTable.Get(328274100), color2, 1f);
+            DrawMediumText(0, verticalPosition, StringTable.Get(328274100), color2, 1f);
             DrawLogLine(gameTime, StatusText, 1, 0, 8, verticalPosition, 0.0, false);
             verticalPosition -= 16;
         }

@@ -470,7 +470,7 @@ public sealed partial class MainGame : Game
                 ProcessNextRequest();
                 if (ShowSpriteStats)
                 {
-                    LogSpriteStats();
+                    UpdateSimulationTick();
                 }
             }
             catch (Exception ex)
@@ -535,7 +535,7 @@ public sealed partial class MainGame : Game
                             bool complete = context.Column != null && context.Column.Generation == 20;
                             if (complete)
                             {
-                                int action = GetPendingWork(context);
+                                int action = GetNeighborhoodState(context);
                                 if (action != 0 && (score < bestScore || bestAction == 0))
                                 {
                                     bestScore = score;
@@ -543,7 +543,7 @@ public sealed partial class MainGame : Game
                                     bestCoord = coord;
                                 }
 
-                                byte expected = GetBlockDefinition(context.Column.Generation, context.Distance);
+                                byte expected = GetLevelFromValue(context.Column.Generation, context.Distance);
                                 if ((expected != context.Column.SkyLightSum || context.Column.ChangeCount <= 0) && (score < bestScore || bestAction == 0))
                                 {
                                     bestScore = score;
@@ -735,7 +735,7 @@ public sealed partial class MainGame : Game
 
         for (int job = 0; job < killCount; job++)
         {
-            RegisterLightAt(glyphTable[job].Grid.Owner, glyphTable[job].Grid);
+            RegisterLight(glyphTable[job].Grid.Owner, glyphTable[job].Grid);
         }
     }
 
@@ -804,7 +804,7 @@ public sealed partial class MainGame : Game
         EntityRecord record;
         GridEntry node = null;
         ReadBlockState(position, out blockType, out record);
-        if (record != null && HasFaceMask(blockType, record.Cell.GetVariant()))
+        if (record != null && HasFaceMask(blockType, record.Cell.GetValue()))
         {
             ChunkColumn column = GetChunkAt(VoxelToChunk(position));
             if (column != null)
@@ -820,7 +820,7 @@ public sealed partial class MainGame : Game
         byte blockType;
         EntityRecord record;
         ReadBlockState(position, out blockType, out record);
-        if (record == null || !HasFaceMask(blockType, record.Cell.GetVariant()))
+        if (record == null || !HasFaceMask(blockType, record.Cell.GetValue()))
         {
             return;
         }
@@ -839,22 +839,22 @@ public sealed partial class MainGame : Game
         node.Count = level;
 
         Chunk tile = TileTable.Tiles[2];
-        if (IsSolidFace(blockType, record.Cell.GetVariant()))
+        if (IsSolidFace(blockType, record.Cell.GetValue()))
         {
             for (int part = 0; part < tile.Parts.Length; part++)
             {
                 BlendLayout layout = tile.Parts[part];
                 if (layout != null)
                 {
-                    PropagateLight(position + layout.Offset, source, sourceFace, part, level);
+                    PropagateLight(position + layout.SlopeAxis, source, sourceFace, part, level);
                 }
             }
             return;
         }
 
         BlendLayout entry = tile.Parts[face];
-        NeighborMask mask = GetFaceMask(node.Material.GetTypeId(), node.Material.GetVariant());
-        if (mask.Blocked[entry.FaceIndex])
+        NeighborMask mask = GetFaceMask(node.Material.GetKind(), node.Material.GetValue());
+        if (mask.Blocked[entry.bgh])
         {
             if (source.Cells == null)
             {
@@ -891,7 +891,7 @@ public sealed partial class MainGame : Game
                         for (int part = 0; part < 8; part++)
                         {
                             BlendLayout layout = tile.Parts[part];
-                            if (layout != null && layout.Shape == 0)
+                            if (layout != null && layout.bgn == 0)
                             {
                                 flatMask.Present[part] = true;
                             }
@@ -939,19 +939,19 @@ public sealed partial class MainGame : Game
                             BlendLayout layout = tile.Parts[part];
                             if (layout != null)
                             {
-                                if (layout.Offset.Dot(tile.PositionB) == 1)
+                                if (layout.SlopeAxis.Dot(tile.PositionB) == 1)
                                 {
                                     mask.Blocked[part] = true;
                                 }
-                                if (layout.Offset.Dot(-tile.PositionB) == 1)
+                                if (layout.SlopeAxis.Dot(-tile.PositionB) == 1)
                                 {
                                     mask.Present[part] = true;
                                 }
-                                if (layout.Offset.Dot(-tile.PositionC) == 1)
+                                if (layout.SlopeAxis.Dot(-tile.PositionC) == 1)
                                 {
                                     mask.Present[part] = true;
                                 }
-                                if (layout.Offset.Dot(tile.PositionC) == 1)
+                                if (layout.SlopeAxis.Dot(tile.PositionC) == 1)
                                 {
                                     mask.Present[part] = true;
                                 }
@@ -966,11 +966,11 @@ public sealed partial class MainGame : Game
                             BlendLayout layout = tile.Parts[part];
                             if (layout != null)
                             {
-                                if (layout.Offset.Dot(tile.PositionB) == 1)
+                                if (layout.SlopeAxis.Dot(tile.PositionB) == 1)
                                 {
                                     mask.Blocked[part] = true;
                                 }
-                                if (layout.Offset.Dot(-tile.PositionB) == 1)
+                                if (layout.SlopeAxis.Dot(-tile.PositionB) == 1)
                                 {
                                     mask.Present[part] = true;
                                 }
@@ -985,19 +985,19 @@ public sealed partial class MainGame : Game
                             BlendLayout layout = tile.Parts[part];
                             if (layout != null)
                             {
-                                if (layout.Offset.Dot(tile.PositionB) == 1)
+                                if (layout.SlopeAxis.Dot(tile.PositionB) == 1)
                                 {
                                     mask.Blocked[part] = true;
                                 }
-                                if (layout.Offset.Dot(-tile.PositionB) == 1)
+                                if (layout.SlopeAxis.Dot(-tile.PositionB) == 1)
                                 {
                                     mask.Blocked[part] = true;
                                 }
-                                if (layout.Offset.Dot(-tile.PositionC) == 1)
+                                if (layout.SlopeAxis.Dot(-tile.PositionC) == 1)
                                 {
                                     mask.Blocked[part] = true;
                                 }
-                                if (layout.Offset.Dot(tile.PositionC) == 1)
+                                if (layout.SlopeAxis.Dot(tile.PositionC) == 1)
                                 {
                                     mask.Blocked[part] = true;
                                 }
@@ -1056,10 +1056,10 @@ public sealed partial class MainGame : Game
 
             foreach (GridEntry node in cells2[i].Column.Entities)
             {
-                if (node.Material.GetVariant() != 1)
+                if (node.Material.GetValue() != 1)
                 {
-                    Chunk tile = TileTable.Tiles[(int)node.Material.GetTypeId()];
-                    NeighborMask mask = GetFaceMask(node.Material.GetTypeId(), node.Material.GetVariant());
+                    Chunk tile = TileTable.Tiles[(int)node.Material.GetKind()];
+                    NeighborMask mask = GetFaceMask(node.Material.GetKind(), node.Material.GetValue());
                     for (int face = 0; face < tile.Parts.Length; face++)
                     {
                         if (!mask.Present[face])
@@ -1071,7 +1071,7 @@ public sealed partial class MainGame : Game
                             node.Cells[face].Entries = new LinkedList<GridEntry>();
                         }
                         BlendLayout layout = tile.Parts[face];
-                        PropagateLight(ToVoxelPosition(cells2[i].Column.ChunkKey, node.Bone) + layout.Offset, node, face, face, level);
+                        PropagateLight(ToVoxelPosition(cells2[i].Column.ChunkKey, node.Bone) + layout.SlopeAxis, node, face, face, level);
                     }
                 }
                 level++;
@@ -1115,7 +1115,7 @@ public sealed partial class MainGame : Game
             {
                 foreach (GridEntry node in cells2[i].Column.Entities)
                 {
-                    if (!IsSolidFace(node.Material.GetTypeId(), node.Material.GetVariant()) && !node.IsVisible)
+                    if (!IsSolidFace(node.Material.GetKind(), node.Material.GetValue()) && !node.IsVisible)
                     {
                         VisitLightNode(node);
                     }

@@ -14,12 +14,12 @@ public sealed partial class MainGame : Game
     /// </summary>
     public void EvaluateComponent(GridEntry entry, int[] inputs, int inputCount, bool tick)
     {
-        Chunk definition = TileTable.Tiles[(int)entry.Material.cgw()];
+        Chunk definition = TileTable.Tiles[(int)entry.Material.GetKind()];
 
         switch (definition.FirstByte)
         {
             case 1:
-                switch (entry.Material.bbo())
+                switch (entry.Material.GetValue())
                 {
                     case 12:
                     case 32:
@@ -53,7 +53,7 @@ public sealed partial class MainGame : Game
                 }
                 break;
             case 3:
-                switch (entry.Material.bbo())
+                switch (entry.Material.GetValue())
                 {
                     case 2:
                         // This variant always outputs the full level of 256, whatever its inputs
@@ -321,9 +321,9 @@ public sealed partial class MainGame : Game
                 {
                     if (entry.Cells[slot] != null)
                     {
-                        if (entry.Cells[slot].zj.Count > 0)
+                        if (entry.Cells[slot].Entries.Count > 0)
                         {
-                            foreach (GridEntry source in entry.Cells[slot].zj)
+                            foreach (GridEntry source in entry.Cells[slot].Entries)
                             {
                                 if (source.Length != 0)
                                 {
@@ -398,12 +398,12 @@ public sealed partial class MainGame : Game
         foreach (GridEntry entry in circuitNodes)
         {
             entry.Length = 0;
-            definition = TileTable.Tiles[(int)entry.Material.cgw()];
+            definition = TileTable.Tiles[(int)entry.Material.GetKind()];
 
             switch (definition.FirstByte)
             {
                 case 3:
-                    int kind = entry.Material.bbo();
+                    int kind = entry.Material.GetValue();
                     switch (kind)
                     {
                         case 2:
@@ -523,8 +523,8 @@ public sealed partial class MainGame : Game
             {
                 if (farthest.Chunks[i] != null)
                 {
-                    farthest.Chunks[i].bbx();
-                    Registry.Resolvers.bzs(ref farthest.Chunks[i]);
+                    farthest.Chunks[i].DisposeCells();
+                    Registry.Resolvers.Return(ref farthest.Chunks[i]);
                 }
             }
 
@@ -789,7 +789,7 @@ public sealed partial class MainGame : Game
 
         if (section.Faces[section.Revision].bxs != null)
         {
-            byte baseTile = section.Faces[section.Revision].bxs.bxn;
+            byte baseTile = section.Faces[section.Revision].bxs.Kind;
 
             tile = baseTile;
 
@@ -799,7 +799,7 @@ public sealed partial class MainGame : Game
 
                 if (Math.Abs(direction.X) > Math.Abs(direction.Z))
                 {
-                    tile = type.byq;
+                    tile = type.Category;
                 }
             }
         }
@@ -976,7 +976,7 @@ public sealed partial class MainGame : Game
         yawSin = (float)Math.Sin(yaw);
         yawCos = (float)Math.Cos(yaw);
         contrast = (float)Math.Sin(-yaw);
-        arr = (float)Math.Cos(-yaw);
+        contrastScale = (float)Math.Cos(-yaw);
 
         pitchSin = (float)Math.Sin(pitch);
         pitchCos = (float)Math.Cos(pitch);

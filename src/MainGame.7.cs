@@ -16,13 +16,13 @@ public sealed partial class MainGame : Game
     /// </summary>
     private float GetRepeatDelay()
     {
-        if (Panels[selectedIndex].Item != null)
+        if (Panels[selectedIndex].bdm != null)
         {
-            if (Panels[selectedIndex].Item.X == 8)
+            if (Panels[selectedIndex].bdm.X == 8)
             {
                 return 0.05f;
             }
-            if (Panels[selectedIndex].Item.X == 11)
+            if (Panels[selectedIndex].bdm.X == 11)
             {
                 return 0.1f;
             }
@@ -190,16 +190,16 @@ public sealed partial class MainGame : Game
 
         for (int i = 0; i < section.Faces.Length; i++)
         {
-            if (section.Faces[i].Occupant != null)
+            if (section.Faces[i].bxs != null)
             {
-                g[section.Faces[i].Occupant.Kind] = section.Faces[i];
+                g[section.Faces[i].bxs.Kind] = section.Faces[i];
             }
         }
         for (int i = 0; i < section.Cells.Length; i++)
         {
-            if (section.Cells[i].Occupant != null)
+            if (section.Cells[i].bxs != null)
             {
-                g[section.Cells[i].Occupant.Kind] = section.Cells[i];
+                g[section.Cells[i].bxs.Kind] = section.Cells[i];
             }
         }
         return g;
@@ -308,9 +308,9 @@ public sealed partial class MainGame : Game
 
                 if (DraggedItem != null && DraggedItem != slot)
                 {
-                    Coordinate u = slot.Item;
-                    slot.Item = DraggedItem.Item;
-                    DraggedItem.Item = u;
+                    Coordinate u = slot.bdm;
+                    slot.bdm = DraggedItem.bdm;
+                    DraggedItem.bdm = u;
                 }
                 DraggedItem = null;
 
@@ -336,9 +336,9 @@ public sealed partial class MainGame : Game
 
                 if (FocusedCell != null && FocusedCell != cell)
                 {
-                    Occupancy e = cell.Occupant;
-                    cell.Occupant = FocusedCell.Occupant;
-                    FocusedCell.Occupant = e;
+                    Occupancy e = cell.bxs;
+                    cell.bxs = FocusedCell.bxs;
+                    FocusedCell.bxs = e;
                 }
                 FocusedCell = null;
 
@@ -359,7 +359,7 @@ public sealed partial class MainGame : Game
 
     private ChunkSection GetActiveGrid()
     {
-        Coordinate s = Panels[selectedIndex].Item;
+        Coordinate s = Panels[selectedIndex].bdm;
         if (s != null)
         {
             switch (s.X)
@@ -700,27 +700,27 @@ public sealed partial class MainGame : Game
 
         for (int j = 0; j < TopLeftLayout.Faces.Length; j++)
         {
-            if (TopLeftLayout.Faces[j].Occupant != null)
+            if (TopLeftLayout.Faces[j].bxs != null)
             {
                 rd.Write((ushort)4);
                 // The declared 9 bytes are an Int32 index, a byte Kind and an Int32 Value. This
                 // assumes Kind is a byte and Value is an Int32.
                 rd.Write(9);
                 rd.Write(j);
-                rd.Write(TopLeftLayout.Faces[j].Occupant.Kind);
-                rd.Write(TopLeftLayout.Faces[j].Occupant.Value);
+                rd.Write(TopLeftLayout.Faces[j].bxs.Kind);
+                rd.Write(TopLeftLayout.Faces[j].bxs.Count);
 
             }
         }
         for (int j = 0; j < TopLeftLayout.Cells.Length; j++)
         {
-            if (TopLeftLayout.Cells[j].Occupant != null)
+            if (TopLeftLayout.Cells[j].bxs != null)
             {
                 rd.Write((ushort)5);
                 rd.Write(9);
                 rd.Write(j);
-                rd.Write(TopLeftLayout.Cells[j].Occupant.Kind);
-                rd.Write(TopLeftLayout.Cells[j].Occupant.Value);
+                rd.Write(TopLeftLayout.Cells[j].bxs.Kind);
+                rd.Write(TopLeftLayout.Cells[j].bxs.Count);
 
             }
         }
@@ -1147,9 +1147,9 @@ public sealed partial class MainGame : Game
                             // against Faces.
                             if (IsCellReady(1, method))
                             {
-                                TopLeftLayout.Faces[id].Occupant = new Occupancy();
-                                TopLeftLayout.Faces[id].Occupant.Kind = method;
-                                TopLeftLayout.Faces[id].Occupant.Value = cid;
+                                TopLeftLayout.Faces[id].bxs = new Occupancy();
+                                TopLeftLayout.Faces[id].bxs.Kind = method;
+                                TopLeftLayout.Faces[id].bxs.Count = cid;
                             }
 
 
@@ -1171,9 +1171,9 @@ public sealed partial class MainGame : Game
 
                             if (index < TopLeftLayout.Cells.Length && IsCellReady(1, method))
                             {
-                                TopLeftLayout.Cells[index].Occupant = new Occupancy();
-                                TopLeftLayout.Cells[index].Occupant.Kind = method;
-                                TopLeftLayout.Cells[index].Occupant.Value = cid;
+                                TopLeftLayout.Cells[index].bxs = new Occupancy();
+                                TopLeftLayout.Cells[index].bxs.Kind = method;
+                                TopLeftLayout.Cells[index].bxs.Count = cid;
                             }
                         }
                         break;
@@ -1325,9 +1325,9 @@ public sealed partial class MainGame : Game
 
                             if (IsCellReady(1, method))
                             {
-                                TopLeftLayout.Faces[id].Occupant = new Occupancy();
-                                TopLeftLayout.Faces[id].Occupant.Kind = method;
-                                TopLeftLayout.Faces[id].Occupant.Value = cid;
+                                TopLeftLayout.Faces[id].bxs = new Occupancy();
+                                TopLeftLayout.Faces[id].bxs.Kind = method;
+                                TopLeftLayout.Faces[id].bxs.Count = cid;
                             }
 
 
@@ -1351,9 +1351,9 @@ public sealed partial class MainGame : Game
 
                                 if (IsCellReady(1, method))
                                 {
-                                    TopLeftLayout.Cells[index].Occupant = new Occupancy();
-                                    TopLeftLayout.Cells[index].Occupant.Kind = method;
-                                    TopLeftLayout.Cells[index].Occupant.Value = cid;
+                                    TopLeftLayout.Cells[index].bxs = new Occupancy();
+                                    TopLeftLayout.Cells[index].bxs.Kind = method;
+                                    TopLeftLayout.Cells[index].bxs.Count = cid;
                                 }
 
 

@@ -51,10 +51,10 @@ public sealed partial class MainGame : Game {
 				position.X = (sbyte)(position.X + (sbyte)stepX);
 				position.Z = (sbyte)(position.Z + (sbyte)stepZ);
 				blockMeta = 0;
-				auy(ref context, ref position);
-				if(context.bvf == null)
+				WrapToChunk(ref context, ref position);
+				if(context.Column == null)
 					return tint;
-				context.bvf.GetBlockQuad(position, out byte blockId, out blockMeta, out byte extraId, out byte extraLevel);
+				context.Column.GetBlockQuad(position, out byte blockId, out blockMeta, out byte extraId, out byte extraLevel);
 
 				bool dims = false;
 				bool isPlant = false;
@@ -87,16 +87,16 @@ public sealed partial class MainGame : Game {
 					// blockMeta here is the value just read for this step, not the one passed in,
 					// so it indexes the block type of the current cell.
 					BlockType plantType = blockTypes[blockMeta];
-					tint.R = tint.R * plantType.sm.bhy;
-					tint.G = tint.G * plantType.sm.bhz;
-					tint.B = tint.B * plantType.sm.bia;
+					tint.R = tint.R * plantType.Effect.X;
+					tint.G = tint.G * plantType.Effect.Y;
+					tint.B = tint.B * plantType.Effect.Z;
 					
 				}
 				if (isTinted) {
 					BlockType tintedType = blockTypes[blockMeta];
-					tint.R = tint.R * tintedType.sm.bhy;
-					tint.G = tint.G * tintedType.sm.bhz;
-					tint.B = tint.B * tintedType.sm.bia;
+					tint.R = tint.R * tintedType.Effect.X;
+					tint.G = tint.G * tintedType.Effect.Y;
+					tint.B = tint.B * tintedType.Effect.Z;
 				}
 
 				// Block 31 cuts light to a fifth on every step it is met, so two such blocks leave
@@ -148,13 +148,13 @@ public sealed partial class MainGame : Game {
 			tint = new FloatColor(1f);
 			for (int step = 0; step < 60; step++) {
 				position.Y = (sbyte)(position.Y + 1);
-				auy(ref context, ref position);
-				if(context.bvf == null)
+				WrapToChunk(ref context, ref position);
+				if(context.Column == null)
 				{
 					return tint;
 				}
 
-				context.bvf.ReadBlockQuad(position, out byte blockId, out byte meta, out byte extraId, out byte extraLevel);
+				context.Column.ReadBlockQuad(position, out byte blockId, out byte meta, out byte extraId, out byte extraLevel);
 				IsFaceLit(blockId, meta, extraId, extraLevel);
 
 				bool isPlant = false;
@@ -181,15 +181,15 @@ public sealed partial class MainGame : Game {
 
 				if (isPlant) {
 					BlockType plantType = blockTypes[meta];
-					tint.R = tint.R * plantType.sm.bhy;
-					tint.G = tint.G * plantType.sm.bhz;
-					tint.B = tint.B * plantType.sm.bia;
+					tint.R = tint.R * plantType.Effect.X;
+					tint.G = tint.G * plantType.Effect.Y;
+					tint.B = tint.B * plantType.Effect.Z;
 				}
 				if (isTinted) {
 					BlockType tintedType = blockTypes[meta];
-					tint.R = tint.R * tintedType.sm.bhy;
-					tint.G = tint.G * tintedType.sm.bhz;
-					tint.B = tint.B * tintedType.sm.bia;
+					tint.R = tint.R * tintedType.Effect.X;
+					tint.G = tint.G * tintedType.Effect.Y;
+					tint.B = tint.B * tintedType.Effect.Z;
 				}
 				if (blockId == 31) {
 					tint = tint * 0.2f;
@@ -204,7 +204,7 @@ public sealed partial class MainGame : Game {
 	}
 
 	/// <summary>
-	/// Fills the shared NeighborChunks buffer with the 3x3x3 cells around context.bvj. Out-of-range
+	/// Fills the shared NeighborChunks buffer with the 3x3x3 cells around context.GridPosition. Out-of-range
 	/// cells are skipped without leaving a gap, so the entries are packed and the tail stays null;
 	/// callers must not map an index to a fixed direction. The same array is returned on every
 	/// call.
@@ -220,14 +220,14 @@ public sealed partial class MainGame : Game {
 			for (int dy = 0; dy < 3; dy++) {
 				for (int dz = 0; dz < 3; dz++) {
 					GridCoord cell;
-					cell.X = context.bvj.X + dx - 1;
-					cell.Y = context.bvj.Y + dy - 1;
-					cell.Z = context.bvj.Z + dz - 1;
+					cell.X = context.GridPosition.X + dx - 1;
+					cell.Y = context.GridPosition.Y + dy - 1;
+					cell.Z = context.GridPosition.Z + dz - 1;
 					// Cells outside 0..ChunkCountPerAxis-1 on any axis are left out.
 					if (cell.X < 0 || cell.Y < 0 || cell.Z < 0 || cell.X >= ChunkCountPerAxis || cell.Y >= ChunkCountPerAxis || cell.Z >= ChunkCountPerAxis)
 						continue;
 
-					NeighborChunks[index] = GetCellAt(cell).bvf;
+					NeighborChunks[index] = GetCellAt(cell).Column;
 					index++;
 				}
 			}
@@ -375,12 +375,12 @@ public sealed partial class MainGame : Game {
 		chunk.GetBlockQuad(subp, out first, out second, out third, out fourth);
 	}
 	/// <summary>
-	/// auy moves the context and local position into the owning chunk; context.bvf is used without
+	/// auy moves the context and local position into the owning chunk; context.Column is used without
 	/// a null check.
 	/// </summary>
 	void ReadNeighborBlockQuad(ChunkContext context, SByteVector position, out byte first, out byte second, out byte third) {
-		auy(ref context, ref position);
-		context.bvf.ReadBlockLevels(position, out first, out second, out third);
+		WrapToChunk(ref context, ref position);
+		context.Column.ReadBlockLevels(position, out first, out second, out third);
 	}
 	void ReadBlockTriple(BlockPosition point, out byte first, out byte second, out byte third) {
 		second = 0;
@@ -406,8 +406,8 @@ public sealed partial class MainGame : Game {
 		chunk.ReadBlockLevels(subp, out first, out second, out third);
 	}
 	void ReadNeighborBlockState(ChunkContext context, SByteVector position, out byte blockId, out EntityRecord record) {
-		auy(ref context, ref position);
-		context.bvf.GetBlockModelOut(position, out blockId, out record);
+		WrapToChunk(ref context, ref position);
+		context.Column.GetBlockModelOut(position, out blockId, out record);
 	}
 	void ReadBlockState(BlockPosition point, out byte blockId, out EntityRecord record) {
 		blockId = 0;
@@ -434,7 +434,7 @@ public sealed partial class MainGame : Game {
 		chunk.GetBlockModelOut(subp, out blockId, out record);
 	}
 	void ReadChunkBlockPair(ChunkColumn chunk, SByteVector position, out byte first, out byte second) {
-		auy(ref chunk, ref position);
+		WrapToChunk(ref chunk, ref position);
 		chunk.GetBlockPair(position, out first, out second);
 	}
 
@@ -442,18 +442,18 @@ public sealed partial class MainGame : Game {
 
 	//opacity = [0(invisible),1(opaque)]
 	float ComputeFaceLight(ChunkContext context, EntityRecord record, int face, SByteVector position, ref FloatChannelSet light) {
-		BlendLayout layout = FindBlock(record.Cell.cgw(), (byte)face);
+		BlendLayout layout = FindBlock(record.Cell.GetKind(), (byte)face);
 		ChunkContext neighbor = context;
-		auy(ref neighbor, ref position);
+		WrapToChunk(ref neighbor, ref position);
 		EntityRecord neighborRecord;
 		byte neighborBlock;
-		neighbor.bvf.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
-		// neighbor.bvf has already been read above, so this check comes after the first use.
+		neighbor.Column.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
+		// neighbor.Column has already been read above, so this check comes after the first use.
 		if (neighbor==null)
 			return 0f;
 		// Neighbours with a different LastIndex are treated as absent so that no light is blended
 		// across them.
-		if (neighbor.bvf.LastIndex != context.bvf.LastIndex)
+		if (neighbor.Column.LastIndex != context.Column.LastIndex)
 			return 0f;
 		bool matches = false;
 		int lightFace = face;
@@ -463,7 +463,7 @@ public sealed partial class MainGame : Game {
 			case 4:
 			case 5:
 				BlendLayout neighborLayout = FindBlock(neighborBlock, (byte)6);
-				if (neighborLayout.bgz.Equals(layout.bgz)) {
+				if (neighborLayout.SlopeAxis.Equals(layout.SlopeAxis)) {
 					matches = true;
 					lightFace = 6;
 				}
@@ -473,12 +473,12 @@ public sealed partial class MainGame : Game {
 				// wins because it is checked last.
 				if (neighborBlock == 33 || neighborBlock == 34 || neighborBlock == 35 || neighborBlock == 36 || neighborBlock == 37 || neighborBlock == 38 || neighborBlock == 39 || neighborBlock == 40) {
 					BlendLayout slopeLayout = FindBlock(neighborBlock, (byte)6);
-					if (slopeLayout.bgz.Equals(layout.bgz)) {
+					if (slopeLayout.SlopeAxis.Equals(layout.SlopeAxis)) {
 						matches = true;
 						lightFace = 6;
 					}
 					slopeLayout = FindBlock(neighborBlock, (byte)7);
-					if (slopeLayout.bgz.Equals(layout.bgz)) {
+					if (slopeLayout.SlopeAxis.Equals(layout.SlopeAxis)) {
 						matches = true;
 						lightFace = 7;
 					}
@@ -504,15 +504,15 @@ public sealed partial class MainGame : Game {
 		return 0f;
 	}
 	float ComputeCornerLight(ChunkContext context, EntityRecord record, int face, SByteVector position, int expectedBlock, ref FloatChannelSet light) {
-		BlendLayout layout = FindBlock(record.Cell.cgw(), (byte)face);
+		BlendLayout layout = FindBlock(record.Cell.GetKind(), (byte)face);
 		ChunkContext neighbor = context;
-		auy(ref neighbor, ref position);
+		WrapToChunk(ref neighbor, ref position);
 		EntityRecord neighborRecord;
 		byte neighborBlock;
-		neighbor.bvf.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
+		neighbor.Column.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
 		if (neighbor == null)
 			return 0f;
-		if (neighbor.bvf.LastIndex != context.bvf.LastIndex)
+		if (neighbor.Column.LastIndex != context.Column.LastIndex)
 			return 0f;
 		bool facing = true;
 		switch (neighborBlock) {
@@ -521,14 +521,14 @@ public sealed partial class MainGame : Game {
 			case 4:
 			case 5:
 				BlendLayout neighborLayout = FindBlock(neighborBlock, (byte)6);
-				BlockPosition neighborPosition = ToVoxelPosition(neighbor.bvf.ChunkKey, position);
-				DoubleVector3 neighborCenter = neighborPosition.ToVector() + neighborLayout.bhf.bjc();
-				BlockPosition ownPosition = ToVoxelPosition(context.bvf.ChunkKey, record.Header);
-				DoubleVector3 ownCenter = ownPosition.ToVector() + layout.bhf.bjc();
+				BlockPosition neighborPosition = ToVoxelPosition(neighbor.Column.ChunkKey, position);
+				DoubleVector3 neighborCenter = neighborPosition.ToVector() + neighborLayout.bhf.ToDoubleVector();
+				BlockPosition ownPosition = ToVoxelPosition(context.Column.ChunkKey, record.Header);
+				DoubleVector3 ownCenter = ownPosition.ToVector() + layout.bhf.ToDoubleVector();
 				DoubleVector3 offset = neighborCenter - ownCenter;
 				// A neighbour whose centre lies behind this face's bha direction (negative dot
 				// product) is ignored.
-				if (layout.bha.bjc().Dot(offset) < 0d)
+				if (layout.Normal.ToDoubleVector().Dot(offset) < 0d)
 					facing = false;
 				break;
 		}
@@ -545,15 +545,15 @@ public sealed partial class MainGame : Game {
 		return 0f;
 	}
 	float ComputeSideLight(ChunkContext context, EntityRecord record, int face, SByteVector position, int expectedBlock, ref FloatChannelSet light) {
-		BlendLayout layout = FindBlock(record.Cell.cgw(), (byte)face);
+		BlendLayout layout = FindBlock(record.Cell.GetKind(), (byte)face);
 		ChunkContext neighbor = context;
-		auy(ref neighbor, ref position);
+		WrapToChunk(ref neighbor, ref position);
 		EntityRecord neighborRecord;
 		byte neighborBlock;
-		neighbor.bvf.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
+		neighbor.Column.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
 		if (neighbor == null)
 			return 0f;
-		if (neighbor.bvf.LastIndex != context.bvf.LastIndex)
+		if (neighbor.Column.LastIndex != context.Column.LastIndex)
 			return 0f;
 		bool facing = true;
 		switch (neighborBlock) {
@@ -562,12 +562,12 @@ public sealed partial class MainGame : Game {
 			case 4:
 			case 5:
 				BlendLayout neighborLayout = FindBlock(neighborBlock, (byte)6);
-				BlockPosition neighborPosition = ToVoxelPosition(neighbor.bvf.ChunkKey, position);
-				DoubleVector3 neighborCenter = neighborPosition.ToVector() + neighborLayout.bhf.bjc();
-				BlockPosition ownPosition = ToVoxelPosition(context.bvf.ChunkKey, record.Header);
-				DoubleVector3 ownCenter = ownPosition.ToVector() + layout.bhf.bjc();
+				BlockPosition neighborPosition = ToVoxelPosition(neighbor.Column.ChunkKey, position);
+				DoubleVector3 neighborCenter = neighborPosition.ToVector() + neighborLayout.bhf.ToDoubleVector();
+				BlockPosition ownPosition = ToVoxelPosition(context.Column.ChunkKey, record.Header);
+				DoubleVector3 ownCenter = ownPosition.ToVector() + layout.bhf.ToDoubleVector();
 				DoubleVector3 offset = neighborCenter - ownCenter;
-				if (layout.bha.bjc().Dot(offset) < 0d)
+				if (layout.Normal.ToDoubleVector().Dot(offset) < 0d)
 					facing = false;
 				break;
 		}
@@ -584,15 +584,15 @@ public sealed partial class MainGame : Game {
 		return 0f;
 	}
 	float ComputeSimpleFaceLight(ChunkContext context, EntityRecord record, int face, SByteVector position, ref FloatChannelSet light) {
-		FindBlock(record.Cell.cgw(), (byte)face);
+		FindBlock(record.Cell.GetKind(), (byte)face);
 		ChunkContext neighbor = context;
-		auy(ref neighbor, ref position);
+		WrapToChunk(ref neighbor, ref position);
 		EntityRecord neighborRecord;
 		byte neighborBlock;
-		neighbor.bvf.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
+		neighbor.Column.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
 		if (neighbor==null)
 			return 0f;
-		if (neighbor.bvf.LastIndex != context.bvf.LastIndex)
+		if (neighbor.Column.LastIndex != context.Column.LastIndex)
 			return 0f;
 		switch (neighborBlock) {
 			case 0:
@@ -602,7 +602,7 @@ public sealed partial class MainGame : Game {
 			case 13:
 				break;
 			default:
-				if (record.Cell.cgw() == neighborBlock && neighborRecord != null && neighborRecord.Entries != null && neighborRecord.Entries[face] != null) {
+				if (record.Cell.GetKind() == neighborBlock && neighborRecord != null && neighborRecord.Entries != null && neighborRecord.Entries[face] != null) {
 					light.Add(ref neighborRecord.Entries[face].bfr);
 					return 1f;
 				} else {
@@ -620,22 +620,22 @@ public sealed partial class MainGame : Game {
 		FindBlock((byte)2, (byte)textureFace);
 		SByteVector position = record.Header + offset;
 		ChunkContext neighbor = context;
-		auy(ref neighbor, ref position);
+		WrapToChunk(ref neighbor, ref position);
 		EntityRecord neighborRecord;
 		byte neighborBlock = 0;
 		byte neighborMeta, variant, variantLevel;
-		neighbor.bvf.GetBlockQuadState(position, out neighborBlock, out neighborMeta, out variant, out variantLevel, out neighborRecord);
+		neighbor.Column.GetBlockQuadState(position, out neighborBlock, out neighborMeta, out variant, out variantLevel, out neighborRecord);
 		EntityRecord adjacentRecord;
 		byte adjacentBlock = 0;
 		byte adjacentMeta = 0;
-		SByteVector adjacent = position + layout.bgz;
+		SByteVector adjacent = position + layout.SlopeAxis;
 		ChunkContext adjacentContext = neighbor;
-		auy(ref adjacentContext, ref adjacent);
+		WrapToChunk(ref adjacentContext, ref adjacent);
 		if (adjacentContext != null) {
-			adjacentContext.bvf.GetBlockAndState(adjacent, out adjacentBlock, out adjacentMeta, out adjacentRecord);
+			adjacentContext.Column.GetBlockAndState(adjacent, out adjacentBlock, out adjacentMeta, out adjacentRecord);
 		}
 		Chunk definition = ResolveDefinition(neighborBlock, variant, variantLevel);
-		if (definition != null && neighbor != null && neighbor.bvf.LastIndex == context.bvf.LastIndex && context.bvf.LastIndex != -1 && definition.Parts[layout.bgh] != null)
+		if (definition != null && neighbor != null && neighbor.Column.LastIndex == context.Column.LastIndex && context.Column.LastIndex != -1 && definition.Parts[layout.bgh] != null)
 		{
 			if (neighborRecord != null && neighborRecord.Entries != null && neighborRecord.Entries[layout.bgh] != null) {
 				light.Add(ref neighborRecord.Entries[layout.bgh].bfr);
@@ -650,16 +650,16 @@ public sealed partial class MainGame : Game {
 	/// </summary>
 	float ApplyLightSample(ChunkContext context, EntityRecord record, int face, SByteVector position, ref FloatChannelSet light, float weight) {
 		ChunkContext neighbor = context;
-		auy(ref neighbor, ref position);
+		WrapToChunk(ref neighbor, ref position);
 		EntityRecord neighborRecord;
 		byte neighborBlock = 0;
-		neighbor.bvf.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
+		neighbor.Column.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
 		if (neighbor==null)
 			return 0f;
-		if (neighbor.bvf.LastIndex != context.bvf.LastIndex)
+		if (neighbor.Column.LastIndex != context.Column.LastIndex)
 			return 0f;
 		if (neighborBlock != 0) {
-			if (record.Cell.cgw() == neighborBlock && neighborRecord != null && neighborRecord.Entries != null && neighborRecord.Entries[face] != null) {
+			if (record.Cell.GetKind() == neighborBlock && neighborRecord != null && neighborRecord.Entries != null && neighborRecord.Entries[face] != null) {
 				light.Assign(ref neighborRecord.Entries[face].bfq, weight);
 			}
 			return weight;
@@ -671,20 +671,20 @@ public sealed partial class MainGame : Game {
 		FindBlock((byte)2, (byte)textureFace);
 		SByteVector position = record.Header + offset;
 		ChunkContext neighbor = context;
-		auy(ref neighbor, ref position);
+		WrapToChunk(ref neighbor, ref position);
 		EntityRecord neighborRecord;
 		byte neighborBlock = 0;
-		neighbor.bvf.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
+		neighbor.Column.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
 		EntityRecord adjacentRecord;
 		byte adjacentBlock = 0;
 		byte adjacentMeta = 0;
-		SByteVector adjacent = position + layout.bgz;
+		SByteVector adjacent = position + layout.SlopeAxis;
 		ChunkContext adjacentContext = neighbor;
-		auy(ref adjacentContext, ref adjacent);
+		WrapToChunk(ref adjacentContext, ref adjacent);
 		if (adjacentContext != null) {
-			adjacentContext.bvf.GetBlockAndState(adjacent, out adjacentBlock, out adjacentMeta, out adjacentRecord);
+			adjacentContext.Column.GetBlockAndState(adjacent, out adjacentBlock, out adjacentMeta, out adjacentRecord);
 		}
-		if (neighborBlock != 0 && neighbor != null && neighbor.bvf.LastIndex == context.bvf.LastIndex && context.bvf.LastIndex != -1 && TileTable.Tiles[neighborBlock].Parts[face] != null) {
+		if (neighborBlock != 0 && neighbor != null && neighbor.Column.LastIndex == context.Column.LastIndex && context.Column.LastIndex != -1 && TileTable.Tiles[neighborBlock].Parts[face] != null) {
 			if (neighborRecord != null && neighborRecord.Entries != null && neighborRecord.Entries[face] != null) {
 				light.Assign(ref neighborRecord.Entries[face].bfq, weight);
 			}
@@ -698,11 +698,11 @@ public sealed partial class MainGame : Game {
 	/// that fallback may still return a null part.
 	/// </summary>
 	BlendLayout GetCachedBlockRenderInfo(EntityRecord record, byte face) {
-		Chunk definition = TileTable.Tiles[record.Cell.cgw()];
+		Chunk definition = TileTable.Tiles[record.Cell.GetKind()];
 		if (definition != null && definition.Parts[(byte)face] != null) {
 			return definition.Parts[(byte)face];
 		}
-		definition = ResolveDefinition(record.Cell.cgr(), record.Cell.cgt());
+		definition = GetBlockDefinition(record.Cell.GetLevel(), record.Cell.GetSubLevel());
 		if (definition != null) {
 			return definition.Parts[(byte)face];
 		}
@@ -715,9 +715,9 @@ public sealed partial class MainGame : Game {
 	/// </summary>
 	void ComputeChunkLighting(ChunkContext context) {
 		try {
-			if (!context.bvf.IsActive) {
+			if (!context.Column.IsActive) {
 				for (int index = 0; index < 32; index++) {
-					TileChunk tiles = context.bvf.GetChunk(index);
+					TileChunk tiles = context.Column.GetChunk(index);
 					if (tiles != null && tiles.Entries != null) {
 						for (int entry = 0; entry < tiles.Entries.Length; entry++) {
 							EntityRecord record = tiles.Entries[entry];
@@ -738,9 +738,9 @@ public sealed partial class MainGame : Game {
 
 	void RelightChunk(ChunkContext context) {
 
-		if (!context.bvf.IsActive) {
+		if (!context.Column.IsActive) {
 			for (int index = 0; index < 32; index++) {
-				TileChunk tiles = context.bvf.GetChunk(index);
+				TileChunk tiles = context.Column.GetChunk(index);
 				if (tiles != null && tiles.Entries != null) {
 					for (int entry = 0; entry < tiles.Entries.Length; entry++) {
 						EntityRecord record = tiles.Entries[entry];
@@ -754,7 +754,7 @@ public sealed partial class MainGame : Game {
 			}
 		}
 		// Version is set to 2 even when the chunk was active and nothing was blended.
-		context.bvf.Version = 2;
+		context.Column.Version = 2;
 	}
 
 	/// <summary>
@@ -776,9 +776,9 @@ public sealed partial class MainGame : Game {
 					light.Assign(4f);
 					float total = 4f;
 					float up = ApplyWeightedLight(context, record, face, layout.bgp, layout.bgt, ref light, 2f); //up
-					float down = ApplyWeightedLight(context, record, face, layout.bgo, layout.bgs, ref light, 2f); //down
-					float right = ApplyWeightedLight(context, record, face, layout.bgq, layout.bgu, ref light, 2f); //right
-					float left = ApplyWeightedLight(context, record, face, layout.bgr, layout.bgv, ref light, 2f); //left
+					float down = ApplyWeightedLight(context, record, face, layout.AxisV, layout.bgs, ref light, 2f); //down
+					float right = ApplyWeightedLight(context, record, face, layout.AxisU, layout.bgu, ref light, 2f); //right
+					float left = ApplyWeightedLight(context, record, face, layout.West, layout.bgv, ref light, 2f); //left
 					total += up;
 					total += down;
 					total += right;
@@ -786,16 +786,16 @@ public sealed partial class MainGame : Game {
 					// A diagonal is sampled only when both edges next to it found a neighbour, so
 					// light does not leak round a corner through an empty side.
 					if (up > 0 && down > 0) {
-						total += ApplyWeightedLight(context, record, face, layout.bgp + layout.bgo, layout.bgt, ref light, 1f);
+						total += ApplyWeightedLight(context, record, face, layout.bgp + layout.AxisV, layout.bgt, ref light, 1f);
 					}
 					if (down > 0 && right > 0) {
-						total += ApplyWeightedLight(context, record, face, layout.bgq + layout.bgo, layout.bgu, ref light, 1f);
+						total += ApplyWeightedLight(context, record, face, layout.AxisU + layout.AxisV, layout.bgu, ref light, 1f);
 					}
 					if (right > 0 && left > 0) {
-						total += ApplyWeightedLight(context, record, face, layout.bgq + layout.bgr, layout.bgu, ref light, 1f);
+						total += ApplyWeightedLight(context, record, face, layout.AxisU + layout.West, layout.bgu, ref light, 1f);
 					}
 					if (left > 0 && up > 0) {
-						total += ApplyWeightedLight(context, record, face, layout.bgp + layout.bgr, layout.bgt, ref light, 1f);
+						total += ApplyWeightedLight(context, record, face, layout.bgp + layout.West, layout.bgt, ref light, 1f);
 					}
 
 					// total is handed to light.Add as the weight sum; with all eight samples it
@@ -810,9 +810,9 @@ public sealed partial class MainGame : Game {
 					crossLight.Assign(4f);
 					float crossTotal = 4f;
 					float crossUp = ApplyLightSample(context, record, face, record.Header + layout.bgp, ref crossLight, 2f); //up
-					float crossDown = ApplyLightSample(context, record, face, record.Header + layout.bgq, ref crossLight, 2f); //down
-					float crossRight = ApplyLightSample(context, record, face, record.Header + layout.bgo + -(layout.bgz), ref crossLight, 2f); //right
-					float crossLeft = ApplyLightSample(context, record, face, record.Header + layout.bgr + layout.bgz, ref crossLight, 2f); //left
+					float crossDown = ApplyLightSample(context, record, face, record.Header + layout.AxisU, ref crossLight, 2f); //down
+					float crossRight = ApplyLightSample(context, record, face, record.Header + layout.AxisV + -(layout.SlopeAxis), ref crossLight, 2f); //right
+					float crossLeft = ApplyLightSample(context, record, face, record.Header + layout.West + layout.SlopeAxis, ref crossLight, 2f); //left
 					crossTotal += crossUp;
 					crossTotal += crossDown;
 					crossTotal += crossRight;

@@ -486,7 +486,7 @@ public sealed partial class MainGame : Game
 					WorkQueues.EnqueueCompleted(this.cells[index].State);
 				}
 				this.cells[index].State = state;
-				this.cells[index].State.Scale = this.cells[index].Scale;
+				this.cells[index].State.Scale = this.cells[index].Distance;
 				for (int face = 0; face < 8; face++)
 				{
 					if (state.Surfaces[face].RequestedSize > 0)

@@ -86,7 +86,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	private Effect Shader;
 	private Effect sceneEffect;
 	private Effect ObjectEffect;
-	private Effect auxEffect;
+	private Effect detailEffect;
 	private Effect OverlayEffect2;
 	private SoundEffect clickSound;
 	private SoundEffect hitSound;
@@ -340,7 +340,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	private List< ChunkColumn > chunks = new List< ChunkColumn >( );
 	private List< CellGrid > chunks2 = new List< CellGrid >( );
 	private LinkedList< ChunkColumn > activeItems = new LinkedList< ChunkColumn >( );
-	private LinkedList< ChunkColumn > pendingItems = new LinkedList< ChunkColumn >( );
+	private LinkedList< ChunkColumn > any = new LinkedList< ChunkColumn >( );
 	public bool[] coveredCells = new bool[1089];
 	private int Brightness = 4;
 	private byte[] cornerTypes = new byte[8];
@@ -361,7 +361,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	private DoubleVector3 spawnPoint = new DoubleVector3( 0d, 0d, 0d );
 	private SingleVector3 cameraOffset = new SingleVector3( -1f, 1f, 1f );
 	private DoubleVector3 cameraPosition = new DoubleVector3( 430d, 16d, 175d );
-	private double scaleX = 1d;
+	private double arg = 1d;
 	private double scaleY = 1d;
 	private double scaleZ = 1d;
 	private double maxValue = 1d;
@@ -485,6 +485,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	private static NoiseTable[] SlabVariants = new NoiseTable[3];
 	private static NoiseTable[] WoodVariants = new NoiseTable[3];
 	private static NoiseTable[] StoneVariants = new NoiseTable[3];
+	private static NoiseTable[] StairVariants = new NoiseTable[3];
 	
 	private int GetTargetFps( )
 	{
@@ -574,7 +575,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 				this.RemoveChunk( column );
 			}
 			this.chunks.Clear( );
-			this.pendingItems.Clear( );
+			this.any.Clear( );
 			this.activeItems.Clear( );
 			for ( int i = 0; i < this.cells2.Length; i++ )
 			{

@@ -11,20 +11,20 @@ public sealed class Bundle
 
 public sealed class FaceData
 {
-    public byte Kind;
-    public VertexChannels Head;
-    public VertexChannels Body;
-    public VertexChannels Tail;
-    public VertexChannels Index;
-    public VertexChannels Footer;
-    public VertexChannels Trailer;
-    public byte Major;
+    public byte Material;
+    public VertexChannels bfq;
+    public VertexChannels bfr;
+    public VertexChannels Corner0;
+    public VertexChannels Corner1;
+    public VertexChannels Corner2;
+    public VertexChannels Corner3;
+    public byte bfw;
     /// <summary>
     /// Unsigned, so a length is never negative.
     /// </summary>
-    public uint Length;
-    public byte Minor;
-    public byte Patch;
+    public uint Stamp;
+    public byte bfx;
+    public byte bfy;
 }
 
 #endregion

@@ -156,10 +156,10 @@ public sealed class ModelLoader
             if (reader.Name == StringTable.Get(328279959))
             {
                 string[] parts = reader.ReadInnerXml().Split(' ');
-                track.Data = new double[parts.Length];
+                track.Times = new double[parts.Length];
                 for (int i = 0; i < parts.Length; i++)
                 {
-                    track.Data[i] = Convert.ToDouble(parts[i], CultureInfo.InvariantCulture);
+                    track.Times[i] = Convert.ToDouble(parts[i], CultureInfo.InvariantCulture);
                 }
             }
             else
@@ -283,11 +283,11 @@ public sealed class ModelLoader
             else if (elm == StringTable.Get(328279747))
             {
                 // Animation channels keep file order.
-                node.Channels.AddLast(new Channel(TrackKind.Translation, ConvertToDoubleArray(reader.ReadInnerXml())));
+                node.Channels.AddLast(new Channel(TrackKind.Translate, ConvertToDoubleArray(reader.ReadInnerXml())));
             }
             else if (elm == StringTable.Get(328279763))
             {
-                node.Channels.AddLast(new Channel(TrackKind.Rotation, ConvertToDoubleArray(reader.ReadInnerXml())));
+                node.Channels.AddLast(new Channel(TrackKind.Rotate, ConvertToDoubleArray(reader.ReadInnerXml())));
             }
             else if (elm == StringTable.Get(328279783))
             {

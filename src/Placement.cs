@@ -8,13 +8,13 @@ using Microsoft.Xna.Framework.Graphics;
 public struct Placement
 {
     public IntVector3 Position;
-    public int Index;
-    public int Level;
+    public int U;
+    public int V;
     public Placement(IntVector3 position, int index, int level)
     {
         this.Position = position;
-        this.Index = index;
-        this.Level = level;
+        this.U = index;
+        this.V = level;
     }
 }
 #endregion

@@ -13,7 +13,7 @@ public sealed class TileChunk
     public TileChunk(int chunkId)
     {
         this.Initialize(chunkId);
-        this.cells = Registry.Exporters.bzl(1024);
+        this.cells = Registry.Exporters.RentArray(1024);
     }
 
     public void SaveTileData(BinaryWriter writer)
@@ -345,7 +345,7 @@ public sealed class TileChunk
                 EntityRecord entry = this.Entries[i];
                 if (entry != null)
                 {
-                    int index = entry.Header.wf * 32 + entry.Header.wd;
+                    int index = entry.Header.Z * 32 + entry.Header.X;
                     ref CellInfo slot = ref this.cells[index];
                     slot = entry.Cell;
                 }
@@ -404,7 +404,7 @@ public sealed class TileChunk
     internal void Initialize(int chunkId)
     {
         this.ChunkId = chunkId;
-        this.cells = Registry.Exporters.bzl(1024);
+        this.cells = Registry.Exporters.RentArray(1024);
     }
 
     internal void SetCellLayer(sbyte x, sbyte y, byte signBit, byte value)
@@ -461,7 +461,7 @@ public sealed class TileChunk
         this.DisposeEntries();
         if (this.cells != null)
         {
-            Registry.Exporters.bzm(ref this.cells);
+            Registry.Exporters.ReturnArray(ref this.cells);
         }
     }
 
@@ -551,13 +551,13 @@ public sealed class TileChunk
                 {
                     for (int j = 0; j < entry.Entries.Length; j++)
                     {
-                        Registry.Importers.bzs(ref entry.Entries[j]);
+                        Registry.Importers.Return(ref entry.Entries[j]);
                     }
-                    Registry.Validators.bzm(ref entry.Entries);
+                    Registry.Validators.ReturnArray(ref entry.Entries);
                 }
-                Registry.Parsers.bzs(ref this.Entries[i]);
+                Registry.Parsers.Return(ref this.Entries[i]);
             }
-            Registry.Items.bzm(ref this.Entries);
+            Registry.Items.ReturnArray(ref this.Entries);
         }
     }
 

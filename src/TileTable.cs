@@ -93,78 +93,78 @@ public sealed class TileTable {
                 layout.bgj = 2;
                 layout.bgp = new IntVector3(0, 0, 1);
                 layout.bgt = 5;
-                layout.bgq = new IntVector3(0, 0, -1);
+                layout.AxisU = new IntVector3(0, 0, -1);
                 layout.bgu = 4;
-                layout.bgo = new IntVector3(0, 1, 0);
+                layout.AxisV = new IntVector3(0, 1, 0);
                 layout.bgs = 1;
-                layout.bgr = new IntVector3(0, -1, 0);
+                layout.West = new IntVector3(0, -1, 0);
                 layout.bgv = 3;
-                layout.bgz = new IntVector3(-1, 0, 0);
+                layout.SlopeAxis = new IntVector3(-1, 0, 0);
                 layout.bgy = new IntVector3(0, 0, 1);
                 break;
             case 1:
                 layout.bgj = 3;
                 layout.bgp = new IntVector3(-1, 0, 0);
                 layout.bgt = 0;
-                layout.bgq = new IntVector3(1, 0, 0);
+                layout.AxisU = new IntVector3(1, 0, 0);
                 layout.bgu = 2;
-                layout.bgo = new IntVector3(0, 0, 1);
+                layout.AxisV = new IntVector3(0, 0, 1);
                 layout.bgs = 5;
-                layout.bgr = new IntVector3(0, 0, -1);
+                layout.West = new IntVector3(0, 0, -1);
                 layout.bgv = 4;
-                layout.bgz = new IntVector3(0, 1, 0);
+                layout.SlopeAxis = new IntVector3(0, 1, 0);
                 layout.bgy = new IntVector3(0, 1, 0);
                 break;
             case 2:
                 layout.bgj = 0;
                 layout.bgp = new IntVector3(0, 0, -1);
                 layout.bgt = 4;
-                layout.bgq = new IntVector3(0, 0, 1);
+                layout.AxisU = new IntVector3(0, 0, 1);
                 layout.bgu = 5;
-                layout.bgo = new IntVector3(0, 1, 0);
+                layout.AxisV = new IntVector3(0, 1, 0);
                 layout.bgs = 1;
-                layout.bgr = new IntVector3(0, -1, 0);
+                layout.West = new IntVector3(0, -1, 0);
                 layout.bgv = 3;
-                layout.bgz = new IntVector3(1, 0, 0);
+                layout.SlopeAxis = new IntVector3(1, 0, 0);
                 layout.bgy = new IntVector3(1, 0, 0);
                 break;
             case 3:
                 layout.bgj = 1;
                 layout.bgp = new IntVector3(1, 0, 0);
                 layout.bgt = 2;
-                layout.bgq = new IntVector3(-1, 0, 0);
+                layout.AxisU = new IntVector3(-1, 0, 0);
                 layout.bgu = 0;
-                layout.bgo = new IntVector3(0, 0, 1);
+                layout.AxisV = new IntVector3(0, 0, 1);
                 layout.bgs = 5;
-                layout.bgr = new IntVector3(0, 0, -1);
+                layout.West = new IntVector3(0, 0, -1);
                 layout.bgv = 4;
-                layout.bgz = new IntVector3(0, -1, 0);
+                layout.SlopeAxis = new IntVector3(0, -1, 0);
                 layout.bgy = new IntVector3(1, 0, 0);
                 break;
             case 4:
                 layout.bgj = 5;
                 layout.bgp = new IntVector3(-1, 0, 0);
                 layout.bgt = 0;
-                layout.bgq = new IntVector3(1, 0, 0);
+                layout.AxisU = new IntVector3(1, 0, 0);
                 layout.bgu = 2;
-                layout.bgo = new IntVector3(0, 1, 0);
+                layout.AxisV = new IntVector3(0, 1, 0);
                 layout.bgs = 1;
-                layout.bgr = new IntVector3(0, -1, 0);
+                layout.West = new IntVector3(0, -1, 0);
                 layout.bgv = 3;
-                layout.bgz = new IntVector3(0, 0, -1);
+                layout.SlopeAxis = new IntVector3(0, 0, -1);
                 layout.bgy = new IntVector3(0, 0, 0);
                 break;
             case 5:
                 layout.bgj = 4;
                 layout.bgp = new IntVector3(1, 0, 0);
                 layout.bgt = 2;
-                layout.bgq = new IntVector3(-1, 0, 0);
+                layout.AxisU = new IntVector3(-1, 0, 0);
                 layout.bgu = 0;
-                layout.bgo = new IntVector3(0, 1, 0);
+                layout.AxisV = new IntVector3(0, 1, 0);
                 layout.bgs = 1;
-                layout.bgr = new IntVector3(0, -1, 0);
+                layout.West = new IntVector3(0, -1, 0);
                 layout.bgv = 3;
-                layout.bgz = new IntVector3(0, 0, 1);
+                layout.SlopeAxis = new IntVector3(0, 0, 1);
                 layout.bgy = new IntVector3(1, 0, 1);
                 break;
         }
@@ -204,12 +204,12 @@ public sealed class TileTable {
         Chunk tile = new Chunk(1, kind, linkedKind, altKind, 0);
         tile.Parts[6] = layout;
         tile.Parts[3] = TileTable.BuildFaceConfig(3);
-        int num = TileTable.GetDirectionCode(-layout.bgz);
+        int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
         int num2 = TileTable.GetDirectionCode(layout.bgp);
         tile.Parts[num2] = TileTable.BuildFaceConfig(num2);
         tile.Parts[num2].bgn = 1;
-        int num3 = TileTable.GetDirectionCode(layout.bgq);
+        int num3 = TileTable.GetDirectionCode(layout.AxisU);
         tile.Parts[num3] = TileTable.BuildFaceConfig(num3);
         tile.Parts[num3].bgn = 3;
         return tile;
@@ -218,12 +218,12 @@ public sealed class TileTable {
         Chunk tile = new Chunk(1, kind, linkedKind, altKind, 0);
         tile.Parts[6] = layout;
         tile.Parts[1] = TileTable.BuildFaceConfig(1);
-        int num = TileTable.GetDirectionCode(-layout.bgz);
+        int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
         int num2 = TileTable.GetDirectionCode(layout.bgp);
         tile.Parts[num2] = TileTable.BuildFaceConfig(num2);
         tile.Parts[num2].bgn = 4;
-        int num3 = TileTable.GetDirectionCode(layout.bgq);
+        int num3 = TileTable.GetDirectionCode(layout.AxisU);
         tile.Parts[num3] = TileTable.BuildFaceConfig(num3);
         tile.Parts[num3].bgn = 2;
         return tile;
@@ -249,7 +249,7 @@ public sealed class TileTable {
         int num = layout.bgt;
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
         tile.Parts[num].bgn = 1;
-        int num2 = TileTable.GetDirectionCode(-layout.bgz);
+        int num2 = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num2] = TileTable.BuildFaceConfig(num2);
         tile.Parts[num2].bgn = 3;
         return tile;
@@ -268,7 +268,7 @@ public sealed class TileTable {
         int frontFace = layout.bgt;
         tile.Parts[frontFace] = TileTable.BuildFaceConfig(frontFace);
         tile.Parts[frontFace].bgn = 1;
-        int num = TileTable.GetDirectionCode(-layout.bgz);
+        int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
         tile.Parts[num].bgn = 3;
         return tile;
@@ -292,7 +292,7 @@ public sealed class TileTable {
         int frontFace = layout.bgt;
         tile.Parts[frontFace] = TileTable.BuildFaceConfig(frontFace);
         tile.Parts[frontFace].bgn = 0;
-        int num = TileTable.GetDirectionCode(-layout.bgz);
+        int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
         layout.bgh = 6;
         return tile;
@@ -303,7 +303,7 @@ public sealed class TileTable {
         int frontFace = layout.bgt;
         tile.Parts[frontFace] = TileTable.BuildFaceConfig(frontFace);
         tile.Parts[frontFace].bgn = 4;
-        int num = TileTable.GetDirectionCode(-layout.bgz);
+        int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
         tile.Parts[num].bgn = 2;
         tile.Parts[1] = TileTable.BuildFaceConfig(1);
@@ -326,7 +326,7 @@ public sealed class TileTable {
     public static Chunk CreateTwistTile(byte kind, byte linkedKind, byte altKind, BlendLayout layout) {
         Chunk tile = new Chunk(1, kind, linkedKind, altKind, 0);
         tile.Parts[6] = layout;
-        int num = TileTable.GetDirectionCode(-layout.bgz);
+        int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
         int num2 = TileTable.GetDirectionCode(layout.bgp);
         tile.Parts[num2] = TileTable.BuildFaceConfig(num2);
@@ -380,7 +380,7 @@ public sealed class TileTable {
         int frontFace = layout.bgt;
         tile.Parts[frontFace] = TileTable.BuildFaceConfig(frontFace);
         tile.Parts[frontFace].bgn = 0;
-        int num = TileTable.GetDirectionCode(-layout.bgz);
+        int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
         layout.bgh = 6;
         return tile;
@@ -413,7 +413,7 @@ public sealed class TileTable {
         int frontFace = layout.bgt;
         tile.Parts[frontFace] = TileTable.BuildFaceConfig(frontFace);
         tile.Parts[frontFace].bgn = 0;
-        int num = TileTable.GetDirectionCode(-layout.bgz);
+        int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
         layout.bgh = 6;
         return tile;
@@ -440,16 +440,16 @@ public sealed class TileTable {
         for (int i = 0; i < tile.Parts.Length; i++) {
             BlendLayout layout = tile.Parts[i];
             if (layout != null) {
-                if (layout.bgz.Dot(tile.PositionB) == 1) {
+                if (layout.SlopeAxis.Dot(tile.PositionB) == 1) {
                     layout.bgw = true;
                 }
-                if (layout.bgz.Dot(tile.PositionC) == 1) {
+                if (layout.SlopeAxis.Dot(tile.PositionC) == 1) {
                     layout.bgx = true;
                 }
-                if (layout.bgz.Dot(-tile.PositionC) == 1) {
+                if (layout.SlopeAxis.Dot(-tile.PositionC) == 1) {
                     layout.bgx = true;
                 }
-                if (layout.bgz.Dot(-tile.PositionB) == 1) {
+                if (layout.SlopeAxis.Dot(-tile.PositionB) == 1) {
                     layout.bgx = true;
                 }
             }
@@ -715,11 +715,11 @@ public sealed class TileTable {
                                                             // normals point almost straight against each other
                                                             // (dot product ≤ −0.9), such as two faces pressed
                                                             // together back to back.
-                                                            float num = layout.bha.Dot(otherCenter - center);
+                                                            float num = layout.Normal.Dot(otherCenter - center);
                                                             if (num > -0.1) {
-                                                                num = otherLayout.bha.Dot(center - otherCenter);
+                                                                num = otherLayout.Normal.Dot(center - otherCenter);
                                                                 if (num > -0.1) {
-                                                                    num = layout.bha.Dot(otherLayout.bha);
+                                                                    num = layout.Normal.Dot(otherLayout.Normal);
                                                                     if (num > -0.9) {
                                                                         TintedGroup group = null;
                                                                         // Keeps one group per neighbour offset on each edge.
@@ -783,53 +783,53 @@ public sealed class TileTable {
                         // bgo and one along bgq, and corner3 is one step along bgq. For face 0:
                         // (0,0,1), (0,1,1), (0,1,0), (0,0,0).
                         Placement item = new Placement(layout.bgy, 0, 0);
-                        Placement corner1 = new Placement(item.Position + layout.bgo, 0, 1);
-                        Placement corner2 = new Placement(corner1.Position + layout.bgq, 1, 1);
-                        Placement corner3 = new Placement(item.Position + layout.bgq, 1, 0);
+                        Placement corner1 = new Placement(item.Position + layout.AxisV, 0, 1);
+                        Placement corner2 = new Placement(corner1.Position + layout.AxisU, 1, 1);
+                        Placement corner3 = new Placement(item.Position + layout.AxisU, 1, 0);
                         // Each shape code pulls chosen corners one unit inward, against the
                         // outward axis bgz, to make the sloped or cut faces. For face 0, bgz is
                         // (−1,0,0), so a moved corner gains +1 in X: corner1 (0,1,1) becomes
                         // (1,1,1) under code 5.
                         switch (layout.bgn) {
                             case 5:
-                                corner1.Position -= layout.bgz;
-                                corner2.Position -= layout.bgz;
+                                corner1.Position -= layout.SlopeAxis;
+                                corner2.Position -= layout.SlopeAxis;
                                 break;
                             case 6:
-                                corner1.Position -= layout.bgz;
-                                corner3.Position -= layout.bgz;
+                                corner1.Position -= layout.SlopeAxis;
+                                corner3.Position -= layout.SlopeAxis;
                                 break;
                             case 7:
-                                corner2.Position -= layout.bgz;
+                                corner2.Position -= layout.SlopeAxis;
                                 break;
                             case 8:
-                                corner2.Position -= layout.bgz;
-                                corner3.Position -= layout.bgz;
+                                corner2.Position -= layout.SlopeAxis;
+                                corner3.Position -= layout.SlopeAxis;
                                 break;
                             case 9:
-                                item.Position -= layout.bgz;
-                                corner3.Position -= layout.bgz;
+                                item.Position -= layout.SlopeAxis;
+                                corner3.Position -= layout.SlopeAxis;
                                 break;
                             case 10:
-                                item.Position -= layout.bgz;
-                                corner2.Position -= layout.bgz;
+                                item.Position -= layout.SlopeAxis;
+                                corner2.Position -= layout.SlopeAxis;
                                 break;
                             case 11:
-                                corner3.Position -= layout.bgz;
+                                corner3.Position -= layout.SlopeAxis;
                                 break;
                             case 12:
-                                corner1.Position -= layout.bgz;
+                                corner1.Position -= layout.SlopeAxis;
                                 break;
                             case 13:
-                                corner2.Position -= layout.bgz;
+                                corner2.Position -= layout.SlopeAxis;
                                 break;
                             case 14:
-                                corner1.Position -= layout.bgz;
-                                corner2.Position -= layout.bgz;
+                                corner1.Position -= layout.SlopeAxis;
+                                corner2.Position -= layout.SlopeAxis;
                                 break;
                             case 15:
-                                corner1.Position -= layout.bgz;
-                                corner2.Position -= layout.bgz;
+                                corner1.Position -= layout.SlopeAxis;
+                                corner2.Position -= layout.SlopeAxis;
                                 break;
                         }
                         List<Placement> list3 = new List<Placement>();
@@ -912,7 +912,7 @@ public sealed class TileTable {
                                 layout.bgg.Add(new Edge(corner3.Position, item.Position));
                                 layout.bgg.Add(new Edge(item.Position, corner2.Position));
                                 layout.bgg.Add(new Edge(corner1.Position, corner3.Position));
-                                layout.bgk = 15;
+                                layout.FullMask = 15;
                                 break;
                             }
                             default: {
@@ -922,7 +922,7 @@ public sealed class TileTable {
                                 layout.bgg.Add(new Edge(list3[0].Position, list3[1].Position));
                                 layout.bgg.Add(new Edge(list3[1].Position, list3[2].Position));
                                 layout.bgg.Add(new Edge(list3[2].Position, list3[0].Position));
-                                layout.bgk = 7;
+                                layout.FullMask = 7;
                                 break;
                             }
                         }
@@ -933,14 +933,14 @@ public sealed class TileTable {
                         SingleVector3 side2 = list3[2].Position.ToSingleVector() - list3[0].Position.ToSingleVector();
                         SingleVector3 normal = side1.CrossWith(side2);
                         normal.Normalize();
-                        layout.bha = normal;
+                        layout.Normal = normal;
                         // Builds an orthonormal frame from bgo and the normal. The tangent is bgo
                         // × normal, then bhb is rebuilt as normal × tangent so that it is exactly
                         // perpendicular even on sloped faces. bhc and bhd are the negated axes.
-                        layout.bhb = layout.bgo.ToSingleVector();
-                        SingleVector3 tangent = SingleVector3.Cross(layout.bhb, layout.bha);
+                        layout.bhb = layout.AxisV.ToSingleVector();
+                        SingleVector3 tangent = SingleVector3.Cross(layout.bhb, layout.Normal);
                         tangent.Normalize();
-                        layout.bhb = SingleVector3.Cross(layout.bha, tangent);
+                        layout.bhb = SingleVector3.Cross(layout.Normal, tangent);
                         layout.bhb.Normalize();
                         layout.bhe = tangent;
                         layout.bhc = -layout.bhe;
@@ -958,13 +958,13 @@ public sealed class TileTable {
                         // bhg sits 0.05 off the face along its normal. bhh then steps outward by
                         // 0.1 until it leaves the unit cube, with a margin of 0.01. The loop only
                         // ends if the normal is nonzero.
-                        layout.bhg = layout.bhf + layout.bha * 0.05f;
+                        layout.bhg = layout.bhf + layout.Normal * 0.05f;
                         layout.bhh = layout.bhg;
                         while (true) {
                             if (layout.bhh.X < -0.01 || layout.bhh.X > 1.01 || layout.bhh.Y < -0.01 || layout.bhh.Y > 1.01 || layout.bhh.Z < -0.01 || layout.bhh.Z > 1.01) {
                                 break;
                             }
-                            layout.bhh += layout.bha * 0.1f;
+                            layout.bhh += layout.Normal * 0.1f;
                         }
                         // The list length is always 3 or 6 here, so the step of 3 reads whole
                         // triangles. Each triangle shares the face normal.
@@ -978,7 +978,7 @@ public sealed class TileTable {
                             list.Add(triangle);
                         }
                         layout.bhj = list2.ToArray();
-                        layout.bhi = list3.ToArray();
+                        layout.Vertices = list3.ToArray();
                     }
                 }
                 tile.Details = list.ToArray();

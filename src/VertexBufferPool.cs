@@ -32,7 +32,7 @@ public sealed class VertexBufferPool
     /// Rounds the length up to a power of two. For example length 100 reaches level 8 and gets 128
     /// elements.
     /// </summary>
-    public BufferSlot Rent(int length)
+    public BufferSlot Allocate(int length)
     {
         uint pwoerN2 = 0;
         // (1<<n)>>1 is 2^(n-1), and 0 when n is 0, so a length of 0 uses level 0 with size 0.
@@ -67,9 +67,9 @@ public sealed class VertexBufferPool
         }
     }
     /// <summary>
-    /// Clears the caller's slot so a second Return does nothing.
+    /// Clears the caller's slot so a second Release does nothing.
     /// </summary>
-    public void Return(ref BufferSlot bufref)
+    public void Release(ref BufferSlot bufref)
     {
         if (bufref.BufferIndex > 0)
         {
@@ -83,7 +83,7 @@ public sealed class VertexBufferPool
     {
         Buffers.Add(null);
     }
-    internal string Describe()
+    internal string GetSummary()
     {
         return "VBO alive:" + NextIndex.ToString() + " ents:" + TotalCapacity.ToString();
     }

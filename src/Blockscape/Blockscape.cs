@@ -5,24 +5,24 @@ namespace Blockscape
 {
     public sealed class FaceSet
     {
-        public Reference Primary;
-        public Reference Secondary;
-        public int Size;
+        public Reference VertexRef;
+        public Reference NormalRef;
+        public int TriangleCount;
         public int[] Indices;
     }
 
     public sealed class PartLink
     {
-        public string Name;
-        public Reference Prev;
-        public Reference Next;
+        public string Id;
+        public Reference PositionRef;
+        public Reference NormalRef;
 
         /// <summary>
-        /// Only the name is set here; Prev and Next stay null until assigned.
+        /// Only the id is set here; PositionRef and NormalRef stay null until assigned.
         /// </summary>
         public PartLink(string name)
         {
-            this.Name = name;
+            this.Id = name;
         }
     }
 
@@ -40,7 +40,7 @@ namespace Blockscape
         /// <summary>
         /// Both fields start null until a caller assigns them.
         /// </summary>
-        public FloatOctet[] Parts;
-        public Microsoft.Xna.Framework.Graphics.VertexBuffer Vertices;
+        public FloatOctet[] Vertices;
+        public Microsoft.Xna.Framework.Graphics.VertexBuffer Buffer;
     }
 }

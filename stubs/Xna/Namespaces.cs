@@ -1,1 +1,0 @@
-namespace Microsoft.Xna.Framework { } namespace Microsoft.Xna.Framework.Graphics { } namespace Microsoft.Xna.Framework.Input { } namespace Microsoft.Xna.Framework.Audio { } namespace Microsoft.Xna.Framework.Media { } namespace Microsoft.Xna.Framework.Content { } namespace Microsoft.Xna.Framework.Graphics.PackedVector { }
