@@ -15,9 +15,10 @@ public sealed class BlockType : ItemDefinition
     public AdjacencyRule[] Faces = new AdjacencyRule[3];
     public byte Mode;
     public LinkedList<ValuePair> Drops = new LinkedList<ValuePair>();
+    // Nothing assigns Surface, so every type keeps Floor and is drawn in the main block pass.
     public SurfaceKind Surface;
 
-    public enum SurfaceKind { None, Floor, Ceiling }
+    public enum SurfaceKind { Floor, Ceiling }
 
     /// <summary>
     /// Category is set to 0, and both Layer and Variant take the value type. sailRestore becomes

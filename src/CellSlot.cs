@@ -2,10 +2,10 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
 /// <summary>
-/// Sealed mutable pair; new instances start with Counter 0 and Detail null.
+/// Sealed mutable pair; new instances start with Stamp 0 and Record null.
 /// </summary>
 public sealed class CellSlot
 {
-    public int Counter;
-    public EntityRecord Detail;
+    public int Stamp;
+    public EntityRecord Record;
 }

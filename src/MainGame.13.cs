@@ -661,10 +661,10 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         normal *= face.Material / 255f;
 
         BlockType type = blockTypes[(int)entity.Cell.GetValue()];
-        v2.Value9 = type.Faces[0].Primary.X; v2.Value10 = type.Faces[0].Primary.Y;
-        v3.Value9 = type.Faces[0].Primary.X; v3.Value10 = (byte)(type.Faces[0].Primary.Y + 1);
-        v0.Value9 = (byte)(type.Faces[0].Primary.X + 1); v0.Value10 = (byte)(type.Faces[0].Primary.Y + 1);
-        v1.Value9 = (byte)(type.Faces[0].Primary.X + 1); v1.Value10 = type.Faces[0].Primary.Y;
+        v2.Value9 = type.Faces[0].Primary.OffsetX; v2.Value10 = type.Faces[0].Primary.OffsetY;
+        v3.Value9 = type.Faces[0].Primary.OffsetX; v3.Value10 = (byte)(type.Faces[0].Primary.OffsetY + 1);
+        v0.Value9 = (byte)(type.Faces[0].Primary.OffsetX + 1); v0.Value10 = (byte)(type.Faces[0].Primary.OffsetY + 1);
+        v1.Value9 = (byte)(type.Faces[0].Primary.OffsetX + 1); v1.Value10 = type.Faces[0].Primary.OffsetY;
 
         SingleVector3 up = layout.Normal;
         SingleVector3 tangent = layout.bhe;

@@ -889,7 +889,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                                 // Glow is added on top of the red-channel colour and
                                                 // clamped so it cannot overflow.
                                                 color.Clamp();
-                                                record.Entries[face].bfq.Red.Assign(ref color);
+                                                record.Entries[face].bfq.Red.byc(ref color);
                                             }
                                         }
                                     }

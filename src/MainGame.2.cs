@@ -57,9 +57,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     {
         for (int index = 0; index < cells.Length; index++)
         {
-            if (cells[index].Stack != null && cells[index].Stack.ItemId == itemId && cells[index].Stack.Count >= amount)
+            if (cells[index].bxs != null && cells[index].bxs.Kind == itemId && cells[index].bxs.Count >= amount)
             {
-                cells[index].Stack.Count -= amount;
+                cells[index].bxs.Count -= amount;
                 return true;
             }
         }
@@ -83,9 +83,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 else
                 {
                     GridCell3[] cells = BuildSlotArray(bank, 256);
-                    if (cells[(int)slot] != null && cells[(int)slot].Stack != null && cells[(int)slot].Stack.Count > 0)
+                    if (cells[(int)slot] != null && cells[(int)slot].bxs != null && cells[(int)slot].bxs.Count > 0)
                     {
-                        cells[(int)slot].Stack.Count--;
+                        cells[(int)slot].bxs.Count--;
                         return true;
                     }
                 }
@@ -322,7 +322,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                         neighbour.Y = (sbyte)(neighbour.Y + (sbyte)(y - 1));
                         neighbour.Z = (sbyte)(neighbour.Z + (sbyte)(z - 1));
                         ChunkColumn neighbourColumn = column;
-                        WrapNeighborCell(ref neighbourColumn, ref neighbour);
+                        WrapToChunk(ref neighbourColumn, ref neighbour);
                         if (neighbourColumn.GetBlockValue(neighbour) == 128)
                         {
                             float dx = x - 1;
@@ -359,7 +359,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                         neighbour.Y = (sbyte)(neighbour.Y + (sbyte)(y - 1));
                         neighbour.Z = (sbyte)(neighbour.Z + (sbyte)(z - 1));
                         ChunkColumn neighbourColumn = column;
-                        WrapNeighborCell(ref neighbourColumn, ref neighbour);
+                        WrapToChunk(ref neighbourColumn, ref neighbour);
                         if (neighbourColumn.GetBlockValue(neighbour) == 128)
                         {
                             float dx = x - 1;
@@ -441,7 +441,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     }
     public void PlaceNodeWithConnections(ChunkColumn column, Blueprint blueprint)
     {
-        Part part = blueprint.Parts[blueprint.Flags];
+        ChunkData part = blueprint.Parts[blueprint.Flags];
         for (int x = 0; x < blueprint.Origin.X; x++)
         {
             for (int y = 0; y < blueprint.Origin.Y; y++)
@@ -457,17 +457,17 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             }
         }
         BlockPosition origin = ToVoxelPosition(column.ChunkKey, blueprint.Offset + blueprint.Extent);
-        foreach (BlockEntry2 entry in part.Elements)
+        foreach (BlockEntry2 entry in part.Boxes)
         {
-            SByteVector local = entry.Position;
+            SByteVector local = entry.Extent;
             BlockPosition target = new BlockPosition(origin.X, origin.Y, origin.Z);
             target += blueprint.Anchor * local.X;
             target += IntVector3.Up * local.Y;
             target += blueprint.Pivot * local.Z;
-            byte blockId = RotateBlock(entry.BlockId, blueprint.Pivot);
-            if (entry.Variant != 0)
+            byte blockId = RotateBlock(entry.Layer, blueprint.Pivot);
+            if (entry.Group != 0)
             {
-                SetVoxelKindBasic(target, blockId, entry.Variant);
+                SetVoxelKindBasic(target, blockId, entry.Group);
             }
             else
             {
@@ -502,10 +502,10 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     {
                         if (column.MeshBuilder != null)
                         {
-                            switch (column.MeshBuilder.Action)
+                            switch (column.MeshBuilder.Id)
                             {
                                 case 1:
-                                    Blueprint removed = FindNodeAt(column, column.MeshBuilder.Position);
+                                    Blueprint removed = FindNodeAt(column, column.MeshBuilder.Bone);
                                     if (removed != null)
                                     {
                                         PlaceNodeFootprint(column, removed);
@@ -513,13 +513,13 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                     }
                                     break;
                                 case 0:
-                                    ChunkData template = Heroes[column.MeshBuilder.TemplateIndex];
-                                    Blueprint created = new Blueprint(template, column.MeshBuilder.Position, column.MeshBuilder.Pivot, column.MeshBuilder.Anchor, column.MeshBuilder.Extent, column.MeshBuilder.Flags);
+                                    ChunkData template = Heroes[column.MeshBuilder.Parent];
+                                    Blueprint created = new Blueprint(template, column.MeshBuilder.Bone, column.MeshBuilder.Minimum, column.MeshBuilder.Maximum, column.MeshBuilder.Center, column.MeshBuilder.Extent);
                                     column.Observers.AddLast(created);
-                                    ApplyNodeAtCell(column, column.MeshBuilder.Position);
+                                    ApplyNodeAtCell(column, column.MeshBuilder.Bone);
                                     break;
                                 case 2:
-                                    Blueprint toggled = FindNodeAt(column, column.MeshBuilder.Position);
+                                    Blueprint toggled = FindNodeAt(column, column.MeshBuilder.Bone);
                                     if (toggled != null)
                                     {
                                         toggled.Flags++;

@@ -647,9 +647,9 @@ public sealed partial class MainGame : Game
             // One colour is computed per face and copied to all three of its vertices, so shading
             // is flat.
             Color KindaNormal = new Color(light.X, light.Y, light.Z);
-            Now[0] = Faces[i].Point1;
-            Now[1] = Faces[i].Point2;
-            Now[2] = Faces[i].Point3;
+            Now[0] = Faces[i].CornerA;
+            Now[1] = Faces[i].CornerB;
+            Now[2] = Faces[i].CornerC;
             for (int j = 0; j < 3; j++)
             {
                 IntVector3 post = Now[j];

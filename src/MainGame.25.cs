@@ -371,8 +371,8 @@ public sealed partial class MainGame : Game {
 		}
 	}
 	/// <summary>
-	/// Draws a hero preview from Heroes[heroIndex] in two passes. bfj is drawn with the block tile,
-	/// then bfk is drawn with an identity tile.
+	/// Draws a hero preview from Heroes[heroIndex] in two passes. BaseBuffer is drawn with the block tile,
+	/// then VariantBuffer is drawn with an identity tile.
 	/// </summary>
 	void DrawHeroIcon(int x, int y, int width, int height, int heroIndex, bool isDragged, MouseState mouse) {
 		ChunkData hero = this.Heroes[heroIndex];
@@ -405,21 +405,21 @@ public sealed partial class MainGame : Game {
 			// device, and the draw that follows uses those pushed values.
 			this.ApplyTileParameters(this.BaseEffect, blockType);
 			this.BaseEffect.CurrentTechnique.Passes[0].Apply();
-			if (hero.bfj != null) {
-				(this.graphics.GraphicsDevice).SetVertexBuffer(hero.bfj);
-				(this.graphics.GraphicsDevice).DrawPrimitives(PrimitiveType.TriangleList, 0, hero.bfj.VertexCount / 3);
+			if (hero.BaseBuffer != null) {
+				(this.graphics.GraphicsDevice).SetVertexBuffer(hero.BaseBuffer);
+				(this.graphics.GraphicsDevice).DrawPrimitives(PrimitiveType.TriangleList, 0, hero.BaseBuffer.VertexCount / 3);
 				(this.graphics.GraphicsDevice).SetVertexBuffer(null);
 			}
 			// This resets the tile to origin 0 with scale 1 for the second mesh. Apply is called
-			// again so the change takes effect before bfk is drawn.
+			// again so the change takes effect before VariantBuffer is drawn.
 			Vector4 tileOrigin = new Vector4(0f, 0f, 0f, 1f);
 			Vector4 tileScale = new Vector4(1f, 1f, 0f, 0f);
 			(this.BaseEffect.Parameters)[2].SetValue(tileOrigin);
 			(this.BaseEffect.Parameters)[3].SetValue(tileScale);
 			this.BaseEffect.CurrentTechnique.Passes[0].Apply();
-			if (hero.bfk != null) {
-				(this.graphics.GraphicsDevice).SetVertexBuffer(hero.bfk);
-				(this.graphics.GraphicsDevice).DrawPrimitives(PrimitiveType.TriangleList, 0, hero.bfk.VertexCount / 3);
+			if (hero.VariantBuffer != null) {
+				(this.graphics.GraphicsDevice).SetVertexBuffer(hero.VariantBuffer);
+				(this.graphics.GraphicsDevice).DrawPrimitives(PrimitiveType.TriangleList, 0, hero.VariantBuffer.VertexCount / 3);
 				(this.graphics.GraphicsDevice).SetVertexBuffer(null);
 			}
 			(this.graphics.GraphicsDevice).Viewport = oldViewport;
@@ -529,13 +529,13 @@ public sealed partial class MainGame : Game {
 		return result;
 	}
 	/// <summary>
-	/// Sets the tile origin (parameter 2) and tile scale (parameter 3) from the first entry of byr
+	/// Sets the tile origin (parameter 2) and tile scale (parameter 3) from the first entry of Faces
 	/// for this block type.
 	/// </summary>
 	void ApplyTileParameters(Effect effect, int blockType) {
 		try {
-		byte column = (((blockTypes[blockType]).byr[0]).bzc).byw;
-		byte row = (((blockTypes[blockType]).byr[0]).bzc).byx;
+		byte column = (((blockTypes[blockType]).Faces[0]).Primary).OffsetX;
+		byte row = (((blockTypes[blockType]).Faces[0]).Primary).OffsetY;
 		Vector4 tile = new Vector4((float)column / 8f, (float)row / 8f, 0f, 1f);
 		Vector4 scale = new Vector4(1f, 1f, 0f, 0f);
 		// Block types 64 and above sample a single texel of a 64-wide grid, offset by 56 columns,

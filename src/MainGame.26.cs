@@ -19,7 +19,7 @@ public sealed partial class MainGame : Game
         GraphicsDevice.BlendState = BlendState.AlphaBlend;
         // Render mode 2 swaps in premultiplied blending and the highlight effect; every other mode
         // keeps straight alpha blending with BaseEffect.
-        if (blockType.RenderMode == 2)
+        if (blockType.Category == 2)
         {
             GraphicsDevice.BlendState = RenderStates.PremultipliedBlend;
             effect = HighlightEffect;
@@ -110,11 +110,11 @@ public sealed partial class MainGame : Game
                 ChunkData hero = Heroes[x.bdm.Y];
                 string text = string.Concat(new object[]
                 {
-                    hero.GetPosition().X,
+                    hero.GetSize().X,
                     StringTable.Get(328274051),
-                    hero.GetPosition().Y,
+                    hero.GetSize().Y,
                     StringTable.Get(328274075),
-                    hero.GetPosition().Z
+                    hero.GetSize().Z
                 });
                 // Right-aligns text to the cell: each character is taken as 4 px of half-width, so
                 // a 3-character string starts at left + 54 - 12 = left + 42.
@@ -210,13 +210,13 @@ public sealed partial class MainGame : Game
                                 // 16 px for the name line and an 8 px gap before the ingredients
                                 // list.
                                 y += 8;
-                                if (blockType.Ingredients.Count > 0)
+                                if (blockType.Drops.Count > 0)
                                 {
                                     DrawMediumText(x, y, StringTable.Get(328274067), Color.White, 1f);
                                     y += 18;
                                     // Each ingredient takes one 18 px line, written as weight,
                                     // separator and the ingredient block's name.
-                                    foreach (ValuePair ingredient in blockType.Ingredients)
+                                    foreach (ValuePair ingredient in blockType.Drops)
                                     {
                                         string text = ingredient.Weight.ToString() + StringTable.Get(328285052) + blockTypes[ingredient.Index].Name;
                                         DrawMediumText(x, y, text, Color.White, 1f);
@@ -266,7 +266,7 @@ public sealed partial class MainGame : Game
                     ChunkData hero = Heroes[actor.bdm.Y];
                     if (hero != null)
                     {
-                        IntVector3 position = hero.GetPosition();
+                        IntVector3 position = hero.GetSize();
                         DrawMediumText(x, y, hero.Name, Color.White, 1f);
                         y += 18;
                         // Coordinates use the same separator string between all three axes.
@@ -389,7 +389,7 @@ public sealed partial class MainGame : Game
             // rest render as a 3D tile quad.
             if (IsFaceVisible(2, x.bxs.Kind))
             {
-                DrawAtlasSprite(left, top, blockType.Variants[0].Frame.TileX, blockType.Variants[0].Frame.TileY, 64, 64, x.bxs.Kind, mouseState);
+                DrawAtlasSprite(left, top, blockType.Faces[0].Primary.OffsetX, blockType.Faces[0].Primary.OffsetY, 64, 64, x.bxs.Kind, mouseState);
                 return;
             }
             DrawTileQuad(left, top, 64, 64, x.bxs.Kind, mouseState);

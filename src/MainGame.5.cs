@@ -54,17 +54,17 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 					case 6:
 					{
 						BlendLayout layout = this.FindBlock(2, (byte)faceCode);
-						IntVector3 upAxis = layout.bgz;
+						IntVector3 upAxis = layout.SlopeAxis;
 						DoubleVector3 toCamera = this.cameraPosition - hitPoint;
 						toCamera.Normalize();
-						IntVector3 rowAxis = layout.bgq;
-						IntVector3 columnAxis = layout.bgo;
+						IntVector3 rowAxis = layout.AxisU;
+						IntVector3 columnAxis = layout.AxisV;
 						// The wall's row axis is swapped when the view lies more along bgq than
 						// bgo. This keeps the wall's width running across the player's line of
 						// sight.
-						if (Math.Abs(toCamera.Dot(layout.bgq.ToDoubleVector())) > Math.Abs(toCamera.Dot(layout.bgo.ToDoubleVector())))
+						if (Math.Abs(toCamera.Dot(layout.AxisU.ToDoubleVector())) > Math.Abs(toCamera.Dot(layout.AxisV.ToDoubleVector())))
 						{
-							rowAxis = layout.bgo;
+							rowAxis = layout.AxisV;
 							columnAxis = layout.bgp;
 						}
 						IntVector3 origin = default(IntVector3);
@@ -186,7 +186,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 							// outer cell. For example, with Brightness 4 it is 1.5, so the corner
 							// lands on the far cell of the brush.
 							float half = (float)((double)this.Brightness * 0.5) - 0.5f;
-							DoubleVector3 corner = center + layout.bgp.ToDoubleVector() * (double)half + layout.bgr.ToDoubleVector() * (double)half + layout.bgz.ToDoubleVector() * (double)half;
+							DoubleVector3 corner = center + layout.bgp.ToDoubleVector() * (double)half + layout.West.ToDoubleVector() * (double)half + layout.SlopeAxis.ToDoubleVector() * (double)half;
 							BlockPosition start = default(BlockPosition);
 							start.X = (int)Math.Floor(corner.X);
 							start.Y = (int)Math.Floor(corner.Y);
@@ -223,9 +223,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 											// last row.
 											int depth = this.Brightness - row - 1;
 											BlockPosition cell = start;
-											cell += layout.bgq * column;
-											cell += layout.bgo * row;
-											cell -= layout.bgz * depth;
+											cell += layout.AxisU * column;
+											cell += layout.AxisV * row;
+											cell -= layout.SlopeAxis * depth;
 											this.SetVoxelKindBasic(cell, blockKind, tileIndex);
 										}
 									}
@@ -238,9 +238,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 									for (int column = 0; column < this.Brightness; column++)
 									{
 										BlockPosition cell = start;
-										cell += layout.bgq * column;
-										cell += layout.bgo * row;
-										cell -= layout.bgz * row;
+										cell += layout.AxisU * column;
+										cell += layout.AxisV * row;
+										cell -= layout.SlopeAxis * row;
 										this.SetVoxelKindBasic(cell, blockKind, tileIndex);
 									}
 								}
@@ -256,9 +256,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 											for (int depth = row + 1; depth < this.Brightness; depth++)
 											{
 												BlockPosition cell = start;
-												cell += layout.bgq * column;
-												cell += layout.bgo * row;
-												cell -= layout.bgz * depth;
+												cell += layout.AxisU * column;
+												cell += layout.AxisV * row;
+												cell -= layout.SlopeAxis * depth;
 												this.SetVoxelKindBasic(cell, 2, tileIndex);
 											}
 										}
@@ -278,7 +278,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 						{
 							BlendLayout layout = this.FindBlock(blockKind, 6);
 							float half = (float)((double)this.Brightness * 0.5) - 0.5f;
-							DoubleVector3 corner = center + layout.bgp.ToDoubleVector() * (double)half + layout.bgr.ToDoubleVector() * (double)half + layout.bgz.ToDoubleVector() * (double)half;
+							DoubleVector3 corner = center + layout.bgp.ToDoubleVector() * (double)half + layout.West.ToDoubleVector() * (double)half + layout.SlopeAxis.ToDoubleVector() * (double)half;
 							BlockPosition start = default(BlockPosition);
 							start.X = (int)Math.Floor(corner.X);
 							start.Y = (int)Math.Floor(corner.Y);
@@ -303,12 +303,12 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 									for (int column = 0; column < this.Brightness; column++)
 									{
 										BlockPosition cell = start;
-										cell += layout.bgq * column;
-										cell += layout.bgo * row;
+										cell += layout.AxisU * column;
+										cell += layout.AxisV * row;
 										// The slope here descends by column instead of by row,
 										// which turns the ramp a quarter turn compared with case
 										// 2.
-										cell -= layout.bgz * column;
+										cell -= layout.SlopeAxis * column;
 										this.SetVoxelKindBasic(cell, blockKind, tileIndex);
 									}
 								}
@@ -322,9 +322,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 										for (int depth = column + 1; depth < this.Brightness; depth++)
 										{
 											BlockPosition cell = start;
-											cell += layout.bgq * column;
-											cell += layout.bgo * row;
-											cell -= layout.bgz * depth;
+											cell += layout.AxisU * column;
+											cell += layout.AxisV * row;
+											cell -= layout.SlopeAxis * depth;
 											this.SetVoxelKindBasic(cell, 2, tileIndex);
 										}
 									}
@@ -346,7 +346,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 							byte edgeKind = this.ComputeOrientation(5, direction);
 							BlendLayout layout = this.FindBlock(blockKind, 6);
 							float half = (float)((double)this.Brightness * 0.5) - 0.5f;
-							DoubleVector3 corner = center + layout.bgp.ToDoubleVector() * (double)half + layout.bgr.ToDoubleVector() * (double)half + layout.bgz.ToDoubleVector() * (double)half;
+							DoubleVector3 corner = center + layout.bgp.ToDoubleVector() * (double)half + layout.West.ToDoubleVector() * (double)half + layout.SlopeAxis.ToDoubleVector() * (double)half;
 							BlockPosition start = default(BlockPosition);
 							start.X = (int)Math.Floor(corner.X);
 							start.Y = (int)Math.Floor(corner.Y);
@@ -376,9 +376,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 									for (depth = row, column = 0; column < this.Brightness && depth < this.Brightness; depth++, column++)
 									{
 										BlockPosition cell = start;
-										cell += layout.bgq * column;
-										cell += layout.bgo * row;
-										cell -= layout.bgz * depth;
+										cell += layout.AxisU * column;
+										cell += layout.AxisV * row;
+										cell -= layout.SlopeAxis * depth;
 										this.SetVoxelKindBasic(cell, blockKind, tileIndex);
 									}
 								}
@@ -391,9 +391,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 									for (depth = row + 1, column = 0; column < this.Brightness && depth < this.Brightness; depth++, column++)
 									{
 										BlockPosition cell = start;
-										cell += layout.bgq * column;
-										cell += layout.bgo * row;
-										cell -= layout.bgz * depth;
+										cell += layout.AxisU * column;
+										cell += layout.AxisV * row;
+										cell -= layout.SlopeAxis * depth;
 										this.SetVoxelKindBasic(cell, edgeKind, tileIndex);
 									}
 								}
@@ -406,9 +406,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 										for (int depth = row + 2 + column; depth < this.Brightness; depth++)
 										{
 											BlockPosition cell = start;
-											cell += layout.bgq * column;
-											cell += layout.bgo * row;
-											cell -= layout.bgz * depth;
+											cell += layout.AxisU * column;
+											cell += layout.AxisV * row;
+											cell -= layout.SlopeAxis * depth;
 											this.SetVoxelKindBasic(cell, 2, tileIndex);
 										}
 									}
@@ -430,7 +430,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 							byte edgeKind = this.ComputeOrientation(4, direction);
 							BlendLayout layout = this.FindBlock(blockKind, 6);
 							float half = (float)((double)this.Brightness * 0.5) - 0.5f;
-							DoubleVector3 corner = center + layout.bgp.ToDoubleVector() * (double)half + layout.bgr.ToDoubleVector() * (double)half + layout.bgz.ToDoubleVector() * (double)half;
+							DoubleVector3 corner = center + layout.bgp.ToDoubleVector() * (double)half + layout.West.ToDoubleVector() * (double)half + layout.SlopeAxis.ToDoubleVector() * (double)half;
 							BlockPosition start = default(BlockPosition);
 							start.X = (int)Math.Floor(corner.X);
 							start.Y = (int)Math.Floor(corner.Y);
@@ -460,9 +460,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 									for (column = this.Brightness - row - 1, depth = 0; depth < this.Brightness && column < this.Brightness; column++, depth++)
 									{
 										BlockPosition cell = start;
-										cell += layout.bgq * column;
-										cell += layout.bgo * row;
-										cell -= layout.bgz * depth;
+										cell += layout.AxisU * column;
+										cell += layout.AxisV * row;
+										cell -= layout.SlopeAxis * depth;
 										this.SetVoxelKindBasic(cell, blockKind, tileIndex);
 									}
 								}
@@ -475,9 +475,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 									for (column = this.Brightness - row, depth = 0; depth < this.Brightness && column < this.Brightness; column++, depth++)
 									{
 										BlockPosition cell = start;
-										cell += layout.bgq * column;
-										cell += layout.bgo * row;
-										cell -= layout.bgz * depth;
+										cell += layout.AxisU * column;
+										cell += layout.AxisV * row;
+										cell -= layout.SlopeAxis * depth;
 										this.SetVoxelKindBasic(cell, edgeKind, tileIndex);
 									}
 								}
@@ -490,9 +490,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 										for (int column = 0; column < this.Brightness - row - 1 + depth && column < this.Brightness; column++)
 										{
 											BlockPosition cell = start;
-											cell += layout.bgq * column;
-											cell += layout.bgo * row;
-											cell -= layout.bgz * depth;
+											cell += layout.AxisU * column;
+											cell += layout.AxisV * row;
+											cell -= layout.SlopeAxis * depth;
 											this.SetVoxelKindBasic(cell, 2, tileIndex);
 										}
 									}
@@ -570,7 +570,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 		// Nothing happens until a face selection exists in the current revision of the layout.
 		if (this.BottomRightLayout.Faces[this.BottomRightLayout.Revision].bxs != null)
 		{
-			byte selectedKind = this.BottomRightLayout.Faces[this.BottomRightLayout.Revision].bxs.bxn;
+			byte selectedKind = this.BottomRightLayout.Faces[this.BottomRightLayout.Revision].bxs.Kind;
 			byte subtype = CellInfo.SubtypeMask;
 			byte kind;
 			byte value;
@@ -598,7 +598,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	{
 		if (this.TopRightLayout.Faces[this.TopRightLayout.Revision].bxs != null)
 		{
-			byte selectedKind = this.TopRightLayout.Faces[this.TopRightLayout.Revision].bxs.bxn;
+			byte selectedKind = this.TopRightLayout.Faces[this.TopRightLayout.Revision].bxs.Kind;
 			byte kind;
 			byte value;
 			this.ReadBlockPair(position, out kind, out value);
@@ -748,7 +748,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 							// used to fill cells in ExpandAndFillRegion and the order of the
 							// model's arrays.
 							int cellIndex = z * size.Y * size.X + y * size.X + x;
-							if (cells[cellIndex].GetKind() != candidate.SolidBlocks.aer[cellIndex].adu || cells[cellIndex].GetValue() != candidate.SolidBlocks.aer[cellIndex].adv)
+							if (cells[cellIndex].GetKind() != candidate.SolidBlocks.Blocks[cellIndex].Id || cells[cellIndex].GetValue() != candidate.SolidBlocks.Blocks[cellIndex].Data)
 							{
 								matches = false;
 							}
@@ -773,8 +773,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 			{
 				// The matched cells are replaced in place with the model's ClearBlocks. This
 				// assumes ClearBlocks is as long as cells.
-				cells[index].kindAndFlags = model.ClearBlocks.aer[index].adu;
-				cells[index].levelAndValid = model.ClearBlocks.aer[index].adv;
+				cells[index].kindAndFlags = model.ClearBlocks.Blocks[index].Id;
+				cells[index].levelAndValid = model.ClearBlocks.Blocks[index].Data;
 			}
 			return true;
 		}

@@ -247,11 +247,11 @@ public sealed partial class MainGame : Game
         {
             if (Panels[i] != null)
             {
-                if (Panels[i].Binding != null)
+                if (Panels[i].bdm != null)
                 {
-                    if (Panels[i].Binding.X == 9)
+                    if (Panels[i].bdm.X == 9)
                     {
-                        ChunkData senlist = Heroes[Panels[i].Binding.Y];
+                        ChunkData senlist = Heroes[Panels[i].bdm.Y];
                         if (senlist.Name.ToLower() == mat.ToLower())
                         {
                             selectedIndex = i;
@@ -363,9 +363,9 @@ public sealed partial class MainGame : Game
             {
                 if (@destColors.Faces[i] != null)
                 {
-                    if (@destColors.Faces[i].Item != null)
+                    if (@destColors.Faces[i].bxs != null)
                     {
-                        if (@destColors.Faces[i].Item.Kind == matType)
+                        if (@destColors.Faces[i].bxs.Kind == matType)
                         {
                             @destColors.Revision = (byte)i;
                         }
@@ -439,7 +439,7 @@ public sealed partial class MainGame : Game
         if (!handled_key)
         {
             // Assumes Panels[selectedIndex] is non-null, because only Binding is null-checked.
-            Coordinate action = Panels[selectedIndex].Binding;
+            Coordinate action = Panels[selectedIndex].bdm;
             if (action != null)
             {
                 // Binding.X is the tool id. Ids 1–6 share ApplyOperation and receive the id as
@@ -542,7 +542,7 @@ public sealed partial class MainGame : Game
     private ChunkData GetObjectVariant(int @id, int @n)
     {
         ChunkData @p = Heroes[id];
-        return @p.GetVariant(n);
+        return @p.GetChild(n);
     }
     /// <summary>
     /// The fetched variant is discarded, so the only effect is whatever GetVariant does.
@@ -596,7 +596,7 @@ public sealed partial class MainGame : Game
 
             BlockPosition fourteen = new BlockPosition((int)Math.Floor(ninth.X), (int)Math.Floor(ninth.Y), (int)Math.Floor(ninth.Z));
 
-            if (eleventh.IsVolume())
+            if (eleventh.HasVariant())
             {
                 lock (lockObject)
                 {
@@ -633,9 +633,9 @@ public sealed partial class MainGame : Game
             {
                 lock (lockObject)
                 {
-                    foreach (BlockEntry2 seventeen in eleventh.Entries)
+                    foreach (BlockEntry2 seventeen in eleventh.Boxes)
                     {
-                        SByteVector eighteen = seventeen.Offset;
+                        SByteVector eighteen = seventeen.Extent;
 
                         if (thirteen)
                         {
@@ -653,12 +653,12 @@ public sealed partial class MainGame : Game
                         nineteen = nineteen + eighth * (int)eighteen.Z;
 
 
-                        byte twenty = seventeen.BlockId;
+                        byte twenty = seventeen.Layer;
                         // Block id 0 is not rotated, because 0 is treated as having no tile entry
                         // to rotate.
-                        if (seventeen.BlockId != 0)
+                        if (seventeen.Layer != 0)
                         {
-                            twenty = RotateBlock(seventeen.BlockId, eighth);
+                            twenty = RotateBlock(seventeen.Layer, eighth);
                         }
 
 
@@ -670,13 +670,13 @@ public sealed partial class MainGame : Game
 
                         // Data packs two 4-bit fields, with the high nibble first, so 0x3A gives 3
                         // and 10. Entries with Extra go through the queued edit path.
-                        if (seventeen.Extra != 0)
+                        if (seventeen.Group != 0)
                         {
-                            QueueVoxelEdit(nineteen, twenty, seventeen.Extra, (byte)(seventeen.Data >> 4), (byte)(seventeen.Data & 15));
+                            QueueVoxelEdit(nineteen, twenty, seventeen.Group, (byte)(seventeen.Mask >> 4), (byte)(seventeen.Mask & 15));
                         }
                         else
                         {
-                            SetVoxelKindInWorld(nineteen, twenty, (byte)(seventeen.Data >> 4), (byte)(seventeen.Data & 15));
+                            SetVoxelKindInWorld(nineteen, twenty, (byte)(seventeen.Mask >> 4), (byte)(seventeen.Mask & 15));
                         }
                     }
                 }
@@ -747,7 +747,7 @@ public sealed partial class MainGame : Game
 
         if (!handled_key)
         {
-            Coordinate action = Panels[selectedIndex].Binding;
+            Coordinate action = Panels[selectedIndex].bdm;
             if (action != null)
             {
                 switch (action.X)
@@ -1220,15 +1220,15 @@ public sealed partial class MainGame : Game
                 BlendLayout @my_block = FindBlock((byte)2, (byte)@T);
                 DoubleVector3 @my_pos = cameraPosition - @FORWARD;
                 @my_pos.Normalize();
-                IntVector3 fourth = @my_block.PrimaryAxis;
-                IntVector3 fifth = @my_block.SecondaryAxis;
-                IntVector3 sixth = @my_block.DepthAxis;
+                IntVector3 fourth = @my_block.AxisU;
+                IntVector3 fifth = @my_block.AxisV;
+                IntVector3 sixth = @my_block.SlopeAxis;
                 // Uses whichever axis the view looks along more strongly to choose the plane, so
                 // the square lies facing the camera.
-                if (Math.Abs(@my_pos.Dot(@my_block.PrimaryAxis.ToDoubleVector())) > Math.Abs(@my_pos.Dot(@my_block.SecondaryAxis.ToDoubleVector())))
+                if (Math.Abs(@my_pos.Dot(@my_block.AxisU.ToDoubleVector())) > Math.Abs(@my_pos.Dot(@my_block.AxisV.ToDoubleVector())))
                 {
-                    fourth = @my_block.SecondaryAxis;
-                    fifth = @my_block.TertiaryAxis;
+                    fourth = @my_block.AxisV;
+                    fifth = @my_block.bgp;
                 }
                 @FORWARD = cameraPosition + direction * (double)second;
                 DoubleVector3 blockCenter = @FORWARD - third * 0.5;

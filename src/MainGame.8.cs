@@ -849,10 +849,10 @@ public sealed partial class MainGame : Game {
                 SingleVector3 previous = position;
                 // This can move the walk into a neighbouring chunk and rewrite position to local
                 // coordinates, so chunk and position are both passed by ref.
-                this.ResolveChunkPosition(ref chunk, ref position);
+                this.WrapToChunk(ref chunk, ref position);
                 if (chunk == null || chunk.Column == null) return light;
                 // Casting truncates toward zero. Position is expected to be non-negative local
-                // coordinates once ResolveChunkPosition has run.
+                // coordinates once WrapToChunk has run.
                 SByteVector local = new SByteVector((sbyte)position.X, (sbyte)position.Y, (sbyte)position.Z);
                 try {
                     chunk.Column.ReadBlockQuad(local, out kind, out variant, out level, out amount);
@@ -898,9 +898,9 @@ public sealed partial class MainGame : Game {
 
                 if (plant) {
                     BlockType plantType = this.blockTypes[variant];
-                    light.R = light.R * plantType.Tint.X;
-                    light.G = light.G * plantType.Tint.Y;
-                    light.B = light.B * plantType.Tint.Z;
+                    light.R = light.R * plantType.Effect.X;
+                    light.G = light.G * plantType.Effect.Y;
+                    light.B = light.B * plantType.Effect.Z;
                 }
 
                 if (kind == 31) {
@@ -909,9 +909,9 @@ public sealed partial class MainGame : Game {
 
                 if (tinted) {
                     BlockType tintType = this.blockTypes[variant];
-                    light.R = light.R * tintType.Tint.X;
-                    light.G = light.G * tintType.Tint.Y;
-                    light.B = light.B * tintType.Tint.Z;
+                    light.R = light.R * tintType.Effect.X;
+                    light.G = light.G * tintType.Effect.Y;
+                    light.B = light.B * tintType.Effect.Z;
                 }
 
                 if (liquid) {

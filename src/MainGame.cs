@@ -527,8 +527,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 		{
 			if ( column.Chunks[ i ] != null )
 			{
-				column.Chunks[ i ].Reset( );
-				Registry.Resolvers.Release( ref column.Chunks[ i ] );
+				column.Chunks[ i ].DisposeCells( );
+				Registry.Resolvers.Return( ref column.Chunks[ i ] );
 			}
 		}
 	}
@@ -603,11 +603,11 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	{
 		for ( int i = 0; i < section.Faces.Length; i++ )
 		{
-			section.Faces[ i ].Occupancy = null;
+			section.Faces[ i ].bxs = null;
 		}
 		for ( int j = 0; j < section.Cells.Length; j++ )
 		{
-			section.Cells[ j ].Occupancy = null;
+			section.Cells[ j ].bxs = null;
 		}
 	}
 	
@@ -629,18 +629,18 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 				if ( item != null && this.IsCellReady( kind, i ) )
 				{
 					bool add = true;
-					if ( slots[ i ] != null && slots[ i ].Occupancy != null && slots[ i ].Occupancy.Count > 0 )
+					if ( slots[ i ] != null && slots[ i ].bxs != null && slots[ i ].bxs.Count > 0 )
 					{
 						add = false;
 					}
 					if ( add )
 					{
 						GridCell3 cell = this.FindFreeSlot( section );
-						cell.Occupancy = new Occupancy( );
+						cell.bxs = new Occupancy( );
 						// The item id is stored as a byte, so this only works while a channel has
 						// at most 256 item entries; the item tables here are 256 long.
-						cell.Occupancy.ItemId = ( byte )i;
-						cell.Occupancy.Count = 1;
+						cell.bxs.Kind = ( byte )i;
+						cell.bxs.Count = 1;
 					}
 				}
 			}
@@ -796,11 +796,11 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	{
 		for ( int i = 0; i < this.GridCells.Length; i++ )
 		{
-			this.GridCells[ i ].Item = null;
+			this.GridCells[ i ].bdm = null;
 		}
 		for ( int j = 0; j < this.Panels.Length; j++ )
 		{
-			this.Panels[ j ].Item = null;
+			this.Panels[ j ].bdm = null;
 		}
 	}
 	

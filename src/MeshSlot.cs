@@ -2,10 +2,10 @@ using System;
 using Microsoft.Xna.Framework;
 
 /// <summary>
-/// Pairs a grid entry with an index. By default Item is default and Index is 0.
+/// Pairs a grid entry with an index. By default Entry is null and Stamp is 0.
 /// </summary>
 public struct MeshSlot
 {
-    public GridEntry Item;
-    public int Index;
+    public GridEntry Entry;
+    public int Stamp;
 }

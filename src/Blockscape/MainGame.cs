@@ -131,19 +131,19 @@ using Microsoft.Xna.Framework.Graphics.PackedVector;
                                         if (blockinfo == 0 && (tile == 0 || light <= 0))
                                             continue;
                                         BlockEntry2 v = new BlockEntry2();
-                                        v.Position = position;
+                                        v.Extent = position;
                                         // Each chunk is 32 blocks wide, so x*32 places the chunk
                                         // inside a 96-block cube. The largest value is 31 + 2*32 =
                                         // 95, which still fits in an sbyte (up to 127).
-                                        v.Position.X += (sbyte)(x * 32);
-                                        v.Position.Y += (sbyte)(y * 32);
-                                        v.Position.Z += (sbyte)(z * 32);
-                                        v.Color = color;
-                                        v.BlockId = blockinfo;
+                                        v.Extent.X += (sbyte)(x * 32);
+                                        v.Extent.Y += (sbyte)(y * 32);
+                                        v.Extent.Z += (sbyte)(z * 32);
+                                        v.Group = color;
+                                        v.Layer = blockinfo;
                                         // Tile goes in the high four bits and light in the low
                                         // four, so both must be 0 to 15. For example, tile 3 and
                                         // light 9 pack to 0x39 = 57.
-                                        v.TileLight = (byte)(tile << 4 | light);
+                                        v.Mask = (byte)(tile << 4 | light);
                                         blocks.AddLast(v);
                                     }
                         }
@@ -152,23 +152,23 @@ using Microsoft.Xna.Framework.Graphics.PackedVector;
             // the file gets only an empty root element.
             SByteVector minimum = new SByteVector(0, 0, 0);
             if (blocks.First != null)
-                minimum = blocks.First.Value.Position;
+                minimum = blocks.First.Value.Extent;
             foreach (BlockEntry2 t in blocks)
             {
-                if (t.Position.X < minimum.X)
-                    minimum.X = t.Position.X;
-                if (t.Position.Y < minimum.Y)
-                    minimum.Y = t.Position.Y;
-                if (t.Position.Z < minimum.Z)
-                    minimum.Z = t.Position.Z;
+                if (t.Extent.X < minimum.X)
+                    minimum.X = t.Extent.X;
+                if (t.Extent.Y < minimum.Y)
+                    minimum.Y = t.Extent.Y;
+                if (t.Extent.Z < minimum.Z)
+                    minimum.Z = t.Extent.Z;
             }
-            // Position is changed through the foreach variable, which C# only allows when
+            // Extent is changed through the foreach variable, which C# only allows when
             // BlockEntry2 is a reference type, so these changes land in the list entries.
             foreach (BlockEntry2 t in blocks)
             {
-                t.Position.X -= minimum.X;
-                t.Position.Y -= minimum.Y;
-                t.Position.Z -= minimum.Z;
+                t.Extent.X -= minimum.X;
+                t.Extent.Y -= minimum.Y;
+                t.Extent.Z -= minimum.Z;
             }
 
             //save blocks.
@@ -185,14 +185,14 @@ using Microsoft.Xna.Framework.Graphics.PackedVector;
                 foreach (BlockEntry2 t in blocks)
                 {
                     writer.WriteStartElement("Cell");
-                    writer.WriteAttributeString("ID", t.BlockId.ToString());
-                    writer.WriteAttributeString("Pos", t.Position.X + "|" + t.Position.Y + "|" + t.Position.Z);
+                    writer.WriteAttributeString("ID", t.Layer.ToString());
+                    writer.WriteAttributeString("Pos", t.Extent.X + "|" + t.Extent.Y + "|" + t.Extent.Z);
 
-                    writer.WriteAttributeString("Col", t.Color.ToString());
+                    writer.WriteAttributeString("Col", t.Group.ToString());
                     // Reverses the packing above: the high four bits give the tile and the low
                     // four give the light.
-                    writer.WriteAttributeString("TileType", (t.TileLight >> 4).ToString());
-                    writer.WriteAttributeString("Light", (t.TileLight & 15).ToString());
+                    writer.WriteAttributeString("TileType", (t.Mask >> 4).ToString());
+                    writer.WriteAttributeString("Light", (t.Mask & 15).ToString());
                     writer.WriteEndElement();
                 }
                 writer.WriteEndElement();

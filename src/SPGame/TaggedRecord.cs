@@ -65,5 +65,14 @@ namespace SPGame
 
         }
         #endregion
+
+        /// <summary>
+        /// Sets Tint and Effect, the tint scaled to 0..1 per channel (as BlockType.Configure does).
+        /// </summary>
+        public void SetTint(Color color)
+        {
+            this.Tint = color;
+            this.Effect = new SingleVector3(color.R / 255f, color.G / 255f, color.B / 255f);
+        }
     }
 }

@@ -9,7 +9,7 @@ namespace Microsoft.Xna.Framework.Content
 {
     public class ContentManager : IDisposable
     {
-        private readonly Dictionary<string, object> loaded = new Dictionary<string, object>();
+        private readonly Dictionary<KeyValuePair<Type, string>, object> loaded = new Dictionary<KeyValuePair<Type, string>, object>();
 
         public ContentManager(IServiceProvider serviceProvider) : this(serviceProvider, "") { }
         public ContentManager(IServiceProvider serviceProvider, string rootDirectory) { ServiceProvider = serviceProvider; RootDirectory = rootDirectory; }
@@ -23,10 +23,11 @@ namespace Microsoft.Xna.Framework.Content
             lock (loaded)
             {
                 object asset;
-                if (!loaded.TryGetValue(assetName, out asset))
+                KeyValuePair<Type, string> key = new KeyValuePair<Type, string>(typeof(T), assetName);
+                if (!loaded.TryGetValue(key, out asset))
                 {
                     asset = Blank(typeof(T));
-                    loaded[assetName] = asset;
+                    loaded[key] = asset;
                 }
                 return (T)asset;
             }
