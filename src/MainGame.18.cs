@@ -1113,4 +1113,174 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         }
         CarveCaves(column, grid, cache, cacheIndex);
     }
+
+    /// <summary>
+    /// Height-map terrain: block 1 below the low height, block 10 up to the middle height and
+    /// block 0 up to TileTable.HalfUnit, the same bands ResolveCellState reads.
+    /// </summary>
+    private static void ComputeSurfaceBlocks(ChunkColumn column, CellGrid grid, float[] heights, int[] surface)
+    {
+        for (int x = 0; x < 32; x++)
+        {
+            for (int z = 0; z < 32; z++)
+            {
+                TuningParameters cell = grid.CellAt(x, z);
+                heights[0] = cell.turnRate;
+                heights[1] = cell.cooldown;
+                heights[2] = TileTable.HalfUnit;
+                surface[0] = 1;
+                surface[1] = 10;
+                surface[2] = 0;
+                FillSurfaceColumn(column, x, z, heights, surface);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Biome terrain: as ComputeSurfaceBlocks, but the middle band turns to block 3 where
+    /// ResolveCellState's checks say so (cold, wet, or soil thinner than detail and riverMask allow).
+    /// </summary>
+    private static void ComputeSurfaceBlocksChecked(ChunkColumn column, CellGrid grid, float[] heights, int[] surface)
+    {
+        for (int x = 0; x < 32; x++)
+        {
+            for (int z = 0; z < 32; z++)
+            {
+                TuningParameters cell = grid.CellAt(x, z);
+                heights[0] = cell.turnRate;
+                heights[1] = cell.cooldown;
+                heights[2] = TileTable.HalfUnit;
+                surface[0] = 1;
+                surface[1] = 10;
+                surface[2] = 0;
+                if (cell.regeneration < -0.5 || cell.maxSpeed > 40f || cell.cooldown < (cell.weight * 0.5 + 0.5) * cell.stamina * 4.0)
+                {
+                    surface[1] = 3;
+                }
+                FillSurfaceColumn(column, x, z, heights, surface);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Writes one x,z column: each cell takes the block of the first band whose height lies above
+    /// it. The middle band under the water height becomes block 3.
+    /// </summary>
+    private static void FillSurfaceColumn(ChunkColumn column, int x, int z, float[] heights, int[] surface)
+    {
+        for (int y = 0; y < 32; y++)
+        {
+            float realY = column.ChunkKey.Y * 32 + y;
+            for (int band = 0; band < 3; band++)
+            {
+                if (realY < heights[band])
+                {
+                    byte block = (byte)surface[band];
+                    if (band == 1 && realY < heights[2])
+                    {
+                        block = 3;
+                    }
+                    column.GetOrLoadChunk(y).SetTile(x, z, 128, 1, block);
+                    break;
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Clears tunnels where two 3D noise fields are both near zero, at least 4 blocks under the
+    /// surface. Like ProcessChunkBlocks it tests the corners of 8-wide cubes and splits only mixed
+    /// ones; cache entries stamped with pass hold corner results, so cache needs 33×33×33 entries.
+    /// </summary>
+    private static void CarveCaves(ChunkColumn column, CellGrid grid, CacheEntry[] cache, int pass)
+    {
+        for (int yy = 0; yy < 32; yy += 8)
+        {
+            for (int zz = 0; zz < 32; zz += 8)
+            {
+                for (int xx = 0; xx < 32; xx += 8)
+                {
+                    CarveCaveCells(column, grid, cache, pass, xx, yy, zz, 8);
+                }
+            }
+        }
+    }
+
+    private static void CarveCaveCells(ChunkColumn column, CellGrid grid, CacheEntry[] cache, int pass, int xx, int yy, int zz, int step)
+    {
+        if (step == 1)
+        {
+            TileChunk tiles = column.GetChunk(yy);
+            if (tiles != null && tiles.GetTileId(xx, zz) == 1 && IsCaveAt(column, grid, cache, pass, xx, yy, zz) > 0)
+            {
+                tiles.SetTile(xx, zz, 0, 0, 0);
+            }
+            return;
+        }
+        int sum = IsCaveAt(column, grid, cache, pass, xx, yy, zz) + IsCaveAt(column, grid, cache, pass, xx, yy, zz + step)
+            + IsCaveAt(column, grid, cache, pass, xx + step, yy, zz + step) + IsCaveAt(column, grid, cache, pass, xx + step, yy, zz)
+            + IsCaveAt(column, grid, cache, pass, xx, yy + step, zz) + IsCaveAt(column, grid, cache, pass, xx, yy + step, zz + step)
+            + IsCaveAt(column, grid, cache, pass, xx + step, yy + step, zz + step) + IsCaveAt(column, grid, cache, pass, xx + step, yy + step, zz);
+        if (sum == 0)
+        {
+            return;
+        }
+        if (sum == 8)
+        {
+            for (int yh = yy; yh < yy + step; yh++)
+            {
+                TileChunk tiles = column.GetChunk(yh);
+                if (tiles == null)
+                {
+                    continue;
+                }
+                for (int zh = zz; zh < zz + step; zh++)
+                {
+                    for (int xh = xx; xh < xx + step; xh++)
+                    {
+                        if (tiles.GetTileId(xh, zh) == 1)
+                        {
+                            tiles.SetTile(xh, zh, 0, 0, 0);
+                        }
+                    }
+                }
+            }
+            return;
+        }
+        int half = step / 2;
+        for (int dy = 0; dy < step; dy += half)
+        {
+            for (int dz = 0; dz < step; dz += half)
+            {
+                for (int dx = 0; dx < step; dx += half)
+                {
+                    CarveCaveCells(column, grid, cache, pass, xx + dx, yy + dy, zz + dz, half);
+                }
+            }
+        }
+    }
+
+    private static int IsCaveAt(ChunkColumn column, CellGrid grid, CacheEntry[] cache, int pass, int xx, int yy, int zz)
+    {
+        int ind = yy * 33 * 33 + zz * 33 + xx;
+        if (cache[ind].Pass != pass)
+        {
+            float realX = column.ChunkKey.X * 32 + xx;
+            float realY = column.ChunkKey.Y * 32 + yy;
+            float realZ = column.ChunkKey.Z * 32 + zz;
+            int cave = 0;
+            if (realY < grid.CellAt(xx, zz).damage - 4f)
+            {
+                float a = CoalBlock.Sample3DLinear(realX / 48f, realY / 32f, realZ / 48f);
+                float b = IronBlock.Sample3DLinear(realX / 48f, realY / 32f, realZ / 48f);
+                if (a * a + b * b < 0.01f)
+                {
+                    cave = 1;
+                }
+            }
+            cache[ind].Pass = pass;
+            cache[ind].Block = cave;
+        }
+        return cache[ind].Block;
+    }
 }

@@ -214,6 +214,149 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         }
     }
     /// <summary>
+    /// The layer under layer y: layer y - 1 of the same column, or the top layer of the column
+    /// below when y is 0. Null when that layer or column is missing.
+    /// </summary>
+    private TileChunk GetNeighborChunk(ChunkColumn column, int y)
+    {
+        if (y > 0)
+        {
+            return column.GetChunk(y - 1);
+        }
+        ChunkColumn below = GetChunkAt(new ChunkCoord(column.ChunkKey.X, column.ChunkKey.Y - 1, column.ChunkKey.Z));
+        if (below == null)
+        {
+            return null;
+        }
+        return below.GetChunk(31);
+    }
+
+    /// <summary>
+    /// Puts a kind-31 plant (cover values 1 to 3) into the cell; wetter columns and denser cover
+    /// pick the higher values.
+    /// </summary>
+    private void PlaceFoliage(BlockPosition worldPos, SByteVector cellPos, CellGrid grid, float density)
+    {
+        ChunkColumn column = GetChunkAt(VoxelToChunk(worldPos));
+        if (column == null)
+        {
+            return;
+        }
+        float pick = GrassBlock.Random3(worldPos.X, worldPos.Y, worldPos.Z) * 0.5f + grid.CellAt(cellPos.X, cellPos.Z).mass * 0.25f + density * 0.25f;
+        int value = 1 + (int)(pick * 3f);
+        if (value > 3)
+        {
+            value = 3;
+        }
+        column.SetBlockTriple(cellPos, 0, 31, (byte)value);
+    }
+
+    /// <summary>
+    /// Grows trees on open block-10 tops above the water height. They may reach one chunk into
+    /// the neighbours, which is why this runs on the 5×5×5 block before those are finished. The
+    /// trunk is block 4, 8, 39 or 41 and the leaves the block after it.
+    /// </summary>
+    private void ApplyChunkBorders(ChunkContext context)
+    {
+        for (int x = 0; x < 32; x++)
+        {
+            for (int z = 0; z < 32; z++)
+            {
+                int worldX = context.Column.ChunkKey.X * 32 + x;
+                int worldZ = context.Column.ChunkKey.Z * 32 + z;
+                float forest = LeafBlock.Sample2DCubic(worldX / 128f, worldZ / 128f);
+                if (WoodVariants[0].Random2(worldX, worldZ) * 100f >= forest * 4f)
+                {
+                    continue;
+                }
+                for (int y = 30; y >= 0; y--)
+                {
+                    byte flags, kind, value;
+                    context.Column.ReadBlockLevels(new SByteVector(x, y, z), out flags, out kind, out value);
+                    if (flags == 0 && kind == 0)
+                    {
+                        continue;
+                    }
+                    if (flags == 128 && kind == 1 && value == 10 && context.Column.ChunkKey.Y * 32 + y > TileTable.HalfUnit)
+                    {
+                        byte[] trunks = { 4, 8, 39, 41 };
+                        byte trunk = trunks[(int)(WoodVariants[1].Random2(worldX, worldZ) * 4f) & 3];
+                        int height = 4 + (int)(WoodVariants[2].Random2(worldX, worldZ) * 3f);
+                        for (int dy = height - 2; dy <= height; dy++)
+                        {
+                            int reach = dy == height ? 1 : 3;
+                            for (int dx = -2; dx <= 2; dx++)
+                            {
+                                for (int dz = -2; dz <= 2; dz++)
+                                {
+                                    if (Math.Abs(dx) + Math.Abs(dz) <= reach)
+                                    {
+                                        SetTreeCell(context, new SByteVector(x + dx, y + 1 + dy, z + dz), (byte)(trunk + 1));
+                                    }
+                                }
+                            }
+                        }
+                        for (int dy = 1; dy <= height; dy++)
+                        {
+                            SetTreeCell(context, new SByteVector(x, y + dy, z), trunk);
+                        }
+                    }
+                    break;
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Writes a full block-1 cell of the given value at a position that may lie in a neighbour
+    /// chunk. Only empty cells and leaves are overwritten.
+    /// </summary>
+    private void SetTreeCell(ChunkContext context, SByteVector position, byte value)
+    {
+        WrapToChunk(ref context, ref position);
+        if (context.Column == null)
+        {
+            return;
+        }
+        byte flags, kind, old;
+        context.Column.ReadBlockLevels(position, out flags, out kind, out old);
+        if (kind == 0 || (kind == 1 && (old == 5 || old == 9 || old == 40 || old == 42)))
+        {
+            context.Column.SetBlockTriple(position, 128, 1, value);
+        }
+    }
+
+    /// <summary>
+    /// Turns every full block-10 cell with an empty or plant cell above it into block 2, the
+    /// surface block that FillWaterLevel lays on flat worlds.
+    /// </summary>
+    private void ApplySurfaceBlocks(ChunkColumn column)
+    {
+        ChunkColumn above = GetChunkAt(new ChunkCoord(column.ChunkKey.X, column.ChunkKey.Y + 1, column.ChunkKey.Z));
+        for (int y = 0; y < 32; y++)
+        {
+            TileChunk layer = column.GetChunk(y);
+            if (layer == null)
+            {
+                continue;
+            }
+            TileChunk upper = y < 31 ? column.GetChunk(y + 1) : (above == null ? null : above.GetChunk(0));
+            for (int x = 0; x < 32; x++)
+            {
+                for (int z = 0; z < 32; z++)
+                {
+                    byte flags, kind, value, level, subLevel;
+                    layer.ReadTileDetails(x, z, out flags, out kind, out value, out level, out subLevel);
+                    if (flags == 128 && kind == 1 && value == 10 && (upper == null || upper.GetTileId(x, z) == 0 || upper.GetTileId(x, z) == 31))
+                    {
+                        layer.SetTile(x, z, 128, 1, 2);
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>
     /// The falloff is 1 at center and 0 at 16 or more units away; at 8 units it is 0.5. It is
     /// computed for the 3x3 chunks around center but not stored.
     /// </summary>

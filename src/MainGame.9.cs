@@ -41,12 +41,12 @@ public sealed partial class MainGame : Game {
 			}
 
 			FloatColor tint = new FloatColor(1f);
-			// The ray is capped at 32 steps; if it leaves loaded data first (bvf null) the tint
+			// The ray is capped at 32 steps; if it leaves loaded data first (Column null) the tint
 			// gathered so far is returned as if the sky were reached.
 			for (int step = 0; step < 32; step++) {
 				position.Y++;
 				// Offsets are truncated to sbyte, so stepX and stepZ only shift the ray sideways
-				// by their low byte each step; auy is relied on to carry the position into the
+				// by their low byte each step; WrapToChunk is relied on to carry the position into the
 				// neighbouring chunk.
 				position.X = (sbyte)(position.X + (sbyte)stepX);
 				position.Z = (sbyte)(position.Z + (sbyte)stepZ);
@@ -375,7 +375,7 @@ public sealed partial class MainGame : Game {
 		chunk.GetBlockQuad(subp, out first, out second, out third, out fourth);
 	}
 	/// <summary>
-	/// auy moves the context and local position into the owning chunk; context.Column is used without
+	/// WrapToChunk moves the context and local position into the owning chunk; context.Column is used without
 	/// a null check.
 	/// </summary>
 	void ReadNeighborBlockQuad(ChunkContext context, SByteVector position, out byte first, out byte second, out byte third) {
@@ -526,7 +526,7 @@ public sealed partial class MainGame : Game {
 				BlockPosition ownPosition = ToVoxelPosition(context.Column.ChunkKey, record.Header);
 				DoubleVector3 ownCenter = ownPosition.ToVector() + layout.bhf.ToDoubleVector();
 				DoubleVector3 offset = neighborCenter - ownCenter;
-				// A neighbour whose centre lies behind this face's bha direction (negative dot
+				// A neighbour whose centre lies behind this face's Normal direction (negative dot
 				// product) is ignored.
 				if (layout.Normal.ToDoubleVector().Dot(offset) < 0d)
 					facing = false;
@@ -613,7 +613,7 @@ public sealed partial class MainGame : Game {
 	}
 	/// <summary>
 	/// Adds the neighbour's light for layout.bgh when its resolved definition has that part; the
-	/// weight is 1 even when no light entry exists. The adjacent lookup along bgz is read but not
+	/// weight is 1 even when no light entry exists. The adjacent lookup along SlopeAxis is read but not
 	/// used in the result.
 	/// </summary>
 	float ComputeAmbientOcclusion(ChunkContext context, EntityRecord record, BlendLayout layout, IntVector3 offset, int textureFace, ref FloatChannelSet light) {
@@ -804,7 +804,7 @@ public sealed partial class MainGame : Game {
 					faceData.bfr.blp(ref light);
 					break;
 				// Layout 5 uses only four edge samples, with the right and left offsets moved
-				// along -bgz and +bgz.
+				// along -SlopeAxis and +SlopeAxis.
 				case 5:
 					FloatChannelSet crossLight = new FloatChannelSet(ref faceData.bfq);
 					crossLight.Assign(4f);
