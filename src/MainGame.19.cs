@@ -252,7 +252,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     }
 
     /// <summary>
-    /// Grows trees on open block-10 tops above the water height. They may reach one chunk into
+    /// Grows trees on the top block-10 cells above the water height, where LeafBlock noise makes forest. They may reach one chunk into
     /// the neighbours, which is why this runs on the 5×5×5 block before those are finished. The
     /// trunk is block 4, 8, 39 or 41 and the leaves the block after it.
     /// </summary>
@@ -265,15 +265,15 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 int worldX = context.Column.ChunkKey.X * 32 + x;
                 int worldZ = context.Column.ChunkKey.Z * 32 + z;
                 float forest = LeafBlock.Sample2DCubic(worldX / 128f, worldZ / 128f);
-                if (WoodVariants[0].Random2(worldX, worldZ) * 100f >= forest * 4f)
+                if (WoodVariants[0].Random2(worldX, worldZ) * 100f >= forest * 2f)
                 {
                     continue;
                 }
-                for (int y = 30; y >= 0; y--)
+                for (int y = 31; y >= 0; y--)
                 {
                     byte flags, kind, value;
                     context.Column.ReadBlockLevels(new SByteVector(x, y, z), out flags, out kind, out value);
-                    if (flags == 0 && kind == 0)
+                    if (flags == 0 && (kind == 0 || kind == 31))
                     {
                         continue;
                     }
@@ -309,7 +309,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
     /// <summary>
     /// Writes a full block-1 cell of the given value at a position that may lie in a neighbour
-    /// chunk. Only empty cells and leaves are overwritten.
+    /// chunk. Only empty cells, plants and leaves are overwritten.
     /// </summary>
     private void SetTreeCell(ChunkContext context, SByteVector position, byte value)
     {
@@ -320,7 +320,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         }
         byte flags, kind, old;
         context.Column.ReadBlockLevels(position, out flags, out kind, out old);
-        if (kind == 0 || (kind == 1 && (old == 5 || old == 9 || old == 40 || old == 42)))
+        if (kind == 0 || kind == 31 || (kind == 1 && (old == 5 || old == 9 || old == 40 || old == 42)))
         {
             context.Column.SetBlockTriple(position, 128, 1, value);
         }

@@ -1,24 +1,21 @@
 // Stand-in for XNA 4.0: ContentManager that hands out a blank asset of the asked type (no content exists).
 using System;
 using System.Collections.Generic;
-using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
-using Microsoft.Xna.Framework.Media;
 
 namespace Microsoft.Xna.Framework.Content
 {
-    public class ContentManager : IDisposable
+    public class ContentManager
     {
+        private readonly Game game;
         private readonly Dictionary<KeyValuePair<Type, string>, object> loaded = new Dictionary<KeyValuePair<Type, string>, object>();
 
-        public ContentManager(IServiceProvider serviceProvider) : this(serviceProvider, "") { }
-        public ContentManager(IServiceProvider serviceProvider, string rootDirectory) { ServiceProvider = serviceProvider; RootDirectory = rootDirectory; }
+        internal ContentManager(Game game) { this.game = game; }
 
         public string RootDirectory { get; set; }
-        public IServiceProvider ServiceProvider { get; private set; }
-        internal GraphicsDevice Device { get { return Game.Current == null ? null : Game.Current.GraphicsDevice; } }
 
-        public virtual T Load<T>(string assetName)
+        /// <summary>A blank asset per name and type, kept like a loaded one: a 16x16 texture, an effect with 32 parameters, or an empty font, sound or song.</summary>
+        public T Load<T>(string assetName)
         {
             lock (loaded)
             {
@@ -26,25 +23,13 @@ namespace Microsoft.Xna.Framework.Content
                 KeyValuePair<Type, string> key = new KeyValuePair<Type, string>(typeof(T), assetName);
                 if (!loaded.TryGetValue(key, out asset))
                 {
-                    asset = Blank(typeof(T));
+                    if (typeof(T) == typeof(Texture2D)) asset = new Texture2D(game.GraphicsDevice, 16, 16, false, SurfaceFormat.Color);
+                    else if (typeof(T) == typeof(Effect)) asset = new Effect(game.GraphicsDevice, new byte[0]);
+                    else asset = Activator.CreateInstance(typeof(T), true);
                     loaded[key] = asset;
                 }
                 return (T)asset;
             }
         }
-
-        private object Blank(Type type)
-        {
-            if (type == typeof(Texture2D)) return new Texture2D(Device, 16, 16);
-            if (type == typeof(TextureCube)) return new TextureCube(Device, 16, false, SurfaceFormat.Color);
-            if (type == typeof(Effect)) return new Effect(Device, new byte[0]);
-            if (type == typeof(SpriteFont)) return new SpriteFont();
-            if (type == typeof(SoundEffect)) return new SoundEffect();
-            if (type == typeof(Song)) return new Song();
-            return Activator.CreateInstance(type, true);
-        }
-
-        public virtual void Unload() { lock (loaded) loaded.Clear(); }
-        public void Dispose() { Unload(); }
     }
 }

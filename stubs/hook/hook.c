@@ -1,10 +1,11 @@
-/* Stand-in for the Windows hook functions of user32.dll and kernel32.dll that KeyboardHook calls
-   (mapped by <dllmap> in Game.exe.config). It keeps the installed WH_GETMESSAGE hooks; the XNA
+/* Stand-in for the Windows hook functions of user32.dll and kernel32.dll that KeyboardHook calls,
+   and kernel32's performance counter that PerformanceTimer reads (mapped by <dllmap> in Game.exe.config). It keeps the installed WH_GETMESSAGE hooks; the XNA
    stand-in's window hands each message it receives to HookDispatch. MSG is Mono's
    System.Windows.Forms.Message as laid out in memory. */
 #define _GNU_SOURCE
 #include <unistd.h>
 #include <sys/syscall.h>
+#include <time.h>
 
 typedef struct { int msg; void *hwnd; void *lParam; void *wParam; void *result; } MSG;
 typedef int (*HOOKPROC)(int nCode, int wParam, MSG *m);
@@ -79,4 +80,18 @@ void HookDispatch(MSG *m)
     call_from(count - 1, 0, 1, m);
     for (i = 0; i < queued; i++) call_from(count - 1, 0, 1, &queue[i]);
     queued = 0;
+}
+
+int QueryPerformanceFrequency(long long *frequency)
+{
+    *frequency = 1000000000LL;
+    return 1;
+}
+
+int QueryPerformanceCounter(long long *count)
+{
+    struct timespec now;
+    clock_gettime(CLOCK_MONOTONIC, &now);
+    *count = now.tv_sec * 1000000000LL + now.tv_nsec;
+    return 1;
 }
