@@ -1,2 +1,3 @@
-// The tests (tests/) reach the program's internal types.
+// The tests (tests/, tests/Start) reach the program's internal types.
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Start")]

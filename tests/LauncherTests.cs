@@ -24,7 +24,7 @@ public class LauncherTests
         LaunchOptionsForm first = new LaunchOptionsForm();
         Find<TextBox>(first, "user").Text = "someone";
         Find<TextBox>(first, "password").Text = "secret";
-        Find<TextBox>(first, "server").Text = "10.0.0.2";
+        Find<TextBox>(first, "server").Text = "127.0.0.2";
         Find<NumericUpDown>(first, "width").Value = 800;
         Find<NumericUpDown>(first, "height").Value = 600;
         Find<NumericUpDown>(first, "view").Value = 6;
@@ -40,7 +40,7 @@ public class LauncherTests
         File.Delete(file);
         Assert.Equal("someone", next.GetUserName());
         Assert.Equal("", next.GetPassword());
-        Assert.Equal("10.0.0.2", next.GetCustomValue());
+        Assert.Equal("127.0.0.2", next.GetCustomValue());
         Assert.Equal(800, next.GetSelectedResolution().afe);
         Assert.Equal(600, next.GetSelectedResolution().aff);
         Assert.Equal(6, next.GetSelectedAntialias().wj);

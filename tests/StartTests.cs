@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -65,5 +68,34 @@ public class StartTests
         timer.Dispose();
         Assert.Equal(2, launchers);
         Assert.Equal(1, others);
+    }
+
+    [Fact]
+    public void GameWindowComesUpAndLoadingBegins()
+    {
+        // In a process of its own: the game-loop thread's stop at the WPF code (README) ends the process it runs in.
+        string appData = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        ProcessStartInfo info = new ProcessStartInfo("mono", "Start.exe")
+        {
+            WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        };
+        info.EnvironmentVariables["MONO_IOMAP"] = "all";
+        info.EnvironmentVariables["XDG_CONFIG_HOME"] = appData;
+        using (Process process = Process.Start(info))
+        {
+            Task<string> report = process.StandardOutput.ReadToEndAsync();
+            process.StandardError.ReadToEndAsync();
+            bool ended = process.WaitForExit(120000);
+            if (!ended)
+                process.Kill();
+            Assert.True(ended);
+            Assert.Contains("visible True, GameState 0, FillRatioA 0", report.Result);
+        }
+        string log = string.Concat(Directory.GetFiles(appData, "*", SearchOption.AllDirectories).Select(File.ReadAllText));
+        Assert.Contains("System.IO.FileNotFoundException", log);
+        Assert.Contains("PresentationCore", log);
     }
 }
