@@ -5,4 +5,4 @@ cd "$(dirname "$0")"
 dotnet build tests/Tests.csproj
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 cd tests/bin/Debug/net48
-XDG_CONFIG_HOME="$PWD/appdata" MONO_IOMAP=all xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" Tests.dll -noshadow
+XDG_CONFIG_HOME="$PWD/appdata" MONO_IOMAP=all xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" Tests.dll -noshadow "$@"

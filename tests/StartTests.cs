@@ -97,5 +97,6 @@ public class StartTests
         string log = string.Concat(Directory.GetFiles(appData, "*", SearchOption.AllDirectories).Select(File.ReadAllText));
         Assert.Contains("System.IO.FileNotFoundException", log);
         Assert.Contains("PresentationCore", log);
+        Directory.Delete(appData, true);
     }
 }

@@ -1,0 +1,332 @@
+using System;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+
+/// <summary>
+/// The player's tools, the inventory screen, the C-key pattern and multi-block objects, driven through the game's own input:
+/// keys and mouse buttons go into the XNA stand-in's Keyboard/Mouse state (as its window does), Frame() runs Draw's input
+/// handling, and Pass() runs the game-loop pass that applies the block-edit queue.
+/// </summary>
+public class ToolTests : IDisposable
+{
+    private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+    private GameHarness h;
+
+    public void Dispose()
+    {
+        h?.Dispose();
+        typeof(Keyboard).GetMethod("Clear", All).Invoke(null, null);
+        MainGame.IsDebugMode = true;
+    }
+
+    private static void Key(Keys key, bool down) => typeof(Keyboard).GetMethod("SetKey", All).Invoke(null, new object[] { key, down });
+
+    private static void Button(bool right, bool down)
+    {
+        FieldInfo field = typeof(Mouse).GetField("State", All);
+        object state = field.GetValue(null);
+        typeof(MouseState).GetProperty(right ? "RightButton" : "LeftButton").SetValue(state, down ? ButtonState.Pressed : ButtonState.Released);
+        field.SetValue(null, state);
+    }
+
+    private void Tap(Keys key)
+    {
+        Key(key, true); h.Frame();
+        Key(key, false); h.Frame();
+    }
+
+    /// <summary>Press and release a mouse button on two frames, then let the game loop apply the queued edits.</summary>
+    private void Click(bool right)
+    {
+        Button(right, true); h.Frame();
+        Button(right, false); h.Frame();
+        for (int i = 0; i < 6; i++) h.Pass();
+    }
+
+    /// <summary>A new world from the menus (entry 12 survival, 35 creative flat); creative then flies (F) at a fixed spot.</summary>
+    private void NewWorld(int entry)
+    {
+        MainGame.IsDebugMode = false; // entry 13 (creative worlds) is locked in the trial state
+        h = new GameHarness();
+        h.Frame();
+        foreach (int id in entry == 12 ? new[] { 0, 12 } : new[] { 0, 13, entry })
+            h.Call("HandleMenuAction", new Entry(id, "_"), new GameTime());
+        h.Pass();
+        h.Frame();
+        Assert.Equal(2, h.Get("GameState"));
+        Tap(Keys.Subtract); Tap(Keys.Subtract); // brush size 4 -> 2 -> 1
+        if (entry != 12)
+        {
+            Tap(Keys.F);
+            h.Set("cameraPosition", new DoubleVector3(430.5, 12.5, 175.5));
+        }
+        for (int i = 0; i < 4; i++) { h.Pass(); h.Frame(); }
+    }
+
+    /// <summary>Turns the view to a point, as mouse look does (yaw is the vertical angle, pitch the horizontal one).</summary>
+    private void Aim(double x, double y, double z)
+    {
+        DoubleVector3 eye = (DoubleVector3)h.Get("cameraPosition");
+        double dx = x - eye.X, dy = y - eye.Y, dz = z - eye.Z;
+        h.Set("yaw", (float)Math.Atan2(-dy, Math.Sqrt(dx * dx + dz * dz)));
+        h.Set("pitch", (float)Math.Atan2(dx, dz));
+        h.Call("UpdateRotationCache");
+    }
+
+    /// <summary>Aims at the top face of a cell.</summary>
+    private void AimTop(int x, int y, int z) => Aim(x + 0.5, y + 0.98, z + 0.5);
+
+    private (byte kind, byte value) Block(int x, int y, int z)
+    {
+        object[] args = { new BlockPosition(x, y, z), null, null };
+        h.Call("ReadBlockPair", args);
+        return ((byte)args[1], (byte)args[2]);
+    }
+
+    private ChunkSection Bank(string name) => (ChunkSection)h.Get(name);
+
+    private Actor[] Panels => (Actor[])h.Get("Panels");
+
+    private Actor[] GridCells => (Actor[])h.Get("GridCells");
+
+    /// <summary>The inventory screen (E): drags the grid item of a tool onto toolbar slot 1, closes it and selects slot 1.</summary>
+    private void Equip(Func<Coordinate, bool> tool)
+    {
+        Tap(Keys.E);
+        Assert.Equal(4, h.Get("CurrentMode"));
+        Actor from = Array.Find(GridCells, a => a.bdm != null && tool(a.bdm));
+        Drag(from.X, from.Y, Panels[0].X, Panels[0].Y);
+        Tap(Keys.E);
+        Tap(Keys.D1);
+        Assert.True(tool(Panels[0].bdm));
+    }
+
+    private void Drag(int fromX, int fromY, int toX, int toY)
+    {
+        Mouse.SetPosition(fromX + 8, fromY + 8);
+        Button(false, true); h.Frame();
+        Mouse.SetPosition(toX + 8, toY + 8);
+        Button(false, false); h.Frame();
+    }
+
+    private static int Count(ChunkSection bank, byte kind)
+    {
+        int count = 0;
+        foreach (GridCell3 cell in bank.Faces) if (cell.bxs != null && cell.bxs.Kind == kind) count += cell.bxs.Count;
+        foreach (GridCell3 cell in bank.Cells) if (cell.bxs != null && cell.bxs.Kind == kind) count += cell.bxs.Count;
+        return count;
+    }
+
+    private readonly Xunit.Abstractions.ITestOutputHelper output;
+    public ToolTests(Xunit.Abstractions.ITestOutputHelper output) { this.output = output; }
+
+    [Fact]
+    public void Debug()
+    {
+        MainGame.IsDebugMode = false;
+        h = new GameHarness();
+        h.Frame();
+        foreach (int id in new[] { 0, 13, 35 })
+            h.Call("HandleMenuAction", new Entry(id, "_"), new GameTime());
+        Cam("menu");
+        h.Pass(); Cam("pass");
+        h.Frame(); Cam("frame");
+        h.Frame(); Cam("frame");
+        Tap(Keys.Subtract); Cam("sub");
+        Tap(Keys.F); Cam("F");
+        h.Set("cameraPosition", new DoubleVector3(430.5, 12.5, 175.5)); Cam("set");
+        h.Pass(); Cam("pass");
+        h.Frame(); Cam("frame");
+        for (int i = 0; i < 4; i++) { h.Pass(); Cam("p"); h.Frame(); Cam("f " + h.Get("yaw") + " " + h.Get("pitch") + " " + Microsoft.Xna.Framework.Input.Mouse.GetState().X + " " + Microsoft.Xna.Framework.Input.Mouse.GetState().Y); }
+        output.WriteLine("yaw " + h.Get("yaw") + " pitch " + h.Get("pitch") + " label " + SPGame.SharedState.GetLabel());
+        Assert.True(false);
+        DoubleVector3 c = (DoubleVector3)h.Get("cameraPosition");
+        output.WriteLine("cam " + c.X + "," + c.Y + "," + c.Z + " mode " + h.Get("CurrentMode") + " screen " + h.Get("screenWidth") + "x" + h.Get("screenHeight") + " bright " + h.Get("Brightness") + " fly " + h.Get("ShowFps"));
+        for (int y = 4; y < 12; y++) output.WriteLine("y" + y + " " + Block(430, y, 179));
+        AimTop(430, 7, 179);
+        object[] a = { null };
+        output.WriteLine("cursor " + h.Call("TryFindCursorCell", a) + " " + a[0]);
+        output.WriteLine("dir " + h.Call("CreateCameraPosition") + " yaw " + h.Get("yaw") + " pitch " + h.Get("pitch"));
+        ChunkSection bank = Bank("TopLeftLayout");
+        for (int i = 0; i < 6; i++) output.WriteLine("face " + i + " " + bank.Faces[i].bxs?.Kind + " " + bank.Faces[i].bxs?.Count);
+        output.WriteLine("rev " + bank.Revision + " label " + SPGame.SharedState.GetLabel());
+        Assert.True(false);
+    }
+
+    private void Cam(string s) { DoubleVector3 c = (DoubleVector3)h.Get("cameraPosition"); output.WriteLine(s + " " + c.X + "," + c.Y + "," + c.Z + " " + h.Get("GameState")); }
+
+    [Fact]
+    public void ShapeToolBuildsAndClearsACubeAndTheClearedBlockIsCounted()
+    {
+        NewWorld(35);
+        Panels[0].bdm = new Coordinate(1); // tools 1-6 have no item anywhere in the game; bind the cube tool
+        Tap(Keys.D1);
+        ChunkSection bank = Bank("TopLeftLayout");
+        byte value = bank.Faces[bank.Revision].bxs.Kind;
+        AimTop(430, 7, 179);
+        Click(false);
+        Assert.Equal(((byte)2, value), Block(430, 8, 179));
+        int before = Count(bank, value);
+        AimTop(430, 8, 179);
+        Click(true);
+        Assert.Equal(((byte)0, (byte)0), Block(430, 8, 179));
+        Assert.Equal(before + 1, Count(bank, value));
+    }
+
+    [Fact]
+    public void InventoryScreenSwapsToolbarAndBankSlotsByDragAndDrop()
+    {
+        NewWorld(35);
+        Tap(Keys.E);
+        Actor plants = Array.Find(GridCells, a => a.bdm != null && a.bdm.X == 8);
+        Drag(plants.X, plants.Y, Panels[2].X, Panels[2].Y);
+        Assert.Equal(8, Panels[2].bdm.X);
+        Assert.Null(plants.bdm);
+        Tap(Keys.E);
+        Tap(Keys.D3); // the bank shown is the one of the selected tool
+        Tap(Keys.E);
+        ChunkSection bank = Bank("TopRightLayout");
+        Occupancy face = bank.Faces[0].bxs, cell = bank.Cells[0].bxs;
+        Drag(bank.Cells[0].X, bank.Cells[0].Y + (int)h.Get("ScrollOffset"), bank.Faces[0].X, bank.Faces[0].Y);
+        Assert.Same(cell, bank.Faces[0].bxs);
+        Assert.Same(face, bank.Cells[0].bxs);
+    }
+
+    [Fact]
+    public void PlantToolCoversABuiltBlockAndClearsIt()
+    {
+        NewWorld(35);
+        byte value = Bank("TopRightLayout").Faces[Bank("TopRightLayout").Revision].bxs.Kind;
+        Equip(t => t.X == 8);
+        AimTop(430, 7, 179);
+        Click(false);
+        Assert.Equal(((byte)31, value), Block(430, 8, 179));
+        AimTop(430, 8, 179);
+        Click(true);
+        Assert.Equal((byte)0, Block(430, 8, 179).kind);
+    }
+
+    [Fact]
+    public void DeviceToolPlacesAnOrientedTileAndRemovesIt()
+    {
+        NewWorld(35);
+        Equip(t => t.X == 10);
+        AimTop(430, 7, 179);
+        Click(false);
+        byte kind = Block(430, 8, 179).kind;
+        Assert.InRange(kind, (byte)41, (byte)52);
+        Aim(430.5, 8.5, 179.5);
+        Click(true);
+        Assert.Equal((byte)0, Block(430, 8, 179).kind);
+    }
+
+    [Fact]
+    public void LayerToolSetsAndClearsTheSecondLayer()
+    {
+        NewWorld(35);
+        ChunkSection bank = Bank("BottomRightLayout");
+        byte layer = bank.Faces[bank.Revision].bxs.Kind;
+        Equip(t => t.X == 11);
+        AimTop(430, 7, 179);
+        Click(false);
+        object[] args = { new BlockPosition(430, 8, 179), null, null, null, null };
+        h.Call("ReadBlockQuad", args);
+        Assert.Equal(layer, (byte)args[3]);
+        Aim(430.5, 8.5, 179.5);
+        Click(true);
+        h.Call("ReadBlockQuad", args);
+        Assert.Equal((byte)0, (byte)args[3]);
+    }
+
+    [Fact]
+    public void CKeyTurnsTheMatchingBuildIntoThePatternOutput()
+    {
+        NewWorld(35);
+        Panels[0].bdm = new Coordinate(1);
+        Tap(Keys.D1);
+        ChunkSection bank = Bank("TopLeftLayout");
+        bank.Revision = Array.FindIndex(bank.Faces, f => f.bxs != null && f.bxs.Kind == 1);
+        Assert.True(bank.Revision >= 0);
+        AimTop(430, 7, 179); Click(false);
+        AimTop(430, 8, 179); Click(false);
+        Assert.Equal(((byte)2, (byte)1), Block(430, 9, 179));
+        AimTop(430, 7, 178);
+        Tap(Keys.C);
+        for (int i = 0; i < 6; i++) h.Pass();
+        Assert.Equal(((byte)2, (byte)3), Block(430, 8, 179));
+        Assert.Equal((byte)0, Block(430, 9, 179).kind);
+    }
+
+    [Fact]
+    public void ObjectToolPlacesTheWholeObjectAndRemovesIt()
+    {
+        NewWorld(35);
+        Equip(t => t.X == 9);
+        AimTop(430, 7, 180);
+        Click(false);
+        Assert.Equal(3, CountObjectCells());
+        Aim(430.5, 8.5, 180.5);
+        Click(true);
+        Assert.Equal(0, CountObjectCells());
+    }
+
+    /// <summary>Cells of the object's kinds/values (kind 2 value 1 or 3) around the aimed spot; the flat ground is value 2.</summary>
+    private int CountObjectCells()
+    {
+        int count = 0;
+        for (int x = 426; x < 435; x++)
+            for (int y = 8; y < 12; y++)
+                for (int z = 176; z < 185; z++)
+                {
+                    var b = Block(x, y, z);
+                    if (b.kind != 0) count++;
+                }
+        return count;
+    }
+
+    [Fact]
+    public void SurvivalPlacingNeedsAMinedBlock()
+    {
+        NewWorld(12);
+        Panels[0].bdm = new Coordinate(1);
+        Tap(Keys.D1);
+        ChunkSection bank = Bank("TopLeftLayout");
+        DoubleVector3 eye = (DoubleVector3)h.Get("cameraPosition");
+        int x = (int)Math.Floor(eye.X), z = (int)Math.Floor(eye.Z) + 3, y = (int)Math.Floor(eye.Y);
+        while (Block(x, y, z).kind == 0) y--;
+        var ground = Block(x, y, z);
+        AimTop(x, y, z);
+        Click(true);
+        Assert.Equal((byte)0, Block(x, y, z).kind);
+        Assert.Equal(1, Count(bank, ground.value));
+        bank.Revision = Array.FindIndex(bank.Faces, f => f.bxs != null && f.bxs.Kind == ground.value);
+        AimTop(x, y - 1, z);
+        Click(false);
+        Assert.Equal(((byte)2, ground.value), Block(x, y, z));
+        Assert.Equal(0, Count(bank, ground.value));
+        AimTop(x, y, z);
+        Click(false);
+        Assert.Equal((byte)0, Block(x, y + 1, z).kind);
+    }
+
+    [Fact]
+    public void MiningIntoAFullBankStopsTheGameLoop()
+    {
+        NewWorld(35);
+        Panels[0].bdm = new Coordinate(1);
+        Tap(Keys.D1);
+        ChunkSection bank = Bank("TopLeftLayout");
+        foreach (GridCell3 cell in bank.Faces) cell.bxs = cell.bxs ?? new Occupancy { Kind = 250, Count = 1 };
+        foreach (GridCell3 cell in bank.Cells) cell.bxs = cell.bxs ?? new Occupancy { Kind = 250, Count = 1 };
+        byte ground = Block(430, 7, 179).value;
+        foreach (GridCell3 cell in bank.Faces) if (cell.bxs.Kind == ground) cell.bxs.Kind = 250;
+        foreach (GridCell3 cell in bank.Cells) if (cell.bxs.Kind == ground) cell.bxs.Kind = 250;
+        AimTop(430, 7, 179);
+        Button(true, true); h.Frame();
+        Button(true, false); h.Frame();
+        Exception error = Assert.ThrowsAny<Exception>(() => { for (int i = 0; i < 6; i++) h.Pass(); });
+        Assert.IsType<NullReferenceException>(error.InnerException.InnerException);
+    }
+}
