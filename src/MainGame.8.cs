@@ -16,7 +16,7 @@ public sealed partial class MainGame : Game {
     private void MoveWithCollision(DoubleVector3 motion) {
         // A zero motion returns here, before Normalize can divide by a zero length. This is also
         // where the slide recursion stops once nothing is left to project.
-        if (!motion.IsZero()) {
+        if (motion.Length() > 0) {
             DoubleVector3 start = this.cameraPosition + (DoubleVector3.Down * this.eyeOffset);
             DoubleVector3 direction = motion;
             direction.Normalize();
@@ -283,7 +283,7 @@ public sealed partial class MainGame : Game {
         DoubleVector3 dragDirection = -this.originPoint;
         // The drag direction is normalized only when velocity is non-zero. At rest there is no
         // direction to oppose.
-        if (!dragDirection.IsZero()) {
+        if (dragDirection.Length() > 0) {
             dragDirection.Normalize();
         }
 

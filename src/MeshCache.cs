@@ -1,7 +1,7 @@
 /// <summary>
 /// Triangle sets of the mesh-built shapes (device bodies, connectors, oriented tiles), by shape id.
 /// The project's sources hold no data for any set, so every id gives the same blank placeholder: the whole cell as a cube
-/// (corners in 0..16, two triangles per side), as BuildModelInstances and the meshing need at least one triangle.
+/// (corners in 0..16, two triangles per side); BuildModelInstances needs at least one triangle per shape.
 /// </summary>
 public static class MeshCache
 {

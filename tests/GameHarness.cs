@@ -118,6 +118,8 @@ internal sealed class GameHarness : IDisposable
         // GameState 4 ends GameLoopThread's loop, which then releases the world and the workers.
         Set("GameState", 4);
         Call("ResetGraphicsResources");
+        Call("DisposeSessionObjects"); // the process ending would close the sockets; here the next harness may need the port
+        ((IDisposable)Get("sceneController")).Dispose(); // the process ending would drop the hook; here a later window would call it
         Game.Dispose();
     }
 }

@@ -22,7 +22,7 @@ public class NetworkTests
 
     private static void RunBoth(GameHarness a, GameHarness b, Func<bool> done)
     {
-        for (int i = 0; i < 300 && !done(); i++) { a.Pass(); b.Pass(); Thread.Sleep(5); }
+        for (int i = 0; i < 300 && !done(); i++) { a.Pass(); a.Frame(); b.Pass(); b.Frame(); Thread.Sleep(5); }
         Assert.True(done());
     }
 
@@ -32,8 +32,11 @@ public class NetworkTests
         using (GameHarness host = new GameHarness(server: true, host: true, name: "host"))
         using (GameHarness joiner = new GameHarness(server: true, host: false, name: "joiner"))
         {
-            // The host starts a new flat creative world from its menu (GameState 0 -> 1 -> 3 -> 2); that starts listening.
+            // The host starts a new flat creative world from its menus (GameState 0 -> 1 -> 3 -> 2); that starts listening.
             host.Frame();
+            MainGame.IsDebugMode = false; // creative worlds need the full version
+            try { host.Call("HandleMenuAction", new Entry(13, "x"), new GameTime()); } finally { MainGame.IsDebugMode = true; }
+            Assert.Equal(10, host.Get("CurrentMode"));
             host.Call("HandleMenuAction", new Entry(35, "x"), new GameTime());
             host.Pass();
             host.Frame();
@@ -48,7 +51,8 @@ public class NetworkTests
             // host runs its network step (FlushDirtyChunks, as UpdateWorld does) until it answered.
             joiner.Frame();
             Assert.Equal(3, joiner.Get("GameState"));
-            Thread loop = new Thread(joiner.Pass);
+            Exception failed = null;
+            Thread loop = new Thread(() => { try { joiner.Pass(); } catch (Exception e) { failed = e; } });
             loop.Start();
             Layer[] hostSlots = (Layer[])host.Get("ChunkHandles");
             for (int i = 0; i < 500 && hostSlots[1] == null; i++)
@@ -57,6 +61,7 @@ public class NetworkTests
                 Thread.Sleep(10);
             }
             Assert.True(loop.Join(TimeSpan.FromMinutes(3)));
+            Assert.Null(failed);
             joiner.Frame();
             Assert.Equal(2, joiner.Get("GameState"));
             Assert.Equal("", joiner.Get("lastErrorText"));
@@ -76,6 +81,16 @@ public class NetworkTests
                 && Heard(joiner, "hello joiner") != null && Heard(host, "hello host") != null);
             Assert.Equal(0, Heard(joiner, "hello joiner").Kind);
             Assert.Equal(1, Heard(host, "hello host").Kind);
+            // Positions (type 8, declared length 21 of 33) reach the other side whole: the last ones sent once the players stand still.
+            for (int i = 0; i < 30; i++) { host.Pass(); joiner.Pass(); Thread.Sleep(10); }
+            Assert.Equal((DoubleVector3)joiner.Get("cameraPosition"), hostSlots[1].Slots[1].Position);
+            Assert.Equal((DoubleVector3)host.Get("cameraPosition"), ((Layer[])joiner.Get("ChunkHandles"))[0].Slots[1].Position);
+
+            // The joiner ends its session (as a reset or load does): the host drops the slot and says so.
+            joiner.Call("DisposeSessionObjects");
+            for (int i = 0; i < 300 && hostSlots[1] != null; i++) { host.Pass(); Thread.Sleep(10); }
+            Assert.Null(hostSlots[1]);
+            Assert.NotNull(Heard(host, "joiner" + StringTable.Get(328271464)));
         }
     }
 

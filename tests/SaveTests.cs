@@ -19,7 +19,7 @@ internal sealed class Player : IDisposable
     {
         MainGame.IsDebugMode = false; // the trial state would lock entries 2 and 13
         SharedState.SetLabel(string.Empty);
-        H = new GameHarness();
+        H = new GameHarness(viewDistance: 3); // odd, as CollectVisibleChunks needs
         H.Frame();
         if (!world) return;
         Click("inputQueueA", 0);
@@ -65,12 +65,12 @@ internal sealed class Player : IDisposable
         H.Frame();
     }
 
-    /// <summary>Places a bank-1 block three cells beside the camera through the game's edit queue.</summary>
-    public BlockPosition PlaceBlock(byte kind)
+    /// <summary>Places a solid block (kind 2) of a bank-1 item three cells beside the camera, as the wall tool does.</summary>
+    public BlockPosition PlaceBlock(byte item)
     {
         BlockPosition at = (BlockPosition)H.Call("DoubleToVoxel", H.Get("cameraPosition"));
         at.X += 3;
-        H.Call("QueueVoxelEdit", at, (byte)1, kind, (byte)0, (byte)0);
+        H.Call("SetVoxelKindBasic", at, (byte)2, item);
         for (int i = 0; i < 5; i++) H.Pass();
         return at;
     }
@@ -115,12 +115,14 @@ public class SaveTests
         using (Player p = new Player())
         {
             ChunkSection bank = (ChunkSection)p.H.Get("TopLeftLayout");
-            bank.Cells[10].bxs = bank.Faces[0].bxs;
-            bank.Faces[0].bxs = new Occupancy { Kind = bank.Cells[10].bxs.Kind, Count = 7 };
+            Occupancy moved = bank.Faces[0].bxs;
+            bank.Faces[0].bxs = bank.Cells[10].bxs;
+            bank.Cells[10].bxs = moved;
+            moved.Count = 7;
             string inventory = Inventory(p);
-            BlockPosition at = p.PlaceBlock(bank.Faces[0].bxs.Kind);
+            BlockPosition at = p.PlaceBlock(moved.Kind);
             object[] block = p.Read(at);
-            Assert.Equal((byte)1, block[0]);
+            Assert.Equal((byte)2, block[0]);
 
             p.Press(Escape);
             p.Click("bottomPanel", 2);
@@ -185,7 +187,7 @@ public class SaveTests
             tag(4, 9); w.Write(2); w.Write(kind); w.Write(5);
             int x = at.X & 31, layer = at.Y & 31, z = at.Z & 31;
             byte[] cells = new byte[2048];
-            cells[(z * 32 + x) * 2] = 1;
+            cells[(z * 32 + x) * 2] = 64 | 2; // kind 2 with the edited bit SetKind sets: MergeLoadedChunk keeps only those
             cells[(z * 32 + x) * 2 + 1] = kind;
             tag(2, 6 + 12 + 6 + 2049);
             if (lengths) { w.Write((ushort)12); w.Write(12); }
@@ -219,7 +221,7 @@ public class SaveTests
                 Assert.Equal(new object[] { 1, 1234, 0, 200d }, new[] { p.H.Get("mode"), p.H.Get("BaseBlockId"), p.H.Get("CurrentLevel"), p.H.Get("ElapsedSeconds") });
                 Occupancy item = ((ChunkSection)p.H.Get("TopLeftLayout")).Faces[2].bxs;
                 Assert.Equal(kind + "x5", item.Kind + "x" + item.Count);
-                Assert.Equal(new object[] { (byte)1, kind }, p.Read(at).Take(2).ToArray());
+                Assert.Equal(new object[] { (byte)2, kind }, p.Read(at).Take(2).ToArray());
             }
         }
         SaveFolder();
@@ -238,7 +240,7 @@ public class SaveTests
             p.Hold(0x11, false);
             System.Xml.Linq.XElement root = System.Xml.Linq.XElement.Load(folder + @"\test.xml");
             int[][] cells = root.Elements("Cell").Select(c => ((string)c.Attribute("Pos")).Split('|').Select(int.Parse).ToArray()).ToArray();
-            Assert.Contains(root.Elements("Cell"), c => (string)c.Attribute("ID") == "1");
+            Assert.Contains(root.Elements("Cell"), c => (string)c.Attribute("ID") == "2");
             Assert.Equal(new[] { 0, 0, 0 }, Enumerable.Range(0, 3).Select(a => cells.Min(c => c[a])));
         }
     }

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -86,13 +85,11 @@ public class StartTests
         info.EnvironmentVariables["XDG_CONFIG_HOME"] = appData;
         using (Process process = Process.Start(info))
         {
-            Task<string> report = process.StandardOutput.ReadToEndAsync();
-            process.StandardError.ReadToEndAsync();
             bool ended = process.WaitForExit(120000);
             if (!ended)
                 process.Kill();
             Assert.True(ended);
-            Assert.Contains("visible True, GameState 0, FillRatioA 0", report.Result);
+            Assert.Contains("visible True, GameState 0, FillRatioA 0", process.StandardOutput.ReadToEnd());
         }
         string log = string.Concat(Directory.GetFiles(appData, "*", SearchOption.AllDirectories).Select(File.ReadAllText));
         Assert.Contains("System.IO.FileNotFoundException", log);

@@ -49,7 +49,7 @@ public class ToolTests : IDisposable
     private void NewWorld(int entry)
     {
         MainGame.IsDebugMode = false; // entry 13 (creative worlds) is locked in the trial state
-        h = new GameHarness();
+        h = new GameHarness(viewDistance: 3); // odd: CollectVisibleChunks needs an odd GridSize (fixes.md)
         h.Frame();
         foreach (int id in entry == 12 ? new[] { 0, 12 } : new[] { 0, 13, entry })
             h.Call("HandleMenuAction", new Entry(id, "_"), new GameTime());
@@ -123,39 +123,20 @@ public class ToolTests : IDisposable
     public ToolTests(Xunit.Abstractions.ITestOutputHelper output) { this.output = output; }
 
     [Fact]
-    public void Debug()
+    public void FlyModeTakenWhileFallingKeepsTheCameraStill()
     {
         MainGame.IsDebugMode = false;
-        h = new GameHarness();
+        h = new GameHarness(viewDistance: 3);
         h.Frame();
         foreach (int id in new[] { 0, 13, 35 })
             h.Call("HandleMenuAction", new Entry(id, "_"), new GameTime());
-        Cam("menu");
-        h.Pass(); Cam("pass");
-        h.Frame(); Cam("frame");
-        h.Frame(); Cam("frame");
-        Tap(Keys.Subtract); Cam("sub");
-        Tap(Keys.F); Cam("F");
-        h.Set("cameraPosition", new DoubleVector3(430.5, 12.5, 175.5)); Cam("set");
-        h.Pass(); Cam("pass");
-        h.Frame(); Cam("frame");
-        for (int i = 0; i < 4; i++) { h.Pass(); Cam("p"); h.Frame(); Cam("f " + h.Get("yaw") + " " + h.Get("pitch") + " " + Microsoft.Xna.Framework.Input.Mouse.GetState().X + " " + Microsoft.Xna.Framework.Input.Mouse.GetState().Y); }
-        output.WriteLine("yaw " + h.Get("yaw") + " pitch " + h.Get("pitch") + " label " + SPGame.SharedState.GetLabel());
-        Assert.True(false);
-        DoubleVector3 c = (DoubleVector3)h.Get("cameraPosition");
-        output.WriteLine("cam " + c.X + "," + c.Y + "," + c.Z + " mode " + h.Get("CurrentMode") + " screen " + h.Get("screenWidth") + "x" + h.Get("screenHeight") + " bright " + h.Get("Brightness") + " fly " + h.Get("ShowFps"));
-        for (int y = 4; y < 12; y++) output.WriteLine("y" + y + " " + Block(430, y, 179));
-        AimTop(430, 7, 179);
-        object[] a = { null };
-        output.WriteLine("cursor " + h.Call("TryFindCursorCell", a) + " " + a[0]);
-        output.WriteLine("dir " + h.Call("CreateCameraPosition") + " yaw " + h.Get("yaw") + " pitch " + h.Get("pitch"));
-        ChunkSection bank = Bank("TopLeftLayout");
-        for (int i = 0; i < 6; i++) output.WriteLine("face " + i + " " + bank.Faces[i].bxs?.Kind + " " + bank.Faces[i].bxs?.Count);
-        output.WriteLine("rev " + bank.Revision + " label " + SPGame.SharedState.GetLabel());
-        Assert.True(false);
+        h.Pass();
+        h.Frame(); h.Frame(); h.Frame();
+        Tap(Keys.F); // still falling from the start point
+        DoubleVector3 eye = (DoubleVector3)h.Get("cameraPosition");
+        for (int i = 0; i < 10; i++) h.Frame();
+        Assert.Equal(eye.Y, ((DoubleVector3)h.Get("cameraPosition")).Y, 6);
     }
-
-    private void Cam(string s) { DoubleVector3 c = (DoubleVector3)h.Get("cameraPosition"); output.WriteLine(s + " " + c.X + "," + c.Y + "," + c.Z + " " + h.Get("GameState")); }
 
     [Fact]
     public void ShapeToolBuildsAndClearsACubeAndTheClearedBlockIsCounted()
@@ -263,6 +244,7 @@ public class ToolTests : IDisposable
     public void ObjectToolPlacesTheWholeObjectAndRemovesIt()
     {
         NewWorld(35);
+        output.WriteLine("heroes " + ((Array)h.Get("Heroes")).Length + " grid " + string.Join(",", Array.ConvertAll(GridCells, a => a.bdm == null ? "-" : a.bdm.X + ":" + a.bdm.Y)));
         Equip(t => t.X == 9);
         AimTop(430, 7, 180);
         Click(false);

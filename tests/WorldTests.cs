@@ -1,14 +1,10 @@
 using System;
 using Microsoft.Xna.Framework;
 using Xunit;
-using Xunit.Abstractions;
 
 /// <summary>World jobs: new worlds from the menus, the player's movement, the logic components.</summary>
 public class WorldTests
 {
-    private readonly ITestOutputHelper output;
-    public WorldTests(ITestOutputHelper output) { this.output = output; }
-
     /// <summary>Title screen, a menu entry, the game-loop pass that builds the world, then the frame that enters GameState 2.</summary>
     private static void StartWorld(GameHarness h, int entry)
     {
@@ -46,21 +42,12 @@ public class WorldTests
         Assert.NotEqual(0, Block(h, camera.X, y, camera.Z)[0]);
     }
 
-    private void Dump(GameHarness h)
+    /// <summary>A key event on the game's own window (WM_KEYDOWN / WM_KEYUP), which feeds the XNA Keyboard state.</summary>
+    private static void Key(GameHarness h, System.Windows.Forms.Keys key, bool down)
     {
-        DoubleVector3 camera = Camera(h);
-        output.WriteLine("cam " + camera.X + " " + camera.Y + " " + camera.Z);
-        for (int y = -1; y <= 1; y++)
-        {
-            string line = "";
-            for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++)
-            {
-                ChunkCoord coord = new ChunkCoord { X = (int)Math.Floor(camera.X / 32) + x, Y = (int)Math.Floor(camera.Y / 32) + y, Z = (int)Math.Floor(camera.Z / 32) + z };
-                ChunkColumn c = (ChunkColumn)h.Call("GetChunkAt", coord);
-                line += (c == null ? "-" : c.Generation.ToString()) + (z == 2 ? " | " : " ");
-            }
-            output.WriteLine(line);
-        }
+        System.Windows.Forms.Control form = System.Windows.Forms.Control.FromHandle(h.Game.Window.Handle);
+        object[] args = { System.Windows.Forms.Message.Create(form.Handle, down ? 0x100 : 0x101, (IntPtr)(int)key, IntPtr.Zero) };
+        form.GetType().GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, args);
     }
 
     [Fact]
@@ -70,7 +57,6 @@ public class WorldTests
         {
             StartWorld(h, 35);
             Assert.Equal(1, (int)h.Get("mode"));
-            Dump(h);
             AssertGroundAround(h);
             // FillWaterLevel marks the corners: value 10 below y 7, value 2 at y 7, none above. RebuildTerrain turns
             // the corners into cells (ResolveCornerCode): solid cubes (kind 2) up to y 7, valued by their highest corner.
@@ -109,31 +95,101 @@ public class WorldTests
         }
     }
 
-    /// <summary>A key event on the game's own window (WM_KEYDOWN / WM_KEYUP), which feeds the XNA Keyboard state.</summary>
-    private static void Key(GameHarness h, System.Windows.Forms.Keys key, bool down)
-    {
-        System.Windows.Forms.Control form = System.Windows.Forms.Control.FromHandle(h.Game.Window.Handle);
-        object[] args = { System.Windows.Forms.Message.Create(form.Handle, down ? 0x100 : 0x101, (IntPtr)(int)key, IntPtr.Zero) };
-        form.GetType().GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, args);
-    }
-
+    /// <summary>Gravity and collision (UpdatePlayer, ShowTiming on): the player drops onto the flat ground (top y 8, feet
+    /// eyeOffset 7 below the eye) and stays; W held through the window's key events walks forward at speed 20.</summary>
     [Fact]
     public void PlayerFallsOntoGroundAndWalksForward()
     {
         using (GameHarness h = new GameHarness(viewDistance: 4))
         {
             StartWorld(h, 35);
-            DoubleVector3 start = Camera(h);
-            for (int i = 0; i < 120; i++) { h.Frame(); if (i % 20 == 0) output.WriteLine("fall " + Camera(h).X + " " + Camera(h).Y + " " + Camera(h).Z); }
+            Assert.Equal(16, Camera(h).Y);
+            for (int i = 0; i < 60; i++) h.Frame();
             DoubleVector3 landed = Camera(h);
-            output.WriteLine("landed " + landed.X + " " + landed.Y + " " + landed.Z + " eye " + h.Get("eyeOffset"));
-            Key(h, System.Windows.Forms.Keys.W, true);
+            Assert.InRange(landed.Y, 15.0, 15.01);
             for (int i = 0; i < 30; i++) h.Frame();
-            Key(h, System.Windows.Forms.Keys.W, false);
-            DoubleVector3 walked = Camera(h);
+            Assert.InRange(Camera(h).Y, 15.0, 15.01);
             DoubleVector3 forward = (DoubleVector3)h.Get("forward");
-            output.WriteLine("walked " + walked.X + " " + walked.Y + " " + walked.Z + " fwd " + forward.X + " " + forward.Y + " " + forward.Z);
-            Assert.True(false);
+            Key(h, System.Windows.Forms.Keys.W, true);
+            for (int i = 0; i < 30; i++) h.Frame(); // 30 frames of 16 ms at 20 units/s
+            Key(h, System.Windows.Forms.Keys.W, false);
+            DoubleVector3 moved = Camera(h) - landed;
+            Assert.InRange(moved.X - forward.X * 9.6, -0.01, 0.01);
+            Assert.InRange(moved.Z - forward.Z * 9.6, -0.01, 0.01);
+            Assert.InRange(Camera(h).Y, 15.0, 15.01);
+        }
+    }
+
+    /// <summary>A constant source (tile 45: family 3, variant 2) placed beside a lamp (kind 2: family 1, variant 12) through the
+    /// block-edit queue: once the edits and the rebuilds behind them have run, StepSimulation links the source as the lamp's
+    /// input, and the lamp outputs its sum (256) as an active node (Length 1; a lamp with no input also gives 256, but inactive).</summary>
+    [Fact]
+    public void ConstantSourceLightsLampBesideIt()
+    {
+        using (GameHarness h = new GameHarness(viewDistance: 4))
+        {
+            StartWorld(h, 35);
+            BlockPosition source = (BlockPosition)h.Call("DoubleToVoxel", Camera(h));
+            source.X += 3; source.Y = 8; // on the flat ground
+            BlockPosition lamp = source; lamp.X += 1;
+            h.Call("QueueVoxelEdit", source, (byte)45, (byte)2, (byte)0, (byte)0);
+            h.Call("QueueVoxelEdit", lamp, (byte)2, (byte)12, (byte)0, (byte)0);
+            for (int i = 0; i < 40; i++) h.Pass(); // one queued chunk update per pass, then the simulation step
+            GridEntry sourceNode = (GridEntry)h.Call("FindLightNode", source), lampNode = (GridEntry)h.Call("FindLightNode", lamp);
+            Assert.Equal(256, sourceNode.Index);
+            Assert.Contains(lampNode.Cells, cell => cell != null && cell.Entries.Contains(sourceNode));
+            Assert.Equal(1, lampNode.Length);
+            Assert.Equal(256, lampNode.Index);
+        }
+    }
+
+    /// <summary>The collision rules UpdatePlayer's walk rests on (MoveWithCollision): a 1-block ledge is climbed (the second
+    /// ray one unit up gets through), a 2-block wall stops the player. Blocks are placed through the block-edit queue.</summary>
+    [Fact]
+    public void PlayerClimbsOneBlockLedgeAndStopsAtTwoBlockWall()
+    {
+        using (GameHarness h = new GameHarness(viewDistance: 4))
+        {
+            StartWorld(h, 35);
+            for (int i = 0; i < 60; i++) h.Frame(); // landed at eye height 15
+            BlockPosition at = (BlockPosition)h.Call("DoubleToVoxel", Camera(h));
+            for (int dx = -3; dx <= 3; dx++)
+            {
+                h.Call("QueueVoxelEdit", new BlockPosition { X = at.X + dx, Y = 8, Z = at.Z + 4 }, (byte)2, (byte)10, (byte)0, (byte)0);
+                for (int y = 8; y < 10; y++)
+                    h.Call("QueueVoxelEdit", new BlockPosition { X = at.X + dx, Y = y, Z = at.Z + 14 }, (byte)2, (byte)10, (byte)0, (byte)0);
+            }
+            for (int i = 0; i < 40; i++) h.Pass();
+            double highest = 0;
+            Key(h, System.Windows.Forms.Keys.W, true);
+            for (int i = 0; i < 70; i++) { h.Frame(); highest = Math.Max(highest, Camera(h).Y); }
+            Key(h, System.Windows.Forms.Keys.W, false);
+            Assert.InRange(highest, 16.0, 16.01); // on the ledge
+            Assert.InRange(Camera(h).Y, 15.0, 15.01); // down again behind it
+            Assert.InRange(Camera(h).Z, at.Z + 10.0, at.Z + 14.0); // held before the wall
+        }
+    }
+
+    /// <summary>A wire (tile 45, variant 1) between source and lamp passes the connection on (PropagateLight's wire branch):
+    /// the lamp's input is the source.</summary>
+    [Fact]
+    public void WireConnectsSourceToLamp()
+    {
+        using (GameHarness h = new GameHarness(viewDistance: 4))
+        {
+            StartWorld(h, 35);
+            BlockPosition source = (BlockPosition)h.Call("DoubleToVoxel", Camera(h));
+            source.X += 3; source.Y = 8;
+            BlockPosition wire = source; wire.X += 1;
+            BlockPosition lamp = wire; lamp.X += 1;
+            h.Call("QueueVoxelEdit", source, (byte)45, (byte)2, (byte)0, (byte)0);
+            h.Call("QueueVoxelEdit", wire, (byte)45, (byte)1, (byte)0, (byte)0);
+            h.Call("QueueVoxelEdit", lamp, (byte)2, (byte)12, (byte)0, (byte)0);
+            for (int i = 0; i < 40; i++) h.Pass();
+            GridEntry sourceNode = (GridEntry)h.Call("FindLightNode", source), lampNode = (GridEntry)h.Call("FindLightNode", lamp);
+            Assert.Contains(lampNode.Cells, cell => cell != null && cell.Entries.Contains(sourceNode));
+            Assert.Equal(1, lampNode.Length);
+            Assert.Equal(256, lampNode.Index);
         }
     }
 }

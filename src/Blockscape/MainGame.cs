@@ -177,6 +177,7 @@ using Microsoft.Xna.Framework.Graphics.PackedVector;
 
             // The file is overwritten on each export, inside a folder under the user's
             // application-data folder.
+            Directory.CreateDirectory(appData + @"\ReClassed");
             appData = appData + @"\ReClassed\test.xml";
 
             using (XmlWriter writer = XmlWriter.Create(appData))

@@ -29,6 +29,7 @@ int UnhookWindowsHookEx(void *hhk)
     long i = (long)hhk - 1;
     if (i < 0 || i >= count || !hooks[i]) return 0;
     hooks[i] = 0;
+    while (count && !hooks[count - 1]) count--;  /* frees the slots of the newest removed hooks */
     return 1;
 }
 
