@@ -12,7 +12,9 @@ internal class LaunchOptionsForm : Form
     private readonly NumericUpDown width = Number("width", 320, 7680, 1280);
     private readonly NumericUpDown height = Number("height", 200, 4320, 720);
     private readonly CheckBox fullScreen = new CheckBox { Name = "fullscreen" };
-    private readonly NumericUpDown view = Number("view", 1, 32, 10);
+    // Odd view distances (the game's own default is 17): MainGame's grid is the distance + 6 cells a side, and
+    // CollectVisibleChunks walks its shells out from a centre cell, which an even grid doesn't have.
+    private readonly NumericUpDown view = Number("view", 1, 31, 17);
     private readonly CheckBox invert = new CheckBox { Name = "invertY" };
     private readonly CheckBox network = new CheckBox { Name = "network" };
     private readonly CheckBox host = new CheckBox { Name = "host" };
@@ -22,6 +24,7 @@ internal class LaunchOptionsForm : Form
     public LaunchOptionsForm()
     {
         inputs = new Control[] { user, password, width, height, fullScreen, view, invert, network, host, server };
+        view.Increment = 2;
         Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
         Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
         TableLayoutPanel table = new TableLayoutPanel { ColumnCount = 2, AutoSize = true };

@@ -926,7 +926,7 @@ public sealed partial class MainGame : Game
         GridEntry @pl = FindLightNode(away);
         if (@pl != null)
         {
-            ChunkMesh @ms = BlockTypes[(int)@pl.Material.GetKind()];
+            ChunkMesh @ms = BlockTypes[(int)@pl.Material.GetValue()];
             if (ms != null)
             {
                 if (ms.Layer > 1)

@@ -73,16 +73,20 @@ public class ChatTests
     }
 
     [Fact]
-    public void SpawnCommandPlacesTheAnimatedModelThatMovesAndIsDrawn()
+    public void SpawnCommandPlacesTheAnimatedModelThatFallsThenWalksAndIsDrawn()
     {
         using (Player p = new Player())
         {
             Say(p, StringTable.Get(328272648) + " " + StringTable.Get(328273768));
             LightSource mover = ((LinkedList<LightSource>)p.H.Get("QueuedEffects")).Single();
-            DoubleVector3 start = mover.Position;
-            Assert.Equal(10d, (start - (DoubleVector3)p.H.Get("cameraPosition")).Length(), 3);
-            for (int i = 0; i < 10; i++) p.H.Frame();
-            Assert.NotEqual(start, mover.Position);
+            DoubleVector3 start = mover.Position, camera = (DoubleVector3)p.H.Get("cameraPosition");
+            Assert.Equal(10d, (start - camera).Length(), 3);
+            for (int i = 0; i < 1000 && !mover.IsEnabled; i++) p.H.Frame();
+            Assert.True(mover.IsEnabled, "found no face"); // fell until a block face was near
+            Assert.True(mover.Position.Y < start.Y - 1);
+            double away = (mover.Position - camera).Length();
+            for (int i = 0; i < 200; i++) p.H.Frame();
+            Assert.True((mover.Position - camera).Length() < away - 1); // walks to the face nearest the camera
             Effect effect = (Effect)p.H.Get("OverlayEffect2");
             Assert.NotEqual(new Matrix(), effect.Parameters[14].GetValueMatrix());
             Assert.Equal(string.Empty, SharedState.GetLabel());

@@ -16,13 +16,15 @@ internal sealed class GameHarness : IDisposable
     public readonly MainGame Game;
     private TimeSpan time;
 
-    public GameHarness(bool server = false, bool host = false, int viewDistance = 2, string name = "tester")
+    public GameHarness(bool server = false, bool host = false, int viewDistance = 3, string name = "tester")
     {
         Game = new MainGame(800, 600, false, name, server, host, "127.0.0.1", viewDistance, false);
         // The texture caches' folder, which the program expects and never makes (as an installed copy would have it).
         System.IO.Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/blockscape");
         // Initialize before the device exists: as in XNA it then skips LoadContent, whose game-loop thread would
         // stop at InitializeScene's WPF code (README). LoadContent's other steps follow once the device is made.
+        // The window gets the back buffer's size first, as Game.Run gives it.
+        System.Windows.Forms.Control.FromHandle(Game.Window.Handle).ClientSize = new System.Drawing.Size(800, 600);
         Call("Initialize");
         object manager = typeof(Game).GetField("graphicsDeviceManager", All).GetValue(Game);
         manager.GetType().GetMethod("CreateDevice", All).Invoke(manager, new object[] { Game.Window.Handle });
@@ -33,6 +35,7 @@ internal sealed class GameHarness : IDisposable
         // InitializeScene, less the images that only WPF decodes.
         if ((int)Call("LoadCounter") < 312) Call("ClearAllCacheFiles");
         Set("isReloading", false); // static: a harness before this one released its workers
+        WorkQueues.Pending.Clear(); WorkQueues.Completed.Clear(); // static: meshes of a harness before this one, from its buffer pool
         Call("StartWorkers");
         Call("FillGammaTable");
         TileTable.InitializeTiles();
@@ -118,6 +121,8 @@ internal sealed class GameHarness : IDisposable
         // GameState 4 ends GameLoopThread's loop, which then releases the world and the workers.
         Set("GameState", 4);
         Call("ResetGraphicsResources");
+        // The workers stop on the static isReloading, which the next harness clears again: let them stop first.
+        foreach (Chunk2 worker in (Chunk2[])Get("workers")) worker.SaveDone.WaitOne(10000);
         Call("DisposeSessionObjects"); // the process ending would close the sockets; here the next harness may need the port
         ((IDisposable)Get("sceneController")).Dispose(); // the process ending would drop the hook; here a later window would call it
         Game.Dispose();

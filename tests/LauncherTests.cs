@@ -27,7 +27,7 @@ public class LauncherTests
         Find<TextBox>(first, "server").Text = "127.0.0.2";
         Find<NumericUpDown>(first, "width").Value = 800;
         Find<NumericUpDown>(first, "height").Value = 600;
-        Find<NumericUpDown>(first, "view").Value = 6;
+        Find<NumericUpDown>(first, "view").Value = 7;
         foreach (string box in new[] { "fullscreen", "invertY", "network", "host" })
             Find<CheckBox>(first, box).Checked = true;
         Assert.Equal(DialogResult.OK, Show(first, "OK"));
@@ -43,7 +43,7 @@ public class LauncherTests
         Assert.Equal("127.0.0.2", next.GetCustomValue());
         Assert.Equal(800, next.GetSelectedResolution().afe);
         Assert.Equal(600, next.GetSelectedResolution().aff);
-        Assert.Equal(6, next.GetSelectedAntialias().wj);
+        Assert.Equal(7, next.GetSelectedAntialias().wj);
         Assert.True(next.IsVsyncEnabled() && next.IsExtraOptionChecked() && next.IsCustomDisplay() && next.IsWindowedSelected());
     }
 }

@@ -133,6 +133,7 @@ public class SaveTests
             p.Press(Enter);
             p.H.Pass();
             Assert.True(File.Exists(slot.Caption));
+            Assert.Equal(StringTable.bdx(328271063), ((System.Collections.Generic.LinkedList<ItemSlot>)p.H.Get("TimedMessages")).First.Value.Label);
             // The folder and the file name are hidden strings with no path separator (README), so the
             // file lands beside the save folder; it goes where the separator would have put it.
             File.Move(slot.Caption, Path.Combine(folder, slot.FileName));

@@ -45,11 +45,12 @@ public class ToolTests : IDisposable
         for (int i = 0; i < 6; i++) h.Pass();
     }
 
-    /// <summary>A new world from the menus (entry 12 survival, 35 creative flat); creative then flies (F) at a fixed spot.</summary>
+    /// <summary>A new world from the menus (entry 12 survival, 35 creative flat); creative then flies (F) at a fixed spot.
+    /// IsDebugMode (trial state) is set false here: creative worlds (entry 13) are locked in it; Dispose sets it back.</summary>
     private void NewWorld(int entry)
     {
-        MainGame.IsDebugMode = false; // entry 13 (creative worlds) is locked in the trial state
-        h = new GameHarness(viewDistance: 3); // odd: CollectVisibleChunks needs an odd GridSize (fixes.md)
+        MainGame.IsDebugMode = false;
+        h = new GameHarness();
         h.Frame();
         foreach (int id in entry == 12 ? new[] { 0, 12 } : new[] { 0, 13, entry })
             h.Call("HandleMenuAction", new Entry(id, "_"), new GameTime());
@@ -85,22 +86,39 @@ public class ToolTests : IDisposable
         return ((byte)args[1], (byte)args[2]);
     }
 
+    /// <summary>Chooses the quick slot of the active bank that holds an item kind, with its key (T, Y, U, I, O, P).</summary>
+    private void Pick(ChunkSection bank, byte kind)
+    {
+        int face = Array.FindIndex(bank.Faces, f => f.bxs != null && f.bxs.Kind == kind);
+        if (face < 0)
+        {
+            // Not on a quick slot: drag it there from the bank's list on the inventory screen.
+            GridCell3 cell = Array.Find(bank.Cells, c => c.bxs != null && c.bxs.Kind == kind);
+            Tap(Keys.E);
+            Drag(cell.X, cell.Y + (int)h.Get("ScrollOffset"), bank.Faces[0].X, bank.Faces[0].Y);
+            Tap(Keys.E);
+            face = 0;
+        }
+        Tap(new[] { Keys.T, Keys.Y, Keys.U, Keys.I, Keys.O, Keys.P }[face]);
+        Assert.Equal(face, bank.Revision);
+    }
+
     private ChunkSection Bank(string name) => (ChunkSection)h.Get(name);
 
     private Actor[] Panels => (Actor[])h.Get("Panels");
 
     private Actor[] GridCells => (Actor[])h.Get("GridCells");
 
-    /// <summary>The inventory screen (E): drags the grid item of a tool onto toolbar slot 1, closes it and selects slot 1.</summary>
-    private void Equip(Func<Coordinate, bool> tool)
+    /// <summary>The inventory screen (E): drags the grid item of a tool onto toolbar slot 2, closes it and selects slot 2.</summary>
+    private void Equip(int tool)
     {
         Tap(Keys.E);
         Assert.Equal(4, h.Get("CurrentMode"));
-        Actor from = Array.Find(GridCells, a => a.bdm != null && tool(a.bdm));
-        Drag(from.X, from.Y, Panels[0].X, Panels[0].Y);
+        Actor from = Array.Find(GridCells, a => a.bdm != null && a.bdm.X == tool);
+        Drag(from.X, from.Y, Panels[1].X, Panels[1].Y);
         Tap(Keys.E);
-        Tap(Keys.D1);
-        Assert.True(tool(Panels[0].bdm));
+        Tap(Keys.D2);
+        Assert.Equal(tool, Panels[1].bdm.X);
     }
 
     private void Drag(int fromX, int fromY, int toX, int toY)
@@ -119,20 +137,10 @@ public class ToolTests : IDisposable
         return count;
     }
 
-    private readonly Xunit.Abstractions.ITestOutputHelper output;
-    public ToolTests(Xunit.Abstractions.ITestOutputHelper output) { this.output = output; }
-
     [Fact]
     public void FlyModeTakenWhileFallingKeepsTheCameraStill()
     {
-        MainGame.IsDebugMode = false;
-        h = new GameHarness(viewDistance: 3);
-        h.Frame();
-        foreach (int id in new[] { 0, 13, 35 })
-            h.Call("HandleMenuAction", new Entry(id, "_"), new GameTime());
-        h.Pass();
-        h.Frame(); h.Frame(); h.Frame();
-        Tap(Keys.F); // still falling from the start point
+        NewWorld(35); // F is pressed while the camera still falls from its start point
         DoubleVector3 eye = (DoubleVector3)h.Get("cameraPosition");
         for (int i = 0; i < 10; i++) h.Frame();
         Assert.Equal(eye.Y, ((DoubleVector3)h.Get("cameraPosition")).Y, 6);
@@ -180,27 +188,47 @@ public class ToolTests : IDisposable
     {
         NewWorld(35);
         byte value = Bank("TopRightLayout").Faces[Bank("TopRightLayout").Revision].bxs.Kind;
-        Equip(t => t.X == 8);
+        Equip(8);
         AimTop(430, 7, 179);
         Click(false);
         Assert.Equal(((byte)31, value), Block(430, 8, 179));
+        int before = Count(Bank("TopRightLayout"), value);
         AimTop(430, 8, 179);
         Click(true);
         Assert.Equal((byte)0, Block(430, 8, 179).kind);
+        Assert.Equal(before + 1, Count(Bank("TopRightLayout"), value));
     }
 
     [Fact]
     public void DeviceToolPlacesAnOrientedTileAndRemovesIt()
     {
         NewWorld(35);
-        Equip(t => t.X == 10);
+        Equip(10);
         AimTop(430, 7, 179);
         Click(false);
-        byte kind = Block(430, 8, 179).kind;
-        Assert.InRange(kind, (byte)41, (byte)52);
+        var device = Block(430, 8, 179);
+        Assert.InRange(device.kind, (byte)41, (byte)52);
+        int before = Count(Bank("BottomLeftLayout"), device.value);
         Aim(430.5, 8.5, 179.5);
         Click(true);
         Assert.Equal((byte)0, Block(430, 8, 179).kind);
+        Assert.Equal(before + 1, Count(Bank("BottomLeftLayout"), device.value));
+    }
+
+    [Fact]
+    public void ClickingATwoStateDeviceSwitchesIt()
+    {
+        NewWorld(35);
+        Equip(10);
+        ChunkSection bank = Bank("BottomLeftLayout");
+        Pick(bank, 9); // the only device type with two states (ChunkMesh.Layer 2)
+        AimTop(430, 7, 179);
+        Click(false);
+        Assert.Equal((byte)9, Block(430, 8, 179).value);
+        Aim(430.5, 8.5, 179.5);
+        Click(false);
+        Assert.Equal(1, ((GridEntry)h.Call("FindLightNode", new BlockPosition(430, 8, 179))).Offset);
+        Assert.Equal((byte)0, Block(430, 9, 179).kind); // the click switched it instead of placing another
     }
 
     [Fact]
@@ -209,7 +237,7 @@ public class ToolTests : IDisposable
         NewWorld(35);
         ChunkSection bank = Bank("BottomRightLayout");
         byte layer = bank.Faces[bank.Revision].bxs.Kind;
-        Equip(t => t.X == 11);
+        Equip(11);
         AimTop(430, 7, 179);
         Click(false);
         object[] args = { new BlockPosition(430, 8, 179), null, null, null, null };
@@ -228,8 +256,7 @@ public class ToolTests : IDisposable
         Panels[0].bdm = new Coordinate(1);
         Tap(Keys.D1);
         ChunkSection bank = Bank("TopLeftLayout");
-        bank.Revision = Array.FindIndex(bank.Faces, f => f.bxs != null && f.bxs.Kind == 1);
-        Assert.True(bank.Revision >= 0);
+        Pick(bank, 1);
         AimTop(430, 7, 179); Click(false);
         AimTop(430, 8, 179); Click(false);
         Assert.Equal(((byte)2, (byte)1), Block(430, 9, 179));
@@ -244,27 +271,25 @@ public class ToolTests : IDisposable
     public void ObjectToolPlacesTheWholeObjectAndRemovesIt()
     {
         NewWorld(35);
-        output.WriteLine("heroes " + ((Array)h.Get("Heroes")).Length + " grid " + string.Join(",", Array.ConvertAll(GridCells, a => a.bdm == null ? "-" : a.bdm.X + ":" + a.bdm.Y)));
-        Equip(t => t.X == 9);
+        Tap(Keys.D1); // the named objects go to the free toolbar slots first (FindFreeChunk)
+        Assert.Equal(9, Panels[0].bdm.X);
         AimTop(430, 7, 180);
         Click(false);
-        Assert.Equal(3, CountObjectCells());
+        Assert.Equal(2, CountCells(1));
+        Assert.Equal(1, CountCells(3));
         Aim(430.5, 8.5, 180.5);
         Click(true);
-        Assert.Equal(0, CountObjectCells());
+        Assert.Equal(0, CountCells(1) + CountCells(3));
     }
 
-    /// <summary>Cells of the object's kinds/values (kind 2 value 1 or 3) around the aimed spot; the flat ground is value 2.</summary>
-    private int CountObjectCells()
+    /// <summary>Kind-2 cells of a value above the flat ground (value 2) around the aimed spot; the object holds two of value 1 and one of value 3.</summary>
+    private int CountCells(byte value)
     {
         int count = 0;
         for (int x = 426; x < 435; x++)
             for (int y = 8; y < 12; y++)
                 for (int z = 176; z < 185; z++)
-                {
-                    var b = Block(x, y, z);
-                    if (b.kind != 0) count++;
-                }
+                    if (Block(x, y, z) == (2, value)) count++;
         return count;
     }
 
@@ -283,7 +308,7 @@ public class ToolTests : IDisposable
         Click(true);
         Assert.Equal((byte)0, Block(x, y, z).kind);
         Assert.Equal(1, Count(bank, ground.value));
-        bank.Revision = Array.FindIndex(bank.Faces, f => f.bxs != null && f.bxs.Kind == ground.value);
+        Pick(bank, ground.value);
         AimTop(x, y - 1, z);
         Click(false);
         Assert.Equal(((byte)2, ground.value), Block(x, y, z));
@@ -300,11 +325,11 @@ public class ToolTests : IDisposable
         Panels[0].bdm = new Coordinate(1);
         Tap(Keys.D1);
         ChunkSection bank = Bank("TopLeftLayout");
-        foreach (GridCell3 cell in bank.Faces) cell.bxs = cell.bxs ?? new Occupancy { Kind = 250, Count = 1 };
-        foreach (GridCell3 cell in bank.Cells) cell.bxs = cell.bxs ?? new Occupancy { Kind = 250, Count = 1 };
+        foreach (GridCell3 cell in bank.Faces) cell.bxs = cell.bxs ?? new Occupancy { Kind = 1, Count = 1 };
+        foreach (GridCell3 cell in bank.Cells) cell.bxs = cell.bxs ?? new Occupancy { Kind = 1, Count = 1 };
         byte ground = Block(430, 7, 179).value;
-        foreach (GridCell3 cell in bank.Faces) if (cell.bxs.Kind == ground) cell.bxs.Kind = 250;
-        foreach (GridCell3 cell in bank.Cells) if (cell.bxs.Kind == ground) cell.bxs.Kind = 250;
+        foreach (GridCell3 cell in bank.Faces) if (cell.bxs.Kind == ground) cell.bxs.Kind = 1;
+        foreach (GridCell3 cell in bank.Cells) if (cell.bxs.Kind == ground) cell.bxs.Kind = 1;
         AimTop(430, 7, 179);
         Button(true, true); h.Frame();
         Button(true, false); h.Frame();

@@ -8,12 +8,14 @@ public class WorldTests
     /// <summary>Title screen, a menu entry, the game-loop pass that builds the world, then the frame that enters GameState 2.</summary>
     private static void StartWorld(GameHarness h, int entry)
     {
+        SPGame.SharedState.SetLabel(string.Empty); // Draw's catch writes the last exception here
         h.Frame(); // GameState 0 -> 1 (title menu)
         h.Call("HandleMenuAction", new Entry(entry, "x"), new GameTime());
         Assert.Equal(3, (int)h.Get("GameState"));
         h.Pass(); // RunRestartStep: generation around the start point, camera settled, warm-up updates
         h.Frame();
         Assert.Equal(2, (int)h.Get("GameState"));
+        Assert.Equal(string.Empty, SPGame.SharedState.GetLabel());
     }
 
     /// <summary>Kind and value of the cell at a world position (ReadBlockQuad, as the collision test reads it).</summary>
@@ -53,7 +55,7 @@ public class WorldTests
     [Fact]
     public void CreativeFlatWorldGeneratesItsLayers()
     {
-        using (GameHarness h = new GameHarness(viewDistance: 4))
+        using (GameHarness h = new GameHarness())
         {
             StartWorld(h, 35);
             Assert.Equal(1, (int)h.Get("mode"));
@@ -74,7 +76,7 @@ public class WorldTests
     [Fact]
     public void CreativeBiomeWorldGeneratesTerrain()
     {
-        using (GameHarness h = new GameHarness(viewDistance: 4))
+        using (GameHarness h = new GameHarness())
         {
             StartWorld(h, 36);
             Assert.Equal(1, (int)h.Get("mode"));
@@ -86,7 +88,7 @@ public class WorldTests
     [Fact]
     public void SurvivalWorldGeneratesTerrain()
     {
-        using (GameHarness h = new GameHarness(viewDistance: 4))
+        using (GameHarness h = new GameHarness())
         {
             StartWorld(h, 12);
             Assert.Equal(0, (int)h.Get("mode"));
@@ -100,7 +102,7 @@ public class WorldTests
     [Fact]
     public void PlayerFallsOntoGroundAndWalksForward()
     {
-        using (GameHarness h = new GameHarness(viewDistance: 4))
+        using (GameHarness h = new GameHarness())
         {
             StartWorld(h, 35);
             Assert.Equal(16, Camera(h).Y);
@@ -117,6 +119,7 @@ public class WorldTests
             Assert.InRange(moved.X - forward.X * 9.6, -0.01, 0.01);
             Assert.InRange(moved.Z - forward.Z * 9.6, -0.01, 0.01);
             Assert.InRange(Camera(h).Y, 15.0, 15.01);
+            Assert.Equal(string.Empty, SPGame.SharedState.GetLabel());
         }
     }
 
@@ -126,7 +129,7 @@ public class WorldTests
     [Fact]
     public void ConstantSourceLightsLampBesideIt()
     {
-        using (GameHarness h = new GameHarness(viewDistance: 4))
+        using (GameHarness h = new GameHarness())
         {
             StartWorld(h, 35);
             BlockPosition source = (BlockPosition)h.Call("DoubleToVoxel", Camera(h));
@@ -148,7 +151,7 @@ public class WorldTests
     [Fact]
     public void PlayerClimbsOneBlockLedgeAndStopsAtTwoBlockWall()
     {
-        using (GameHarness h = new GameHarness(viewDistance: 4))
+        using (GameHarness h = new GameHarness())
         {
             StartWorld(h, 35);
             for (int i = 0; i < 60; i++) h.Frame(); // landed at eye height 15
@@ -175,7 +178,7 @@ public class WorldTests
     [Fact]
     public void WireConnectsSourceToLamp()
     {
-        using (GameHarness h = new GameHarness(viewDistance: 4))
+        using (GameHarness h = new GameHarness())
         {
             StartWorld(h, 35);
             BlockPosition source = (BlockPosition)h.Call("DoubleToVoxel", Camera(h));
