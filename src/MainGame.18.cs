@@ -1120,20 +1120,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     /// </summary>
     private static void ComputeSurfaceBlocks(ChunkColumn column, CellGrid grid, float[] heights, int[] surface)
     {
-        for (int x = 0; x < 32; x++)
-        {
-            for (int z = 0; z < 32; z++)
-            {
-                TuningParameters cell = grid.CellAt(x, z);
-                heights[0] = cell.turnRate;
-                heights[1] = cell.cooldown;
-                heights[2] = TileTable.HalfUnit;
-                surface[0] = 1;
-                surface[1] = 10;
-                surface[2] = 0;
-                FillSurfaceColumn(column, x, z, heights, surface);
-            }
-        }
+        FillSurfaceBands(column, grid, heights, surface, false);
     }
 
     /// <summary>
@@ -1141,6 +1128,11 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     /// ResolveCellState's checks say so (cold, wet, or soil thinner than detail and riverMask allow).
     /// </summary>
     private static void ComputeSurfaceBlocksChecked(ChunkColumn column, CellGrid grid, float[] heights, int[] surface)
+    {
+        FillSurfaceBands(column, grid, heights, surface, true);
+    }
+
+    private static void FillSurfaceBands(ChunkColumn column, CellGrid grid, float[] heights, int[] surface, bool climate)
     {
         for (int x = 0; x < 32; x++)
         {
@@ -1153,7 +1145,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 surface[0] = 1;
                 surface[1] = 10;
                 surface[2] = 0;
-                if (cell.regeneration < -0.5 || cell.maxSpeed > 40f || cell.cooldown < (cell.weight * 0.5 + 0.5) * cell.stamina * 4.0)
+                if (climate && (cell.regeneration < -0.5 || cell.maxSpeed > 40f || cell.cooldown < (cell.weight * 0.5 + 0.5) * cell.stamina * 4.0))
                 {
                     surface[1] = 3;
                 }
