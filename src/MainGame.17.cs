@@ -630,12 +630,14 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                         b[i+3] = data[j].R;
                         j++;
                   }
+                  Directory.CreateDirectory(Path.GetDirectoryName(completeName));
                   File.WriteAllBytes(completeName, b);
             }
             void SaveCacheBytes(string name, byte[] data)
             {
 
                   string completeName = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/blockscape/" + name + ".blockscapetexture";
+                  Directory.CreateDirectory(Path.GetDirectoryName(completeName));
                   File.WriteAllBytes(completeName, data);
             }
 

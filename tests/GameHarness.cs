@@ -19,8 +19,6 @@ internal sealed class GameHarness : IDisposable
     public GameHarness(bool server = false, bool host = false, int viewDistance = 3, string name = "tester")
     {
         Game = new MainGame(800, 600, false, name, server, host, "127.0.0.1", viewDistance, false);
-        // The texture caches' folder, which the program expects and never makes (as an installed copy would have it).
-        System.IO.Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/blockscape");
         // Initialize before the device exists: as in XNA it then skips LoadContent, whose game-loop thread would
         // stop at InitializeScene's WPF code (README). LoadContent's other steps follow once the device is made.
         // The window gets the back buffer's size first, as Game.Run gives it.
