@@ -73,25 +73,16 @@ public class WorldTests
         }
     }
 
-    [Fact]
-    public void CreativeBiomeWorldGeneratesTerrain()
+    /// <summary>Menu entries 36 (creative) and 12 (survival): biome terrain.</summary>
+    [Theory]
+    [InlineData(36, 1)]
+    [InlineData(12, 0)]
+    public void BiomeWorldGeneratesTerrain(int entry, int mode)
     {
         using (GameHarness h = new GameHarness())
         {
-            StartWorld(h, 36);
-            Assert.Equal(1, (int)h.Get("mode"));
-            Assert.Equal(2, MainGame.CurrentLevel);
-            AssertGroundAround(h);
-        }
-    }
-
-    [Fact]
-    public void SurvivalWorldGeneratesTerrain()
-    {
-        using (GameHarness h = new GameHarness())
-        {
-            StartWorld(h, 12);
-            Assert.Equal(0, (int)h.Get("mode"));
+            StartWorld(h, entry);
+            Assert.Equal(mode, (int)h.Get("mode"));
             Assert.Equal(2, MainGame.CurrentLevel);
             AssertGroundAround(h);
         }
