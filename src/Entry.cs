@@ -15,8 +15,6 @@ public sealed class Entry
 
 	public string Caption = string.Empty;
 
-	public string FileName = string.Empty;
-
 	public bool IsLocked;
 
 	public int Height;
@@ -38,7 +36,6 @@ public sealed class Entry
 		this.Id = id;
 		this.Title = title;
 		this.Caption = caption;
-		this.FileName = fileName;
 	}
 
 	public Entry(int id, string title, string notes, string caption, string fileName)
@@ -47,6 +44,5 @@ public sealed class Entry
 		this.Title = title;
 		this.Notes = notes;
 		this.Caption = caption;
-		this.FileName = fileName;
 	}
 }
