@@ -136,13 +136,14 @@ public class SaveTests
             Assert.Equal(StringTable.bdx(328271063), ((System.Collections.Generic.LinkedList<ItemSlot>)p.H.Get("TimedMessages")).First.Value.Label);
             // The folder and the file name are hidden strings with no path separator (README), so the
             // file lands beside the save folder; it goes where the separator would have put it.
-            File.Move(slot.Caption, Path.Combine(folder, slot.FileName));
+            string fileName = slot.Caption.Substring((folder + StringTable.Decode(328271595)).Length);
+            File.Move(slot.Caption, Path.Combine(folder, fileName));
 
             p.Press(Escape);
             p.Click("bottomPanel", 1);
             Entry listed = ((ViewState)p.H.Get("levelPanel")).Entries.Single();
             Assert.Equal((slot.Title + "AB1").ToUpper(), listed.Title);
-            Assert.Equal(Path.Combine(folder, slot.FileName), listed.Caption);
+            Assert.Equal(Path.Combine(folder, fileName), listed.Caption);
             p.Click("levelPanel", 101);
             Assert.Equal(5, p.H.Get("GameState"));
             p.H.Pass();
