@@ -79,6 +79,14 @@ internal sealed class GameHarness : IDisposable
 
     public void Set(string name, object value) => typeof(MainGame).GetField(name, All).SetValue(Game, value);
 
+    /// <summary>Kind and value of the cell at a world position (ReadBlockPair).</summary>
+    public (byte kind, byte value) Block(double x, double y, double z)
+    {
+        object[] args = { new BlockPosition((int)Math.Floor(x), (int)Math.Floor(y), (int)Math.Floor(z)), null, null };
+        Call("ReadBlockPair", args);
+        return ((byte)args[1], (byte)args[2]);
+    }
+
     public object Call(string name, params object[] args)
     {
         foreach (MethodInfo method in typeof(MainGame).GetMethods(All))

@@ -79,13 +79,6 @@ public class ToolTests : IDisposable
     /// <summary>Aims at the top face of a cell.</summary>
     private void AimTop(int x, int y, int z) => Aim(x + 0.5, y + 0.98, z + 0.5);
 
-    private (byte kind, byte value) Block(int x, int y, int z)
-    {
-        object[] args = { new BlockPosition(x, y, z), null, null };
-        h.Call("ReadBlockPair", args);
-        return ((byte)args[1], (byte)args[2]);
-    }
-
     /// <summary>Chooses the quick slot of the active bank that holds an item kind, with its key (T, Y, U, I, O, P).</summary>
     private void Pick(ChunkSection bank, byte kind)
     {
@@ -156,11 +149,11 @@ public class ToolTests : IDisposable
         byte value = bank.Faces[bank.Revision].bxs.Kind;
         AimTop(430, 7, 179);
         Click(false);
-        Assert.Equal(((byte)2, value), Block(430, 8, 179));
+        Assert.Equal(((byte)2, value), h.Block(430, 8, 179));
         int before = Count(bank, value);
         AimTop(430, 8, 179);
         Click(true);
-        Assert.Equal(((byte)0, (byte)0), Block(430, 8, 179));
+        Assert.Equal(((byte)0, (byte)0), h.Block(430, 8, 179));
         Assert.Equal(before + 1, Count(bank, value));
     }
 
@@ -191,11 +184,11 @@ public class ToolTests : IDisposable
         Equip(8);
         AimTop(430, 7, 179);
         Click(false);
-        Assert.Equal(((byte)31, value), Block(430, 8, 179));
+        Assert.Equal(((byte)31, value), h.Block(430, 8, 179));
         int before = Count(Bank("TopRightLayout"), value);
         AimTop(430, 8, 179);
         Click(true);
-        Assert.Equal((byte)0, Block(430, 8, 179).kind);
+        Assert.Equal((byte)0, h.Block(430, 8, 179).kind);
         Assert.Equal(before + 1, Count(Bank("TopRightLayout"), value));
     }
 
@@ -206,12 +199,12 @@ public class ToolTests : IDisposable
         Equip(10);
         AimTop(430, 7, 179);
         Click(false);
-        var device = Block(430, 8, 179);
+        var device = h.Block(430, 8, 179);
         Assert.InRange(device.kind, (byte)41, (byte)52);
         int before = Count(Bank("BottomLeftLayout"), device.value);
         Aim(430.5, 8.5, 179.5);
         Click(true);
-        Assert.Equal((byte)0, Block(430, 8, 179).kind);
+        Assert.Equal((byte)0, h.Block(430, 8, 179).kind);
         Assert.Equal(before + 1, Count(Bank("BottomLeftLayout"), device.value));
     }
 
@@ -224,11 +217,11 @@ public class ToolTests : IDisposable
         Pick(bank, 9); // the only device type with two states (ChunkMesh.Layer 2)
         AimTop(430, 7, 179);
         Click(false);
-        Assert.Equal((byte)9, Block(430, 8, 179).value);
+        Assert.Equal((byte)9, h.Block(430, 8, 179).value);
         Aim(430.5, 8.5, 179.5);
         Click(false);
         Assert.Equal(1, ((GridEntry)h.Call("FindLightNode", new BlockPosition(430, 8, 179))).Offset);
-        Assert.Equal((byte)0, Block(430, 9, 179).kind); // the click switched it instead of placing another
+        Assert.Equal((byte)0, h.Block(430, 9, 179).kind); // the click switched it instead of placing another
     }
 
     [Fact]
@@ -259,12 +252,12 @@ public class ToolTests : IDisposable
         Pick(bank, 1);
         AimTop(430, 7, 179); Click(false);
         AimTop(430, 8, 179); Click(false);
-        Assert.Equal(((byte)2, (byte)1), Block(430, 9, 179));
+        Assert.Equal(((byte)2, (byte)1), h.Block(430, 9, 179));
         AimTop(430, 7, 178);
         Tap(Keys.C);
         for (int i = 0; i < 6; i++) h.Pass();
-        Assert.Equal(((byte)2, (byte)3), Block(430, 8, 179));
-        Assert.Equal((byte)0, Block(430, 9, 179).kind);
+        Assert.Equal(((byte)2, (byte)3), h.Block(430, 8, 179));
+        Assert.Equal((byte)0, h.Block(430, 9, 179).kind);
     }
 
     [Fact]
@@ -289,7 +282,7 @@ public class ToolTests : IDisposable
         for (int x = 426; x < 435; x++)
             for (int y = 8; y < 12; y++)
                 for (int z = 176; z < 185; z++)
-                    if (Block(x, y, z) == (2, value)) count++;
+                    if (h.Block(x, y, z) == (2, value)) count++;
         return count;
     }
 
@@ -302,20 +295,20 @@ public class ToolTests : IDisposable
         ChunkSection bank = Bank("TopLeftLayout");
         DoubleVector3 eye = (DoubleVector3)h.Get("cameraPosition");
         int x = (int)Math.Floor(eye.X), z = (int)Math.Floor(eye.Z) + 3, y = (int)Math.Floor(eye.Y);
-        while (Block(x, y, z).kind == 0) y--;
-        var ground = Block(x, y, z);
+        while (h.Block(x, y, z).kind == 0) y--;
+        var ground = h.Block(x, y, z);
         AimTop(x, y, z);
         Click(true);
-        Assert.Equal((byte)0, Block(x, y, z).kind);
+        Assert.Equal((byte)0, h.Block(x, y, z).kind);
         Assert.Equal(1, Count(bank, ground.value));
         Pick(bank, ground.value);
         AimTop(x, y - 1, z);
         Click(false);
-        Assert.Equal(((byte)2, ground.value), Block(x, y, z));
+        Assert.Equal(((byte)2, ground.value), h.Block(x, y, z));
         Assert.Equal(0, Count(bank, ground.value));
         AimTop(x, y, z);
         Click(false);
-        Assert.Equal((byte)0, Block(x, y + 1, z).kind);
+        Assert.Equal((byte)0, h.Block(x, y + 1, z).kind);
     }
 
     [Fact]
@@ -327,7 +320,7 @@ public class ToolTests : IDisposable
         ChunkSection bank = Bank("TopLeftLayout");
         foreach (GridCell3 cell in bank.Faces) cell.bxs = cell.bxs ?? new Occupancy { Kind = 1, Count = 1 };
         foreach (GridCell3 cell in bank.Cells) cell.bxs = cell.bxs ?? new Occupancy { Kind = 1, Count = 1 };
-        byte ground = Block(430, 7, 179).value;
+        byte ground = h.Block(430, 7, 179).value;
         foreach (GridCell3 cell in bank.Faces) if (cell.bxs.Kind == ground) cell.bxs.Kind = 1;
         foreach (GridCell3 cell in bank.Cells) if (cell.bxs.Kind == ground) cell.bxs.Kind = 1;
         AimTop(430, 7, 179);

@@ -18,14 +18,6 @@ public class WorldTests
         Assert.Equal(string.Empty, SPGame.SharedState.GetLabel());
     }
 
-    /// <summary>Kind and value of the cell at a world position (ReadBlockQuad, as the collision test reads it).</summary>
-    private static byte[] Block(GameHarness h, double x, double y, double z)
-    {
-        object[] args = { new BlockPosition { X = (int)Math.Floor(x), Y = (int)Math.Floor(y), Z = (int)Math.Floor(z) }, null, null, null, null };
-        h.Call("ReadBlockQuad", args);
-        return new[] { (byte)args[1], (byte)args[2] };
-    }
-
     private static DoubleVector3 Camera(GameHarness h) => (DoubleVector3)h.Get("cameraPosition");
 
     /// <summary>Every column around the player is fully generated, with ground below the camera and air at the eye.</summary>
@@ -38,10 +30,10 @@ public class WorldTests
                 ChunkCoord coord = new ChunkCoord { X = (int)Math.Floor((camera.X + dx) / 32), Y = (int)Math.Floor(camera.Y / 32), Z = (int)Math.Floor((camera.Z + dz) / 32) };
                 Assert.Equal(20, ((ChunkColumn)h.Call("GetChunkAt", coord)).Generation);
             }
-        Assert.Equal(0, Block(h, camera.X, camera.Y, camera.Z)[0]);
+        Assert.Equal(0, h.Block(camera.X, camera.Y, camera.Z).kind);
         int y = (int)camera.Y;
-        while (y > camera.Y - 64 && Block(h, camera.X, y, camera.Z)[0] == 0) y--;
-        Assert.NotEqual(0, Block(h, camera.X, y, camera.Z)[0]);
+        while (y > camera.Y - 64 && h.Block(camera.X, y, camera.Z).kind == 0) y--;
+        Assert.NotEqual(0, h.Block(camera.X, y, camera.Z).kind);
     }
 
     /// <summary>A key event on the game's own window (WM_KEYDOWN / WM_KEYUP), which feeds the XNA Keyboard state.</summary>
@@ -65,10 +57,10 @@ public class WorldTests
             DoubleVector3 camera = Camera(h);
             for (int d = -40; d <= 40; d += 20)
             {
-                Assert.Equal(new byte[] { 2, 10 }, Block(h, camera.X + d, 5, camera.Z - d));
-                Assert.Equal(new byte[] { 2, 2 }, Block(h, camera.X + d, 6, camera.Z + d));
-                Assert.Equal(new byte[] { 2, 2 }, Block(h, camera.X - d, 7, camera.Z + d));
-                Assert.Equal(new byte[] { 0, 0 }, Block(h, camera.X + d, 8, camera.Z));
+                Assert.Equal(((byte)2, (byte)10), h.Block(camera.X + d, 5, camera.Z - d));
+                Assert.Equal(((byte)2, (byte)2), h.Block(camera.X + d, 6, camera.Z + d));
+                Assert.Equal(((byte)2, (byte)2), h.Block(camera.X - d, 7, camera.Z + d));
+                Assert.Equal(((byte)0, (byte)0), h.Block(camera.X + d, 8, camera.Z));
             }
         }
     }
