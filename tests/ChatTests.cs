@@ -48,6 +48,8 @@ public class ChatTests
                 bool was = (bool)p.H.Get(flag.field);
                 Say(p, StringTable.Get(flag.id) + (was ? " 0" : " 1"));
                 Assert.Equal(!was, p.H.Get(flag.field));
+                p.H.Frame();
+                Assert.Equal(string.Empty, SharedState.GetLabel()); // Draw's catch writes any exception here
                 Say(p, StringTable.Get(flag.id));
                 Assert.Equal(was ? "0" : "1", Last(p).Label);
             }

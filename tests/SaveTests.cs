@@ -75,6 +75,14 @@ internal sealed class Player : IDisposable
         return at;
     }
 
+    /// <summary>Switches the two-state object whose corner is there, as a click inside it does.</summary>
+    public void Toggle(BlockPosition corner)
+    {
+        for (int i = 0; i < 5; i++) H.Pass();
+        H.Call("SetVoxelFlagTwo", corner);
+        for (int i = 0; i < 5; i++) H.Pass();
+    }
+
     public object[] Read(BlockPosition at)
     {
         object[] args = { at, null, null, null, null };
@@ -119,10 +127,16 @@ public class SaveTests
             bank.Faces[0].bxs = bank.Cells[10].bxs;
             bank.Cells[10].bxs = moved;
             moved.Count = 7;
-            string inventory = Inventory(p);
             BlockPosition at = p.PlaceBlock(moved.Kind);
             object[] block = p.Read(at);
             Assert.Equal((byte)2, block[0]);
+            // A two-state object beside it, switched to its second state (Blueprint, record 14).
+            BlockPosition gate = new BlockPosition(at.X, at.Y, at.Z + 2);
+            p.H.Call("SetVoxelData", gate, new IntVector3(2, 2, 1), new IntVector3(0, 0, 0),
+                Array.FindIndex((ChunkData[])p.H.Get("Heroes"), o => o.Name == "gate"), new IntVector3(0, 0, 1), new IntVector3(1, 0, 0));
+            p.Toggle(gate);
+            Assert.Equal((byte)3, p.Read(new BlockPosition(gate.X + 1, gate.Y, gate.Z))[1]);
+            string inventory = Inventory(p); // the switch gave back the cells it cleared
 
             p.Press(Escape);
             p.Click("bottomPanel", 2);
@@ -151,7 +165,28 @@ public class SaveTests
             Assert.Equal(2, p.H.Get("GameState"));
             Assert.Equal(block, p.Read(at));
             Assert.Equal(inventory, Inventory(p));
+            Assert.Equal(1, ((Blueprint)p.H.Call("FindNodeForCell", gate)).Flags);
+            p.Toggle(gate); // back to the first state, whose boxes only the save's record holds
+            Assert.Equal((byte)1, p.Read(gate)[1]);
+            Assert.Equal((byte)0, p.Read(new BlockPosition(gate.X + 1, gate.Y, gate.Z))[0]);
             Assert.Equal(string.Empty, SharedState.GetLabel());
+        }
+    }
+
+    [Fact]
+    public void TrialStateLocksCreativeWorldsAndSaveSlots()
+    {
+        using (Player p = new Player(world: false))
+        {
+            MainGame.IsDebugMode = true; // as the program starts: the sign-in decides it
+            p.Click("inputQueueA", 0);
+            p.Click("backPanel", 13);
+            Assert.Equal(7, p.H.Get("CurrentMode"));
+            p.Click("backPanel", 12); // survival worlds stay open
+            for (int i = 0; i < 3 && (int)p.H.Get("GameState") != 2; i++) { p.H.Pass(); p.H.Frame(); }
+            p.Press(Escape);
+            p.Click("bottomPanel", 2);
+            Assert.Equal(1, p.H.Get("CurrentMode"));
         }
     }
 

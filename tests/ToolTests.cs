@@ -233,13 +233,50 @@ public class ToolTests : IDisposable
         Equip(11);
         AimTop(430, 7, 179);
         Click(false);
-        object[] args = { new BlockPosition(430, 8, 179), null, null, null, null };
-        h.Call("ReadBlockQuad", args);
-        Assert.Equal(layer, (byte)args[3]);
+        Assert.Equal(layer, Layer(430, 8, 179).layer);
         Aim(430.5, 8.5, 179.5);
         Click(true);
+        Assert.Equal((byte)0, Layer(430, 8, 179).layer);
+    }
+
+    /// <summary>Second layer and its level at a cell (ReadBlockQuad).</summary>
+    private (byte layer, byte level) Layer(int x, int y, int z)
+    {
+        object[] args = { new BlockPosition(x, y, z), null, null, null, null };
         h.Call("ReadBlockQuad", args);
-        Assert.Equal((byte)0, (byte)args[3]);
+        return ((byte)args[3], (byte)args[4]);
+    }
+
+    /// <summary>Layers and levels of the cells above the ground around (430, 8, 179).</summary>
+    private string LayerArea()
+    {
+        var text = new System.Text.StringBuilder();
+        for (int x = 426; x < 435; x++)
+            for (int z = 175; z < 184; z++)
+                text.Append(Layer(x, 8, z)).Append(' ');
+        return text.ToString();
+    }
+
+    [Fact]
+    public void SpreadingLayerGrowsAndSpreadsEachSecondUntilBStopsIt()
+    {
+        NewWorld(35);
+        ChunkSection bank = Bank("BottomRightLayout");
+        Equip(11);
+        Pick(bank, 8); // layer 8 spreads (UpdateChunkSimulation)
+        AimTop(430, 7, 179);
+        Click(false);
+        Assert.Equal(((byte)8, (byte)14), Layer(430, 8, 179));
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        while (Layer(429, 8, 179).layer != 8 && watch.Elapsed.TotalSeconds < 10) h.Pass();
+        Assert.Equal(((byte)8, (byte)15), Layer(430, 8, 179));
+        foreach (var (x, z) in new[] { (429, 179), (431, 179), (430, 178), (430, 180) })
+            Assert.Equal(((byte)8, (byte)1), Layer(x, 8, z));
+        Tap(Keys.B);
+        string area = LayerArea();
+        watch.Restart();
+        while (watch.Elapsed.TotalSeconds < 2.5) h.Pass(); // past the next second's spread
+        Assert.Equal(area, LayerArea());
     }
 
     [Fact]
@@ -276,14 +313,39 @@ public class ToolTests : IDisposable
     }
 
     /// <summary>Kind-2 cells of a value above the flat ground (value 2) around the aimed spot; the object holds two of value 1 and one of value 3.</summary>
-    private int CountCells(byte value)
+    private int CountCells(byte value) => Cells(value).Count;
+
+    private System.Collections.Generic.List<BlockPosition> Cells(byte value)
     {
-        int count = 0;
+        var cells = new System.Collections.Generic.List<BlockPosition>();
         for (int x = 426; x < 435; x++)
             for (int y = 8; y < 12; y++)
                 for (int z = 176; z < 185; z++)
-                    if (h.Block(x, y, z) == (2, value)) count++;
-        return count;
+                    if (h.Block(x, y, z) == (2, value)) cells.Add(new BlockPosition(x, y, z));
+        return cells;
+    }
+
+    [Fact]
+    public void TwoStateObjectSwitchesOnClickAndShiftRightClickRemovesIt()
+    {
+        NewWorld(35);
+        Tap(Keys.D2); // the other objects follow the named one on the toolbar (RebuildSlots)
+        Assert.Equal("gate", ((ChunkData[])h.Get("Heroes"))[Panels[1].bdm.Y].Name);
+        AimTop(430, 7, 180);
+        Click(false);
+        var closed = Cells(1); // the boxes of its first state (side 0)
+        Assert.Equal((2, 0), (closed.Count, CountCells(3)));
+        Aim(closed[0].X + 0.5, closed[0].Y + 0.5, closed[0].Z + 0.5);
+        Click(false);
+        Assert.Equal((0, 2), (CountCells(1), CountCells(3)));
+        var open = Cells(3);
+        Aim(open[0].X + 0.5, open[0].Y + 0.5, open[0].Z + 0.5);
+        Key(Keys.LeftShift, true);
+        Click(true);
+        Key(Keys.LeftShift, false);
+        object[] args = { open[0], null };
+        Assert.False((bool)h.Call("TryFindSurfaceCell", args));
+        Assert.Equal((0, 0), (CountCells(1), CountCells(3)));
     }
 
     [Fact]
