@@ -436,11 +436,11 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             for (int i = 0; i < chunk.Entries.Length; i++)
             {
                 EntityRecord entity = chunk.Entries[i];
-                if (entity == null || entity.Cell.GetKind() != 31) continue;
+                if (entity == null || entity.Cell.GetKind() != 31 || entity.Entries == null) continue;
                 FaceData face = entity.Entries[1];
                 // Faces already stamped with the current pass are skipped, so a face is emitted at
                 // most once per pass.
-                if (face.Stamp == passStamp) continue;
+                if (face == null || face.Stamp == passStamp) continue;
 
                 BlockPosition abspos = ToVoxelPosition(context.Column.ChunkKey, entity.Header);
                 int type = entity.Cell.GetValue();
