@@ -32,15 +32,15 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 }
             }
 
-            // Diamond step for the edge midpoints. These loops start at 0, not at offsetX/offsetZ.
-            for (int x2 = 0; x2 < size; x2 += step)
+            // Diamond step for the edge midpoints. These loops start at offsetX/offsetZ, like the square step.
+            for (int x2 = offsetX; x2 < offsetX + size; x2 += step)
             {
-                for (int z2 = 0; z2 < size; z2 += step)
+                for (int z2 = offsetZ; z2 < offsetZ + size; z2 += step)
                 {
                     AverageNeighbours(map, x2, z2 + halfSize, stride, halfSize);
                     AverageNeighbours(map, x2 + halfSize, z2 + step, stride, halfSize);
                     AverageNeighbours(map, x2 + step, z2 + halfSize, stride, halfSize);
-                    AverageNeighbours(map, x2 + step, z2 + halfSize, stride, halfSize);
+                    AverageNeighbours(map, x2 + halfSize, z2, stride, halfSize);
                 }
             }
             step /= 2;
@@ -747,6 +747,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         r1 *= t1016;
         r2 *= t1016;
         r4 *= t1016;
+        r5 *= t1016;
         r1 -= 5f;
         r2 -= 2f;
         lowHeight = (1f - rBase) * r1 + rBase * r2;
