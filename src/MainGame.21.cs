@@ -150,6 +150,11 @@ public sealed partial class MainGame : Game
         DirtBaseIntArray = new int[ConvertedLoadBitmapFirst.PixelWidth * ConvertedLoadBitmapFirst.PixelWidth];
         ConvertedLoadBitmapFirst.CopyPixels(DirtBaseIntArray, ConvertedLoadBitmapFirst.PixelWidth * 4, 0);
         FlipRows(DirtBaseIntArray, ConvertedLoadBitmapFirst.PixelWidth);
+        for (int i = 0; i < DirtBaseIntArray.Length; i++)
+        {
+            int p = DirtBaseIntArray[i];
+            DirtBaseIntArray[i] = (p & unchecked((int)0xFF00FF00)) | ((p >> 16) & 0xFF) | ((p & 0xFF) << 16);
+        }
         // Each cube face is 512 by 512. Every SetData below uploads the same pixel array, so all
         // six faces show one image.
         skyboxTexture = new TextureCube(GraphicsDevice, 512, false, SurfaceFormat.Color);
