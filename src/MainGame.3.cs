@@ -158,7 +158,7 @@ public sealed partial class MainGame : Game
             {
                 BinaryWriter writer = new BinaryWriter(connection.Stream);
                 writer.Write((byte)8);
-                writer.Write((ushort)21);
+                writer.Write((ushort)33);
                 writer.Write(playerId);
                 writer.Write(position.X);
                 writer.Write(position.Y);

@@ -81,7 +81,7 @@ public class NetworkTests
                 && Heard(joiner, "hello joiner") != null && Heard(host, "hello host") != null);
             Assert.Equal(0, Heard(joiner, "hello joiner").Kind);
             Assert.Equal(1, Heard(host, "hello host").Kind);
-            // Positions (type 8, declared length 21 of 33) reach the other side whole: the last ones sent once the players stand still.
+            // Positions (type 8, 33 bytes) reach the other side whole: the last ones sent once the players stand still.
             for (int i = 0; i < 30; i++) { host.Pass(); joiner.Pass(); Thread.Sleep(10); }
             Assert.Equal((DoubleVector3)joiner.Get("cameraPosition"), hostSlots[1].Slots[1].Position);
             Assert.Equal((DoubleVector3)host.Get("cameraPosition"), ((Layer[])joiner.Get("ChunkHandles"))[0].Slots[1].Position);
