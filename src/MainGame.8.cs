@@ -54,16 +54,17 @@ public sealed partial class MainGame : Game {
                 stepCell.Z = -1;
                 IntVector3 stepNormal = new IntVector3(1, 0, 0);
                 float stepDistance = 0f;
-                // The step-up is taken only when the higher ray also hits something farther away.
-                // If the raised ray hits nothing at all, the original blocked result stands and
+                // The step-up is taken when the higher ray hits nothing or hits something farther
+                // away. If the raised ray is blocked sooner, the original blocked result stands and
                 // the player slides instead.
-                if (this.TryCastRay(stepStart, direction, ref stepCell, ref stepNormal, ref stepDistance) && (stepDistance > hitDistance)) {
+                bool stepHit = this.TryCastRay(stepStart, direction, ref stepCell, ref stepNormal, ref stepDistance);
+                if (!stepHit || (stepDistance > hitDistance)) {
                     start = stepStart;
                     hitCell = stepCell;
                     hitNormal = stepNormal;
                     hitDistance = stepDistance;
                     blocked = false;
-                    if (hitDistance < remaining) {
+                    if (stepHit && (hitDistance < remaining)) {
                         blocked = true;
                     }
                 }
@@ -632,7 +633,7 @@ public sealed partial class MainGame : Game {
                     this.EmitFourTriangles(tile, vertices, ref index, SingleVector3.XAxis, SingleVector3.YAxisUp, SingleVector3.UpForward, SingleVector3.UpForward, SingleVector3.UpRight, SingleVector3.XAxis, IntVector3.Left, IntVector3.Down, IntVector3.Down, IntVector3.Right, IntVector3.Forward, IntVector3.Forward);
                 }
 
-                if (((corner1 + corner2 + corner2 + corner7) 
+                if (((corner1 + corner2 + corner3 + corner7) 
                             == 4)) {
                     this.EmitFourTriangles(tile, vertices, ref index, SingleVector3.Origin, SingleVector3.UpForward, SingleVector3.One, SingleVector3.One, SingleVector3.YAxisUp, SingleVector3.Origin, IntVector3.Forward, IntVector3.Down, IntVector3.Down, IntVector3.Back, IntVector3.Right, IntVector3.Right);
                 }
