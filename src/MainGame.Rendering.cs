@@ -327,7 +327,7 @@ public sealed partial class MainGame : Game
 		{
 			ObjectState state = this.Cells[index];
 			// Only chunks that pass this comparison of Target.Y against HalfUnit are drawn here.
-			if (state.Target.Y < TileTable.HalfUnit)
+			if (state.Target.Y * 32 < TileTable.HalfUnit)
 			{
 				this.DrawChunkCulled(state, this.ObjectEffect, ref chunkCount, ref totalVertices, ref drawnVertices, false);
 			}
