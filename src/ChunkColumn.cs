@@ -68,7 +68,7 @@ public sealed class ChunkColumn
     /// </summary>
     public bool HasChunk(int index)
     {
-        return this.Chunks[index] != (TileChunk)null;
+        return this.Chunks[index] != null;
     }
 
     /// <summary>
@@ -80,7 +80,7 @@ public sealed class ChunkColumn
     {
         try
         {
-            if (this.Chunks[index] == (TileChunk)null)
+            if (this.Chunks[index] == null)
                 this.Chunks[index] = Registry.Resolvers.RentWithId(index);
             return this.Chunks[index];
         }
@@ -168,7 +168,7 @@ public sealed class ChunkColumn
                         // The column is a stack of slices indexed by Y. Each slice holds one
                         // horizontal layer and is addressed by X and Z only.
                         TileChunk chunk = this.GetChunk(minY);
-                        if (chunk != (TileChunk)null)
+                        if (chunk != null)
                         {
                             byte tileId;
                             byte tileMeta;
@@ -204,7 +204,7 @@ public sealed class ChunkColumn
                     if ((double)y >= (double)minY && (double)y <= (double)maxY && ((double)z >= (double)minZ && (double)z <= (double)maxZ))
                     {
                         TileChunk chunk = this.GetChunk(minY);
-                        if (chunk != (TileChunk)null)
+                        if (chunk != null)
                         {
                             byte tileId;
                             byte tileMeta;
@@ -235,7 +235,7 @@ public sealed class ChunkColumn
                     if ((double)x >= (double)minX && (double)x <= (double)maxX && ((double)z >= (double)minZ && (double)z <= (double)maxZ))
                     {
                         TileChunk chunk = this.GetChunk(minY);
-                        if (chunk != (TileChunk)null)
+                        if (chunk != null)
                         {
                             byte tileId;
                             byte tileMeta;
@@ -266,7 +266,7 @@ public sealed class ChunkColumn
                     if ((double)x >= (double)minX && (double)x <= (double)maxX && ((double)z >= (double)minZ && (double)z <= (double)maxZ))
                     {
                         TileChunk chunk = this.GetChunk(minY);
-                        if (chunk != (TileChunk)null)
+                        if (chunk != null)
                         {
                             byte tileId;
                             byte tileMeta;
@@ -297,7 +297,7 @@ public sealed class ChunkColumn
                     if ((double)y >= (double)minY && (double)y <= (double)maxY && ((double)x >= (double)minX && (double)x <= (double)maxX))
                     {
                         TileChunk chunk = this.GetChunk(minY);
-                        if (chunk != (TileChunk)null)
+                        if (chunk != null)
                         {
                             byte tileId;
                             byte tileMeta;
@@ -328,7 +328,7 @@ public sealed class ChunkColumn
                     if ((double)y >= (double)minY && (double)y <= (double)maxY && ((double)x >= (double)minX && (double)x <= (double)maxX))
                     {
                         TileChunk chunk = this.GetChunk(minY);
-                        if (chunk != (TileChunk)null)
+                        if (chunk != null)
                         {
                             byte tileId;
                             byte tileMeta;
@@ -508,7 +508,7 @@ public sealed class ChunkColumn
             // Unlike the face cast, this leaf does not first check whether the ray crosses the
             // cell. Every triangle of a reached cell is tested directly.
             TileChunk chunk = this.GetChunk(minY);
-            if (chunk != (TileChunk)null)
+            if (chunk != null)
             {
                 byte tileId;
                 byte tileMeta;
@@ -651,7 +651,7 @@ public sealed class ChunkColumn
                         // A cell blocks the ray only if its slice is loaded, its id is neither 0
                         // nor 1, and its flags are not 12. The id is read twice, once for each
                         // comparison.
-                        if (chunk != (TileChunk)null && (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 0 && ((int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 1 && (int)chunk.GetTileFlags((int)(sbyte)minX, (int)(sbyte)minZ) != 12))
+                        if (chunk != null && (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 0 && ((int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 1 && (int)chunk.GetTileFlags((int)(sbyte)minX, (int)(sbyte)minZ) != 12))
                         {
                             distance = t;
                             hit.X = (sbyte)minX;
@@ -674,7 +674,7 @@ public sealed class ChunkColumn
                     if ((double)y >= (double)minY && (double)y <= (double)maxY && ((double)z >= (double)minZ && (double)z <= (double)maxZ))
                     {
                         TileChunk chunk = this.GetChunk(minY);
-                        if (chunk != (TileChunk)null && (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 0 && ((int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 1 && (int)chunk.GetTileFlags((int)(sbyte)minX, (int)(sbyte)minZ) != 12))
+                        if (chunk != null && (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 0 && ((int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 1 && (int)chunk.GetTileFlags((int)(sbyte)minX, (int)(sbyte)minZ) != 12))
                         {
                             distance = t;
                             hit.X = (sbyte)minX;
@@ -697,7 +697,7 @@ public sealed class ChunkColumn
                     if ((double)x >= (double)minX && (double)x <= (double)maxX && ((double)z >= (double)minZ && (double)z <= (double)maxZ))
                     {
                         TileChunk chunk = this.GetChunk(minY);
-                        if (chunk != (TileChunk)null && (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 0 && ((int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 1 && (int)chunk.GetTileFlags((int)(sbyte)minX, (int)(sbyte)minZ) != 12))
+                        if (chunk != null && (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 0 && ((int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 1 && (int)chunk.GetTileFlags((int)(sbyte)minX, (int)(sbyte)minZ) != 12))
                         {
                             distance = t;
                             hit.X = (sbyte)minX;
@@ -720,7 +720,7 @@ public sealed class ChunkColumn
                     if ((double)x >= (double)minX && (double)x <= (double)maxX && ((double)z >= (double)minZ && (double)z <= (double)maxZ))
                     {
                         TileChunk chunk = this.GetChunk(minY);
-                        if (chunk != (TileChunk)null && (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 0 && ((int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 1 && (int)chunk.GetTileFlags((int)(sbyte)minX, (int)(sbyte)minZ) != 12))
+                        if (chunk != null && (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 0 && ((int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 1 && (int)chunk.GetTileFlags((int)(sbyte)minX, (int)(sbyte)minZ) != 12))
                         {
                             distance = t;
                             hit.X = (sbyte)minX;
@@ -743,7 +743,7 @@ public sealed class ChunkColumn
                     if ((double)y >= (double)minY && (double)y <= (double)maxY && ((double)x >= (double)minX && (double)x <= (double)maxX))
                     {
                         TileChunk chunk = this.GetChunk(minY);
-                        if (chunk != (TileChunk)null && (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 0 && ((int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 1 && (int)chunk.GetTileFlags((int)(sbyte)minX, (int)(sbyte)minZ) != 12))
+                        if (chunk != null && (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 0 && ((int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 1 && (int)chunk.GetTileFlags((int)(sbyte)minX, (int)(sbyte)minZ) != 12))
                         {
                             distance = t;
                             hit.X = (sbyte)minX;
@@ -766,7 +766,7 @@ public sealed class ChunkColumn
                     if ((double)y >= (double)minY && (double)y <= (double)maxY && ((double)x >= (double)minX && (double)x <= (double)maxX))
                     {
                         TileChunk chunk = this.GetChunk(minY);
-                        if (chunk != (TileChunk)null && (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 0 && ((int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 1 && (int)chunk.GetTileFlags((int)(sbyte)minX, (int)(sbyte)minZ) != 12))
+                        if (chunk != null && (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 0 && ((int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) != 1 && (int)chunk.GetTileFlags((int)(sbyte)minX, (int)(sbyte)minZ) != 12))
                         {
                             distance = t;
                             hit.X = (sbyte)minX;
@@ -969,7 +969,7 @@ public sealed class ChunkColumn
             TileChunk chunk = this.GetChunk(minY);
             // Ids 0 and 1 are treated as empty here too. Unlike TraverseRayBlocks, flags are not
             // checked.
-            if (chunk == (TileChunk)null || (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) == 0 || (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) == 1)
+            if (chunk == null || (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) == 0 || (int)chunk.GetTileId((int)(sbyte)minX, (int)(sbyte)minZ) == 1)
                 return;
             distance = tMin;
             hit.X = (sbyte)minX;
@@ -1044,9 +1044,9 @@ public sealed class ChunkColumn
     {
         tileId = (byte)0;
         tileMeta = (byte)0;
-        entry = (EntityRecord)null;
+        entry = null;
         TileChunk chunk = this.GetChunk((int)position.Y);
-        if (chunk == (TileChunk)null)
+        if (chunk == null)
             return;
         chunk.ReadTileWithEntryInfo((int)position.X, (int)position.Z, out tileId, out tileMeta, out entry);
     }
@@ -1061,7 +1061,7 @@ public sealed class ChunkColumn
         firstLevel = (byte)0;
         secondLevel = (byte)0;
         TileChunk chunk = this.GetChunk((int)position.Y);
-        if (chunk == (TileChunk)null)
+        if (chunk == null)
             return;
         byte flags = 0;
         byte extra;
@@ -1090,7 +1090,7 @@ public sealed class ChunkColumn
         byte thirdLevel;
         byte fourthLevel;
         TileChunk chunk = this.GetChunk((int)position.Y);
-        if (chunk == (TileChunk)null)
+        if (chunk == null)
             return;
         chunk.ReadTileDetails((int)position.X, (int)position.Z, out blockType, out firstLevel, out secondLevel, out thirdLevel, out fourthLevel);
     }
@@ -1100,7 +1100,7 @@ public sealed class ChunkColumn
         tileId = (byte)0;
         tileMeta = (byte)0;
         TileChunk chunk = this.GetChunk((int)position.Y);
-        if (chunk == (TileChunk)null)
+        if (chunk == null)
             return;
         chunk.ReadTileIds((int)position.X, (int)position.Z, out tileId, out tileMeta);
     }
@@ -1111,7 +1111,7 @@ public sealed class ChunkColumn
         tileMeta = (byte)0;
         flag = false;
         TileChunk chunk = this.GetChunk((int)position.Y);
-        if (chunk == (TileChunk)null)
+        if (chunk == null)
             return;
         chunk.ReadTileFlags((int)position.X, (int)position.Z, out tileId, out tileMeta, out flag);
     }
@@ -1123,7 +1123,7 @@ public sealed class ChunkColumn
         overlayId = (byte)0;
         overlayLevel = (byte)0;
         TileChunk chunk = this.GetChunk((int)position.Y);
-        if (chunk == (TileChunk)null)
+        if (chunk == null)
             return;
         chunk.ReadTileAttributes((int)position.X, (int)position.Z, out tileId, out tileMeta, out overlayId, out overlayLevel);
     }
@@ -1134,9 +1134,9 @@ public sealed class ChunkColumn
         tileMeta = (byte)0;
         overlayId = (byte)0;
         overlayLevel = (byte)0;
-        entry = (EntityRecord)null;
+        entry = null;
         TileChunk chunk = this.GetChunk((int)position.Y);
-        if (chunk == (TileChunk)null)
+        if (chunk == null)
             return;
         chunk.ReadTileAttributesWithEntry((int)position.X, (int)position.Z, out tileId, out tileMeta, out overlayId, out overlayLevel, out entry);
     }
@@ -1148,7 +1148,7 @@ public sealed class ChunkColumn
         secondLevel = (byte)0;
         thirdLevel = (byte)0;
         TileChunk chunk = this.GetChunk((int)position.Y);
-        if (chunk == (TileChunk)null)
+        if (chunk == null)
             return;
         byte flags = 0;
         chunk.ReadTileDetails((int)position.X, (int)position.Z, out flags, out blockType, out firstLevel, out secondLevel, out thirdLevel);
@@ -1173,17 +1173,17 @@ public sealed class ChunkColumn
     public EntityRecord GetBlockModel(SByteVector position)
     {
         TileChunk chunk = this.GetChunk((int)position.Y);
-        if (chunk != (TileChunk)null)
+        if (chunk != null)
             return chunk.GetEntryAt((int)position.X, (int)position.Z);
-        return (EntityRecord)null;
+        return null;
     }
 
     public void GetBlockModelOut(SByteVector position, out byte tileId, out EntityRecord entry)
     {
         tileId = (byte)0;
-        entry = (EntityRecord)null;
+        entry = null;
         TileChunk chunk = this.GetChunk((int)position.Y);
-        if (chunk == (TileChunk)null)
+        if (chunk == null)
             return;
         chunk.ReadTileWithEntry((int)position.X, (int)position.Z, out tileId, out entry);
     }
@@ -1230,7 +1230,7 @@ public sealed class ChunkColumn
     public byte GetBlockValue(SByteVector position)
     {
         TileChunk chunk = this.GetChunk((int)position.Y);
-        if (chunk != (TileChunk)null)
+        if (chunk != null)
             return chunk.GetTileVariant((int)position.X, (int)position.Z);
         return (byte)0;
     }
@@ -1238,7 +1238,7 @@ public sealed class ChunkColumn
     public byte ReadBlockWithRef(SByteVector position, ref byte value)
     {
         TileChunk chunk = this.GetChunk((int)position.Y);
-        if (chunk != (TileChunk)null)
+        if (chunk != null)
             return chunk.GetCellVariant((int)position.X, (int)position.Z, ref value);
         return (byte)0;
     }
@@ -1246,7 +1246,7 @@ public sealed class ChunkColumn
     public int GetBlockIndex(SByteVector position)
     {
         TileChunk chunk = this.GetChunk((int)position.Y);
-        if (chunk != (TileChunk)null)
+        if (chunk != null)
             return (int)chunk.GetTileId((int)position.X, (int)position.Z);
         return 0;
     }
@@ -1260,7 +1260,7 @@ public sealed class ChunkColumn
         if ((int)position.X < 0 || (int)position.Y < 0 || (int)position.Z < 0 || ((int)position.X >= 32 || (int)position.Y >= 32 || (int)position.Z >= 32))
             return (byte)0;
         TileChunk chunk = this.GetChunk((int)position.Y);
-        if (chunk == (TileChunk)null)
+        if (chunk == null)
             return (byte)0;
         return chunk.GetTileId((int)position.X, (int)position.Z);
     }
@@ -1268,7 +1268,7 @@ public sealed class ChunkColumn
     public byte GetBlockLight(SByteVector position)
     {
         TileChunk chunk = this.GetChunk((int)position.Y);
-        if (chunk == (TileChunk)null)
+        if (chunk == null)
             return (byte)0;
         return chunk.GetTileBrightness((int)position.X, (int)position.Z);
     }
@@ -1281,7 +1281,7 @@ public sealed class ChunkColumn
         try
         {
             TileChunk chunk = this.GetChunk((int)position.Y);
-            if (chunk != (TileChunk)null)
+            if (chunk != null)
                 return chunk.HasTileAt(position.X, position.Z);
             return true;
         }
@@ -1299,7 +1299,7 @@ public sealed class ChunkColumn
         try
         {
             TileChunk chunk = this.GetChunk((int)position.Y);
-            if (chunk != (TileChunk)null)
+            if (chunk != null)
                 return chunk.HasActiveFlag(position.X, position.Z);
             return true;
         }
@@ -1320,7 +1320,7 @@ public sealed class ChunkColumn
             if ((int)position.X < 0 || (int)position.Y < 0 || (int)position.Z < 0 || ((int)position.X >= 32 || (int)position.Y >= 32 || (int)position.Z >= 32))
                 return true;
             TileChunk chunk = this.GetChunk((int)position.Y);
-            if (chunk == (TileChunk)null)
+            if (chunk == null)
                 return true;
             return (int)chunk.GetTileId((int)position.X, (int)position.Z) == 0;
         }
@@ -1354,14 +1354,14 @@ public sealed class ChunkColumn
     /// </summary>
     internal byte GetBlockByte(SByteVector position)
     {
-        if (this.Chunks[(int)position.Y] != (TileChunk)null)
+        if (this.Chunks[(int)position.Y] != null)
             return this.Chunks[(int)position.Y].GetTileCategory((int)position.X, (int)position.Z);
         return (byte)0;
     }
 
     internal SingleVector3 GetBlockColor(SByteVector position)
     {
-        if (this.Chunks[(int)position.Y] != (TileChunk)null)
+        if (this.Chunks[(int)position.Y] != null)
             return this.Chunks[(int)position.Y].CreateUnitScale(position.X, position.Z);
         return SingleVector3.Zero;
     }
@@ -1372,7 +1372,7 @@ public sealed class ChunkColumn
     internal bool TryGetBlock(SByteVector position, out byte tileType)
     {
         tileType = (byte)0;
-        if (this.Chunks[(int)position.Y] == (TileChunk)null)
+        if (this.Chunks[(int)position.Y] == null)
             return true;
         return this.Chunks[(int)position.Y].TryReadTileType((int)position.X, (int)position.Z, out tileType);
     }
@@ -1384,7 +1384,7 @@ public sealed class ChunkColumn
     {
         second = (byte)0;
         first = (byte)0;
-        if (this.Chunks[(int)position.Y] == (TileChunk)null)
+        if (this.Chunks[(int)position.Y] == null)
             return true;
         return this.Chunks[(int)position.Y].TryReadTileInfo((int)position.X, (int)position.Z, out first, out second);
     }
