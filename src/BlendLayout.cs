@@ -1,77 +1,77 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// Plain data holder. The constructor sets only bgh and bgi, both to the same value.
+/// Plain data holder. The constructor sets only PartIndex and Face, both to the same value.
 /// The lists start empty, the arrays stay null and every other field keeps its default until
 /// assigned.
 /// </summary>
 public sealed class BlendLayout
 {
-	public int bgh;
+	public int PartIndex;
 
-	public int bgi;
+	public int Face;
 
-	public int bgj;
+	public int OppositeFace;
 
 	public int FullMask;
 
-	public int bgl;
+	public int OverlayColumn;
 
-	public int bgm;
+	public int OverlayRow;
 
-	public int bgn;
+	public int Shape;
 
 	public IntVector3 AxisV;
 
-	public IntVector3 bgp;
+	public IntVector3 North;
 
 	public IntVector3 AxisU;
 
 	public IntVector3 West;
 
-	public int bgs;
+	public int EastFace;
 
-	public int bgt;
+	public int NorthFace;
 
-	public int bgu;
+	public int SouthFace;
 
-	public int bgv;
+	public int WestFace;
 
 	public bool bgw;
 
 	public bool bgx;
 
-	public IntVector3 bgy;
+	public IntVector3 Origin;
 
 	public IntVector3 SlopeAxis;
 
-	public List<Edge> bgf = new List<Edge> ();
+	public List<Edge> Edges = new List<Edge> ();
 
-	public List<Edge> bgg = new List<Edge> ();
+	public List<Edge> ContactEdges = new List<Edge> ();
 
 	public SingleVector3 Normal;
 
-	public SingleVector3 bhb;
+	public SingleVector3 Binormal;
 
-	public SingleVector3 bhc;
+	public SingleVector3 NegTangent;
 
-	public SingleVector3 bhd;
+	public SingleVector3 NegBinormal;
 
-	public SingleVector3 bhe;
+	public SingleVector3 Tangent;
 
-	public SingleVector3 bhf;
+	public SingleVector3 Center;
 
-	public SingleVector3 bhg;
+	public SingleVector3 LiftedCenter;
 
-	public SingleVector3 bhh;
+	public SingleVector3 OutsidePoint;
 
 	public Placement[] Vertices;
 
-	public Triangle[] bhj;
+	public Triangle[] Triangles;
 
 	public BlendLayout (int size)
 	{
-		this.bgh = size;
-		this.bgi = size;
+		this.PartIndex = size;
+		this.Face = size;
 	}
 }

@@ -89,7 +89,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                         neighborTile = tiles[neighbor.Z * 32*32 + neighbor.Y * 32 + neighbor.X];
                         if (neighborTile != 0)
                         {
-                            neighborPart = TileTable.Tiles[neighborTile].Parts[part.bgj];
+                            neighborPart = TileTable.Tiles[neighborTile].Parts[part.OppositeFace];
                             // A face is hidden only when the neighbour has a matching part on the
                             // opposite side and CanConnect reports the two as joined; a neighbour
                             // with no opposite part leaves it visible.
@@ -200,7 +200,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     if (candidate != null && rotatedNormal.Dot(candidate.Normal) > rotatedNormal.Dot(best.Normal)) { best = candidate; }
                 }
 
-                var offset = cell + best.bgy;
+                var offset = cell + best.Origin;
                 var cellU = offset.X * best.AxisU.X + offset.Y * best.AxisU.Y + offset.Z * best.AxisU.Z;
                 var cellV = offset.X * best.AxisV.X + offset.Y * best.AxisV.Y + offset.Z * best.AxisV.Z;
                 // The cell is wrapped to 0..7 within the block type's 8x8 atlas tile, the same way
@@ -604,14 +604,14 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         if (faceData.Stamp != this.passStamp)
         {
             SByteVector start = new SByteVector(x, y, z);
-            start += layout.bgy;
+            start += layout.Origin;
             int offsetU = start.X * layout.AxisU.X + start.Y * layout.AxisU.Y + start.Z * layout.AxisU.Z;
             int offsetV = start.X * layout.AxisV.X + start.Y * layout.AxisV.Y + start.Z * layout.AxisV.Z;
             // Aligns the gather to a 4x4 window in the face's own U and V axes, with both offsets
             // measured after the texture offset is added.
             offsetU &= 3;
             offsetV &= 3;
-            start = record.Header + layout.bgp * offsetU + layout.West * offsetV;
+            start = record.Header + layout.North * offsetU + layout.West * offsetV;
             EntityRecord[] records = new EntityRecord[16];
             for (int i = 0; i < 4; ++i)
             {
@@ -646,17 +646,17 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         if (faceData.Stamp != this.passStamp)
         {
             SByteVector start = new SByteVector(x, y, z);
-            start += layout.bgy;
+            start += layout.Origin;
             int offsetU = start.X * layout.AxisU.X + start.Y * layout.AxisU.Y + start.Z * layout.AxisU.Z;
             int offsetV = start.X * layout.AxisV.X + start.Y * layout.AxisV.Y + start.Z * layout.AxisV.Z;
             offsetU &= 7;
             offsetV &= 7;
             IntVector3 axisU = layout.AxisU;
             IntVector3 axisV = layout.AxisV;
-            start = record.Header + layout.bgp * offsetU + layout.West * offsetV;
+            start = record.Header + layout.North * offsetU + layout.West * offsetV;
             // Only faces of shape 0 are gathered into the 8x8 window. Within it, neighbour parts
             // of shapes 0 to 4 on tiles with Index 0 are accepted.
-            if (layout.bgn == 0)
+            if (layout.Shape == 0)
             {
                 EntityRecord[] records = new EntityRecord[64];
                 for (int i = 0; i < 8; ++i)
@@ -676,7 +676,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                     BlendLayout part = tile.Parts[face];
                                     if (part != null)
                                     {
-                                        if (part.bgn == 0 || part.bgn == 3 || part.bgn == 4 || part.bgn == 1 || part.bgn == 2)
+                                        if (part.Shape == 0 || part.Shape == 3 || part.Shape == 4 || part.Shape == 1 || part.Shape == 2)
                                         {
                                             if (neighbor.Cell.GetValue() == typeId) { records[j * 8 + i] = neighbor; }
                                         }
@@ -697,7 +697,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         if (faceData.Stamp != this.passStamp)
         {
             SByteVector start = new SByteVector(x, y, z);
-            start += layout.bgy;
+            start += layout.Origin;
             int offsetU = start.X * layout.AxisU.X + start.Y * layout.AxisU.Y + start.Z * layout.AxisU.Z;
             int offsetV = start.X * layout.AxisV.X + start.Y * layout.AxisV.Y + start.Z * layout.AxisV.Z;
             offsetU &= 3;
@@ -707,8 +707,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             // faces that slope across the grid. The start position is moved by the same offset
             // times offsetV.
             IntVector3 axisV = layout.AxisV - layout.SlopeAxis;
-            start = record.Header + layout.bgp * offsetU + layout.West * offsetV + layout.SlopeAxis * offsetV;
-            if (layout.bgn == 5)
+            start = record.Header + layout.North * offsetU + layout.West * offsetV + layout.SlopeAxis * offsetV;
+            if (layout.Shape == 5)
             {
                 EntityRecord[] records = new EntityRecord[64];
                 for (int i = 0; i < 4; ++i)
@@ -730,7 +730,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                     if (tile != null)
                                     {
                                         BlendLayout part = tile.Parts[face];
-                                        if (part != null && part.bgn == 5 && neighbor.Cell.GetValue() == typeId) { records[j * 8 + i] = neighbor; }
+                                        if (part != null && part.Shape == 5 && neighbor.Cell.GetValue() == typeId) { records[j * 8 + i] = neighbor; }
                                     }
                                 }
                             }

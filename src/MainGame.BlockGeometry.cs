@@ -12,7 +12,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         if (faceData.Stamp != passStamp)
         {
             SByteVector position = new SByteVector(x, y, z);
-            position += layout.bgy;
+            position += layout.Origin;
             int offsetU = position.X * layout.AxisU.X + position.Y * layout.AxisU.Y + position.Z * layout.AxisU.Z;
             int offsetV = position.X * layout.AxisV.X + position.Y * layout.AxisV.Y + position.Z * layout.AxisV.Z;
             // Masking with 3 keeps only the block's position inside its aligned 4×4 tile along
@@ -25,10 +25,10 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             // Steps back from the record's block to the first corner of its 4×4 tile; the
             // SlopeAxis term undoes the slope drop along U so the start sits on the same sloped
             // plane (offsetU = 2 moves two steps back along U and two up the slope).
-            position = record.Header + layout.bgp * offsetU + layout.West * offsetV + layout.SlopeAxis * offsetU;
+            position = record.Header + layout.North * offsetU + layout.West * offsetV + layout.SlopeAxis * offsetU;
             // Only shape 8 (a face sloping along U) is gathered into a 4×4 region here; other
             // shapes emit nothing from this method.
-            if (layout.bgn == 8)
+            if (layout.Shape == 8)
             {
                 // Indexed as row * 8 + column although only a 4×4 corner is filled;
                 // MergeFaceRegion receives the 8-wide stride implicitly through this layout, so
@@ -55,7 +55,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                     if (chunk != null)
                                     {
                                         BlendLayout neighborLayout = chunk.Parts[face];
-                                        if (neighborLayout != null && neighborLayout.bgn == 8)
+                                        if (neighborLayout != null && neighborLayout.Shape == 8)
                                         {
                                             // A neighbour joins the region only when it has the
                                             // same face, is also shape 8 and has the same type
@@ -193,7 +193,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         if (record != null && record.Entries != null && record.Entries[face] != null)
         {
             BlendLayout layout = FindBlock(block, (byte)face);
-            if (layout.bgn == shape)
+            if (layout.Shape == shape)
                 return record.Entries[face];
         }
         return null;
@@ -209,12 +209,12 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         byte block;
         EntityRecord record;
         ReadBlockState(position, out block, out record);
-        if (record != null && record.Entries != null && record.Entries[reference.bgh] != null)
+        if (record != null && record.Entries != null && record.Entries[reference.PartIndex] != null)
         {
-            BlendLayout layout = FindBlock(block, (byte)reference.bgh);
+            BlendLayout layout = FindBlock(block, (byte)reference.PartIndex);
             float alignment = layout.Normal.Dot(reference.Normal);
             if (alignment > 0.9)
-                return record.Entries[reference.bgh];
+                return record.Entries[reference.PartIndex];
         }
         return null;
     }
@@ -227,9 +227,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     private int CountAmbientOccluders(ChunkContext context, SByteVector position, BlendLayout layout)
     {
         int mask = 0;
-        for (int edgeIndex = 0; edgeIndex < layout.bgf.Count; edgeIndex++)
+        for (int edgeIndex = 0; edgeIndex < layout.Edges.Count; edgeIndex++)
         {
-            Edge edge = layout.bgf[edgeIndex];
+            Edge edge = layout.Edges[edgeIndex];
             if (edge != null)
             {
                 if (edge.Groups != null)
@@ -248,7 +248,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                 if (neighbor.Entries != null)
                                 {
                                     BlendLayout neighborLayout = FindBlock(neighborBlock, expected.G);
-                                    if (neighborLayout != null && neighbor.Entries[expected.G] != null && neighborLayout.bgn == expected.B && neighborLayout.bgi == expected.R)
+                                    if (neighborLayout != null && neighbor.Entries[expected.G] != null && neighborLayout.Shape == expected.B && neighborLayout.Face == expected.R)
                                     {
                                         // Four-edge faces (FullMask 15) put edge 0 in bit 3 down
                                         // to edge 3 in bit 0; three-edge faces start at bit 2. The
@@ -282,12 +282,12 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         BlockPosition left = position;
         BlockPosition right = position;
         BlockPosition back = position;
-        int shape = layout.bgn;
+        int shape = layout.Shape;
         switch (shape)
         {
             case 0:
                 forward = position + layout.AxisV;
-                left = position + layout.bgp;
+                left = position + layout.North;
                 right = position + layout.AxisU;
                 back = position + layout.West;
                 resolved = 1;
@@ -296,7 +296,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 // For shape 5 the face slopes along V, so the forward neighbour is one step down
                 // the slope and the back neighbour one step up.
                 forward = position + layout.AxisV - layout.SlopeAxis;
-                left = position + layout.bgp;
+                left = position + layout.North;
                 right = position + layout.AxisU;
                 back = position + layout.West + layout.SlopeAxis;
                 resolved = 1;
@@ -305,7 +305,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 forward = position + layout.AxisV;
                 // For shape 8 the slope runs along U, so the left and right neighbours are shifted
                 // along the slope instead.
-                left = position + layout.bgp + layout.SlopeAxis;
+                left = position + layout.North + layout.SlopeAxis;
                 right = position + layout.AxisU - layout.SlopeAxis;
                 back = position + layout.West;
                 resolved = 1;
@@ -356,36 +356,36 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             // is added to the column, so each mask value selects its own tile.
             if (occluders != layout.FullMask)
             {
-                overlayU = (byte)((int)layout.bgl + 48 + occluders);
-                overlayV = (byte)((int)layout.bgm + 20);
+                overlayU = (byte)((int)layout.OverlayColumn + 48 + occluders);
+                overlayV = (byte)((int)layout.OverlayRow + 20);
             }
         }
         else
         {
-            SByteVector shifted = position + layout.bgy;
+            SByteVector shifted = position + layout.Origin;
             int uIndex = shifted.X * layout.AxisU.X + shifted.Y * layout.AxisU.Y + shifted.Z * layout.AxisU.Z;
             int vIndex = shifted.X * layout.AxisV.X + shifted.Y * layout.AxisV.Y + shifted.Z * layout.AxisV.Z;
             BlockPosition corner = blockPosition;
-            corner += layout.bgy;
+            corner += layout.Origin;
             BlockPosition cornerAlongV = corner + layout.AxisV;
             BlockPosition cornerDiagonal = corner + layout.AxisV + layout.AxisU;
             BlockPosition cornerAlongU = corner + layout.AxisU;
             // The sample corners follow the sloped surface: for each slope shape, the corners on
             // the lower side are moved down by SlopeAxis so heights are sampled where the face
             // actually lies.
-            if (layout.bgn == 5)
+            if (layout.Shape == 5)
             {
                 cornerAlongV -= layout.SlopeAxis;
                 cornerDiagonal -= layout.SlopeAxis;
             }
-            if (layout.bgn == 6)
+            if (layout.Shape == 6)
             {
                 cornerAlongV -= layout.SlopeAxis;
                 cornerAlongU -= layout.SlopeAxis;
             }
-            if (layout.bgn == 7)
+            if (layout.Shape == 7)
                 cornerDiagonal -= layout.SlopeAxis;
-            if (layout.bgn == 8)
+            if (layout.Shape == 8)
             {
                 cornerDiagonal -= layout.SlopeAxis;
                 cornerAlongU -= layout.SlopeAxis;
@@ -430,15 +430,15 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 }
                 if (type.Category == 2 && occluders != layout.FullMask)
                 {
-                    overlayU = (byte)((int)layout.bgl + 48 + occluders);
-                    overlayV = (byte)((int)layout.bgm + 17);
+                    overlayU = (byte)((int)layout.OverlayColumn + 48 + occluders);
+                    overlayV = (byte)((int)layout.OverlayRow + 17);
                 }
                 // This check runs after the edge-style check, so for these categories its overlay
                 // row (+23) replaces the +17 row.
                 if ((type.Variant == 1 || type.Variant == 19 || type.Variant == 20) && occluders != layout.FullMask)
                 {
-                    overlayU = (byte)((int)layout.bgl + 48 + occluders);
-                    overlayV = (byte)((int)layout.bgm + 23);
+                    overlayU = (byte)((int)layout.OverlayColumn + 48 + occluders);
+                    overlayV = (byte)((int)layout.OverlayRow + 23);
                 }
             }
             else
@@ -457,8 +457,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 overlayV += (byte)(vIndex & 7);
                 if (occluders != layout.FullMask)
                 {
-                    overlayU = (byte)((int)layout.bgl + texture.Tint + occluders);
-                    overlayV = (byte)((int)layout.bgm + texture.Alpha);
+                    overlayU = (byte)((int)layout.OverlayColumn + texture.Tint + occluders);
+                    overlayV = (byte)((int)layout.OverlayRow + texture.Alpha);
                 }
             }
             // Each tile holds an 8×8 block pattern: tile 3 at uIndex 13 gives column 3 * 8 + 5 =
@@ -496,11 +496,11 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         cornerV[2] = (byte)(cornerV[0] + 1);
         cornerU[3] = (byte)(cornerU[0] + 1);
         cornerV[3] = cornerV[0];
-        int baseX = position.X + layout.bgy.X;
+        int baseX = position.X + layout.Origin.X;
         v0.Value1 = (byte)baseX;
-        int baseY = position.Y + layout.bgy.Y;
+        int baseY = position.Y + layout.Origin.Y;
         v0.Value2 = (byte)baseY;
-        int baseZ = position.Z + layout.bgy.Z;
+        int baseZ = position.Z + layout.Origin.Z;
         v0.Value3 = (byte)baseZ;
         v0.Value9 = tileU;
         v0.Value10 = tileV;
@@ -517,11 +517,11 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         v0.Value14 = (byte)(layout.Normal.Y * 127.0f + 127.0f + 0.5f);
         v0.Value15 = (byte)(layout.Normal.Z * 127.0f + 127.0f + 0.5f);
         SetVertexColors(ref v0, ref light0);
-        int alongVX = position.X + layout.bgy.X + layout.AxisV.X * height;
+        int alongVX = position.X + layout.Origin.X + layout.AxisV.X * height;
         v1.Value1 = (byte)alongVX;
-        int alongVY = position.Y + layout.bgy.Y + layout.AxisV.Y * height;
+        int alongVY = position.Y + layout.Origin.Y + layout.AxisV.Y * height;
         v1.Value2 = (byte)alongVY;
-        int alongVZ = position.Z + layout.bgy.Z + layout.AxisV.Z * height;
+        int alongVZ = position.Z + layout.Origin.Z + layout.AxisV.Z * height;
         v1.Value3 = (byte)alongVZ;
         v1.Value9 = tileU;
         // The tile coordinate grows by height - 1 along V, so a merged face spans as many tile
@@ -539,9 +539,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         v1.Value14 = (byte)(layout.Normal.Y * 127.0f + 127.0f + 0.5f);
         v1.Value15 = (byte)(layout.Normal.Z * 127.0f + 127.0f + 0.5f);
         SetVertexColors(ref v1, ref light1);
-        v2.Value1 = (byte)(position.X + layout.bgy.X + layout.AxisV.X * height + layout.AxisU.X * width);
-        v2.Value2 = (byte)(position.Y + layout.bgy.Y + layout.AxisV.Y * height + layout.AxisU.Y * width);
-        v2.Value3 = (byte)(position.Z + layout.bgy.Z + layout.AxisV.Z * height + layout.AxisU.Z * width);
+        v2.Value1 = (byte)(position.X + layout.Origin.X + layout.AxisV.X * height + layout.AxisU.X * width);
+        v2.Value2 = (byte)(position.Y + layout.Origin.Y + layout.AxisV.Y * height + layout.AxisU.Y * width);
+        v2.Value3 = (byte)(position.Z + layout.Origin.Z + layout.AxisV.Z * height + layout.AxisU.Z * width);
         v2.Value9 = (byte)(tileU + width - 1);
         v2.Value10 = (byte)(tileV + height - 1);
         v2.Value25 = 127;
@@ -555,11 +555,11 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         v2.Value14 = (byte)(layout.Normal.Y * 127.0f + 127.0f + 0.5f);
         v2.Value15 = (byte)(layout.Normal.Z * 127.0f + 127.0f + 0.5f);
         SetVertexColors(ref v2, ref light2);
-        int edgeX = position.X + layout.bgy.X;
+        int edgeX = position.X + layout.Origin.X;
         v3.Value1 = (byte)(edgeX + layout.AxisU.X * width);
-        int edgeY = position.Y + layout.bgy.Y;
+        int edgeY = position.Y + layout.Origin.Y;
         v3.Value2 = (byte)(edgeY + layout.AxisU.Y * width);
-        int edgeZ = position.Z + layout.bgy.Z;
+        int edgeZ = position.Z + layout.Origin.Z;
         v3.Value3 = (byte)(edgeZ + layout.AxisU.Z * width);
         v3.Value9 = (byte)(tileU + width - 1);
         v3.Value10 = tileV;
@@ -583,7 +583,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         }
         // Shape 5 lowers the far V edge (v1, v2) by one SlopeAxis per block of height, giving a
         // ramp along V.
-        if (layout.bgn == 5)
+        if (layout.Shape == 5)
         {
             v1.Value1 -= (byte)(layout.SlopeAxis.X * height);
             v1.Value2 -= (byte)(layout.SlopeAxis.Y * height);
@@ -592,7 +592,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             v2.Value2 -= (byte)(layout.SlopeAxis.Y * height);
             v2.Value3 -= (byte)(layout.SlopeAxis.Z * height);
         }
-        if (layout.bgn == 9)
+        if (layout.Shape == 9)
         {
             v0.Value1 -= (byte)(layout.SlopeAxis.X);
             v0.Value2 -= (byte)(layout.SlopeAxis.Y);
@@ -601,7 +601,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             v3.Value2 -= (byte)(layout.SlopeAxis.Y);
             v3.Value3 -= (byte)(layout.SlopeAxis.Z);
         }
-        if (layout.bgn == 6)
+        if (layout.Shape == 6)
         {
             v1.Value1 -= (byte)(layout.SlopeAxis.X);
             v1.Value2 -= (byte)(layout.SlopeAxis.Y);
@@ -610,28 +610,19 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             v3.Value2 -= (byte)(layout.SlopeAxis.Y);
             v3.Value3 -= (byte)(layout.SlopeAxis.Z);
         }
-        if (layout.bgn == 12)
+        if (layout.Shape == 12)
         {
             v1.Value1 -= (byte)(layout.SlopeAxis.X);
             v1.Value2 -= (byte)(layout.SlopeAxis.Y);
             v1.Value3 -= (byte)(layout.SlopeAxis.Z);
         }
-        if (layout.bgn == 13)
+        if (layout.Shape == 13)
         {
             v2.Value1 -= (byte)(layout.SlopeAxis.X);
             v2.Value2 -= (byte)(layout.SlopeAxis.Y);
             v2.Value3 -= (byte)(layout.SlopeAxis.Z);
         }
-        if (layout.bgn == 14)
-        {
-            v1.Value1 -= (byte)(layout.SlopeAxis.X);
-            v1.Value2 -= (byte)(layout.SlopeAxis.Y);
-            v1.Value3 -= (byte)(layout.SlopeAxis.Z);
-            v2.Value1 -= (byte)(layout.SlopeAxis.X);
-            v2.Value2 -= (byte)(layout.SlopeAxis.Y);
-            v2.Value3 -= (byte)(layout.SlopeAxis.Z);
-        }
-        if (layout.bgn == 15)
+        if (layout.Shape == 14)
         {
             v1.Value1 -= (byte)(layout.SlopeAxis.X);
             v1.Value2 -= (byte)(layout.SlopeAxis.Y);
@@ -640,7 +631,16 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             v2.Value2 -= (byte)(layout.SlopeAxis.Y);
             v2.Value3 -= (byte)(layout.SlopeAxis.Z);
         }
-        if (layout.bgn == 10)
+        if (layout.Shape == 15)
+        {
+            v1.Value1 -= (byte)(layout.SlopeAxis.X);
+            v1.Value2 -= (byte)(layout.SlopeAxis.Y);
+            v1.Value3 -= (byte)(layout.SlopeAxis.Z);
+            v2.Value1 -= (byte)(layout.SlopeAxis.X);
+            v2.Value2 -= (byte)(layout.SlopeAxis.Y);
+            v2.Value3 -= (byte)(layout.SlopeAxis.Z);
+        }
+        if (layout.Shape == 10)
         {
             v0.Value1 -= (byte)(layout.SlopeAxis.X);
             v0.Value2 -= (byte)(layout.SlopeAxis.Y);
@@ -649,13 +649,13 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             v2.Value2 -= (byte)(layout.SlopeAxis.Y);
             v2.Value3 -= (byte)(layout.SlopeAxis.Z);
         }
-        if (layout.bgn == 7)
+        if (layout.Shape == 7)
         {
             v2.Value1 -= (byte)(layout.SlopeAxis.X);
             v2.Value2 -= (byte)(layout.SlopeAxis.Y);
             v2.Value3 -= (byte)(layout.SlopeAxis.Z);
         }
-        if (layout.bgn == 11)
+        if (layout.Shape == 11)
         {
             v3.Value1 -= (byte)(layout.SlopeAxis.X);
             v3.Value2 -= (byte)(layout.SlopeAxis.Y);
@@ -663,7 +663,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         }
         // Shape 8 lowers the far U edge (v2, v3) by one SlopeAxis per block of width, matching the
         // slope used when merging in AppendBlockGeometry.
-        if (layout.bgn == 8)
+        if (layout.Shape == 8)
         {
             v2.Value1 -= (byte)(layout.SlopeAxis.X * width);
             v2.Value2 -= (byte)(layout.SlopeAxis.Y * width);
@@ -674,7 +674,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         }
         // Triangle vertex order sets which side faces out; each single-triangle shape lists the
         // three corners that remain after its slope adjustment.
-        switch (layout.bgn)
+        switch (layout.Shape)
         {
             case 0:
             case 5:

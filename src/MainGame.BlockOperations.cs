@@ -59,13 +59,13 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 						toCamera.Normalize();
 						IntVector3 rowAxis = layout.AxisU;
 						IntVector3 columnAxis = layout.AxisV;
-						// The wall's row axis is swapped when the view lies more along bgq than
-						// bgo. This keeps the wall's width running across the player's line of
+						// The wall's row axis is swapped when the view lies more along AxisU than
+						// AxisV. This keeps the wall's width running across the player's line of
 						// sight.
 						if (Math.Abs(toCamera.Dot(layout.AxisU.ToDoubleVector())) > Math.Abs(toCamera.Dot(layout.AxisV.ToDoubleVector())))
 						{
 							rowAxis = layout.AxisV;
-							columnAxis = layout.bgp;
+							columnAxis = layout.North;
 						}
 						IntVector3 origin = default(IntVector3);
 						// This offsets back along the row axis by half the brush minus half a
@@ -186,7 +186,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 							// outer cell. For example, with Brightness 4 it is 1.5, so the corner
 							// lands on the far cell of the brush.
 							float half = (float)((double)this.Brightness * 0.5) - 0.5f;
-							DoubleVector3 corner = center + layout.bgp.ToDoubleVector() * (double)half + layout.West.ToDoubleVector() * (double)half + layout.SlopeAxis.ToDoubleVector() * (double)half;
+							DoubleVector3 corner = center + layout.North.ToDoubleVector() * (double)half + layout.West.ToDoubleVector() * (double)half + layout.SlopeAxis.ToDoubleVector() * (double)half;
 							BlockPosition start = default(BlockPosition);
 							start.X = (int)Math.Floor(corner.X);
 							start.Y = (int)Math.Floor(corner.Y);
@@ -200,15 +200,15 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 								startX -= (startX & (this.Brightness - 1));
 								startY -= (startY & (this.Brightness - 1));
 								startZ -= (startZ & (this.Brightness - 1));
-								// When snapped, the start is moved along bgy by Brightness minus
+								// When snapped, the start is moved along Origin by Brightness minus
 								// 1, to the same side of the aligned block that the unsnapped
 								// corner would reach.
-								start.X = startX + layout.bgy.X * (this.Brightness - 1);
-								start.Y = startY + layout.bgy.Y * (this.Brightness - 1);
-								start.Z = startZ + layout.bgy.Z * (this.Brightness - 1);
+								start.X = startX + layout.Origin.X * (this.Brightness - 1);
+								start.Y = startY + layout.Origin.Y * (this.Brightness - 1);
+								start.Z = startZ + layout.Origin.Z * (this.Brightness - 1);
 							}
 							// When the player looks upward, each row sinks Brightness-row-1 steps
-							// along bgz and has no filler beneath it. Otherwise the staircase runs
+							// along SlopeAxis and has no filler beneath it. Otherwise the staircase runs
 							// the other way, and the cells behind each step are filled with kind
 							// 2.
 							if (direction.Y > 0.0)
@@ -278,7 +278,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 						{
 							BlendLayout layout = this.FindBlock(blockKind, 6);
 							float half = (float)((double)this.Brightness * 0.5) - 0.5f;
-							DoubleVector3 corner = center + layout.bgp.ToDoubleVector() * (double)half + layout.West.ToDoubleVector() * (double)half + layout.SlopeAxis.ToDoubleVector() * (double)half;
+							DoubleVector3 corner = center + layout.North.ToDoubleVector() * (double)half + layout.West.ToDoubleVector() * (double)half + layout.SlopeAxis.ToDoubleVector() * (double)half;
 							BlockPosition start = default(BlockPosition);
 							start.X = (int)Math.Floor(corner.X);
 							start.Y = (int)Math.Floor(corner.Y);
@@ -292,9 +292,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 								startX -= (startX & (this.Brightness - 1));
 								startY -= (startY & (this.Brightness - 1));
 								startZ -= (startZ & (this.Brightness - 1));
-								start.X = startX + layout.bgy.X * (this.Brightness - 1);
-								start.Y = startY + layout.bgy.Y * (this.Brightness - 1);
-								start.Z = startZ + layout.bgy.Z * (this.Brightness - 1);
+								start.X = startX + layout.Origin.X * (this.Brightness - 1);
+								start.Y = startY + layout.Origin.Y * (this.Brightness - 1);
+								start.Z = startZ + layout.Origin.Z * (this.Brightness - 1);
 							}
 							lock (this.lockObject)
 							{
@@ -346,7 +346,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 							byte edgeKind = this.ComputeOrientation(5, direction);
 							BlendLayout layout = this.FindBlock(blockKind, 6);
 							float half = (float)((double)this.Brightness * 0.5) - 0.5f;
-							DoubleVector3 corner = center + layout.bgp.ToDoubleVector() * (double)half + layout.West.ToDoubleVector() * (double)half + layout.SlopeAxis.ToDoubleVector() * (double)half;
+							DoubleVector3 corner = center + layout.North.ToDoubleVector() * (double)half + layout.West.ToDoubleVector() * (double)half + layout.SlopeAxis.ToDoubleVector() * (double)half;
 							BlockPosition start = default(BlockPosition);
 							start.X = (int)Math.Floor(corner.X);
 							start.Y = (int)Math.Floor(corner.Y);
@@ -360,9 +360,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 								startX -= (startX & (this.Brightness - 1));
 								startY -= (startY & (this.Brightness - 1));
 								startZ -= (startZ & (this.Brightness - 1));
-								start.X = startX + layout.bgy.X * (this.Brightness - 1);
-								start.Y = startY + layout.bgy.Y * (this.Brightness - 1);
-								start.Z = startZ + layout.bgy.Z * (this.Brightness - 1);
+								start.X = startX + layout.Origin.X * (this.Brightness - 1);
+								start.Y = startY + layout.Origin.Y * (this.Brightness - 1);
+								start.Z = startZ + layout.Origin.Z * (this.Brightness - 1);
 							}
 							lock (this.lockObject)
 							{
@@ -430,7 +430,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 							byte edgeKind = this.ComputeOrientation(4, direction);
 							BlendLayout layout = this.FindBlock(blockKind, 6);
 							float half = (float)((double)this.Brightness * 0.5) - 0.5f;
-							DoubleVector3 corner = center + layout.bgp.ToDoubleVector() * (double)half + layout.West.ToDoubleVector() * (double)half + layout.SlopeAxis.ToDoubleVector() * (double)half;
+							DoubleVector3 corner = center + layout.North.ToDoubleVector() * (double)half + layout.West.ToDoubleVector() * (double)half + layout.SlopeAxis.ToDoubleVector() * (double)half;
 							BlockPosition start = default(BlockPosition);
 							start.X = (int)Math.Floor(corner.X);
 							start.Y = (int)Math.Floor(corner.Y);
@@ -444,9 +444,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 								startX -= (startX & (this.Brightness - 1));
 								startY -= (startY & (this.Brightness - 1));
 								startZ -= (startZ & (this.Brightness - 1));
-								start.X = startX + layout.bgy.X * (this.Brightness - 1);
-								start.Y = startY + layout.bgy.Y * (this.Brightness - 1);
-								start.Z = startZ + layout.bgy.Z * (this.Brightness - 1);
+								start.X = startX + layout.Origin.X * (this.Brightness - 1);
+								start.Y = startY + layout.Origin.Y * (this.Brightness - 1);
+								start.Z = startZ + layout.Origin.Z * (this.Brightness - 1);
 							}
 							lock (this.lockObject)
 							{

@@ -522,9 +522,9 @@ public sealed partial class MainGame : Game {
 			case 5:
 				BlendLayout neighborLayout = FindBlock(neighborBlock, (byte)6);
 				BlockPosition neighborPosition = ToVoxelPosition(neighbor.Column.ChunkKey, position);
-				DoubleVector3 neighborCenter = neighborPosition.ToVector() + neighborLayout.bhf.ToDoubleVector();
+				DoubleVector3 neighborCenter = neighborPosition.ToVector() + neighborLayout.Center.ToDoubleVector();
 				BlockPosition ownPosition = ToVoxelPosition(context.Column.ChunkKey, record.Header);
-				DoubleVector3 ownCenter = ownPosition.ToVector() + layout.bhf.ToDoubleVector();
+				DoubleVector3 ownCenter = ownPosition.ToVector() + layout.Center.ToDoubleVector();
 				DoubleVector3 offset = neighborCenter - ownCenter;
 				// A neighbour whose centre lies behind this face's Normal direction (negative dot
 				// product) is ignored.
@@ -563,9 +563,9 @@ public sealed partial class MainGame : Game {
 			case 5:
 				BlendLayout neighborLayout = FindBlock(neighborBlock, (byte)6);
 				BlockPosition neighborPosition = ToVoxelPosition(neighbor.Column.ChunkKey, position);
-				DoubleVector3 neighborCenter = neighborPosition.ToVector() + neighborLayout.bhf.ToDoubleVector();
+				DoubleVector3 neighborCenter = neighborPosition.ToVector() + neighborLayout.Center.ToDoubleVector();
 				BlockPosition ownPosition = ToVoxelPosition(context.Column.ChunkKey, record.Header);
-				DoubleVector3 ownCenter = ownPosition.ToVector() + layout.bhf.ToDoubleVector();
+				DoubleVector3 ownCenter = ownPosition.ToVector() + layout.Center.ToDoubleVector();
 				DoubleVector3 offset = neighborCenter - ownCenter;
 				if (layout.Normal.ToDoubleVector().Dot(offset) < 0d)
 					facing = false;
@@ -612,7 +612,7 @@ public sealed partial class MainGame : Game {
 		return 0f;
 	}
 	/// <summary>
-	/// Adds the neighbour's light for layout.bgh when its resolved definition has that part; the
+	/// Adds the neighbour's light for layout.PartIndex when its resolved definition has that part; the
 	/// weight is 1 even when no light entry exists. The adjacent lookup along SlopeAxis is read but not
 	/// used in the result.
 	/// </summary>
@@ -635,10 +635,10 @@ public sealed partial class MainGame : Game {
 			adjacentContext.Column.GetBlockAndState(adjacent, out adjacentBlock, out adjacentMeta, out adjacentRecord);
 		}
 		Chunk definition = ResolveDefinition(neighborBlock, variant, variantLevel);
-		if (definition != null && neighbor != null && neighbor.Column.LastIndex == context.Column.LastIndex && context.Column.LastIndex != -1 && definition.Parts[layout.bgh] != null)
+		if (definition != null && neighbor != null && neighbor.Column.LastIndex == context.Column.LastIndex && context.Column.LastIndex != -1 && definition.Parts[layout.PartIndex] != null)
 		{
-			if (neighborRecord != null && neighborRecord.Entries != null && neighborRecord.Entries[layout.bgh] != null) {
-				light.Add(ref neighborRecord.Entries[layout.bgh].bfr);
+			if (neighborRecord != null && neighborRecord.Entries != null && neighborRecord.Entries[layout.PartIndex] != null) {
+				light.Add(ref neighborRecord.Entries[layout.PartIndex].bfr);
 			}
 			return 1f;
 		}
@@ -766,7 +766,7 @@ public sealed partial class MainGame : Game {
 		FaceData faceData = record.Entries[face];
 		if (faceData != null) {
 			BlendLayout layout = GetCachedBlockRenderInfo(record, (byte)face);
-			switch (layout.bgn) {
+			switch (layout.Shape) {
 				case 0: //plane
 				case 1: //geometry
 				case 2:
@@ -775,10 +775,10 @@ public sealed partial class MainGame : Game {
 					FloatChannelSet light = new FloatChannelSet(ref faceData.bfq);
 					light.Assign(4f);
 					float total = 4f;
-					float up = ApplyWeightedLight(context, record, face, layout.bgp, layout.bgt, ref light, 2f); //up
-					float down = ApplyWeightedLight(context, record, face, layout.AxisV, layout.bgs, ref light, 2f); //down
-					float right = ApplyWeightedLight(context, record, face, layout.AxisU, layout.bgu, ref light, 2f); //right
-					float left = ApplyWeightedLight(context, record, face, layout.West, layout.bgv, ref light, 2f); //left
+					float up = ApplyWeightedLight(context, record, face, layout.North, layout.NorthFace, ref light, 2f); //up
+					float down = ApplyWeightedLight(context, record, face, layout.AxisV, layout.EastFace, ref light, 2f); //down
+					float right = ApplyWeightedLight(context, record, face, layout.AxisU, layout.SouthFace, ref light, 2f); //right
+					float left = ApplyWeightedLight(context, record, face, layout.West, layout.WestFace, ref light, 2f); //left
 					total += up;
 					total += down;
 					total += right;
@@ -786,16 +786,16 @@ public sealed partial class MainGame : Game {
 					// A diagonal is sampled only when both edges next to it found a neighbour, so
 					// light does not leak round a corner through an empty side.
 					if (up > 0 && down > 0) {
-						total += ApplyWeightedLight(context, record, face, layout.bgp + layout.AxisV, layout.bgt, ref light, 1f);
+						total += ApplyWeightedLight(context, record, face, layout.North + layout.AxisV, layout.NorthFace, ref light, 1f);
 					}
 					if (down > 0 && right > 0) {
-						total += ApplyWeightedLight(context, record, face, layout.AxisU + layout.AxisV, layout.bgu, ref light, 1f);
+						total += ApplyWeightedLight(context, record, face, layout.AxisU + layout.AxisV, layout.SouthFace, ref light, 1f);
 					}
 					if (right > 0 && left > 0) {
-						total += ApplyWeightedLight(context, record, face, layout.AxisU + layout.West, layout.bgu, ref light, 1f);
+						total += ApplyWeightedLight(context, record, face, layout.AxisU + layout.West, layout.SouthFace, ref light, 1f);
 					}
 					if (left > 0 && up > 0) {
-						total += ApplyWeightedLight(context, record, face, layout.bgp + layout.West, layout.bgt, ref light, 1f);
+						total += ApplyWeightedLight(context, record, face, layout.North + layout.West, layout.NorthFace, ref light, 1f);
 					}
 
 					// total is handed to light.Add as the weight sum; with all eight samples it
@@ -809,7 +809,7 @@ public sealed partial class MainGame : Game {
 					FloatChannelSet crossLight = new FloatChannelSet(ref faceData.bfq);
 					crossLight.Assign(4f);
 					float crossTotal = 4f;
-					float crossUp = ApplyLightSample(context, record, face, record.Header + layout.bgp, ref crossLight, 2f); //up
+					float crossUp = ApplyLightSample(context, record, face, record.Header + layout.North, ref crossLight, 2f); //up
 					float crossDown = ApplyLightSample(context, record, face, record.Header + layout.AxisU, ref crossLight, 2f); //down
 					float crossRight = ApplyLightSample(context, record, face, record.Header + layout.AxisV + -(layout.SlopeAxis), ref crossLight, 2f); //right
 					float crossLeft = ApplyLightSample(context, record, face, record.Header + layout.West + layout.SlopeAxis, ref crossLight, 2f); //left

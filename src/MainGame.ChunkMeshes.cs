@@ -551,7 +551,7 @@ public sealed partial class MainGame : Game
                                                     guchunk = TileTable.Meshes[ik];
                                                     if (IsFloorBlock(p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue()) && !this.IsFaceVisible(p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue()))
                                                     {
-                                                        switch (s.bgn)
+                                                        switch (s.Shape)
                                                         {
                                                             case 0:
                                                                 this.CollectEightByEightFaces(mi, m, p_chunk.Header.X, p_chunk.Header.Y, p_chunk.Header.Z, p_chunk, ik, pvertlist, p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue(), guchunk);
@@ -971,11 +971,11 @@ public sealed partial class MainGame : Game
     private bool CanConnect(BlendLayout type, BlendLayout type_dat2)
     {
         bool flagIndicator = true;
-        switch (type.bgn)
+        switch (type.Shape)
         {
             case (byte)0:
                 {
-                    if (type_dat2.bgn == (byte)0)
+                    if (type_dat2.Shape == (byte)0)
                     {
                         flagIndicator = false;
                     }
@@ -983,7 +983,7 @@ public sealed partial class MainGame : Game
                 break;
             case (byte)3:
                 {
-                    if (type_dat2.bgn == (byte)1 || type_dat2.bgn == (byte)0)
+                    if (type_dat2.Shape == (byte)1 || type_dat2.Shape == (byte)0)
                     {
                         flagIndicator = false;
                     }
@@ -991,7 +991,7 @@ public sealed partial class MainGame : Game
                 break;
             case (byte)1:
                 {
-                    if (type_dat2.bgn == (byte)3 || type_dat2.bgn == (byte)0)
+                    if (type_dat2.Shape == (byte)3 || type_dat2.Shape == (byte)0)
                     {
                         flagIndicator = false;
                     }
@@ -999,7 +999,7 @@ public sealed partial class MainGame : Game
                 break;
             case (byte)4:
                 {
-                    if (type_dat2.bgn == (byte)2 || type_dat2.bgn == (byte)0)
+                    if (type_dat2.Shape == (byte)2 || type_dat2.Shape == (byte)0)
                     {
                         flagIndicator = false;
                     }
@@ -1007,7 +1007,7 @@ public sealed partial class MainGame : Game
                 break;
             case (byte)2:
                 {
-                    if (type_dat2.bgn == (byte)4 || type_dat2.bgn == (byte)0)
+                    if (type_dat2.Shape == (byte)4 || type_dat2.Shape == (byte)0)
                     {
                         flagIndicator = false;
                     }
@@ -1059,7 +1059,7 @@ public sealed partial class MainGame : Game
                             {
                                 ChunkContext chunkm3 = context;
                                 SByteVector pos10 = wp;
-                                // The neighbour offset comes from the layout's bgz vector and is
+                                // The neighbour offset comes from the layout's SlopeAxis vector and is
                                 // narrowed to sbyte before it is added.
                                 pos10.X += (sbyte)textest2.SlopeAxis.X;
                                 pos10.Y += (sbyte)textest2.SlopeAxis.Y;

@@ -141,7 +141,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                                         // The neighbour is looked up from the opposite side,
                                                         // so the two touching faces are compared with each
                                                         // other.
-                                                        neighbourLayout = TileTable.Tiles[(int)neighbourKind].Parts[layout.bgj];
+                                                        neighbourLayout = TileTable.Tiles[(int)neighbourKind].Parts[layout.OppositeFace];
                                                     }
                                                 }
 
@@ -168,7 +168,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                                         // by a 0 neighbour; 1 and 3 hide each other, as do 2
                                                         // and 4, and any of them is also hidden by a
                                                         // neighbour of shape 0.
-                                                        switch (layout.bgn)
+                                                        switch (layout.Shape)
                                                         {
                                                             case 5:
                                                             case 6:
@@ -181,31 +181,31 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                                             case 13:
                                                                 break;
                                                             case 0:
-                                                                if (neighbourLayout.bgn == 0)
+                                                                if (neighbourLayout.Shape == 0)
                                                                 {
                                                                     visible = false;
                                                                 }
                                                                 break;
                                                             case 3:
-                                                                if (neighbourLayout.bgn == 1 || neighbourLayout.bgn == 0)
+                                                                if (neighbourLayout.Shape == 1 || neighbourLayout.Shape == 0)
                                                                 {
                                                                     visible = false;
                                                                 }
                                                                 break;
                                                             case 1:
-                                                                if (neighbourLayout.bgn == 3 || neighbourLayout.bgn == 0)
+                                                                if (neighbourLayout.Shape == 3 || neighbourLayout.Shape == 0)
                                                                 {
                                                                     visible = false;
                                                                 }
                                                                 break;
                                                             case 4:
-                                                                if (neighbourLayout.bgn == 2 || neighbourLayout.bgn == 0)
+                                                                if (neighbourLayout.Shape == 2 || neighbourLayout.Shape == 0)
                                                                 {
                                                                     visible = false;
                                                                 }
                                                                 break;
                                                             case 2:
-                                                                if (neighbourLayout.bgn == 4 || neighbourLayout.bgn == 0)
+                                                                if (neighbourLayout.Shape == 4 || neighbourLayout.Shape == 0)
                                                                 {
                                                                     visible = false;
                                                                 }
@@ -947,7 +947,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
             SingleVector3 origin = new SingleVector3(record.Header.X, record.Header.Y, record.Header.Z);
             // The ray starts from the face centre, not from the cell corner.
-            origin += layout.bhf;
+            origin += layout.Center;
 
             color = this.TraceLightRay(context, origin, record.Cell.GetKind(), face, sunColor.X, sunColor.Y, sunColor.Z) * intensity;
         }

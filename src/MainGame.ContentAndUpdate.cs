@@ -444,7 +444,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
                 // so its X and Z extents trade places.
                 if ((-direction).Dot(layout.AxisU.ToDoubleVector()) > 0d) {
                     right = -face;
-                    forward = layout.bgp;
+                    forward = layout.North;
                     height = size.Z;
                     depth = size.X;
                 }
@@ -548,7 +548,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
         // instead, so the strip runs across the surface the camera sees best.
         if (Math.Abs(view.Dot(layout.AxisU.ToDoubleVector())) > Math.Abs(view.Dot(layout.AxisV.ToDoubleVector()))) {
             axisAlong = layout.AxisV.ToDoubleVector();
-            axisAcross = layout.bgp.ToDoubleVector();
+            axisAcross = layout.North.ToDoubleVector();
         }
         double along = position.Dot(axisAlong);
         double across = position.Dot(axisAcross);

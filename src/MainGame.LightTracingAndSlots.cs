@@ -217,9 +217,9 @@ public sealed partial class MainGame : Game
                                         EntityRecord sourceRecord = column.GetBlockModel(source);
                                         // World position of the face centre: local block plus
                                         // chunk key times 32 plus the layout offset.
-                                        float fromX = record.Header.X + context.Column.ChunkKey.X * 32 + layout.bhg.X;
-                                        float fromY = record.Header.Y + context.Column.ChunkKey.Y * 32 + layout.bhg.Y;
-                                        float fromZ = record.Header.Z + context.Column.ChunkKey.Z * 32 + layout.bhg.Z;
+                                        float fromX = record.Header.X + context.Column.ChunkKey.X * 32 + layout.LiftedCenter.X;
+                                        float fromY = record.Header.Y + context.Column.ChunkKey.Y * 32 + layout.LiftedCenter.Y;
+                                        float fromZ = record.Header.Z + context.Column.ChunkKey.Z * 32 + layout.LiftedCenter.Z;
                                         // Sources are aimed at the centre of their block, hence
                                         // the 0.5.
                                         float toX = source.X + column.ChunkKey.X * 32 + 0.5f;
@@ -238,7 +238,7 @@ public sealed partial class MainGame : Game
                                             dirZ /= distance;
                                             float facing = dirX * layout.Normal.X + dirY * layout.Normal.Y + dirZ * layout.Normal.Z;
                                             // Only sources in front of the face count, from the
-                                            // dot product with the face normal bha.
+                                            // dot product with the face normal Normal.
                                             if (facing > 0)
                                             {
                                                 float largest = Math.Abs(dirX);
@@ -271,7 +271,7 @@ public sealed partial class MainGame : Game
                                                 // The trace starts in local coordinates without the
                                                 // chunk offset, because TraceLight moves between
                                                 // chunks through WrapToChunk.
-                                                SingleVector3 start = new SingleVector3(record.Header.X + layout.bhg.X, record.Header.Y + layout.bhg.Y, record.Header.Z + layout.bhg.Z);
+                                                SingleVector3 start = new SingleVector3(record.Header.X + layout.LiftedCenter.X, record.Header.Y + layout.LiftedCenter.Y, record.Header.Z + layout.LiftedCenter.Z);
                                                 FloatColor rayColor = this.TraceLight(context, start, new SingleVector3(stepX, stepY, stepZ), steps);
                                                 // Falloff (1 - d/32)^2 times facing, e.g. d = 16
                                                 // with facing 0.5 gives 0.25 * 0.5 = 0.125.
@@ -367,9 +367,9 @@ public sealed partial class MainGame : Game
 
                                 foreach (SByteVector source in column.PendingPositions)
                                 {
-                                    float fromX = record.Header.X + context.Column.ChunkKey.X * 32 + layout.bhg.X;
-                                    float fromY = record.Header.Y + context.Column.ChunkKey.Y * 32 + layout.bhg.Y;
-                                    float fromZ = record.Header.Z + context.Column.ChunkKey.Z * 32 + layout.bhg.Z;
+                                    float fromX = record.Header.X + context.Column.ChunkKey.X * 32 + layout.LiftedCenter.X;
+                                    float fromY = record.Header.Y + context.Column.ChunkKey.Y * 32 + layout.LiftedCenter.Y;
+                                    float fromZ = record.Header.Z + context.Column.ChunkKey.Z * 32 + layout.LiftedCenter.Z;
                                     float toX = source.X + column.ChunkKey.X * 32 + 0.5f;
                                     float toY = source.Y + column.ChunkKey.Y * 32 + 0.5f;
                                     float toZ = source.Z + column.ChunkKey.Z * 32 + 0.5f;

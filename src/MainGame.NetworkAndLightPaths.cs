@@ -854,7 +854,7 @@ public sealed partial class MainGame : Game
 
         BlendLayout entry = tile.Parts[face];
         NeighborMask mask = GetFaceMask(node.Material.GetKind(), node.Material.GetValue());
-        if (mask.Blocked[entry.bgh])
+        if (mask.Blocked[entry.PartIndex])
         {
             if (source.Cells == null)
             {
@@ -891,7 +891,7 @@ public sealed partial class MainGame : Game
                         for (int part = 0; part < 8; part++)
                         {
                             BlendLayout layout = tile.Parts[part];
-                            if (layout != null && layout.bgn == 0)
+                            if (layout != null && layout.Shape == 0)
                             {
                                 flatMask.Present[part] = true;
                             }

@@ -543,12 +543,12 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         {
             if (flgHasCover)
             {
-                AddPlantQuad(column, entity, face, faceIndex, density, 0, layout.bhe * 0.25f);
+                AddPlantQuad(column, entity, face, faceIndex, density, 0, layout.Tangent * 0.25f);
 
                 // The second sprite, offset along Side instead of Tangent, is only added when
                 // SkyLightSum < 2.
                 if (column.SkyLightSum < 2)
-                    AddPlantQuad(column, entity, face, faceIndex, density, 1, layout.bhc * 0.25f);
+                    AddPlantQuad(column, entity, face, faceIndex, density, 1, layout.NegTangent * 0.25f);
             }
         }
     }
@@ -580,8 +580,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         v0.Value9 = 8; v0.Value10 = 6;
         v1.Value9 = 8; v1.Value10 = 5;
 
-        SingleVector3 binormal = layout.bhb;
-        SingleVector3 tangent = layout.bhe;
+        SingleVector3 binormal = layout.Binormal;
+        SingleVector3 tangent = layout.Tangent;
         SingleVector3 up = layout.Normal;
 
         // Roll ±20, tilt 0..20 and yaw ±5 degrees times the random scale. They apply in that
@@ -617,10 +617,10 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         vv1 += entity.Header.ToVector3();
         vv2 += entity.Header.ToVector3();
         vv3 += entity.Header.ToVector3();
-        vv0 += layout.bhf + layout.bhb * 0.5f + offset;
-        vv1 += layout.bhf + layout.bhb * 0.5f + offset;
-        vv2 += layout.bhf + layout.bhb * 0.5f + offset;
-        vv3 += layout.bhf + layout.bhb * 0.5f + offset;
+        vv0 += layout.Center + layout.Binormal * 0.5f + offset;
+        vv1 += layout.Center + layout.Binormal * 0.5f + offset;
+        vv2 += layout.Center + layout.Binormal * 0.5f + offset;
+        vv3 += layout.Center + layout.Binormal * 0.5f + offset;
 
         EncodeVertexCorner(ref v0, vv0, normal);
         EncodeVertexCorner(ref v1, vv1, normal);
@@ -667,8 +667,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         v1.Value9 = (byte)(type.Faces[0].Primary.OffsetX + 1); v1.Value10 = type.Faces[0].Primary.OffsetY;
 
         SingleVector3 up = layout.Normal;
-        SingleVector3 tangent = layout.bhe;
-        SingleVector3 axis = layout.bhb;
+        SingleVector3 tangent = layout.Tangent;
+        SingleVector3 axis = layout.Binormal;
 
         float tiltRange = 30;
         float yawRange = 30;
@@ -712,10 +712,10 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         vv1 += entity.Header.ToVector3();
         vv2 += entity.Header.ToVector3();
         vv3 += entity.Header.ToVector3();
-        vv0 += layout.bhf;
-        vv1 += layout.bhf;
-        vv2 += layout.bhf;
-        vv3 += layout.bhf;
+        vv0 += layout.Center;
+        vv1 += layout.Center;
+        vv2 += layout.Center;
+        vv3 += layout.Center;
 
         EncodeVertexCorner(ref v0, vv0, normal);
         EncodeVertexCorner(ref v1, vv1, normal);

@@ -164,7 +164,7 @@ public sealed partial class MainGame : Game
 				
 				// The second quad is a single unit-sized marker at the hit point, offset a further
 				// 0.01 along the normal so it is drawn above the first quad.
-				DoubleVector3 v3_4 = v3_3 + face.bgp.ToDoubleVector() * 0.5 + face.West.ToDoubleVector() * 0.5;
+				DoubleVector3 v3_4 = v3_3 + face.North.ToDoubleVector() * 0.5 + face.West.ToDoubleVector() * 0.5;
 				
 				v3_4 += (dir_sign * 0.01f);
 				
@@ -374,7 +374,7 @@ public sealed partial class MainGame : Game
 							{
 								BlendLayout layout = FindBlock(c, oct_ctr);
 								
-								DoubleVector3 p1 = abj.ToVector() + layout.bhf.ToDoubleVector();
+								DoubleVector3 p1 = abj.ToVector() + layout.Center.ToDoubleVector();
 								
 								double dist_m2 = (cameraPosition - p1).Length();
 	
@@ -448,7 +448,7 @@ public sealed partial class MainGame : Game
 			{
 				layout = FindBlock(block, poso.Layer);
 				
-				poso.Direction = poso.Mesh.ToVector() + layout.bhf.ToDoubleVector();
+				poso.Direction = poso.Mesh.ToVector() + layout.Center.ToDoubleVector();
 
 				poso.DiffuseColor = (poso.Direction - poso.Position).ToSingleVector();
 

@@ -18,7 +18,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
 			// Each shape group chooses its own sampling routine and neighbour offsets. Shapes
 			// outside every listed case get flat lighting in the default branch.
-			switch(layout.bgn) {
+			switch(layout.Shape) {
 				case 0:
 				case 1:
 				case 2:
@@ -31,21 +31,21 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 					// These samples pass offsets relative to the layout, not absolute positions.
 					// Diagonals are the sum of two edge offsets, and a diagonal uses the face of
 					// its north or south edge.
-					float northWestWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.bgp + layout.West, layout.bgt, ref northWest);
+					float northWestWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.North + layout.West, layout.NorthFace, ref northWest);
 					FloatChannelSet north = default(FloatChannelSet);
-					float northWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.bgp, layout.bgt, ref north);
+					float northWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.North, layout.NorthFace, ref north);
 					FloatChannelSet northEast = default(FloatChannelSet);
-					float northEastWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.bgp + layout.AxisV, layout.bgt, ref northEast);
+					float northEastWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.North + layout.AxisV, layout.NorthFace, ref northEast);
 					FloatChannelSet east = default(FloatChannelSet);
-					float eastWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.AxisV, layout.bgs, ref east);
+					float eastWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.AxisV, layout.EastFace, ref east);
 					FloatChannelSet southEast = default(FloatChannelSet);
-					float southEastWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.AxisU + layout.AxisV, layout.bgu, ref southEast);
+					float southEastWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.AxisU + layout.AxisV, layout.SouthFace, ref southEast);
 					FloatChannelSet south = default(FloatChannelSet);
-					float southWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.AxisU, layout.bgu, ref south);
+					float southWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.AxisU, layout.SouthFace, ref south);
 					FloatChannelSet southWest = default(FloatChannelSet);
-					float southWestWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.AxisU + layout.West, layout.bgu, ref southWest);
+					float southWestWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.AxisU + layout.West, layout.SouthFace, ref southWest);
 					FloatChannelSet west = default(FloatChannelSet);
-					float westWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.West, layout.bgv, ref west);
+					float westWeight = ComputeAmbientOcclusion(chunk, record, layout, layout.West, layout.WestFace, ref west);
 					// Each corner takes the centre plus the three samples that touch it: the two
 					// edges and the diagonal between them. The weight argument is the sum of
 					// exactly those four weights.
@@ -64,11 +64,11 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 					// The positions here are absolute, taken from record.Header. Diagonals are
 					// shifted by +SlopeAxis on the west side and by -SlopeAxis on the east side, so the
 					// samples follow the sloped surface.
-					float northWestWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.bgp + layout.West + layout.SlopeAxis, ref northWest);
+					float northWestWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.North + layout.West + layout.SlopeAxis, ref northWest);
 					FloatChannelSet north = default(FloatChannelSet);
-					float northWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.bgp, ref north);
+					float northWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.North, ref north);
 					FloatChannelSet northEast = default(FloatChannelSet);
-					float northEastWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.AxisV + layout.bgp + -layout.SlopeAxis, ref northEast);
+					float northEastWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.AxisV + layout.North + -layout.SlopeAxis, ref northEast);
 					FloatChannelSet east = default(FloatChannelSet);
 					float eastWeight = ComputeFaceLight(chunk, record, face, record.Header + layout.AxisV + -layout.SlopeAxis, ref east);
 					FloatChannelSet southEast = default(FloatChannelSet);
@@ -109,15 +109,15 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 					// of the pair.
 					float westUpWeight = ComputeSideLight(chunk, record, face, record.Header + layout.West + layout.SlopeAxis, (int)record.Cell.GetKind(), ref westUp);
 					FloatChannelSet northWestUp = default(FloatChannelSet);
-					float northWestUpWeight = ComputeSideLight(chunk, record, face, record.Header + layout.West + layout.SlopeAxis + layout.bgp, pairedKind, ref northWestUp);
+					float northWestUpWeight = ComputeSideLight(chunk, record, face, record.Header + layout.West + layout.SlopeAxis + layout.North, pairedKind, ref northWestUp);
 					FloatChannelSet northUp = default(FloatChannelSet);
-					float northUpWeight = ComputeSideLight(chunk, record, face, record.Header + layout.bgp + layout.SlopeAxis, (int)record.Cell.GetKind(), ref northUp);
+					float northUpWeight = ComputeSideLight(chunk, record, face, record.Header + layout.North + layout.SlopeAxis, (int)record.Cell.GetKind(), ref northUp);
 					FloatChannelSet north = default(FloatChannelSet);
-					float northWeight = ComputeSideLight(chunk, record, face, record.Header + layout.bgp, pairedKind, ref north);
+					float northWeight = ComputeSideLight(chunk, record, face, record.Header + layout.North, pairedKind, ref north);
 					FloatChannelSet northEast = default(FloatChannelSet);
-					float northEastWeight = ComputeSideLight(chunk, record, face, record.Header + layout.bgp + layout.AxisV, (int)record.Cell.GetKind(), ref northEast);
+					float northEastWeight = ComputeSideLight(chunk, record, face, record.Header + layout.North + layout.AxisV, (int)record.Cell.GetKind(), ref northEast);
 					FloatChannelSet northEastDown = default(FloatChannelSet);
-					float northEastDownWeight = ComputeSideLight(chunk, record, face, record.Header + layout.bgp + layout.AxisV + -layout.SlopeAxis, pairedKind, ref northEastDown);
+					float northEastDownWeight = ComputeSideLight(chunk, record, face, record.Header + layout.North + layout.AxisV + -layout.SlopeAxis, pairedKind, ref northEastDown);
 					FloatChannelSet eastDown = default(FloatChannelSet);
 					float eastDownWeight = ComputeSideLight(chunk, record, face, record.Header + layout.AxisV + -layout.SlopeAxis, (int)record.Cell.GetKind(), ref eastDown);
 					FloatChannelSet down = default(FloatChannelSet);
@@ -160,11 +160,11 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 					FloatChannelSet up = default(FloatChannelSet);
 					float upWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.SlopeAxis, pairedKind, ref up);
 					FloatChannelSet northUp = default(FloatChannelSet);
-					float northUpWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.bgp + layout.SlopeAxis, (int)record.Cell.GetKind(), ref northUp);
+					float northUpWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.North + layout.SlopeAxis, (int)record.Cell.GetKind(), ref northUp);
 					FloatChannelSet northEastUp = default(FloatChannelSet);
-					float northEastUpWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.bgp + layout.AxisV + layout.SlopeAxis, pairedKind, ref northEastUp);
+					float northEastUpWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.North + layout.AxisV + layout.SlopeAxis, pairedKind, ref northEastUp);
 					FloatChannelSet northEast = default(FloatChannelSet);
-					float northEastWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.bgp + layout.AxisV, (int)record.Cell.GetKind(), ref northEast);
+					float northEastWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.North + layout.AxisV, (int)record.Cell.GetKind(), ref northEast);
 					FloatChannelSet east = default(FloatChannelSet);
 					float eastWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.AxisV, pairedKind, ref east);
 					FloatChannelSet eastDown = default(FloatChannelSet);
@@ -188,11 +188,11 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 					FloatChannelSet northWest = default(FloatChannelSet);
 					// The north samples sit one step along +SlopeAxis and the south samples one step
 					// along -SlopeAxis. The east and west samples stay in the face's own plane.
-					float northWestWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.bgp + layout.West + layout.SlopeAxis, ref northWest);
+					float northWestWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.North + layout.West + layout.SlopeAxis, ref northWest);
 					FloatChannelSet north = default(FloatChannelSet);
-					float northWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.bgp + layout.SlopeAxis, ref north);
+					float northWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.North + layout.SlopeAxis, ref north);
 					FloatChannelSet northEast = default(FloatChannelSet);
-					float northEastWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.bgp + layout.AxisV + layout.SlopeAxis, ref northEast);
+					float northEastWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.North + layout.AxisV + layout.SlopeAxis, ref northEast);
 					FloatChannelSet east = default(FloatChannelSet);
 					float eastWeight = ComputeSimpleFaceLight(chunk, record, face, record.Header + layout.AxisV, ref east);
 					FloatChannelSet southEast = default(FloatChannelSet);

@@ -1228,7 +1228,7 @@ public sealed partial class MainGame : Game
                 if (Math.Abs(@my_pos.Dot(@my_block.AxisU.ToDoubleVector())) > Math.Abs(@my_pos.Dot(@my_block.AxisV.ToDoubleVector())))
                 {
                     fourth = @my_block.AxisV;
-                    fifth = @my_block.bgp;
+                    fifth = @my_block.North;
                 }
                 @FORWARD = cameraPosition + direction * (double)second;
                 DoubleVector3 blockCenter = @FORWARD - third * 0.5;

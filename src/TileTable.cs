@@ -81,91 +81,91 @@ public sealed class TileTable {
         Meshes = new CellList[8];
     }
     /// <summary>
-    /// Returns the layout for one cube face, numbered 0 to 5. bgz is the face's outward axis, and
-    /// GetDirectionCode(bgz) gives back the face number. bgj is the opposite face. bgt, bgu, bgs
-    /// and bgv are the face codes of bgp, bgq, bgo and bgr. bgy is the corner where the face's quad
+    /// Returns the layout for one cube face, numbered 0 to 5. SlopeAxis is the face's outward axis, and
+    /// GetDirectionCode(SlopeAxis) gives back the face number. OppositeFace is the opposite face. NorthFace, SouthFace, EastFace
+    /// and WestFace are the face codes of North, AxisU, AxisV and West. Origin is the corner where the face's quad
     /// starts. Any other number leaves the defaults from the BlendLayout constructor.
     /// </summary>
     public static BlendLayout BuildFaceConfig(int face) {
         BlendLayout layout = new BlendLayout(face);
         switch (face) {
             case 0:
-                layout.bgj = 2;
-                layout.bgp = new IntVector3(0, 0, 1);
-                layout.bgt = 5;
+                layout.OppositeFace = 2;
+                layout.North = new IntVector3(0, 0, 1);
+                layout.NorthFace = 5;
                 layout.AxisU = new IntVector3(0, 0, -1);
-                layout.bgu = 4;
+                layout.SouthFace = 4;
                 layout.AxisV = new IntVector3(0, 1, 0);
-                layout.bgs = 1;
+                layout.EastFace = 1;
                 layout.West = new IntVector3(0, -1, 0);
-                layout.bgv = 3;
+                layout.WestFace = 3;
                 layout.SlopeAxis = new IntVector3(-1, 0, 0);
-                layout.bgy = new IntVector3(0, 0, 1);
+                layout.Origin = new IntVector3(0, 0, 1);
                 break;
             case 1:
-                layout.bgj = 3;
-                layout.bgp = new IntVector3(-1, 0, 0);
-                layout.bgt = 0;
+                layout.OppositeFace = 3;
+                layout.North = new IntVector3(-1, 0, 0);
+                layout.NorthFace = 0;
                 layout.AxisU = new IntVector3(1, 0, 0);
-                layout.bgu = 2;
+                layout.SouthFace = 2;
                 layout.AxisV = new IntVector3(0, 0, 1);
-                layout.bgs = 5;
+                layout.EastFace = 5;
                 layout.West = new IntVector3(0, 0, -1);
-                layout.bgv = 4;
+                layout.WestFace = 4;
                 layout.SlopeAxis = new IntVector3(0, 1, 0);
-                layout.bgy = new IntVector3(0, 1, 0);
+                layout.Origin = new IntVector3(0, 1, 0);
                 break;
             case 2:
-                layout.bgj = 0;
-                layout.bgp = new IntVector3(0, 0, -1);
-                layout.bgt = 4;
+                layout.OppositeFace = 0;
+                layout.North = new IntVector3(0, 0, -1);
+                layout.NorthFace = 4;
                 layout.AxisU = new IntVector3(0, 0, 1);
-                layout.bgu = 5;
+                layout.SouthFace = 5;
                 layout.AxisV = new IntVector3(0, 1, 0);
-                layout.bgs = 1;
+                layout.EastFace = 1;
                 layout.West = new IntVector3(0, -1, 0);
-                layout.bgv = 3;
+                layout.WestFace = 3;
                 layout.SlopeAxis = new IntVector3(1, 0, 0);
-                layout.bgy = new IntVector3(1, 0, 0);
+                layout.Origin = new IntVector3(1, 0, 0);
                 break;
             case 3:
-                layout.bgj = 1;
-                layout.bgp = new IntVector3(1, 0, 0);
-                layout.bgt = 2;
+                layout.OppositeFace = 1;
+                layout.North = new IntVector3(1, 0, 0);
+                layout.NorthFace = 2;
                 layout.AxisU = new IntVector3(-1, 0, 0);
-                layout.bgu = 0;
+                layout.SouthFace = 0;
                 layout.AxisV = new IntVector3(0, 0, 1);
-                layout.bgs = 5;
+                layout.EastFace = 5;
                 layout.West = new IntVector3(0, 0, -1);
-                layout.bgv = 4;
+                layout.WestFace = 4;
                 layout.SlopeAxis = new IntVector3(0, -1, 0);
-                layout.bgy = new IntVector3(1, 0, 0);
+                layout.Origin = new IntVector3(1, 0, 0);
                 break;
             case 4:
-                layout.bgj = 5;
-                layout.bgp = new IntVector3(-1, 0, 0);
-                layout.bgt = 0;
+                layout.OppositeFace = 5;
+                layout.North = new IntVector3(-1, 0, 0);
+                layout.NorthFace = 0;
                 layout.AxisU = new IntVector3(1, 0, 0);
-                layout.bgu = 2;
+                layout.SouthFace = 2;
                 layout.AxisV = new IntVector3(0, 1, 0);
-                layout.bgs = 1;
+                layout.EastFace = 1;
                 layout.West = new IntVector3(0, -1, 0);
-                layout.bgv = 3;
+                layout.WestFace = 3;
                 layout.SlopeAxis = new IntVector3(0, 0, -1);
-                layout.bgy = new IntVector3(0, 0, 0);
+                layout.Origin = new IntVector3(0, 0, 0);
                 break;
             case 5:
-                layout.bgj = 4;
-                layout.bgp = new IntVector3(1, 0, 0);
-                layout.bgt = 2;
+                layout.OppositeFace = 4;
+                layout.North = new IntVector3(1, 0, 0);
+                layout.NorthFace = 2;
                 layout.AxisU = new IntVector3(-1, 0, 0);
-                layout.bgu = 0;
+                layout.SouthFace = 0;
                 layout.AxisV = new IntVector3(0, 1, 0);
-                layout.bgs = 1;
+                layout.EastFace = 1;
                 layout.West = new IntVector3(0, -1, 0);
-                layout.bgv = 3;
+                layout.WestFace = 3;
                 layout.SlopeAxis = new IntVector3(0, 0, 1);
-                layout.bgy = new IntVector3(1, 0, 1);
+                layout.Origin = new IntVector3(1, 0, 1);
                 break;
         }
         return layout;
@@ -198,7 +198,7 @@ public sealed class TileTable {
     /// <summary>
     /// Faces 0 to 5 sit in Parts at their own face code. Part 6 holds the passed layout that
     /// defines the shape, and part 7 is an extra face used by slopes and ramps.
-    /// GetDirectionCode(−bgz) is the face opposite the defining face.
+    /// GetDirectionCode(−SlopeAxis) is the face opposite the defining face.
     /// </summary>
     public static Chunk CreateStraightTile(byte kind, byte linkedKind, byte altKind, BlendLayout layout) {
         Chunk tile = new Chunk(1, kind, linkedKind, altKind, 0);
@@ -206,12 +206,12 @@ public sealed class TileTable {
         tile.Parts[3] = TileTable.BuildFaceConfig(3);
         int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
-        int num2 = TileTable.GetDirectionCode(layout.bgp);
+        int num2 = TileTable.GetDirectionCode(layout.North);
         tile.Parts[num2] = TileTable.BuildFaceConfig(num2);
-        tile.Parts[num2].bgn = 1;
+        tile.Parts[num2].Shape = 1;
         int num3 = TileTable.GetDirectionCode(layout.AxisU);
         tile.Parts[num3] = TileTable.BuildFaceConfig(num3);
-        tile.Parts[num3].bgn = 3;
+        tile.Parts[num3].Shape = 3;
         return tile;
     }
     public static Chunk CreateMirrorTile(byte kind, byte linkedKind, byte altKind, BlendLayout layout) {
@@ -220,12 +220,12 @@ public sealed class TileTable {
         tile.Parts[1] = TileTable.BuildFaceConfig(1);
         int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
-        int num2 = TileTable.GetDirectionCode(layout.bgp);
+        int num2 = TileTable.GetDirectionCode(layout.North);
         tile.Parts[num2] = TileTable.BuildFaceConfig(num2);
-        tile.Parts[num2].bgn = 4;
+        tile.Parts[num2].Shape = 4;
         int num3 = TileTable.GetDirectionCode(layout.AxisU);
         tile.Parts[num3] = TileTable.BuildFaceConfig(num3);
-        tile.Parts[num3].bgn = 2;
+        tile.Parts[num3].Shape = 2;
         return tile;
     }
     public static Chunk CreateCornerTile(byte kind, byte linkedKind, byte altKind, BlendLayout layout) {
@@ -234,91 +234,91 @@ public sealed class TileTable {
         tile.Parts[3] = TileTable.BuildFaceConfig(3);
         switch (kind) {
             case 11:
-                tile.Parts[3].bgn = 4;
+                tile.Parts[3].Shape = 4;
                 break;
             case 12:
-                tile.Parts[3].bgn = 1;
+                tile.Parts[3].Shape = 1;
                 break;
             case 13:
-                tile.Parts[3].bgn = 2;
+                tile.Parts[3].Shape = 2;
                 break;
             case 14:
-                tile.Parts[3].bgn = 3;
+                tile.Parts[3].Shape = 3;
                 break;
         }
-        int num = layout.bgt;
+        int num = layout.NorthFace;
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
-        tile.Parts[num].bgn = 1;
+        tile.Parts[num].Shape = 1;
         int num2 = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num2] = TileTable.BuildFaceConfig(num2);
-        tile.Parts[num2].bgn = 3;
+        tile.Parts[num2].Shape = 3;
         return tile;
     }
     /// <summary>
-    /// The sloped face goes in part 7 and is built on the upper face code bgu, with shape 13. The
-    /// front face bgt is cut to a triangle, code 1.
+    /// The sloped face goes in part 7 and is built on the upper face code SouthFace, with shape 13. The
+    /// front face NorthFace is cut to a triangle, code 1.
     /// </summary>
     public static Chunk CreateSlopeTile(byte kind, byte linkedKind, byte altKind, BlendLayout layout) {
         Chunk tile = new Chunk(1, kind, linkedKind, altKind, 0);
         tile.Parts[6] = layout;
         tile.Parts[3] = TileTable.BuildFaceConfig(3);
-        int upperFace = layout.bgu;
+        int upperFace = layout.SouthFace;
         tile.Parts[7] = TileTable.BuildFaceConfig(upperFace);
-        tile.Parts[7].bgn = 13;
-        int frontFace = layout.bgt;
+        tile.Parts[7].Shape = 13;
+        int frontFace = layout.NorthFace;
         tile.Parts[frontFace] = TileTable.BuildFaceConfig(frontFace);
-        tile.Parts[frontFace].bgn = 1;
+        tile.Parts[frontFace].Shape = 1;
         int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
-        tile.Parts[num].bgn = 3;
+        tile.Parts[num].Shape = 3;
         return tile;
     }
     /// <summary>
-    /// Stores the passed layout as part 6, so setting bgh at the end also changes the stored part.
-    /// The bgh value used as a face index comes from the caller.
+    /// Stores the passed layout as part 6, so setting PartIndex at the end also changes the stored part.
+    /// The PartIndex value used as a face index comes from the caller.
     /// </summary>
     public static Chunk CreateRampTile(byte kind, byte linkedKind, byte altKind, BlendLayout layout) {
         Chunk tile = new Chunk(1, kind, linkedKind, altKind, 0);
         tile.Parts[6] = layout;
-        int upperFace = layout.bgu;
+        int upperFace = layout.SouthFace;
         tile.Parts[7] = TileTable.BuildFaceConfig(upperFace);
-        tile.Parts[7].bgn = 15;
+        tile.Parts[7].Shape = 15;
         tile.Parts[3] = TileTable.BuildFaceConfig(3);
-        int linkedFace = layout.bgh;
+        int linkedFace = layout.PartIndex;
         tile.Parts[linkedFace] = TileTable.BuildFaceConfig(linkedFace);
-        tile.Parts[linkedFace].bgn = 1;
+        tile.Parts[linkedFace].Shape = 1;
         tile.Parts[upperFace] = TileTable.BuildFaceConfig(upperFace);
-        tile.Parts[upperFace].bgn = 3;
-        int frontFace = layout.bgt;
+        tile.Parts[upperFace].Shape = 3;
+        int frontFace = layout.NorthFace;
         tile.Parts[frontFace] = TileTable.BuildFaceConfig(frontFace);
-        tile.Parts[frontFace].bgn = 0;
+        tile.Parts[frontFace].Shape = 0;
         int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
-        layout.bgh = 6;
+        layout.PartIndex = 6;
         return tile;
     }
     public static Chunk CreateEdgeTile(byte kind, byte linkedKind, byte altKind, BlendLayout layout) {
         Chunk tile = new Chunk(1, kind, linkedKind, altKind, 0);
         tile.Parts[6] = layout;
-        int frontFace = layout.bgt;
+        int frontFace = layout.NorthFace;
         tile.Parts[frontFace] = TileTable.BuildFaceConfig(frontFace);
-        tile.Parts[frontFace].bgn = 4;
+        tile.Parts[frontFace].Shape = 4;
         int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
-        tile.Parts[num].bgn = 2;
+        tile.Parts[num].Shape = 2;
         tile.Parts[1] = TileTable.BuildFaceConfig(1);
         switch (kind) {
             case 15:
-                tile.Parts[1].bgn = 2;
+                tile.Parts[1].Shape = 2;
                 break;
             case 16:
-                tile.Parts[1].bgn = 3;
+                tile.Parts[1].Shape = 3;
                 break;
             case 17:
-                tile.Parts[1].bgn = 4;
+                tile.Parts[1].Shape = 4;
                 break;
             case 18:
-                tile.Parts[1].bgn = 1;
+                tile.Parts[1].Shape = 1;
                 break;
         }
         return tile;
@@ -328,26 +328,26 @@ public sealed class TileTable {
         tile.Parts[6] = layout;
         int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
-        int num2 = TileTable.GetDirectionCode(layout.bgp);
+        int num2 = TileTable.GetDirectionCode(layout.North);
         tile.Parts[num2] = TileTable.BuildFaceConfig(num2);
         tile.Parts[1] = TileTable.BuildFaceConfig(1);
         tile.Parts[3] = TileTable.BuildFaceConfig(3);
         switch (kind) {
             case 28:
-                tile.Parts[1].bgn = 2;
-                tile.Parts[3].bgn = 4;
+                tile.Parts[1].Shape = 2;
+                tile.Parts[3].Shape = 4;
                 break;
             case 29:
-                tile.Parts[1].bgn = 3;
-                tile.Parts[3].bgn = 1;
+                tile.Parts[1].Shape = 3;
+                tile.Parts[3].Shape = 1;
                 break;
             case 30:
-                tile.Parts[1].bgn = 1;
-                tile.Parts[3].bgn = 3;
+                tile.Parts[1].Shape = 1;
+                tile.Parts[3].Shape = 3;
                 break;
             case 27:
-                tile.Parts[1].bgn = 4;
-                tile.Parts[3].bgn = 2;
+                tile.Parts[1].Shape = 4;
+                tile.Parts[3].Shape = 2;
                 break;
         }
         return tile;
@@ -359,30 +359,30 @@ public sealed class TileTable {
         tile.Parts[1] = TileTable.BuildFaceConfig(1);
         switch (kind) {
             case 19:
-                tile.Parts[1].bgn = 2;
+                tile.Parts[1].Shape = 2;
                 break;
             case 20:
-                tile.Parts[1].bgn = 3;
+                tile.Parts[1].Shape = 3;
                 break;
             case 21:
-                tile.Parts[1].bgn = 4;
+                tile.Parts[1].Shape = 4;
                 break;
             case 22:
-                tile.Parts[1].bgn = 1;
+                tile.Parts[1].Shape = 1;
                 break;
         }
-        int linkedFace = layout.bgh;
+        int linkedFace = layout.PartIndex;
         tile.Parts[linkedFace] = TileTable.BuildFaceConfig(linkedFace);
-        tile.Parts[linkedFace].bgn = 1;
-        int upperFace = layout.bgu;
+        tile.Parts[linkedFace].Shape = 1;
+        int upperFace = layout.SouthFace;
         tile.Parts[upperFace] = TileTable.BuildFaceConfig(upperFace);
-        tile.Parts[upperFace].bgn = 3;
-        int frontFace = layout.bgt;
+        tile.Parts[upperFace].Shape = 3;
+        int frontFace = layout.NorthFace;
         tile.Parts[frontFace] = TileTable.BuildFaceConfig(frontFace);
-        tile.Parts[frontFace].bgn = 0;
+        tile.Parts[frontFace].Shape = 0;
         int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
-        layout.bgh = 6;
+        layout.PartIndex = 6;
         return tile;
     }
     public static Chunk CreateBevelTile(byte kind, byte linkedKind, byte altKind, BlendLayout layout) {
@@ -392,30 +392,30 @@ public sealed class TileTable {
         tile.Parts[3] = TileTable.BuildFaceConfig(3);
         switch (kind) {
             case 23:
-                tile.Parts[3].bgn = 4;
+                tile.Parts[3].Shape = 4;
                 break;
             case 24:
-                tile.Parts[3].bgn = 1;
+                tile.Parts[3].Shape = 1;
                 break;
             case 25:
-                tile.Parts[3].bgn = 2;
+                tile.Parts[3].Shape = 2;
                 break;
             case 26:
-                tile.Parts[3].bgn = 3;
+                tile.Parts[3].Shape = 3;
                 break;
         }
-        int linkedFace = layout.bgh;
+        int linkedFace = layout.PartIndex;
         tile.Parts[linkedFace] = TileTable.BuildFaceConfig(linkedFace);
-        tile.Parts[linkedFace].bgn = 4;
-        int upperFace = layout.bgu;
+        tile.Parts[linkedFace].Shape = 4;
+        int upperFace = layout.SouthFace;
         tile.Parts[upperFace] = TileTable.BuildFaceConfig(upperFace);
-        tile.Parts[upperFace].bgn = 2;
-        int frontFace = layout.bgt;
+        tile.Parts[upperFace].Shape = 2;
+        int frontFace = layout.NorthFace;
         tile.Parts[frontFace] = TileTable.BuildFaceConfig(frontFace);
-        tile.Parts[frontFace].bgn = 0;
+        tile.Parts[frontFace].Shape = 0;
         int num = TileTable.GetDirectionCode(-layout.SlopeAxis);
         tile.Parts[num] = TileTable.BuildFaceConfig(num);
-        layout.bgh = 6;
+        layout.PartIndex = 6;
         return tile;
     }
     public static Chunk CreateSimpleTile(byte kind) {
@@ -471,132 +471,132 @@ public sealed class TileTable {
         BlendLayout layout = TileTable.BuildFaceConfig(0);
         // Each family sets the shape code on a fresh defining layout. GenerateFaceTriangles later
         // reads that code to decide which corners move inward.
-        layout.bgn = 5;
-        layout.bgh = 6;
+        layout.Shape = 5;
+        layout.PartIndex = 6;
         TileTable.Tiles[3] = TileTable.CreateStraightTile(3, 6, 7, layout);
         layout = TileTable.BuildFaceConfig(2);
-        layout.bgn = 5;
-        layout.bgh = 6;
+        layout.Shape = 5;
+        layout.PartIndex = 6;
         TileTable.Tiles[4] = TileTable.CreateStraightTile(4, 5, 8, layout);
         layout = TileTable.BuildFaceConfig(4);
-        layout.bgn = 5;
-        layout.bgh = 6;
+        layout.Shape = 5;
+        layout.PartIndex = 6;
         TileTable.Tiles[5] = TileTable.CreateStraightTile(5, 3, 9, layout);
         layout = TileTable.BuildFaceConfig(5);
-        layout.bgn = 5;
-        layout.bgh = 6;
+        layout.Shape = 5;
+        layout.PartIndex = 6;
         TileTable.Tiles[6] = TileTable.CreateStraightTile(6, 4, 10, layout);
         layout = TileTable.BuildFaceConfig(0);
-        layout.bgn = 9;
-        layout.bgh = 6;
+        layout.Shape = 9;
+        layout.PartIndex = 6;
         TileTable.Tiles[7] = TileTable.CreateMirrorTile(7, 10, 3, layout);
         layout = TileTable.BuildFaceConfig(2);
-        layout.bgn = 9;
-        layout.bgh = 6;
+        layout.Shape = 9;
+        layout.PartIndex = 6;
         TileTable.Tiles[8] = TileTable.CreateMirrorTile(8, 9, 4, layout);
         layout = TileTable.BuildFaceConfig(4);
-        layout.bgn = 9;
-        layout.bgh = 6;
+        layout.Shape = 9;
+        layout.PartIndex = 6;
         TileTable.Tiles[9] = TileTable.CreateMirrorTile(9, 7, 5, layout);
         layout = TileTable.BuildFaceConfig(5);
-        layout.bgn = 9;
-        layout.bgh = 6;
+        layout.Shape = 9;
+        layout.PartIndex = 6;
         TileTable.Tiles[10] = TileTable.CreateMirrorTile(10, 8, 6, layout);
         layout = TileTable.BuildFaceConfig(4);
-        layout.bgn = 6;
-        layout.bgh = 6;
+        layout.Shape = 6;
+        layout.PartIndex = 6;
         TileTable.Tiles[13] = TileTable.CreateCornerTile(13, 11, 17, layout);
         layout = TileTable.BuildFaceConfig(2);
-        layout.bgn = 6;
-        layout.bgh = 6;
+        layout.Shape = 6;
+        layout.PartIndex = 6;
         TileTable.Tiles[14] = TileTable.CreateCornerTile(14, 13, 18, layout);
         layout = TileTable.BuildFaceConfig(5);
-        layout.bgn = 6;
-        layout.bgh = 6;
+        layout.Shape = 6;
+        layout.PartIndex = 6;
         TileTable.Tiles[12] = TileTable.CreateCornerTile(12, 14, 16, layout);
         layout = TileTable.BuildFaceConfig(0);
-        layout.bgn = 6;
-        layout.bgh = 6;
+        layout.Shape = 6;
+        layout.PartIndex = 6;
         TileTable.Tiles[11] = TileTable.CreateCornerTile(11, 12, 15, layout);
         layout = TileTable.BuildFaceConfig(4);
-        layout.bgn = 10;
-        layout.bgh = 6;
+        layout.Shape = 10;
+        layout.PartIndex = 6;
         TileTable.Tiles[17] = TileTable.CreateEdgeTile(17, 15, 13, layout);
         layout = TileTable.BuildFaceConfig(2);
-        layout.bgn = 10;
-        layout.bgh = 6;
+        layout.Shape = 10;
+        layout.PartIndex = 6;
         TileTable.Tiles[18] = TileTable.CreateEdgeTile(18, 17, 14, layout);
         layout = TileTable.BuildFaceConfig(5);
-        layout.bgn = 10;
-        layout.bgh = 6;
+        layout.Shape = 10;
+        layout.PartIndex = 6;
         TileTable.Tiles[16] = TileTable.CreateEdgeTile(16, 18, 12, layout);
         layout = TileTable.BuildFaceConfig(0);
-        layout.bgn = 10;
-        layout.bgh = 6;
+        layout.Shape = 10;
+        layout.PartIndex = 6;
         TileTable.Tiles[15] = TileTable.CreateEdgeTile(15, 16, 11, layout);
         layout = TileTable.BuildFaceConfig(4);
-        layout.bgn = 7;
+        layout.Shape = 7;
         TileTable.Tiles[21] = TileTable.CreateCapTile(21, 19, 25, layout);
         layout = TileTable.BuildFaceConfig(2);
-        layout.bgn = 7;
+        layout.Shape = 7;
         TileTable.Tiles[22] = TileTable.CreateCapTile(22, 21, 26, layout);
         layout = TileTable.BuildFaceConfig(5);
-        layout.bgn = 7;
+        layout.Shape = 7;
         TileTable.Tiles[20] = TileTable.CreateCapTile(20, 22, 24, layout);
         layout = TileTable.BuildFaceConfig(0);
-        layout.bgn = 7;
+        layout.Shape = 7;
         TileTable.Tiles[19] = TileTable.CreateCapTile(19, 20, 23, layout);
         layout = TileTable.BuildFaceConfig(4);
-        layout.bgn = 11;
+        layout.Shape = 11;
         TileTable.Tiles[25] = TileTable.CreateBevelTile(25, 23, 21, layout);
         layout = TileTable.BuildFaceConfig(2);
-        layout.bgn = 11;
+        layout.Shape = 11;
         TileTable.Tiles[26] = TileTable.CreateBevelTile(26, 25, 22, layout);
         layout = TileTable.BuildFaceConfig(5);
-        layout.bgn = 11;
+        layout.Shape = 11;
         TileTable.Tiles[24] = TileTable.CreateBevelTile(24, 26, 20, layout);
         layout = TileTable.BuildFaceConfig(0);
-        layout.bgn = 11;
+        layout.Shape = 11;
         TileTable.Tiles[23] = TileTable.CreateBevelTile(23, 24, 19, layout);
         layout = TileTable.BuildFaceConfig(4);
-        layout.bgn = 12;
+        layout.Shape = 12;
         TileTable.Tiles[36] = TileTable.CreateSlopeTile(36, 33, 36, layout);
         layout = TileTable.BuildFaceConfig(2);
-        layout.bgn = 12;
+        layout.Shape = 12;
         TileTable.Tiles[35] = TileTable.CreateSlopeTile(35, 36, 35, layout);
         layout = TileTable.BuildFaceConfig(5);
-        layout.bgn = 12;
+        layout.Shape = 12;
         TileTable.Tiles[34] = TileTable.CreateSlopeTile(34, 35, 34, layout);
         layout = TileTable.BuildFaceConfig(0);
-        layout.bgn = 12;
+        layout.Shape = 12;
         TileTable.Tiles[33] = TileTable.CreateSlopeTile(33, 34, 33, layout);
         layout = TileTable.BuildFaceConfig(4);
-        layout.bgn = 14;
+        layout.Shape = 14;
         TileTable.Tiles[40] = TileTable.CreateRampTile(40, 37, 40, layout);
         layout = TileTable.BuildFaceConfig(2);
-        layout.bgn = 14;
+        layout.Shape = 14;
         TileTable.Tiles[39] = TileTable.CreateRampTile(39, 40, 39, layout);
         layout = TileTable.BuildFaceConfig(5);
-        layout.bgn = 14;
+        layout.Shape = 14;
         TileTable.Tiles[38] = TileTable.CreateRampTile(38, 39, 38, layout);
         layout = TileTable.BuildFaceConfig(0);
-        layout.bgn = 14;
+        layout.Shape = 14;
         TileTable.Tiles[37] = TileTable.CreateRampTile(37, 38, 37, layout);
         layout = TileTable.BuildFaceConfig(4);
-        layout.bgn = 8;
-        layout.bgh = 6;
+        layout.Shape = 8;
+        layout.PartIndex = 6;
         TileTable.Tiles[27] = TileTable.CreateTwistTile(27, 28, 27, layout);
         layout = TileTable.BuildFaceConfig(0);
-        layout.bgn = 8;
-        layout.bgh = 6;
+        layout.Shape = 8;
+        layout.PartIndex = 6;
         TileTable.Tiles[28] = TileTable.CreateTwistTile(28, 29, 28, layout);
         layout = TileTable.BuildFaceConfig(5);
-        layout.bgn = 8;
-        layout.bgh = 6;
+        layout.Shape = 8;
+        layout.PartIndex = 6;
         TileTable.Tiles[29] = TileTable.CreateTwistTile(29, 30, 29, layout);
         layout = TileTable.BuildFaceConfig(2);
-        layout.bgn = 8;
-        layout.bgh = 6;
+        layout.Shape = 8;
+        layout.PartIndex = 6;
         TileTable.Tiles[30] = TileTable.CreateTwistTile(30, 27, 30, layout);
         tile = new Chunk(2, 31, 31, 31, 0);
         tile.Parts[1] = TileTable.BuildFaceConfig(1);
@@ -672,8 +672,8 @@ public sealed class TileTable {
     /// face's edges × 26 offsets × 59 tiles × 8 parts × the other face's edges.
     /// </summary>
     public static void LinkFaceContacts(Chunk tile, BlendLayout layout) {
-        for (int i = 0; i < layout.bgf.Count; i++) {
-            Edge edge = layout.bgf[i];
+        for (int i = 0; i < layout.Edges.Count; i++) {
+            Edge edge = layout.Edges[i];
             if (edge != null) {
                 for (int j = 0; j < 3; j++) {
                     for (int k = 0; k < 3; k++) {
@@ -689,8 +689,8 @@ public sealed class TileTable {
                                             for (int n = 0; n < other.Parts.Length; n++) {
                                                 BlendLayout otherLayout = other.Parts[n];
                                                 if (otherLayout != null) {
-                                                    for (int o = 0; o < otherLayout.bgg.Count; o++) {
-                                                        Edge otherEdge = otherLayout.bgg[o];
+                                                    for (int o = 0; o < otherLayout.ContactEdges.Count; o++) {
+                                                        Edge otherEdge = otherLayout.ContactEdges[o];
                                                         if (otherEdge != null) {
                                                             // The other tile's edge is moved into this tile's
                                                             // coordinates by the neighbour offset. For example,
@@ -707,8 +707,8 @@ public sealed class TileTable {
                                                             if (!sameDirection && !reversed) {
                                                                 continue;
                                                             }
-                                                            SingleVector3 center = layout.bhf;
-                                                            SingleVector3 otherCenter = offset.ToSingleVector() + otherLayout.bhf;
+                                                            SingleVector3 center = layout.Center;
+                                                            SingleVector3 otherCenter = offset.ToSingleVector() + otherLayout.Center;
                                                             // The first two tests require each face's centre not
                                                             // to lie behind the other face's normal, within a
                                                             // −0.1 tolerance. The third drops pairs whose
@@ -737,14 +737,14 @@ public sealed class TileTable {
                                                                         ByteColor3 color = null;
                                                                         // Avoids adding the same neighbour face to a group
                                                                         // twice. The lookup compares G with the part index
-                                                                        // n, yet a new entry stores bgh in G.
+                                                                        // n, yet a new entry stores PartIndex in G.
                                                                         foreach (ByteColor3 candidate in group.Colors) {
-                                                                            if (candidate.G == n && candidate.R == otherLayout.bgi && candidate.B == otherLayout.bgn) {
+                                                                            if (candidate.G == n && candidate.R == otherLayout.Face && candidate.B == otherLayout.Shape) {
                                                                                 color = candidate;
                                                                             }
                                                                         }
                                                                         if (color == null) {
-                                                                            color = new ByteColor3((byte)otherLayout.bgi, (byte)otherLayout.bgh, (byte)otherLayout.bgn);
+                                                                            color = new ByteColor3((byte)otherLayout.Face, (byte)otherLayout.PartIndex, (byte)otherLayout.Shape);
                                                                             group.Colors.Add(color);
                                                                         }
                                                                     }
@@ -767,7 +767,7 @@ public sealed class TileTable {
     /// <summary>
     /// Turns each face layout into geometry. For each part it builds the corner list, triangles,
     /// outline edges, normal, tangent frame and centre, and it collects every triangle of the tile
-    /// into Details. It must run before ProcessTileFaces, which reads bgf, bgg, bha and bhf.
+    /// into Details. It must run before ProcessTileFaces, which reads Edges, ContactEdges, Normal and Center.
     /// </summary>
     public static void GenerateFaceTriangles() {
         for (int i = 0; i < 59; i++) {
@@ -779,18 +779,18 @@ public sealed class TileTable {
                     List<Triangle> list2 = new List<Triangle>();
                     if (layout != null) {
                         // The four corners of the unit face, each with its texture coordinate. The
-                        // start is bgy, corner1 is one step along bgo, corner2 is one step along
-                        // bgo and one along bgq, and corner3 is one step along bgq. For face 0:
+                        // start is Origin, corner1 is one step along AxisV, corner2 is one step along
+                        // AxisV and one along AxisU, and corner3 is one step along AxisU. For face 0:
                         // (0,0,1), (0,1,1), (0,1,0), (0,0,0).
-                        Placement item = new Placement(layout.bgy, 0, 0);
+                        Placement item = new Placement(layout.Origin, 0, 0);
                         Placement corner1 = new Placement(item.Position + layout.AxisV, 0, 1);
                         Placement corner2 = new Placement(corner1.Position + layout.AxisU, 1, 1);
                         Placement corner3 = new Placement(item.Position + layout.AxisU, 1, 0);
                         // Each shape code pulls chosen corners one unit inward, against the
-                        // outward axis bgz, to make the sloped or cut faces. For face 0, bgz is
+                        // outward axis SlopeAxis, to make the sloped or cut faces. For face 0, SlopeAxis is
                         // (−1,0,0), so a moved corner gains +1 in X: corner1 (0,1,1) becomes
                         // (1,1,1) under code 5.
-                        switch (layout.bgn) {
+                        switch (layout.Shape) {
                             case 5:
                                 corner1.Position -= layout.SlopeAxis;
                                 corner2.Position -= layout.SlopeAxis;
@@ -835,9 +835,9 @@ public sealed class TileTable {
                         List<Placement> list3 = new List<Placement>();
                         // Codes 0, 5, 8 and 9 stay quads, built as two triangles that share the
                         // start corner and corner2. Every other listed code keeps a single
-                        // triangle. bgl and bgm record which variant was chosen. A code not listed
+                        // triangle. OverlayColumn and OverlayRow record which variant was chosen. A code not listed
                         // here leaves the list empty, and the steps below then index past its end.
-                        switch (layout.bgn) {
+                        switch (layout.Shape) {
                             case 0:
                             case 5:
                             case 8:
@@ -848,8 +848,8 @@ public sealed class TileTable {
                                 list3.Add(item);
                                 list3.Add(corner2);
                                 list3.Add(corner3);
-                                layout.bgl = 0;
-                                layout.bgm = 0;
+                                layout.OverlayColumn = 0;
+                                layout.OverlayRow = 0;
                                 break;
                             }
                             case 1:
@@ -858,8 +858,8 @@ public sealed class TileTable {
                                 list3.Add(item);
                                 list3.Add(corner1);
                                 list3.Add(corner3);
-                                layout.bgl = 0;
-                                layout.bgm = 1;
+                                layout.OverlayColumn = 0;
+                                layout.OverlayRow = 1;
                                 break;
                             }
                             case 2:
@@ -868,8 +868,8 @@ public sealed class TileTable {
                                 list3.Add(corner3);
                                 list3.Add(corner1);
                                 list3.Add(corner2);
-                                layout.bgl = 0;
-                                layout.bgm = 2;
+                                layout.OverlayColumn = 0;
+                                layout.OverlayRow = 2;
                                 break;
                             }
                             case 3:
@@ -878,8 +878,8 @@ public sealed class TileTable {
                                 list3.Add(item);
                                 list3.Add(corner2);
                                 list3.Add(corner3);
-                                layout.bgl = 8;
-                                layout.bgm = 2;
+                                layout.OverlayColumn = 8;
+                                layout.OverlayRow = 2;
                                 break;
                             }
                             case 4:
@@ -888,40 +888,40 @@ public sealed class TileTable {
                                 list3.Add(item);
                                 list3.Add(corner1);
                                 list3.Add(corner2);
-                                layout.bgl = 8;
-                                layout.bgm = 1;
+                                layout.OverlayColumn = 8;
+                                layout.OverlayRow = 1;
                                 break;
                             }
                         }
-                        int shape = layout.bgn;
-                        // Quads keep four outline edges in bgf. bgg also gets both diagonals, so a
+                        int shape = layout.Shape;
+                        // Quads keep four outline edges in Edges. ContactEdges also gets both diagonals, so a
                         // neighbour whose triangle split runs either way still finds a shared
-                        // edge. The bgk value is 15 for four edges and 7 for three.
+                        // edge. The FullMask value is 15 for four edges and 7 for three.
                         switch (shape) {
                             case 0:
                             case 5:
                             case 8:
                             case 9: {
-                                layout.bgf.Add(new Edge(item.Position, corner1.Position));
-                                layout.bgf.Add(new Edge(corner1.Position, corner2.Position));
-                                layout.bgf.Add(new Edge(corner2.Position, corner3.Position));
-                                layout.bgf.Add(new Edge(corner3.Position, item.Position));
-                                layout.bgg.Add(new Edge(item.Position, corner1.Position));
-                                layout.bgg.Add(new Edge(corner1.Position, corner2.Position));
-                                layout.bgg.Add(new Edge(corner2.Position, corner3.Position));
-                                layout.bgg.Add(new Edge(corner3.Position, item.Position));
-                                layout.bgg.Add(new Edge(item.Position, corner2.Position));
-                                layout.bgg.Add(new Edge(corner1.Position, corner3.Position));
+                                layout.Edges.Add(new Edge(item.Position, corner1.Position));
+                                layout.Edges.Add(new Edge(corner1.Position, corner2.Position));
+                                layout.Edges.Add(new Edge(corner2.Position, corner3.Position));
+                                layout.Edges.Add(new Edge(corner3.Position, item.Position));
+                                layout.ContactEdges.Add(new Edge(item.Position, corner1.Position));
+                                layout.ContactEdges.Add(new Edge(corner1.Position, corner2.Position));
+                                layout.ContactEdges.Add(new Edge(corner2.Position, corner3.Position));
+                                layout.ContactEdges.Add(new Edge(corner3.Position, item.Position));
+                                layout.ContactEdges.Add(new Edge(item.Position, corner2.Position));
+                                layout.ContactEdges.Add(new Edge(corner1.Position, corner3.Position));
                                 layout.FullMask = 15;
                                 break;
                             }
                             default: {
-                                layout.bgf.Add(new Edge(list3[0].Position, list3[1].Position));
-                                layout.bgf.Add(new Edge(list3[1].Position, list3[2].Position));
-                                layout.bgf.Add(new Edge(list3[2].Position, list3[0].Position));
-                                layout.bgg.Add(new Edge(list3[0].Position, list3[1].Position));
-                                layout.bgg.Add(new Edge(list3[1].Position, list3[2].Position));
-                                layout.bgg.Add(new Edge(list3[2].Position, list3[0].Position));
+                                layout.Edges.Add(new Edge(list3[0].Position, list3[1].Position));
+                                layout.Edges.Add(new Edge(list3[1].Position, list3[2].Position));
+                                layout.Edges.Add(new Edge(list3[2].Position, list3[0].Position));
+                                layout.ContactEdges.Add(new Edge(list3[0].Position, list3[1].Position));
+                                layout.ContactEdges.Add(new Edge(list3[1].Position, list3[2].Position));
+                                layout.ContactEdges.Add(new Edge(list3[2].Position, list3[0].Position));
                                 layout.FullMask = 7;
                                 break;
                             }
@@ -934,37 +934,37 @@ public sealed class TileTable {
                         SingleVector3 normal = side1.CrossWith(side2);
                         normal.Normalize();
                         layout.Normal = normal;
-                        // Builds an orthonormal frame from bgo and the normal. The tangent is bgo
-                        // × normal, then bhb is rebuilt as normal × tangent so that it is exactly
-                        // perpendicular even on sloped faces. bhc and bhd are the negated axes.
-                        layout.bhb = layout.AxisV.ToSingleVector();
-                        SingleVector3 tangent = SingleVector3.Cross(layout.bhb, layout.Normal);
+                        // Builds an orthonormal frame from AxisV and the normal. The tangent is AxisV
+                        // × normal, then Binormal is rebuilt as normal × tangent so that it is exactly
+                        // perpendicular even on sloped faces. NegTangent and NegBinormal are the negated axes.
+                        layout.Binormal = layout.AxisV.ToSingleVector();
+                        SingleVector3 tangent = SingleVector3.Cross(layout.Binormal, layout.Normal);
                         tangent.Normalize();
-                        layout.bhb = SingleVector3.Cross(layout.Normal, tangent);
-                        layout.bhb.Normalize();
-                        layout.bhe = tangent;
-                        layout.bhc = -layout.bhe;
-                        layout.bhd = -layout.bhb;
+                        layout.Binormal = SingleVector3.Cross(layout.Normal, tangent);
+                        layout.Binormal.Normalize();
+                        layout.Tangent = tangent;
+                        layout.NegTangent = -layout.Tangent;
+                        layout.NegBinormal = -layout.Binormal;
                         // For a triangle, the centre is found by taking the midpoint of v0→v2,
                         // then moving halfway from there toward v1. For (0,0,0), (0,1,0), (1,0,0)
                         // this gives (0.25,0.5,0). For a quad, the centre is the midpoint of the
                         // diagonal from the start corner to corner2.
                         if (list3.Count == 3) {
                             SingleVector3 midpoint = list3[0].Position.ToSingleVector() + side2 * 0.5f;
-                            layout.bhf = midpoint + (list3[1].Position.ToSingleVector() - midpoint) * 0.5f;
+                            layout.Center = midpoint + (list3[1].Position.ToSingleVector() - midpoint) * 0.5f;
                         } else {
-                            layout.bhf = list3[0].Position.ToSingleVector() + side2 * 0.5f;
+                            layout.Center = list3[0].Position.ToSingleVector() + side2 * 0.5f;
                         }
-                        // bhg sits 0.05 off the face along its normal. bhh then steps outward by
+                        // LiftedCenter sits 0.05 off the face along its normal. OutsidePoint then steps outward by
                         // 0.1 until it leaves the unit cube, with a margin of 0.01. The loop only
                         // ends if the normal is nonzero.
-                        layout.bhg = layout.bhf + layout.Normal * 0.05f;
-                        layout.bhh = layout.bhg;
+                        layout.LiftedCenter = layout.Center + layout.Normal * 0.05f;
+                        layout.OutsidePoint = layout.LiftedCenter;
                         while (true) {
-                            if (layout.bhh.X < -0.01 || layout.bhh.X > 1.01 || layout.bhh.Y < -0.01 || layout.bhh.Y > 1.01 || layout.bhh.Z < -0.01 || layout.bhh.Z > 1.01) {
+                            if (layout.OutsidePoint.X < -0.01 || layout.OutsidePoint.X > 1.01 || layout.OutsidePoint.Y < -0.01 || layout.OutsidePoint.Y > 1.01 || layout.OutsidePoint.Z < -0.01 || layout.OutsidePoint.Z > 1.01) {
                                 break;
                             }
-                            layout.bhh += layout.Normal * 0.1f;
+                            layout.OutsidePoint += layout.Normal * 0.1f;
                         }
                         // The list length is always 3 or 6 here, so the step of 3 reads whole
                         // triangles. Each triangle shares the face normal.
@@ -977,7 +977,7 @@ public sealed class TileTable {
                             list2.Add(triangle);
                             list.Add(triangle);
                         }
-                        layout.bhj = list2.ToArray();
+                        layout.Triangles = list2.ToArray();
                         layout.Vertices = list3.ToArray();
                     }
                 }
