@@ -814,7 +814,7 @@ public sealed partial class MainGame : Game
         {
             return false;
         }
-        return qw.FirstByte == (byte)3;
+        return qw.FirstByte == 3;
     }
 
     /// <summary>
@@ -823,7 +823,7 @@ public sealed partial class MainGame : Game
     private bool IsEmptyAt(ChunkContext m, SByteVector pos)
     {
         this.WrapToChunk(ref m, ref pos);
-        return (m.Column.GetBlockIndex(pos) == (byte)0 || m.Column.GetBlockIndex(pos) == (byte)32);
+        return (m.Column.GetBlockIndex(pos) == 0 || m.Column.GetBlockIndex(pos) == 32);
     }
 
     private void ResetChunkData(ChunkContext m)
@@ -849,16 +849,16 @@ public sealed partial class MainGame : Game
     {
         // Shapes 1 to 5 count as visible unless the kind is 2, and then only when the sub-level is
         // nonzero. IsFaceExposed is the same check without shape 1.
-        if (thissolid == (byte)2 || thissolid == (byte)3 || thissolid == (byte)4 || thissolid == (byte)5 || thissolid == (byte)1)
-            if (ec != (byte)2)
+        if (thissolid == 2 || thissolid == 3 || thissolid == 4 || thissolid == 5 || thissolid == 1)
+            if (ec != 2)
                 return watersolid > 0;
         return false;
     }
 
     private bool IsFaceExposed(byte ec, byte type_dat, byte thissolid, byte watersolid)
     {
-        if (thissolid == (byte)2 || thissolid == (byte)3 || thissolid == (byte)4 || thissolid == (byte)5)
-            if (ec != (byte)2)
+        if (thissolid == 2 || thissolid == 3 || thissolid == 4 || thissolid == 5)
+            if (ec != 2)
                 return watersolid > 0;
         return false;
     }
@@ -869,11 +869,11 @@ public sealed partial class MainGame : Game
     /// </summary>
     private bool IsSolidNeighbor(byte ec, byte type_dat, byte thissolid, byte watersolid)
     {
-        if (thissolid == (byte)1)
+        if (thissolid == 1)
             if (watersolid > 0)
                 return false;
 
-        if (ec == (byte)2)
+        if (ec == 2)
             return false;
 
         return true;
@@ -884,7 +884,7 @@ public sealed partial class MainGame : Game
     /// </summary>
     private bool IsFaceLit(byte ec, byte type_dat, byte thissolid, float watersolid)
     {
-        if (ec == (byte)0)
+        if (ec == 0)
             if (watersolid == 0 || thissolid == 0)
                 return true;
         return false;
@@ -892,9 +892,9 @@ public sealed partial class MainGame : Game
 
     private bool IsFaceShaded(byte ec, byte type_dat, byte thissolid, float watersolid)
     {
-        if (ec == (byte)2)
+        if (ec == 2)
             return true;
-        if (watersolid == 1 && thissolid > (byte)0)
+        if (watersolid == 1 && thissolid > 0)
             return true;
         return false;
     }
@@ -975,7 +975,7 @@ public sealed partial class MainGame : Game
         {
             case (byte)0:
                 {
-                    if (type_dat2.Shape == (byte)0)
+                    if (type_dat2.Shape == 0)
                     {
                         flagIndicator = false;
                     }
@@ -983,7 +983,7 @@ public sealed partial class MainGame : Game
                 break;
             case (byte)3:
                 {
-                    if (type_dat2.Shape == (byte)1 || type_dat2.Shape == (byte)0)
+                    if (type_dat2.Shape == 1 || type_dat2.Shape == 0)
                     {
                         flagIndicator = false;
                     }
@@ -991,7 +991,7 @@ public sealed partial class MainGame : Game
                 break;
             case (byte)1:
                 {
-                    if (type_dat2.Shape == (byte)3 || type_dat2.Shape == (byte)0)
+                    if (type_dat2.Shape == 3 || type_dat2.Shape == 0)
                     {
                         flagIndicator = false;
                     }
@@ -999,7 +999,7 @@ public sealed partial class MainGame : Game
                 break;
             case (byte)4:
                 {
-                    if (type_dat2.Shape == (byte)2 || type_dat2.Shape == (byte)0)
+                    if (type_dat2.Shape == 2 || type_dat2.Shape == 0)
                     {
                         flagIndicator = false;
                     }
@@ -1007,7 +1007,7 @@ public sealed partial class MainGame : Game
                 break;
             case (byte)2:
                 {
-                    if (type_dat2.Shape == (byte)4 || type_dat2.Shape == (byte)0)
+                    if (type_dat2.Shape == 4 || type_dat2.Shape == 0)
                     {
                         flagIndicator = false;
                     }
@@ -1040,7 +1040,7 @@ public sealed partial class MainGame : Game
     {
         EntityRecord chunkm = null;
 
-        if (lookup55 != (byte)0)
+        if (lookup55 != 0)
         {
             // check if the sides are clear too
             for (int p = 0; p < 8; p++)
@@ -1095,7 +1095,7 @@ public sealed partial class MainGame : Game
                                             this.TryGetChunkByte(context, wp + IntVector3.Up, out ti);
                                             byte top;
                                             this.TryGetChunkByte(context, pos10 + IntVector3.Up, out top);
-                                            if (ti <= (byte)0 || top != (byte)0)
+                                            if (ti <= 0 || top != 0)
                                             {
                                                 flag1 = false;
                                             }

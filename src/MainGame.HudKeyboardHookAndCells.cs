@@ -429,7 +429,7 @@ public struct CellInfo
   public bool IsActive()
   {
     byte num = this.GetLevel();
-    return (num == (byte) 2 || num == (byte) 3 || num == (byte) 4 || num == (byte) 5 || num == (byte) 1) && this.GetSubLevel() > (byte) 0;
+    return (num == 2 || num == 3 || num == 4 || num == 5 || num == 1) && this.GetSubLevel() > 0;
   }
 
   /// <summary>
@@ -437,7 +437,7 @@ public struct CellInfo
   /// </summary>
   public static bool IsActiveKind(byte l, byte pb)
   {
-    return (l == (byte) 2 || l == (byte) 3 || l == (byte) 4 || l == (byte) 5 || l == (byte) 1) && pb > (byte) 0;
+    return (l == 2 || l == 3 || l == 4 || l == 5 || l == 1) && pb > 0;
   }
 
   public void Reset()
@@ -478,17 +478,17 @@ public struct CellInfo
   /// </summary>
   public static bool IsExtendedKind(byte id)
   {
-    return id >= (byte) 53 && id <= (byte) 58;
+    return id >= 53 && id <= 58;
   }
 
   public static bool IsKnownKind(byte id)
   {
-    return id >= (byte) 2 && id <= (byte) 30 || id >= (byte) 33 && id <= (byte) 40 || id >= (byte) 53 && id <= (byte) 58 || id == (byte) 59;
+    return id >= 2 && id <= 30 || id >= 33 && id <= 40 || id >= 53 && id <= 58 || id == 59;
   }
 
   public bool IsCurrentKindKnown()
   {
-    return this.GetKind() >= (byte) 2 && this.GetKind() <= (byte) 30 || this.GetKind() >= (byte) 33 && this.GetKind() <= (byte) 40 || this.GetKind() >= (byte) 53 && this.GetKind() <= (byte) 58 || this.GetKind() == (byte) 59;
+    return this.GetKind() >= 2 && this.GetKind() <= 30 || this.GetKind() >= 33 && this.GetKind() <= 40 || this.GetKind() >= 53 && this.GetKind() <= 58 || this.GetKind() == 59;
   }
 
   public bool IsPresent() => ((int) this.levelAndValid & (int) CellInfo.PresentBit) > 0;
@@ -528,7 +528,7 @@ public struct CellInfo
   /// </summary>
   public byte GetLevel()
   {
-    return this.GetKind() == (byte) 2 ? (byte) 0 : (byte) (((int) this.subLevelPacked & (int) CellInfo.LevelMask) >> 4);
+    return this.GetKind() == 2 ? (byte) 0 : (byte) (((int) this.subLevelPacked & (int) CellInfo.LevelMask) >> 4);
   }
 
   /// <summary>
@@ -606,5 +606,5 @@ public struct CellInfo
   /// <summary>
   /// This is the level-1 case of IsActive only.
   /// </summary>
-  internal bool IsSimpleActive() => this.GetLevel() == (byte) 1 && this.GetSubLevel() > (byte) 0;
+  internal bool IsSimpleActive() => this.GetLevel() == 1 && this.GetSubLevel() > 0;
 }

@@ -674,7 +674,7 @@ public sealed partial class MainGame : Game
     /// </summary>
     private int GetChannelIndex(byte kind)
     {
-        if (kind == (int)0)
+        if (kind == 0)
         {
             return 1;
         }
