@@ -178,7 +178,7 @@ public sealed class ChunkColumn
                             // Tile ids 0 and 1 never stop the ray. With includeOverlays, a cell
                             // that has a nonzero overlay id and a positive overlay level also
                             // counts as a hit.
-                            if ((int)tileId != 0 && (int)tileId != 1 || includeOverlays && (int)overlayId != 0 && (int)overlayLevel > 0)
+                            if (tileId != 0 && tileId != 1 || includeOverlays && overlayId != 0 && overlayLevel > 0)
                             {
                                 distance = t;
                                 hit.X = (sbyte)minX;
@@ -211,7 +211,7 @@ public sealed class ChunkColumn
                             byte overlayId;
                             byte overlayLevel;
                             chunk.ReadTileAttributes((int)(sbyte)minX, (int)(sbyte)minZ, out tileId, out tileMeta, out overlayId, out overlayLevel);
-                            if ((int)tileId != 0 && (int)tileId != 1 || includeOverlays && (int)overlayId != 0 && (int)overlayLevel > 0)
+                            if (tileId != 0 && tileId != 1 || includeOverlays && overlayId != 0 && overlayLevel > 0)
                             {
                                 distance = t;
                                 hit.X = (sbyte)minX;
@@ -242,7 +242,7 @@ public sealed class ChunkColumn
                             byte overlayId;
                             byte overlayLevel;
                             chunk.ReadTileAttributes((int)(sbyte)minX, (int)(sbyte)minZ, out tileId, out tileMeta, out overlayId, out overlayLevel);
-                            if ((int)tileId != 0 && (int)tileId != 1 || includeOverlays && (int)overlayId != 0 && (int)overlayLevel > 0)
+                            if (tileId != 0 && tileId != 1 || includeOverlays && overlayId != 0 && overlayLevel > 0)
                             {
                                 distance = t;
                                 hit.X = (sbyte)minX;
@@ -273,7 +273,7 @@ public sealed class ChunkColumn
                             byte overlayId;
                             byte overlayLevel;
                             chunk.ReadTileAttributes((int)(sbyte)minX, (int)(sbyte)minZ, out tileId, out tileMeta, out overlayId, out overlayLevel);
-                            if ((int)tileId != 0 && (int)tileId != 1 || includeOverlays && (int)overlayId != 0 && (int)overlayLevel > 0)
+                            if (tileId != 0 && tileId != 1 || includeOverlays && overlayId != 0 && overlayLevel > 0)
                             {
                                 distance = t;
                                 hit.X = (sbyte)minX;
@@ -304,7 +304,7 @@ public sealed class ChunkColumn
                             byte overlayId;
                             byte overlayLevel;
                             chunk.ReadTileAttributes((int)(sbyte)minX, (int)(sbyte)minZ, out tileId, out tileMeta, out overlayId, out overlayLevel);
-                            if ((int)tileId != 0 && (int)tileId != 1 || includeOverlays && (int)overlayId != 0 && (int)overlayLevel > 0)
+                            if (tileId != 0 && tileId != 1 || includeOverlays && overlayId != 0 && overlayLevel > 0)
                             {
                                 distance = t;
                                 hit.X = (sbyte)minX;
@@ -335,7 +335,7 @@ public sealed class ChunkColumn
                             byte overlayId;
                             byte overlayLevel;
                             chunk.ReadTileAttributes((int)(sbyte)minX, (int)(sbyte)minZ, out tileId, out tileMeta, out overlayId, out overlayLevel);
-                            if ((int)tileId != 0 && (int)tileId != 1 || includeOverlays && (int)overlayId != 0 && (int)overlayLevel > 0)
+                            if (tileId != 0 && tileId != 1 || includeOverlays && overlayId != 0 && overlayLevel > 0)
                             {
                                 distance = t;
                                 hit.X = (sbyte)minX;
@@ -515,7 +515,7 @@ public sealed class ChunkColumn
                 chunk.ReadTileIds((int)(sbyte)minX, (int)(sbyte)minZ, out tileId, out tileMeta);
                 // Ids 0 and 1 have no model to test. Every other id indexes TileTable.Tiles
                 // directly, so the table must have an entry for every id that can appear.
-                if ((int)tileId != 0 && (int)tileId != 1)
+                if (tileId != 0 && tileId != 1)
                 {
                     Chunk model = TileTable.Tiles[(int)tileId];
                     for (int index = 0; index < model.Details.Length; ++index)
@@ -1068,9 +1068,9 @@ public sealed class ChunkColumn
         // The first out value is the flags byte, not the block type, and the final value is
         // discarded.
         chunk.ReadTileDetails((int)position.X, (int)position.Z, out flags, out blockType, out firstLevel, out secondLevel, out extra);
-        if ((int)blockType != 1)
+        if (blockType != 1)
             return;
-        if ((int)flags == 128)
+        if (flags == 128)
         {
             blockType = (byte)2;
             return;
@@ -1154,11 +1154,11 @@ public sealed class ChunkColumn
         chunk.ReadTileDetails((int)position.X, (int)position.Z, out flags, out blockType, out firstLevel, out secondLevel, out thirdLevel);
         // The remapping matches GetBlockAndLights, with one addition: under flags 128, a first
         // level of 14 keeps type 1 and rewrites the second and third levels.
-        if ((int)blockType != 1)
+        if (blockType != 1)
             return;
-        if ((int)flags == 128)
+        if (flags == 128)
         {
-            if ((int)firstLevel == 14)
+            if (firstLevel == 14)
             {
                 secondLevel = (byte)1;
                 thirdLevel = CellInfo.SubtypeMask;
@@ -1257,7 +1257,7 @@ public sealed class ChunkColumn
     /// </summary>
     public byte GetBlockBounded(SByteVector position)
     {
-        if ((int)position.X < 0 || (int)position.Y < 0 || (int)position.Z < 0 || ((int)position.X >= 32 || (int)position.Y >= 32 || (int)position.Z >= 32))
+        if (position.X < 0 || position.Y < 0 || position.Z < 0 || (position.X >= 32 || position.Y >= 32 || position.Z >= 32))
             return (byte)0;
         TileChunk chunk = this.GetChunk((int)position.Y);
         if (chunk == null)
@@ -1317,7 +1317,7 @@ public sealed class ChunkColumn
     {
         try
         {
-            if ((int)position.X < 0 || (int)position.Y < 0 || (int)position.Z < 0 || ((int)position.X >= 32 || (int)position.Y >= 32 || (int)position.Z >= 32))
+            if (position.X < 0 || position.Y < 0 || position.Z < 0 || (position.X >= 32 || position.Y >= 32 || position.Z >= 32))
                 return true;
             TileChunk chunk = this.GetChunk((int)position.Y);
             if (chunk == null)

@@ -562,11 +562,11 @@ public struct CellInfo
   {
     byte num = (byte) ((uint) CellInfo.SignBit & (uint) this.kindAndFlags);
     // Kind 31 drops the sign bit instead of keeping it.
-    if ((int) id == 31 /*0x1F*/)
+    if (id == 31 /*0x1F*/)
       num = (byte) 0;
     // Kind 0 also wipes levelAndValid, which removes the present bit, the value and the code's
     // high nibble.
-    if ((int) id == 0)
+    if (id == 0)
       this.levelAndValid = (byte) 0;
     // id is ORed in unmasked, so an id above 63 spills into bit 6 or the sign bit.
     this.kindAndFlags = (byte) ((uint) num | (uint) CellInfo.FlagBit6 | (uint) id);
