@@ -1070,7 +1070,7 @@ public sealed class ChunkColumn
         chunk.ReadTileDetails((int)position.X, (int)position.Z, out flags, out blockType, out firstLevel, out secondLevel, out extra);
         if (blockType != 1)
             return;
-        if (flags == 128)
+        if (flags == CellInfo.SignBit)
         {
             blockType = (byte)2;
             return;
@@ -1156,7 +1156,7 @@ public sealed class ChunkColumn
         // level of 14 keeps type 1 and rewrites the second and third levels.
         if (blockType != 1)
             return;
-        if (flags == 128)
+        if (flags == CellInfo.SignBit)
         {
             if (firstLevel == 14)
             {

@@ -277,7 +277,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     {
                         continue;
                     }
-                    if (flags == 128 && kind == 1 && value == 10 && context.Column.ChunkKey.Y * 32 + y > TileTable.HalfUnit)
+                    if (flags == CellInfo.SignBit && kind == 1 && value == 10 && context.Column.ChunkKey.Y * 32 + y > TileTable.HalfUnit)
                     {
                         byte[] trunks = { 4, 8, 39, 41 };
                         byte trunk = trunks[(int)(WoodVariants[1].Random2(worldX, worldZ) * 4f) & 3];
@@ -347,7 +347,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 {
                     byte flags, kind, value, level, subLevel;
                     layer.ReadTileDetails(x, z, out flags, out kind, out value, out level, out subLevel);
-                    if (flags == 128 && kind == 1 && value == 10 && (upper == null || upper.GetTileId(x, z) == 0 || upper.GetTileId(x, z) == 31))
+                    if (flags == CellInfo.SignBit && kind == 1 && value == 10 && (upper == null || upper.GetTileId(x, z) == 0 || upper.GetTileId(x, z) == 31))
                     {
                         layer.SetTile(x, z, 128, 1, 2);
                     }
