@@ -12,5 +12,5 @@ public sealed class Actor
     /// </summary>
     public bool IsHovered = false;
 
-    public Coordinate bdm;
+    public Coordinate Tool;
 }

@@ -24,7 +24,7 @@ public sealed class BoundedStack<T>
 		// Pushing when full throws rather than resizing or overwriting.
 		if (count >= items.Length)
 		{
-			throw new Exception(StringTable.bdx(328280008));
+			throw new Exception(StringTable.GetUnsigned(328280008));
 		}
 		items[count] = item;
 		count++;
@@ -39,6 +39,6 @@ public sealed class BoundedStack<T>
 			return items[count];
 		}
 		// Popping an empty stack throws instead of returning a default.
-		throw new Exception(StringTable.bdx(328280021));
+		throw new Exception(StringTable.GetUnsigned(328280021));
 	}
 }

@@ -454,21 +454,21 @@ public sealed class ChunkColumn
     {
         // The edge vectors are differences of two vertices, so the cell offset cancels out and is
         // only applied to the origin vector further down.
-        float edge1X = triangle.bma.X - triangle.blz.X;
-        float edge1Y = triangle.bma.Y - triangle.blz.Y;
-        float edge1Z = triangle.bma.Z - triangle.blz.Z;
-        float edge2X = triangle.bmb.X - triangle.blz.X;
-        float edge2Y = triangle.bmb.Y - triangle.blz.Y;
-        float edge2Z = triangle.bmb.Z - triangle.blz.Z;
+        float edge1X = triangle.VertexB.X - triangle.VertexA.X;
+        float edge1Y = triangle.VertexB.Y - triangle.VertexA.Y;
+        float edge1Z = triangle.VertexB.Z - triangle.VertexA.Z;
+        float edge2X = triangle.VertexC.X - triangle.VertexA.X;
+        float edge2Y = triangle.VertexC.Y - triangle.VertexA.Y;
+        float edge2Z = triangle.VertexC.Z - triangle.VertexA.Z;
         float crossX = (float)((double)directionY * (double)edge2Z - (double)directionZ * (double)edge2Y);
         float crossY = (float)((double)directionZ * (double)edge2X - (double)directionX * (double)edge2Z);
         float crossZ = (float)((double)directionX * (double)edge2Y - (double)directionY * (double)edge2X);
         // This determinant is the dot of edge1 with (direction × edge2). Its sign depends on the
         // triangle's winding as seen from the ray.
         float determinant = (float)((double)edge1X * (double)crossX + (double)edge1Y * (double)crossY) + edge1Z * crossZ;
-        float toOriginX = originX - (triangle.blz.X + (float)offsetX);
-        float toOriginY = originY - (triangle.blz.Y + (float)offsetY);
-        float toOriginZ = originZ - (triangle.blz.Z + (float)offsetZ);
+        float toOriginX = originX - (triangle.VertexA.X + (float)offsetX);
+        float toOriginY = originY - (triangle.VertexA.Y + (float)offsetY);
+        float toOriginZ = originZ - (triangle.VertexA.Z + (float)offsetZ);
         float barycentricU = (float)((double)toOriginX * (double)crossX + (double)toOriginY * (double)crossY) + toOriginZ * crossZ;
         // U is left unnormalised and compared against the determinant instead of dividing first.
         // When the determinant is negative, no U can pass both bounds except zero, so in practice
@@ -531,9 +531,9 @@ public sealed class ChunkColumn
                                 // The column offset is ChunkKey × 32 on each axis. Example: key X
                                 // = 2 and cell X = 5 put a vertex X of 0.5 at 64 + 5 + 0.5 = 69.5.
                                 DoubleVector3 columnOffset = new DoubleVector3((float)((int)column.ChunkKey.X * 32), (float)((int)column.ChunkKey.Y * 32), (float)((int)column.ChunkKey.Z * 32));
-                                vertexA = model.Details[index].blz.ToDoubleVector() + cellOffset + columnOffset;
-                                vertexB = model.Details[index].bma.ToDoubleVector() + cellOffset + columnOffset;
-                                vertexC = model.Details[index].bmb.ToDoubleVector() + cellOffset + columnOffset;
+                                vertexA = model.Details[index].VertexA.ToDoubleVector() + cellOffset + columnOffset;
+                                vertexB = model.Details[index].VertexB.ToDoubleVector() + cellOffset + columnOffset;
+                                vertexC = model.Details[index].VertexC.ToDoubleVector() + cellOffset + columnOffset;
                                 distance = hitDistance;
                                 found = true;
                             }

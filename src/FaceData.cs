@@ -12,19 +12,19 @@ public sealed class Bundle
 public sealed class FaceData
 {
     public byte Material;
-    public VertexChannels bfq;
-    public VertexChannels bfr;
+    public VertexChannels RawLight;
+    public VertexChannels BlendedLight;
     public VertexChannels Corner0;
     public VertexChannels Corner1;
     public VertexChannels Corner2;
     public VertexChannels Corner3;
-    public byte bfw;
+    public byte IsFluidFace;
     /// <summary>
     /// Unsigned, so a length is never negative.
     /// </summary>
     public uint Stamp;
     public byte bfx;
-    public byte bfy;
+    public byte HasLongSkyRay;
 }
 
 #endregion

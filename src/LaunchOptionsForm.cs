@@ -78,7 +78,7 @@ internal class LaunchOptionsForm : Form
 
     public string GetPassword() => password.Text;
 
-    public Resolution GetSelectedResolution() => new Resolution { afe = (int)width.Value, aff = (int)height.Value };
+    public Resolution GetSelectedResolution() => new Resolution { Width = (int)width.Value, Height = (int)height.Value };
 
     /// <summary>Full screen (MainGame's useFullScreen).</summary>
     public bool IsVsyncEnabled() => fullScreen.Checked;
@@ -92,19 +92,19 @@ internal class LaunchOptionsForm : Form
     /// <summary>The host's dotted IPv4 address, for joining.</summary>
     public string GetCustomValue() => server.Text;
 
-    public ViewDistance GetSelectedAntialias() => new ViewDistance { wj = (int)view.Value };
+    public ViewDistance GetSelectedViewDistance() => new ViewDistance { Radius = (int)view.Value };
 
     public bool IsExtraOptionChecked() => invert.Checked;
 }
 
-/// <summary>Back-buffer size: afe = width, aff = height.</summary>
+/// <summary>Back-buffer size.</summary>
 internal struct Resolution
 {
-    public int afe, aff;
+    public int Width, Height;
 }
 
 /// <summary>Preload radius (view distance) in chunks.</summary>
 internal struct ViewDistance
 {
-    public int wj;
+    public int Radius;
 }

@@ -319,7 +319,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 if (count > 1) { light.Add(count); }
 
                 VertexChannels channels = default(VertexChannels);
-                channels.blp(ref light);
+                channels.SetFromChannelSet(ref light);
 
                 this.SetVertexColors(ref vertex, ref channels);
 

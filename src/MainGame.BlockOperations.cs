@@ -568,9 +568,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	private void ValidateCellTint(BlockPosition position)
 	{
 		// Nothing happens until a face selection exists in the current revision of the layout.
-		if (this.BottomRightLayout.Faces[this.BottomRightLayout.Revision].bxs != null)
+		if (this.BottomRightLayout.Faces[this.BottomRightLayout.Revision].Stack != null)
 		{
-			byte selectedKind = this.BottomRightLayout.Faces[this.BottomRightLayout.Revision].bxs.Kind;
+			byte selectedKind = this.BottomRightLayout.Faces[this.BottomRightLayout.Revision].Stack.Kind;
 			byte subtype = CellInfo.SubtypeMask;
 			byte kind;
 			byte value;
@@ -596,9 +596,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
 	private void SpreadToNeighbor(BlockPosition position)
 	{
-		if (this.TopRightLayout.Faces[this.TopRightLayout.Revision].bxs != null)
+		if (this.TopRightLayout.Faces[this.TopRightLayout.Revision].Stack != null)
 		{
-			byte selectedKind = this.TopRightLayout.Faces[this.TopRightLayout.Revision].bxs.Kind;
+			byte selectedKind = this.TopRightLayout.Faces[this.TopRightLayout.Revision].Stack.Kind;
 			byte kind;
 			byte value;
 			this.ReadBlockPair(position, out kind, out value);

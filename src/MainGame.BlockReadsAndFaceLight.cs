@@ -495,7 +495,7 @@ public sealed partial class MainGame : Game {
 				break;
 			default:
 				if (matches && neighborRecord != null && neighborRecord.Entries != null && neighborRecord.Entries[lightFace] != null) {
-					light.Add(ref neighborRecord.Entries[lightFace].bfr);
+					light.Add(ref neighborRecord.Entries[lightFace].BlendedLight);
 					return 1f;
 				} else {
 					return 0.5f;
@@ -535,7 +535,7 @@ public sealed partial class MainGame : Game {
 		if (neighborBlock != 0) {
 			if (facing) {
 				if (expectedBlock == neighborBlock && neighborRecord != null && neighborRecord.Entries != null && neighborRecord.Entries[face] != null) {
-					light.Add(ref neighborRecord.Entries[face].bfr);
+					light.Add(ref neighborRecord.Entries[face].BlendedLight);
 					return 1f;
 				} else {
 					return 0.5f;
@@ -574,7 +574,7 @@ public sealed partial class MainGame : Game {
 		if (neighborBlock != 0) {
 			if (facing) {
 				if (expectedBlock == neighborBlock && neighborRecord != null && neighborRecord.Entries != null && neighborRecord.Entries[face] != null) {
-					light.Add(ref neighborRecord.Entries[face].bfr);
+					light.Add(ref neighborRecord.Entries[face].BlendedLight);
 					return 1f;
 				} else {
 					return 0.5f;
@@ -603,7 +603,7 @@ public sealed partial class MainGame : Game {
 				break;
 			default:
 				if (record.Cell.GetKind() == neighborBlock && neighborRecord != null && neighborRecord.Entries != null && neighborRecord.Entries[face] != null) {
-					light.Add(ref neighborRecord.Entries[face].bfr);
+					light.Add(ref neighborRecord.Entries[face].BlendedLight);
 					return 1f;
 				} else {
 					return 0.5f;
@@ -638,14 +638,14 @@ public sealed partial class MainGame : Game {
 		if (definition != null && neighbor != null && neighbor.Column.LastIndex == context.Column.LastIndex && context.Column.LastIndex != -1 && definition.Parts[layout.PartIndex] != null)
 		{
 			if (neighborRecord != null && neighborRecord.Entries != null && neighborRecord.Entries[layout.PartIndex] != null) {
-				light.Add(ref neighborRecord.Entries[layout.PartIndex].bfr);
+				light.Add(ref neighborRecord.Entries[layout.PartIndex].BlendedLight);
 			}
 			return 1f;
 		}
 		return 0f;
 	}
 	/// <summary>
-	/// Sets light from the neighbour's bfq scaled by weight when the block ids match; any solid
+	/// Sets light from the neighbour's RawLight scaled by weight when the block ids match; any solid
 	/// neighbour counts for the weight.
 	/// </summary>
 	float ApplyLightSample(ChunkContext context, EntityRecord record, int face, SByteVector position, ref FloatChannelSet light, float weight) {
@@ -660,7 +660,7 @@ public sealed partial class MainGame : Game {
 			return 0f;
 		if (neighborBlock != 0) {
 			if (record.Cell.GetKind() == neighborBlock && neighborRecord != null && neighborRecord.Entries != null && neighborRecord.Entries[face] != null) {
-				light.Assign(ref neighborRecord.Entries[face].bfq, weight);
+				light.Assign(ref neighborRecord.Entries[face].RawLight, weight);
 			}
 			return weight;
 		}
@@ -686,7 +686,7 @@ public sealed partial class MainGame : Game {
 		}
 		if (neighborBlock != 0 && neighbor != null && neighbor.Column.LastIndex == context.Column.LastIndex && context.Column.LastIndex != -1 && TileTable.Tiles[neighborBlock].Parts[face] != null) {
 			if (neighborRecord != null && neighborRecord.Entries != null && neighborRecord.Entries[face] != null) {
-				light.Assign(ref neighborRecord.Entries[face].bfq, weight);
+				light.Assign(ref neighborRecord.Entries[face].RawLight, weight);
 			}
 			return weight;
 		}
@@ -772,7 +772,7 @@ public sealed partial class MainGame : Game {
 				case 2:
 				case 3:
 				case 4:
-					FloatChannelSet light = new FloatChannelSet(ref faceData.bfq);
+					FloatChannelSet light = new FloatChannelSet(ref faceData.RawLight);
 					light.Assign(4f);
 					float total = 4f;
 					float up = ApplyWeightedLight(context, record, face, layout.North, layout.NorthFace, ref light, 2f); //up
@@ -801,12 +801,12 @@ public sealed partial class MainGame : Game {
 					// total is handed to light.Add as the weight sum; with all eight samples it
 					// reaches 4 + 8 + 4 = 16.
 					light.Add(total);
-					faceData.bfr.blp(ref light);
+					faceData.BlendedLight.SetFromChannelSet(ref light);
 					break;
 				// Layout 5 uses only four edge samples, with the right and left offsets moved
 				// along -SlopeAxis and +SlopeAxis.
 				case 5:
-					FloatChannelSet crossLight = new FloatChannelSet(ref faceData.bfq);
+					FloatChannelSet crossLight = new FloatChannelSet(ref faceData.RawLight);
 					crossLight.Assign(4f);
 					float crossTotal = 4f;
 					float crossUp = ApplyLightSample(context, record, face, record.Header + layout.North, ref crossLight, 2f); //up
@@ -818,11 +818,11 @@ public sealed partial class MainGame : Game {
 					crossTotal += crossRight;
 					crossTotal += crossLeft;
 					crossLight.Add(crossTotal);
-					faceData.bfr.blp(ref crossLight);
+					faceData.BlendedLight.SetFromChannelSet(ref crossLight);
 					break;
 				default:
 					// Other layouts keep their raw light without any blending.
-					faceData.bfr = faceData.bfq;
+					faceData.BlendedLight = faceData.RawLight;
 					break;
 			}
 		}

@@ -112,7 +112,7 @@ public sealed partial class MainGame : Game
 
                                 // w
                                 p21_ = cell.Entries[0];
-                                if (p21_ != null && p21_.bfw > 0)
+                                if (p21_ != null && p21_.IsFluidFace > 0)
                                 {
                                     // make the face corners for return 
                                     SingleVector3[] temp = new SingleVector3[4];
@@ -128,7 +128,7 @@ public sealed partial class MainGame : Game
 
                                 // north
                                 p21_ = cell.Entries[4];
-                                if (p21_ != null && p21_.bfw > 0)
+                                if (p21_ != null && p21_.IsFluidFace > 0)
                                 {
                                     SingleVector3[] temp = new SingleVector3[4];
                                     temp[0] = new SingleVector3((float)cell.Header.X, (float)cell.Header.Y, (float)cell.Header.Z);
@@ -140,7 +140,7 @@ public sealed partial class MainGame : Game
 
                                 // east
                                 p21_ = cell.Entries[2];
-                                if (p21_ != null && p21_.bfw > 0)
+                                if (p21_ != null && p21_.IsFluidFace > 0)
                                 {
                                     SingleVector3[] temp = new SingleVector3[4];
                                     temp[0] = new SingleVector3((float)cell.Header.X + 1, (float)cell.Header.Y, (float)cell.Header.Z);
@@ -153,7 +153,7 @@ public sealed partial class MainGame : Game
 
                                 // south
                                 p21_ = cell.Entries[5];
-                                if (p21_ != null && p21_.bfw > 0)
+                                if (p21_ != null && p21_.IsFluidFace > 0)
                                 {
                                     SingleVector3[] temp = new SingleVector3[4];
                                     temp[0] = new SingleVector3((float)cell.Header.X + 1, (float)cell.Header.Y, (float)cell.Header.Z + 1);
@@ -189,7 +189,7 @@ public sealed partial class MainGame : Game
                             // Merging relies on bfz stamps set in MergeCellFaces. passStamp must
                             // have been advanced before this call, or cells stamped in an earlier
                             // build are wrongly skipped.
-                            if (pvertlist != null && pvertlist.bfw > 0 && ik == 1 && p_chunk.Cell.GetLevel() == 1)
+                            if (pvertlist != null && pvertlist.IsFluidFace > 0 && ik == 1 && p_chunk.Cell.GetLevel() == 1)
                             {
                                 // make shadow mesh
                                 this.MergeCellFaces(m.Column, p_chunk, TileTable.Meshes[2]);
@@ -232,13 +232,13 @@ public sealed partial class MainGame : Game
                     // is laid out row by row in Z.
                     SByteVector realnorthshadow = northshadow + (IntVector3.Right * i) + (IntVector3.Forward * j);
                     EntityRecord adjacentshadowswap = m.GetBlockModel(realnorthshadow);
-                    // Only cells that report simple-active and have a top face with a nonzero bfw
+                    // Only cells that report simple-active and have a top face with a nonzero IsFluidFace
                     // become candidates; all other slots stay null and block any merge that covers
                     // them.
                     if (adjacentshadowswap != null && adjacentshadowswap.Cell.IsSimpleActive() && adjacentshadowswap.Entries != null)
                     {
                         FaceData chunkpp21 = adjacentshadowswap.Entries[1];
-                        if (chunkpp21 != null && chunkpp21.bfw > 0)
+                        if (chunkpp21 != null && chunkpp21.IsFluidFace > 0)
                         {
                             shadowlist[j * 8 + i] = adjacentshadowswap;
                             countshadowlist++;
@@ -413,42 +413,42 @@ public sealed partial class MainGame : Game
         byte realv = 0;
 
         cellCount++;
-        // The slot numbers follow the corner order Lighting.bym expects: bottom corners in 3, 0,
+        // The slot numbers follow the corner order Lighting.Triangulate expects: bottom corners in 3, 0,
         // 1, 2 and top corners in 7, 4, 5, 6. Keep each position paired with its slot.
-        result.bzo[3] = this.GetCellStateAt(m.Column, mi, temp, out realv);
-        result.bzn[3] = temp.ToVector3();
+        result.Values[3] = this.GetCellStateAt(m.Column, mi, temp, out realv);
+        result.Corners[3] = temp.ToVector3();
 
-        result.bzo[0] = this.GetCellStateAt(m.Column, mi, temp2, out realv);
-        result.bzn[0] = temp2.ToVector3();
+        result.Values[0] = this.GetCellStateAt(m.Column, mi, temp2, out realv);
+        result.Corners[0] = temp2.ToVector3();
 
-        result.bzo[1] = this.GetCellStateAt(m.Column, mi, temp3, out realv);
-        result.bzn[1] = temp3.ToVector3();
+        result.Values[1] = this.GetCellStateAt(m.Column, mi, temp3, out realv);
+        result.Corners[1] = temp3.ToVector3();
 
-        result.bzo[2] = this.GetCellStateAt(m.Column, mi, temp4, out realv);
-        result.bzn[2] = temp4.ToVector3();
+        result.Values[2] = this.GetCellStateAt(m.Column, mi, temp4, out realv);
+        result.Corners[2] = temp4.ToVector3();
 
-        result.bzo[7] = this.GetCellStateAt(m.Column, mi, temp5, out realv);
-        result.bzn[7] = temp5.ToVector3();
+        result.Values[7] = this.GetCellStateAt(m.Column, mi, temp5, out realv);
+        result.Corners[7] = temp5.ToVector3();
 
-        result.bzo[4] = this.GetCellStateAt(m.Column, mi, temp6, out realv);
-        result.bzn[4] = temp6.ToVector3();
+        result.Values[4] = this.GetCellStateAt(m.Column, mi, temp6, out realv);
+        result.Corners[4] = temp6.ToVector3();
 
-        result.bzo[5] = this.GetCellStateAt(m.Column, mi, temp7, out realv);
-        result.bzn[5] = temp7.ToVector3();
+        result.Values[5] = this.GetCellStateAt(m.Column, mi, temp7, out realv);
+        result.Corners[5] = temp7.ToVector3();
 
-        result.bzo[6] = this.GetCellStateAt(m.Column, mi, temp8, out realv);
-        result.bzn[6] = temp8.ToVector3();
+        result.Values[6] = this.GetCellStateAt(m.Column, mi, temp8, out realv);
+        result.Corners[6] = temp8.ToVector3();
 
         for (int i = 0; i < 8; i++)
         {
             // Inverts occupancy so the value fed to the surface cut is 1 for empty space.
-            if (result.bzo[i] == 0f)
+            if (result.Values[i] == 0f)
             {
-                result.bzo[i] = 1f;
+                result.Values[i] = 1f;
             }
             else
             {
-                result.bzo[i] = 0f;
+                result.Values[i] = 0f;
             }
         }
         int countof = 0;
@@ -459,7 +459,7 @@ public sealed partial class MainGame : Game
             return_ptrs[i] = new Lighting.Polygon();
         }
         // in cube
-        countof = Lighting.bym(result, .5f, return_ptrs);
+        countof = Lighting.Triangulate(result, .5f, return_ptrs);
 
         if (countof > 0)
         {
@@ -475,23 +475,23 @@ public sealed partial class MainGame : Game
                 nv.Value10 = 0;
                 // Coordinates are narrowed to byte. Parts outside 0 to 255, or below zero, wrap
                 // instead of clamping.
-                nv.Value1 = (byte)(return_ptrs[i].bzp[0].X);
-                nv.Value2 = (byte)(return_ptrs[i].bzp[0].Y);
-                nv.Value3 = (byte)(return_ptrs[i].bzp[0].Z);
+                nv.Value1 = (byte)(return_ptrs[i].Points[0].X);
+                nv.Value2 = (byte)(return_ptrs[i].Points[0].Y);
+                nv.Value3 = (byte)(return_ptrs[i].Points[0].Z);
 
                 CellData nv2 = default(CellData);
                 nv2.Value9 = 63;
                 nv2.Value10 = 0;
-                nv2.Value1 = (byte)(return_ptrs[i].bzp[1].X);
-                nv2.Value2 = (byte)(return_ptrs[i].bzp[1].Y);
-                nv2.Value3 = (byte)(return_ptrs[i].bzp[1].Z);
+                nv2.Value1 = (byte)(return_ptrs[i].Points[1].X);
+                nv2.Value2 = (byte)(return_ptrs[i].Points[1].Y);
+                nv2.Value3 = (byte)(return_ptrs[i].Points[1].Z);
 
                 CellData nv3 = default(CellData);
                 nv3.Value9 = 63;
                 nv3.Value10 = 0;
-                nv3.Value1 = (byte)(return_ptrs[i].bzp[2].X);
-                nv3.Value2 = (byte)(return_ptrs[i].bzp[2].Y);
-                nv3.Value3 = (byte)(return_ptrs[i].bzp[2].Z);
+                nv3.Value1 = (byte)(return_ptrs[i].Points[2].X);
+                nv3.Value2 = (byte)(return_ptrs[i].Points[2].Y);
+                nv3.Value3 = (byte)(return_ptrs[i].Points[2].Z);
 
                 // Vertices are added in the order 0, 2, 1, which flips the triangle winding
                 // relative to the polygon order.
@@ -1033,7 +1033,7 @@ public sealed partial class MainGame : Game
 
     /// <summary>
     /// Creates an entity with up to eight face slots for position wp. Each slot p gets a face with
-    /// bfw 1 unless a neighbour blocks it. The entity is created lazily, so it stays null when
+    /// IsFluidFace 1 unless a neighbour blocks it. The entity is created lazily, so it stays null when
     /// shape is 0 or no face survives.
     /// </summary>
     private EntityRecord BuildCellFaces(ChunkContext context, SByteVector wp, byte lookup55, byte height)
@@ -1124,8 +1124,8 @@ public sealed partial class MainGame : Game
                             chunkm.Entries = Registry.Validators.RentArray(8);
                         }
                         FaceData pv31 = Registry.Importers.Rent();
-                        pv31.bfq = default(VertexChannels);
-                        pv31.bfw = 1;
+                        pv31.RawLight = default(VertexChannels);
+                        pv31.IsFluidFace = 1;
                         chunkm.Entries[p] = pv31;
                     }
                 }

@@ -23,7 +23,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         {
             // A column whose key matches one in this collection is refused outright; the check
             // compares all three key components, so columns differing in any one axis pass.
-            foreach (ChunkColumn loaded in any)
+            foreach (ChunkColumn loaded in pendingColumns)
             {
                 if ((loaded.ChunkKey.X == context.Column.ChunkKey.X) && (loaded.ChunkKey.Y == context.Column.ChunkKey.Y) && (loaded.ChunkKey.Z == context.Column.ChunkKey.Z))
                 {
@@ -233,8 +233,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                                     if (record.Entries[face] == null)
                                                     {
                                                         record.Entries[face] = Registry.Importers.Rent();
-                                                        record.Entries[face].bfw = 0;
-                                                        record.Entries[face].bfq = default(VertexChannels);
+                                                        record.Entries[face].IsFluidFace = 0;
+                                                        record.Entries[face].RawLight = default(VertexChannels);
                                                     }
                                                 }
                                             }
@@ -882,14 +882,14 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                         {
                                             if (record.Entries[face] != null)
                                             {
-                                                FloatColor color = new FloatColor(record.Entries[face].bfq.Red);
+                                                FloatColor color = new FloatColor(record.Entries[face].RawLight.Red);
                                                 color.R += strength * blockType.Effect.X;
                                                 color.G += strength * blockType.Effect.Y;
                                                 color.B += strength * blockType.Effect.Z;
                                                 // Glow is added on top of the red-channel colour and
                                                 // clamped so it cannot overflow.
                                                 color.Clamp();
-                                                record.Entries[face].bfq.Red.byc(ref color);
+                                                record.Entries[face].RawLight.Red.SetFromFloatColor(ref color);
                                             }
                                         }
                                     }

@@ -20,7 +20,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     public void MergeLoadedChunk(ChunkColumn column)
     {
         ChunkColumn pending = null;
-        foreach (ChunkColumn candidate in any)
+        foreach (ChunkColumn candidate in pendingColumns)
         {
             if (candidate.ChunkKey.X == column.ChunkKey.X && candidate.ChunkKey.Y == column.ChunkKey.Y && candidate.ChunkKey.Z == column.ChunkKey.Z)
             {
@@ -50,16 +50,16 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 column.Observers.AddLast(blueprint);
             }
             RegisterChunk(column);
-            any.Remove(pending);
+            pendingColumns.Remove(pending);
         }
     }
     private bool TryConsumeStock(GridCell3[] cells, int itemId, int amount)
     {
         for (int index = 0; index < cells.Length; index++)
         {
-            if (cells[index].bxs != null && cells[index].bxs.Kind == itemId && cells[index].bxs.Count >= amount)
+            if (cells[index].Stack != null && cells[index].Stack.Kind == itemId && cells[index].Stack.Count >= amount)
             {
-                cells[index].bxs.Count -= amount;
+                cells[index].Stack.Count -= amount;
                 return true;
             }
         }
@@ -83,9 +83,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 else
                 {
                     GridCell3[] cells = BuildSlotArray(bank, 256);
-                    if (cells[(int)slot] != null && cells[(int)slot].bxs != null && cells[(int)slot].bxs.Count > 0)
+                    if (cells[(int)slot] != null && cells[(int)slot].Stack != null && cells[(int)slot].Stack.Count > 0)
                     {
-                        cells[(int)slot].bxs.Count--;
+                        cells[(int)slot].Stack.Count--;
                         return true;
                     }
                 }
@@ -847,7 +847,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     {
                         ClientConnection connection = new ClientConnection(client, (byte)freeSlot);
                         clientTable.Connections[freeSlot] = connection;
-                        foreach (ChunkColumn column in any)
+                        foreach (ChunkColumn column in pendingColumns)
                         {
                             connection.Pending.AddLast(column);
                         }
@@ -1324,7 +1324,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     // World
     private ChunkColumn FindLoadedChunk(ChunkCoord coord)
     {
-        foreach (ChunkColumn column in any)
+        foreach (ChunkColumn column in pendingColumns)
         {
             if (coord.X == column.ChunkKey.X && coord.Y == column.ChunkKey.Y && coord.Z == column.ChunkKey.Z)
             {
@@ -1348,7 +1348,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         if (column == null)
         {
             column = new ChunkColumn(coord);
-            any.AddLast(column);
+            pendingColumns.AddLast(column);
         }
         return column;
     }

@@ -787,9 +787,9 @@ public sealed partial class MainGame : Game
         byte tile = 0;
         ChunkSection section = GetBank(bankIndex);
 
-        if (section.Faces[section.Revision].bxs != null)
+        if (section.Faces[section.Revision].Stack != null)
         {
-            byte baseTile = section.Faces[section.Revision].bxs.Kind;
+            byte baseTile = section.Faces[section.Revision].Stack.Kind;
 
             tile = baseTile;
 

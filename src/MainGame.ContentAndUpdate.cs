@@ -84,7 +84,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
             if (this.Heroes[index].Name == name) {
                 Actor slot = this.FindFreeChunk();
                 // Each slot gets location kind 9, and the Y value is the index into Heroes.
-                slot.bdm = new Coordinate(9, index);
+                slot.Tool = new Coordinate(9, index);
             }
         }
     }
@@ -99,10 +99,10 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
         this.AddSlotByName(StringTable.Get(328274967));
     }
     private void RebuildSlots() {
-        this.GridCells[0].bdm = new Coordinate(7);
-        this.GridCells[1].bdm = new Coordinate(8);
-        this.GridCells[2].bdm = new Coordinate(10);
-        this.GridCells[3].bdm = new Coordinate(11);
+        this.GridCells[0].Tool = new Coordinate(7);
+        this.GridCells[1].Tool = new Coordinate(8);
+        this.GridCells[2].Tool = new Coordinate(10);
+        this.GridCells[3].Tool = new Coordinate(11);
         Dictionary<String, int> remaining = new Dictionary<String, int>();
         for (int index = 0; index < this.Heroes.Length; ++index) {
             // Dictionary.Add throws if two levels share a name, so level names must be unique
@@ -130,7 +130,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
         // Add the other entries.
         foreach (int index in remaining.Values) {
             Actor slot = this.FindFreeChunk();
-            slot.bdm = new Coordinate(9, index);
+            slot.Tool = new Coordinate(9, index);
         }
     }
     private void AttachMeshPart(Skeleton skeleton, SkeletonBone bone, SceneNode node) {
@@ -328,7 +328,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
         base.Update(gameTime);
     }
     public void DrawSelectedView(GameTime gameTime) {
-        Coordinate location = this.Panels[this.selectedIndex].bdm;
+        Coordinate location = this.Panels[this.selectedIndex].Tool;
         if (location != null) {
             int kind = location.X;
             switch (kind) {

@@ -77,7 +77,7 @@ public sealed partial class MainGame : Game
     this.spriteBatch.Draw(this.SpriteSheet, new Rectangle(x, y1, num2 * 3 - 16 /*0x10*/, 22), new Rectangle?(new Rectangle(num2 * 6 - 32 /*0x20*/, num2 * 9 + 32 /*0x20*/, num2 * 3 - 16 /*0x10*/, 22)), color3 * num1);
     // The bar grows with the ratio: 170 times the fraction, plus 0.5, truncated, so half of 0.5
     // gives 85 pixels.
-    double num8 = this.arg / this.maxValue;
+    double num8 = this.health / this.maxValue;
     // A single 1-by-1 texel is stretched to fill the bar, tinted by the colour passed in.
     this.spriteBatch.Draw(this.SpriteSheet, new Rectangle(x + 3, y1 + 3, (int) (170.0 * num8 + 0.5), 16 /*0x10*/), new Rectangle?(new Rectangle(5, 7 + num2 * 9 + 32 /*0x20*/, 1, 1)), new Color(196, 40, 27));
     // The second bar sits 4 pixels below the first, whose frame is 22 pixels tall.
@@ -278,12 +278,12 @@ public sealed class KeyboardHook : IDisposable
     if (this.KeyPress != null)
       this.KeyPress(this, e);
     // Two particular characters raise one-shot flags instead of being added to the buffer.
-    if (e.KeyChar.GetHashCode().ToString() == StringTable.bdx(328273996))
+    if (e.KeyChar.GetHashCode().ToString() == StringTable.GetUnsigned(328273996))
     {
       this.m_shiftDown = true;
       return;
     }
-    if (e.KeyChar.GetHashCode().ToString() == StringTable.bdx(328273985))
+    if (e.KeyChar.GetHashCode().ToString() == StringTable.GetUnsigned(328273985))
     {
       this.m_escapeKeyPressed = true;
       return;

@@ -35,21 +35,21 @@ public sealed partial class MainGame : Game
                             secondaryColor = this.ComputeFaceColor(context, record, face, secondaryOrigin, secondaryDirection, ref record.Entries[face].Material);
                         }
                         // The primary colour goes to blm and the secondary colour to bln, in both
-                        // bfq and bfr, so both halves of the face take the same light.
-                        record.Entries[face].bfq.Green.byc(ref primaryColor);
-                        record.Entries[face].bfq.Blue.byc(ref secondaryColor);
-                        record.Entries[face].bfr.Green.byc(ref primaryColor);
-                        record.Entries[face].bfr.Blue.byc(ref secondaryColor);
+                        // RawLight and BlendedLight, so both halves of the face take the same light.
+                        record.Entries[face].RawLight.Green.SetFromFloatColor(ref primaryColor);
+                        record.Entries[face].RawLight.Blue.SetFromFloatColor(ref secondaryColor);
+                        record.Entries[face].BlendedLight.Green.SetFromFloatColor(ref primaryColor);
+                        record.Entries[face].BlendedLight.Blue.SetFromFloatColor(ref secondaryColor);
                     }
                 }
             }
         }
         catch (Exception ex)
         {
-            AppLog.AppendLine(StringTable.bdx(328270631) + ex.ToString());
+            AppLog.AppendLine(StringTable.GetUnsigned(328270631) + ex.ToString());
             // Rethrown after logging so the caller still sees the failure, with the original kept
             // as the inner exception.
-            throw new Exception(StringTable.bdx(328270646), ex);
+            throw new Exception(StringTable.GetUnsigned(328270646), ex);
         }
     }
 
@@ -71,7 +71,7 @@ public sealed partial class MainGame : Game
         }
         catch (Exception ex)
         {
-            throw new Exception(StringTable.bdx(328270539), ex);
+            throw new Exception(StringTable.GetUnsigned(328270539), ex);
         }
     }
 
@@ -94,8 +94,8 @@ public sealed partial class MainGame : Game
         catch (Exception ex)
         {
             // Kind and part are logged so a bad index can be traced from the log.
-            AppLog.AppendLine(StringTable.bdx(328270556) + kind + StringTable.bdx(328279941) + part + StringTable.bdx(328270551) + ex.ToString());
-            throw new Exception(StringTable.bdx(328270539), ex);
+            AppLog.AppendLine(StringTable.GetUnsigned(328270556) + kind + StringTable.GetUnsigned(328279941) + part + StringTable.GetUnsigned(328270551) + ex.ToString());
+            throw new Exception(StringTable.GetUnsigned(328270539), ex);
         }
     }
 
@@ -139,7 +139,7 @@ public sealed partial class MainGame : Game
             }
             catch (Exception ex)
             {
-                throw new Exception(StringTable.bdx(328270786) + local.ToString() + StringTable.bdx(328279948) + position.ToString() + StringTable.bdx(328279948) + previous.ToString() + StringTable.bdx(328279948) + (context == null), ex);
+                throw new Exception(StringTable.GetUnsigned(328270786) + local.ToString() + StringTable.GetUnsigned(328279948) + position.ToString() + StringTable.GetUnsigned(328279948) + previous.ToString() + StringTable.GetUnsigned(328279948) + (context == null), ex);
             }
             bool visible = false;
             bool lit = this.IsFaceLit(shape, blockType, lightA, (float)lightB);
@@ -336,7 +336,7 @@ public sealed partial class MainGame : Game
                     // The sum of several sources can go past 1, so it is clamped before it is
                     // stored.
                     bounce.Clamp();
-                    record.Entries[face].bfq.Red.byc(ref bounce);
+                    record.Entries[face].RawLight.Red.SetFromFloatColor(ref bounce);
                 }
             }
         }
@@ -422,7 +422,7 @@ public sealed partial class MainGame : Game
                     }
                     // This writes to the same bll as GatherBounceLight, so whichever runs last
                     // sets the value.
-                    record.Entries[face].bfq.Red.byc(ref light);
+                    record.Entries[face].RawLight.Red.SetFromFloatColor(ref light);
                 }
             }
         }
@@ -445,7 +445,7 @@ public sealed partial class MainGame : Game
                     {
                         // Reset first so a face only keeps flag 1 while a ray in this pass was
                         // longer than 2.
-                        record.Entries[face].bfy = 0;
+                        record.Entries[face].HasLongSkyRay = 0;
 
                         int longest = 0;
                         int rayLength = 0;
@@ -540,21 +540,21 @@ public sealed partial class MainGame : Game
                         // e.g. five full rays give 5/9.
                         sky /= 9.0f;
 
-                        // bfy marks faces where at least one ray ran more than two blocks.
+                        // HasLongSkyRay marks faces where at least one ray ran more than two blocks.
                         if (longest > 2)
                         {
-                            record.Entries[face].bfy = 1;
+                            record.Entries[face].HasLongSkyRay = 1;
                         }
 
-                        record.Entries[face].bfq.Alpha.byc(ref sky);
+                        record.Entries[face].RawLight.Alpha.SetFromFloatColor(ref sky);
                     }
                 }
             }
         }
         catch (Exception ex)
         {
-            AppLog.AppendLine(StringTable.bdx(328270569) + ex.ToString());
-            throw new Exception(StringTable.bdx(328270584), ex);
+            AppLog.AppendLine(StringTable.GetUnsigned(328270569) + ex.ToString());
+            throw new Exception(StringTable.GetUnsigned(328270584), ex);
         }
     }
 
@@ -613,7 +613,7 @@ public sealed partial class MainGame : Game
     {
         for (int index = 0; index < section.Cells.Length; index++)
         {
-            if (section.Cells[index].bxs == null)
+            if (section.Cells[index].Stack == null)
             {
                 return section.Cells[index];
             }
@@ -629,7 +629,7 @@ public sealed partial class MainGame : Game
     {
         for (int index = 0; index < section.Faces.Length; index++)
         {
-            if (section.Faces[index].bxs == null)
+            if (section.Faces[index].Stack == null)
             {
                 return section.Faces[index];
             }
@@ -637,7 +637,7 @@ public sealed partial class MainGame : Game
 
         for (int index = 0; index < section.Cells.Length; index++)
         {
-            if (section.Cells[index].bxs == null)
+            if (section.Cells[index].Stack == null)
             {
                 return section.Cells[index];
             }
@@ -652,14 +652,14 @@ public sealed partial class MainGame : Game
     {
         for (int index = 0; index < this.Panels.Length; index++)
         {
-            if (this.Panels[index].bdm == null)
+            if (this.Panels[index].Tool == null)
             {
                 return this.Panels[index];
             }
         }
         for (int index = 0; index < this.GridCells.Length; index++)
         {
-            if (this.GridCells[index].bdm == null)
+            if (this.GridCells[index].Tool == null)
             {
                 return this.GridCells[index];
             }
@@ -709,14 +709,14 @@ public sealed partial class MainGame : Game
     }
 
     /// <summary>
-    /// Returns the first actor with a bdm for which MatchesName is true.
+    /// Returns the first actor with a Tool for which MatchesName is true.
     /// </summary>
     private Actor FindByName(Actor[] actors, String name)
     {
 
         for (int index = 0; index < actors.Length; index++)
         {
-            if (actors[index] != null && actors[index].bdm != null)
+            if (actors[index] != null && actors[index].Tool != null)
             {
                 if (this.MatchesName(actors[index], name))
                     if (actors[index] != null)
@@ -802,11 +802,11 @@ public sealed partial class MainGame : Game
                     // counted up.
                     for (int slot = 0; slot < bank.Faces.Length; slot++)
                     {
-                        if (bank.Faces[slot].bxs != null)
+                        if (bank.Faces[slot].Stack != null)
                         {
-                            if (bank.Faces[slot].bxs.Kind == blockType)
+                            if (bank.Faces[slot].Stack.Kind == blockType)
                             {
-                                bank.Faces[slot].bxs.Count++;
+                                bank.Faces[slot].Stack.Count++;
                                 found = true;
                             }
                         }
@@ -818,11 +818,11 @@ public sealed partial class MainGame : Game
                         for (int slot = 0; slot < bank.Cells.Length; slot++)
                         {
 
-                            if (bank.Cells[slot].bxs != null)
+                            if (bank.Cells[slot].Stack != null)
                             {
-                                if (bank.Cells[slot].bxs.Kind == blockType)
+                                if (bank.Cells[slot].Stack.Kind == blockType)
                                 {
-                                    bank.Cells[slot].bxs.Count++;
+                                    bank.Cells[slot].Stack.Count++;
                                     found = true;
                                 }
                             }
@@ -833,9 +833,9 @@ public sealed partial class MainGame : Game
                         // FindFreeSlot gives null when the bank is full, and the next line then
                         // throws.
                         GridCell3 freeSlot = this.FindFreeSlot(bank);
-                        freeSlot.bxs = new Occupancy();
-                        freeSlot.bxs.Kind = blockType;
-                        freeSlot.bxs.Count++;
+                        freeSlot.Stack = new Occupancy();
+                        freeSlot.Stack.Kind = blockType;
+                        freeSlot.Stack.Count++;
                     }
 
                 }
@@ -946,9 +946,9 @@ public sealed partial class MainGame : Game
     {
         int selected = 0;
         // The selected item is the leftmost char.
-        if (this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].bxs != null)
+        if (this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].Stack != null)
         {
-            selected = this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].bxs.Kind;
+            selected = this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].Stack.Kind;
         }
         if (selected != 0)
         {

@@ -16,13 +16,13 @@ public sealed partial class MainGame : Game
     /// </summary>
     private float GetRepeatDelay()
     {
-        if (Panels[selectedIndex].bdm != null)
+        if (Panels[selectedIndex].Tool != null)
         {
-            if (Panels[selectedIndex].bdm.X == 8)
+            if (Panels[selectedIndex].Tool.X == 8)
             {
                 return 0.05f;
             }
-            if (Panels[selectedIndex].bdm.X == 11)
+            if (Panels[selectedIndex].Tool.X == 11)
             {
                 return 0.1f;
             }
@@ -149,8 +149,8 @@ public sealed partial class MainGame : Game
         }
         catch (Exception ee)
         {
-            AppLog.AppendLine(StringTable.bdx(328271133) + ee.ToString());
-            SharedState.SetLabel(StringTable.bdx(328271133) + ee.ToString());
+            AppLog.AppendLine(StringTable.GetUnsigned(328271133) + ee.ToString());
+            SharedState.SetLabel(StringTable.GetUnsigned(328271133) + ee.ToString());
         }
     }
 
@@ -190,16 +190,16 @@ public sealed partial class MainGame : Game
 
         for (int i = 0; i < section.Faces.Length; i++)
         {
-            if (section.Faces[i].bxs != null)
+            if (section.Faces[i].Stack != null)
             {
-                g[section.Faces[i].bxs.Kind] = section.Faces[i];
+                g[section.Faces[i].Stack.Kind] = section.Faces[i];
             }
         }
         for (int i = 0; i < section.Cells.Length; i++)
         {
-            if (section.Cells[i].bxs != null)
+            if (section.Cells[i].Stack != null)
             {
-                g[section.Cells[i].bxs.Kind] = section.Cells[i];
+                g[section.Cells[i].Stack.Kind] = section.Cells[i];
             }
         }
         return g;
@@ -308,9 +308,9 @@ public sealed partial class MainGame : Game
 
                 if (DraggedItem != null && DraggedItem != slot)
                 {
-                    Coordinate u = slot.bdm;
-                    slot.bdm = DraggedItem.bdm;
-                    DraggedItem.bdm = u;
+                    Coordinate u = slot.Tool;
+                    slot.Tool = DraggedItem.Tool;
+                    DraggedItem.Tool = u;
                 }
                 DraggedItem = null;
 
@@ -336,9 +336,9 @@ public sealed partial class MainGame : Game
 
                 if (FocusedCell != null && FocusedCell != cell)
                 {
-                    Occupancy e = cell.bxs;
-                    cell.bxs = FocusedCell.bxs;
-                    FocusedCell.bxs = e;
+                    Occupancy e = cell.Stack;
+                    cell.Stack = FocusedCell.Stack;
+                    FocusedCell.Stack = e;
                 }
                 FocusedCell = null;
 
@@ -359,7 +359,7 @@ public sealed partial class MainGame : Game
 
     private ChunkSection GetActiveGrid()
     {
-        Coordinate s = Panels[selectedIndex].bdm;
+        Coordinate s = Panels[selectedIndex].Tool;
         if (s != null)
         {
             switch (s.X)
@@ -700,37 +700,37 @@ public sealed partial class MainGame : Game
 
         for (int j = 0; j < TopLeftLayout.Faces.Length; j++)
         {
-            if (TopLeftLayout.Faces[j].bxs != null)
+            if (TopLeftLayout.Faces[j].Stack != null)
             {
                 rd.Write((ushort)4);
                 // The declared 9 bytes are an Int32 index, a byte Kind and an Int32 Value. This
                 // assumes Kind is a byte and Value is an Int32.
                 rd.Write(9);
                 rd.Write(j);
-                rd.Write(TopLeftLayout.Faces[j].bxs.Kind);
-                rd.Write(TopLeftLayout.Faces[j].bxs.Count);
+                rd.Write(TopLeftLayout.Faces[j].Stack.Kind);
+                rd.Write(TopLeftLayout.Faces[j].Stack.Count);
 
             }
         }
         for (int j = 0; j < TopLeftLayout.Cells.Length; j++)
         {
-            if (TopLeftLayout.Cells[j].bxs != null)
+            if (TopLeftLayout.Cells[j].Stack != null)
             {
                 rd.Write((ushort)5);
                 rd.Write(9);
                 rd.Write(j);
-                rd.Write(TopLeftLayout.Cells[j].bxs.Kind);
-                rd.Write(TopLeftLayout.Cells[j].bxs.Count);
+                rd.Write(TopLeftLayout.Cells[j].Stack.Kind);
+                rd.Write(TopLeftLayout.Cells[j].Stack.Count);
 
             }
         }
 
-        // activeItems are written before any. On load, every column read back is appended to any.
+        // activeItems are written before pendingColumns. On load, every column read back is appended to pendingColumns.
         foreach (ChunkColumn c in activeItems)
             this.WriteRecord(rd, c);
 
 
-        foreach (ChunkColumn p in any)
+        foreach (ChunkColumn p in pendingColumns)
         {
 
             this.WriteRecord(rd, p);
@@ -859,7 +859,7 @@ public sealed partial class MainGame : Game
                         return new string(gao.ReadChars(16));
 
                     default:
-                        return StringTable.bdx(328271160);
+                        return StringTable.GetUnsigned(328271160);
                 }
 
             }
@@ -914,7 +914,7 @@ public sealed partial class MainGame : Game
         catch (Exception ex)
         {
             AppLog.AppendLine(ex.ToString());
-            this.SendMessage(StringTable.bdx(328271052), (byte)2);
+            this.SendMessage(StringTable.GetUnsigned(328271052), (byte)2);
         }
     }
 
@@ -922,7 +922,7 @@ public sealed partial class MainGame : Game
     /// Reads tagged records until the block's byte count is used up or the stream ends. Each record
     /// is a ushort tag and an Int32 length. A tag 12 record starts a new column, and tags 13, 22
     /// and 14 add to the current column. If a 13, 22 or 14 record comes before any 12, c is still
-    /// null. Only the last column started in the block is appended to any, so a block is expected
+    /// null. Only the last column started in the block is appended to pendingColumns, so a block is expected
     /// to hold one column.
     /// </summary>
     private void ReadRecords(Stream fs, int size)
@@ -1011,7 +1011,7 @@ public sealed partial class MainGame : Game
 
         if (c != null)
         {
-            any.AddLast(c);
+            pendingColumns.AddLast(c);
         }
     }
 
@@ -1147,9 +1147,9 @@ public sealed partial class MainGame : Game
                             // against Faces.
                             if (IsCellReady(1, method))
                             {
-                                TopLeftLayout.Faces[id].bxs = new Occupancy();
-                                TopLeftLayout.Faces[id].bxs.Kind = method;
-                                TopLeftLayout.Faces[id].bxs.Count = cid;
+                                TopLeftLayout.Faces[id].Stack = new Occupancy();
+                                TopLeftLayout.Faces[id].Stack.Kind = method;
+                                TopLeftLayout.Faces[id].Stack.Count = cid;
                             }
 
 
@@ -1171,9 +1171,9 @@ public sealed partial class MainGame : Game
 
                             if (index < TopLeftLayout.Cells.Length && IsCellReady(1, method))
                             {
-                                TopLeftLayout.Cells[index].bxs = new Occupancy();
-                                TopLeftLayout.Cells[index].bxs.Kind = method;
-                                TopLeftLayout.Cells[index].bxs.Count = cid;
+                                TopLeftLayout.Cells[index].Stack = new Occupancy();
+                                TopLeftLayout.Cells[index].Stack.Kind = method;
+                                TopLeftLayout.Cells[index].Stack.Count = cid;
                             }
                         }
                         break;
@@ -1325,9 +1325,9 @@ public sealed partial class MainGame : Game
 
                             if (IsCellReady(1, method))
                             {
-                                TopLeftLayout.Faces[id].bxs = new Occupancy();
-                                TopLeftLayout.Faces[id].bxs.Kind = method;
-                                TopLeftLayout.Faces[id].bxs.Count = cid;
+                                TopLeftLayout.Faces[id].Stack = new Occupancy();
+                                TopLeftLayout.Faces[id].Stack.Kind = method;
+                                TopLeftLayout.Faces[id].Stack.Count = cid;
                             }
 
 
@@ -1351,9 +1351,9 @@ public sealed partial class MainGame : Game
 
                                 if (IsCellReady(1, method))
                                 {
-                                    TopLeftLayout.Cells[index].bxs = new Occupancy();
-                                    TopLeftLayout.Cells[index].bxs.Kind = method;
-                                    TopLeftLayout.Cells[index].bxs.Count = cid;
+                                    TopLeftLayout.Cells[index].Stack = new Occupancy();
+                                    TopLeftLayout.Cells[index].Stack.Kind = method;
+                                    TopLeftLayout.Cells[index].Stack.Count = cid;
                                 }
 
 
@@ -1397,7 +1397,7 @@ public sealed partial class MainGame : Game
 
                             }
 
-                            any.AddLast(c);
+                            pendingColumns.AddLast(c);
                         }
                         break;
 
@@ -1439,7 +1439,7 @@ public sealed partial class MainGame : Game
     public void SaveProgress()
     {
         this.SaveToFile(errorText);
-        this.SendMessage(StringTable.bdx(328271063), (byte)1);
+        this.SendMessage(StringTable.GetUnsigned(328271063), (byte)1);
     }
 
     private void SaveToFile(string risd)

@@ -91,7 +91,7 @@ public sealed partial class MainGame : Game
 
     private void DrawItemLabel(Actor x, MouseState mouseState, int offset)
     {
-        if (x.bdm != null)
+        if (x.Tool != null)
         {
             int left = x.X;
             int top = x.Y;
@@ -103,11 +103,11 @@ public sealed partial class MainGame : Game
                 top += mouseState.Y - LastMouseState.Y;
             }
             top += offset;
-            // Kind 9 marks a hero entry; bdm.Y looks up Heroes, and any other kind draws
+            // Kind 9 marks a hero entry; Tool.Y looks up Heroes, and any other kind draws
             // no label.
-            if (x.bdm.X == 9)
+            if (x.Tool.X == 9)
             {
-                ChunkData hero = Heroes[x.bdm.Y];
+                ChunkData hero = Heroes[x.Tool.Y];
                 string text = string.Concat(new object[]
                 {
                     hero.GetSize().X,
@@ -126,7 +126,7 @@ public sealed partial class MainGame : Game
 
     private void DrawCellLabel(GridCell3 x, MouseState mouseState, int offset)
     {
-        if (x.bxs != null)
+        if (x.Stack != null)
         {
             int left = x.X;
             int top = x.Y;
@@ -138,11 +138,11 @@ public sealed partial class MainGame : Game
                 top += mouseState.Y - LastMouseState.Y;
             }
             top += offset;
-            string text = x.bxs.Count.ToString();
+            string text = x.Stack.Count.ToString();
             DrawSmallText(left + 54 - 4 * text.Length, top + 53, text, Color.White);
             // Kind indexes blockTypes directly, so every stored Kind must be a valid index into
             // that array.
-            BlockType blockType = blockTypes[(int)x.bxs.Kind];
+            BlockType blockType = blockTypes[(int)x.Stack.Kind];
             DrawSmallText(left + 9, top + 5, blockType.Title, Color.White);
         }
     }
@@ -179,7 +179,7 @@ public sealed partial class MainGame : Game
         GraphicsDevice.RasterizerState = RenderStates.MultisampledRasterizer;
         GraphicsDevice.BlendState = BlendState.AlphaBlend;
         // The square preview passes the same 176 px size for both trailing arguments.
-        DrawTileQuad(GetDetailX(), GetDetailY(), GetDetailSize(), GetDetailSize(), piece.bxs.Kind, mouseState);
+        DrawTileQuad(GetDetailX(), GetDetailY(), GetDetailSize(), GetDetailSize(), piece.Stack.Kind, mouseState);
     }
 
     private void DrawSelectionDetails(MouseState mouseState)
@@ -192,7 +192,7 @@ public sealed partial class MainGame : Game
             if (Selection is GridCell3)
             {
                 GridCell3 cell = Selection as GridCell3;
-                if (cell.bxs == null)
+                if (cell.Stack == null)
                 {
                     return;
                 }
@@ -202,7 +202,7 @@ public sealed partial class MainGame : Game
                 {
                     case 1:
                         {
-                            BlockType blockType = blockTypes[(int)cell.bxs.Kind];
+                            BlockType blockType = blockTypes[(int)cell.Stack.Kind];
                             if (blockType != null)
                             {
                                 DrawMediumText(x, y, blockType.Name, Color.White, 1f);
@@ -229,7 +229,7 @@ public sealed partial class MainGame : Game
                         }
                     case 2:
                         {
-                            TintedItem texture = BlockTextures[(int)cell.bxs.Kind];
+                            TintedItem texture = BlockTextures[(int)cell.Stack.Kind];
                             if (texture != null)
                             {
                                 DrawMediumText(x, y, texture.Name, Color.White, 1f);
@@ -239,7 +239,7 @@ public sealed partial class MainGame : Game
                         }
                     case 3:
                         {
-                            ChunkMesh mesh = BlockTypes[(int)cell.bxs.Kind];
+                            ChunkMesh mesh = BlockTypes[(int)cell.Stack.Kind];
                             if (mesh != null)
                             {
                                 DrawMediumText(x, y, mesh.Name, Color.White, 1f);
@@ -256,14 +256,14 @@ public sealed partial class MainGame : Game
                 // Any selection that is not a GridCell3 is assumed to be an Actor; a different
                 // type would give null here.
                 Actor actor = Selection as Actor;
-                if (actor.bdm != null)
+                if (actor.Tool != null)
                 {
-                    int kind = actor.bdm.X;
+                    int kind = actor.Tool.X;
                     if (kind != 9)
                     {
                         return;
                     }
-                    ChunkData hero = Heroes[actor.bdm.Y];
+                    ChunkData hero = Heroes[actor.Tool.Y];
                     if (hero != null)
                     {
                         IntVector3 position = hero.GetSize();
@@ -291,7 +291,7 @@ public sealed partial class MainGame : Game
                 GridCell3 cell = Selection as GridCell3;
                 // A 3D preview is drawn only for depth 1 cells; other grids show the name text
                 // alone.
-                if (cell.bxs != null && GetActiveGrid().Depth == 1)
+                if (cell.Stack != null && GetActiveGrid().Depth == 1)
                 {
                     DrawCellHighlight(cell, mouseState);
                     return;
@@ -300,14 +300,14 @@ public sealed partial class MainGame : Game
             else
             {
                 Actor actor = Selection as Actor;
-                if (actor.bdm != null)
+                if (actor.Tool != null)
                 {
-                    int kind = actor.bdm.X;
+                    int kind = actor.Tool.X;
                     if (kind != 9)
                     {
                         return;
                     }
-                    DrawHeroIcon(left, top, size, size, actor.bdm.Y, false, mouseState);
+                    DrawHeroIcon(left, top, size, size, actor.Tool.Y, false, mouseState);
                 }
             }
         }
@@ -364,7 +364,7 @@ public sealed partial class MainGame : Game
         {
             return;
         }
-        if (x.bxs == null)
+        if (x.Stack == null)
         {
             return;
         }
@@ -376,7 +376,7 @@ public sealed partial class MainGame : Game
             top += mouseState.Y - LastMouseState.Y;
         }
         top += offset;
-        ItemDefinition definition = definitions[(int)x.bxs.Kind];
+        ItemDefinition definition = definitions[(int)x.Stack.Kind];
         if (definition == null)
         {
             return;
@@ -387,22 +387,22 @@ public sealed partial class MainGame : Game
             BlockType blockType = definition as BlockType;
             // Blocks with face 2 visible draw from the sprite frame of their first variant; the
             // rest render as a 3D tile quad.
-            if (IsFaceVisible(2, x.bxs.Kind))
+            if (IsFaceVisible(2, x.Stack.Kind))
             {
-                DrawAtlasSprite(left, top, blockType.Faces[0].Primary.OffsetX, blockType.Faces[0].Primary.OffsetY, 64, 64, x.bxs.Kind, mouseState);
+                DrawAtlasSprite(left, top, blockType.Faces[0].Primary.OffsetX, blockType.Faces[0].Primary.OffsetY, 64, 64, x.Stack.Kind, mouseState);
                 return;
             }
-            DrawTileQuad(left, top, 64, 64, x.bxs.Kind, mouseState);
+            DrawTileQuad(left, top, 64, 64, x.Stack.Kind, mouseState);
             return;
         }
         else if (kind == 2)
         {
-            DrawAtlasQuad(left, top, definition.BaseLevel, definition.BaseLimit, 64, 64, x.bxs.Kind, mouseState);
+            DrawAtlasQuad(left, top, definition.BaseLevel, definition.BaseLimit, 64, 64, x.Stack.Kind, mouseState);
             return;
         }
         else if (kind == 5)
         {
-            DrawBlockTypeIcon(left, top, definition.Level, definition.Limit, 64, 64, x.bxs.Kind, mouseState);
+            DrawBlockTypeIcon(left, top, definition.Level, definition.Limit, 64, 64, x.Stack.Kind, mouseState);
             return;
         }
         else
@@ -412,7 +412,7 @@ public sealed partial class MainGame : Game
             {
                 return;
             }
-            DrawBlockTypeIcon(left, top, definition.BaseLevel, definition.BaseLimit, 64, 64, x.bxs.Kind, mouseState);
+            DrawBlockTypeIcon(left, top, definition.BaseLevel, definition.BaseLimit, 64, 64, x.Stack.Kind, mouseState);
         }
     }
 

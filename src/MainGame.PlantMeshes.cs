@@ -294,8 +294,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         //Lower corners take the light of the cell below
         if (below != null)
         {
-            c0.CopyFrom(below.bfr);
-            c3.CopyFrom(below.bfr);
+            c0.CopyFrom(below.BlendedLight);
+            c3.CopyFrom(below.BlendedLight);
         }
         SetVertexColors(ref v0, ref c0);
         SetVertexColors(ref v1, ref c1);

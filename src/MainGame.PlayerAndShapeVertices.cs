@@ -32,14 +32,14 @@ public sealed partial class MainGame : Game {
             // point do not limit this step.
             if (this.TryCastRay(start, direction, ref hitCell, ref hitNormal, ref hitDistance) && (hitDistance < remaining)) {
                 blocked = true;
-                // Impact slowdown: speeds above 30 units per second cut arg by (speed - 30) / 30,
-                // floored at 0. Speed 45 takes 0.5 off; speed 90 takes 2 off, so arg drops to 0 if
+                // Impact slowdown: speeds above 30 units per second cut health by (speed - 30) / 30,
+                // floored at 0. Speed 45 takes 0.5 off; speed 90 takes 2 off, so health drops to 0 if
                 // it was below 2.
                 double speed = this.originPoint.Length();
                 if (speed > 30) {
-                    this.arg -= ((speed - 30.0) / 30.0);
-                    if (this.arg < 0.0) {
-                        this.arg = 0.0;
+                    this.health -= ((speed - 30.0) / 30.0);
+                    if (this.health < 0.0) {
+                        this.health = 0.0;
                     }
                 }
             }

@@ -26,7 +26,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 				case 4: {
 					// The face's own light always enters each corner's blend with a fixed weight
 					// of 1, so the total weight for a corner is never below 1.
-					FloatChannelSet center = new FloatChannelSet(ref faceData.bfr);
+					FloatChannelSet center = new FloatChannelSet(ref faceData.BlendedLight);
 					FloatChannelSet northWest = default(FloatChannelSet);
 					// These samples pass offsets relative to the layout, not absolute positions.
 					// Diagonals are the sum of two edge offsets, and a diagonal uses the face of
@@ -59,7 +59,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 				case 13:
 				case 14:
 				case 15: {
-					FloatChannelSet center = new FloatChannelSet(ref faceData.bfr);
+					FloatChannelSet center = new FloatChannelSet(ref faceData.BlendedLight);
 					FloatChannelSet northWest = default(FloatChannelSet);
 					// The positions here are absolute, taken from record.Header. Diagonals are
 					// shifted by +SlopeAxis on the west side and by -SlopeAxis on the east side, so the
@@ -102,7 +102,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 						pairedKind = 21;
 						break;
 					}
-					FloatChannelSet center = new FloatChannelSet(ref faceData.bfr);
+					FloatChannelSet center = new FloatChannelSet(ref faceData.BlendedLight);
 					FloatChannelSet westUp = default(FloatChannelSet);
 					// Samples alternate between the cell's own kind and its paired kind as they go
 					// round the ring of neighbours. Swapping the two would sample the wrong half
@@ -154,7 +154,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 						pairedKind = 13;
 						break;
 					}
-					FloatChannelSet center = new FloatChannelSet(ref faceData.bfr);
+					FloatChannelSet center = new FloatChannelSet(ref faceData.BlendedLight);
 					FloatChannelSet westUp = default(FloatChannelSet);
 					float westUpWeight = ComputeCornerLight(chunk, record, face, record.Header + layout.West + layout.SlopeAxis, (int)record.Cell.GetKind(), ref westUp);
 					FloatChannelSet up = default(FloatChannelSet);
@@ -184,7 +184,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 					faceData.Corner3.Blend(ref westUp, ref up, ref center, ref south, ref southWest, ref southWestUp, westUpWeight + upWeight + 1f + southWeight + southWestWeight + southWestUpWeight);
 				} break;
 				case 8: {
-					FloatChannelSet center = new FloatChannelSet(ref faceData.bfr);
+					FloatChannelSet center = new FloatChannelSet(ref faceData.BlendedLight);
 					FloatChannelSet northWest = default(FloatChannelSet);
 					// The north samples sit one step along +SlopeAxis and the south samples one step
 					// along -SlopeAxis. The east and west samples stay in the face's own plane.
@@ -210,10 +210,10 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 				} break;
 				default: {
 					// With no neighbour blending, all four corners copy the face light unchanged.
-					faceData.Corner0 = faceData.bfr;
-					faceData.Corner1 = faceData.bfr;
-					faceData.Corner2 = faceData.bfr;
-					faceData.Corner3 = faceData.bfr;
+					faceData.Corner0 = faceData.BlendedLight;
+					faceData.Corner1 = faceData.BlendedLight;
+					faceData.Corner2 = faceData.BlendedLight;
+					faceData.Corner3 = faceData.BlendedLight;
 				} break;
 			}
 		}

@@ -236,14 +236,14 @@ public sealed partial class MainGame : Game {
 		}
 	}
 	/// <summary>
-	/// Picks the preview style from actor.bdm.X. Any value not listed falls through to the prop
-	/// preview, and nothing is drawn when bdm is null.
+	/// Picks the preview style from actor.Tool.X. Any value not listed falls through to the prop
+	/// preview, and nothing is drawn when Tool is null.
 	/// </summary>
 	void DrawActorIcon(Actor actor, MouseState mouse) {
-		if (actor.bdm != null) {
-			switch (actor.bdm.X) {
+		if (actor.Tool != null) {
+			switch (actor.Tool.X) {
 			case 9:
-				this.DrawHeroIcon(actor.X, actor.Y, 64, 64, actor.bdm.Y, actor == this.DraggedItem, mouse);
+				this.DrawHeroIcon(actor.X, actor.Y, 64, 64, actor.Tool.Y, actor == this.DraggedItem, mouse);
 				break;
 			case 8:
 				this.DrawQuadIcon(actor, mouse);
@@ -264,14 +264,14 @@ public sealed partial class MainGame : Game {
 	/// Draws a 64x64 preview using the grid texture at atlas tile column 0, row 7.
 	/// </summary>
 	void DrawGridIcon(Actor actor, MouseState mouse) {
-		if (actor.bdm != null) {
+		if (actor.Tool != null) {
 			Vector4 screenSize = new Vector4((float)this.screenWidth, (float)this.screenHeight, 0f, 1f);
 			(this.meshEffect.Parameters)[0].SetValue(screenSize);
 			(this.graphics.GraphicsDevice).SetVertexBuffer(null);
 			(this.GraphicsDevice).DepthStencilState = DepthStencilState.Default;
 			(this.GraphicsDevice).RasterizerState = RenderStates.MultisampledRasterizer;
 			(this.GraphicsDevice).BlendState = BlendState.AlphaBlend;
-			this.meshEffect.CurrentTechnique = this.meshEffect.Techniques[StringTable.bdx(328270859u)];
+			this.meshEffect.CurrentTechnique = this.meshEffect.Techniques[StringTable.GetUnsigned(328270859u)];
 			(this.graphics.GraphicsDevice).SetVertexBuffer(this.actorBuffer);
 			((this.GraphicsDevice).Textures)[0] = this.gridTexture;
 			((this.GraphicsDevice).SamplerStates)[0] = SamplerState.LinearWrap;
@@ -305,14 +305,14 @@ public sealed partial class MainGame : Game {
 	/// which gives (0.75, 0).
 	/// </summary>
 	void DrawGlowIcon(Actor actor, MouseState mouse) {
-		if (actor.bdm != null) {
+		if (actor.Tool != null) {
 			Vector4 screenSize = new Vector4((float)this.screenWidth, (float)this.screenHeight, 0f, 1f);
 			(this.meshEffect.Parameters)[0].SetValue(screenSize);
 			(this.graphics.GraphicsDevice).SetVertexBuffer(null);
 			(this.GraphicsDevice).DepthStencilState = DepthStencilState.Default;
 			(this.GraphicsDevice).RasterizerState = RenderStates.MultisampledRasterizer;
 			(this.GraphicsDevice).BlendState = BlendState.AlphaBlend;
-			this.meshEffect.CurrentTechnique = this.meshEffect.Techniques[StringTable.bdx(328270859u)];
+			this.meshEffect.CurrentTechnique = this.meshEffect.Techniques[StringTable.GetUnsigned(328270859u)];
 			(this.graphics.GraphicsDevice).SetVertexBuffer(this.actorBuffer);
 			((this.GraphicsDevice).Textures)[0] = this.glowTexture;
 			((this.GraphicsDevice).SamplerStates)[0] = SamplerState.LinearWrap;
@@ -340,14 +340,14 @@ public sealed partial class MainGame : Game {
 	/// texture at column 0, row 7.
 	/// </summary>
 	void DrawQuadIcon(Actor actor, MouseState mouse) {
-		if (actor.bdm != null) {
+		if (actor.Tool != null) {
 			Vector4 screenSize = new Vector4((float)this.screenWidth, (float)this.screenHeight, 0f, 1f);
 			(this.meshEffect.Parameters)[0].SetValue(screenSize);
 			(this.graphics.GraphicsDevice).SetVertexBuffer(null);
 			(this.GraphicsDevice).DepthStencilState = DepthStencilState.Default;
 			(this.GraphicsDevice).RasterizerState = RenderStates.MultisampledRasterizer;
 			(this.GraphicsDevice).BlendState = BlendState.AlphaBlend;
-			this.meshEffect.CurrentTechnique = this.meshEffect.Techniques[StringTable.bdx(328270859u)];
+			this.meshEffect.CurrentTechnique = this.meshEffect.Techniques[StringTable.GetUnsigned(328270859u)];
 			(this.graphics.GraphicsDevice).SetVertexBuffer(this.quadBuffer);
 			((this.GraphicsDevice).Textures)[0] = this.glowTexture;
 			((this.GraphicsDevice).SamplerStates)[0] = SamplerState.LinearWrap;
@@ -376,18 +376,18 @@ public sealed partial class MainGame : Game {
 	/// </summary>
 	void DrawHeroIcon(int x, int y, int width, int height, int heroIndex, bool isDragged, MouseState mouse) {
 		ChunkData hero = this.Heroes[heroIndex];
-		// The value 84 is used when the current face has no bxs. A block type of 0 skips the
+		// The value 84 is used when the current face has no Stack. A block type of 0 skips the
 		// preview entirely.
 		int blockType = 84;
-		if ((this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].bxs) != null) {
-			blockType = (this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].bxs).Kind;
+		if ((this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].Stack) != null) {
+			blockType = (this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].Stack).Kind;
 		}
 		if (blockType != 0) {
 			Vector4 screenSize = new Vector4((float)this.screenWidth, (float)this.screenHeight, 0f, 1f);
 			(this.BaseEffect.Parameters)[0].SetValue(screenSize);
 			(this.GraphicsDevice).DepthStencilState = DepthStencilState.Default;
 			(this.GraphicsDevice).RasterizerState = RenderStates.GetRasterizerState();
-			this.BaseEffect.CurrentTechnique = this.BaseEffect.Techniques[StringTable.bdx(328270859u)];
+			this.BaseEffect.CurrentTechnique = this.BaseEffect.Techniques[StringTable.GetUnsigned(328270859u)];
 			(this.graphics.GraphicsDevice).SetVertexBuffer(this.QuadVertices2);
 			((this.GraphicsDevice).Textures)[0] = this.tileTexture;
 			((this.GraphicsDevice).SamplerStates)[0] = SamplerState.PointClamp;
@@ -426,17 +426,17 @@ public sealed partial class MainGame : Game {
 		}
 	}
 	/// <summary>
-	/// Needs both a bdm and a bxs on the current face. A block type of 0 draws nothing.
+	/// Needs both a Tool and a Stack on the current face. A block type of 0 draws nothing.
 	/// </summary>
 	void DrawPropIcon(Actor actor, MouseState mouse) {
-		if (actor.bdm != null && (this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].bxs) != null) {
-			int blockType = (this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].bxs).Kind;
+		if (actor.Tool != null && (this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].Stack) != null) {
+			int blockType = (this.TopLeftLayout.Faces[this.TopLeftLayout.Revision].Stack).Kind;
 			if (blockType != 0) {
 				Vector4 screenSize = new Vector4((float)this.screenWidth, (float)this.screenHeight, 0f, 1f);
 				(this.BaseEffect.Parameters)[0].SetValue(screenSize);
 				(this.GraphicsDevice).DepthStencilState = DepthStencilState.Default;
 				(this.GraphicsDevice).RasterizerState = RenderStates.MultisampledRasterizer;
-				this.BaseEffect.CurrentTechnique = this.BaseEffect.Techniques[StringTable.bdx(328270859u)];
+				this.BaseEffect.CurrentTechnique = this.BaseEffect.Techniques[StringTable.GetUnsigned(328270859u)];
 				(this.graphics.GraphicsDevice).SetVertexBuffer(this.QuadVertices2);
 				((this.GraphicsDevice).Textures)[0] = this.tileTexture;
 				((this.GraphicsDevice).SamplerStates)[0] = SamplerState.PointWrap;
@@ -454,7 +454,7 @@ public sealed partial class MainGame : Game {
 				this.BaseEffect.CurrentTechnique.Passes[0].Apply();
 				// Each bdh value chooses its own vertex buffer and vertex array. Values 7 and 8
 				// draw the same axis mesh, and any other value only sets up state without drawing.
-				switch (actor.bdm.X) {
+				switch (actor.Tool.X) {
 				case 1:
 					(this.graphics.GraphicsDevice).SetVertexBuffer(this.QuadVertices2);
 					(this.graphics.GraphicsDevice).DrawPrimitives(PrimitiveType.TriangleList, 0, (this.Triangles).Length / 3);
@@ -565,7 +565,7 @@ public sealed partial class MainGame : Game {
 		(this.GraphicsDevice).DepthStencilState = DepthStencilState.Default;
 		(this.GraphicsDevice).RasterizerState = RenderStates.MultisampledRasterizer;
 		(this.GraphicsDevice).BlendState = BlendState.AlphaBlend;
-		this.meshEffect.CurrentTechnique = this.meshEffect.Techniques[StringTable.bdx(328270859u)];
+		this.meshEffect.CurrentTechnique = this.meshEffect.Techniques[StringTable.GetUnsigned(328270859u)];
 		(this.graphics.GraphicsDevice).SetVertexBuffer(this.actorBuffer);
 		((this.GraphicsDevice).Textures)[0] = this.gridTexture;
 		((this.GraphicsDevice).SamplerStates)[0] = SamplerState.LinearWrap;
@@ -593,7 +593,7 @@ public sealed partial class MainGame : Game {
 		(this.GraphicsDevice).DepthStencilState = DepthStencilState.Default;
 		(this.GraphicsDevice).RasterizerState = RenderStates.MultisampledRasterizer;
 		(this.GraphicsDevice).BlendState = BlendState.AlphaBlend;
-		this.meshEffect.CurrentTechnique = this.meshEffect.Techniques[StringTable.bdx(328270859u)];
+		this.meshEffect.CurrentTechnique = this.meshEffect.Techniques[StringTable.GetUnsigned(328270859u)];
 		(this.graphics.GraphicsDevice).SetVertexBuffer(this.actorBuffer);
 		((this.GraphicsDevice).Textures)[0] = this.glowTexture;
 		((this.GraphicsDevice).SamplerStates)[0] = SamplerState.LinearWrap;
@@ -620,7 +620,7 @@ public sealed partial class MainGame : Game {
 		(this.GraphicsDevice).DepthStencilState = DepthStencilState.Default;
 		(this.GraphicsDevice).RasterizerState = RenderStates.MultisampledRasterizer;
 		(this.GraphicsDevice).BlendState = BlendState.AlphaBlend;
-		this.meshEffect.CurrentTechnique = this.meshEffect.Techniques[StringTable.bdx(328270859u)];
+		this.meshEffect.CurrentTechnique = this.meshEffect.Techniques[StringTable.GetUnsigned(328270859u)];
 		(this.graphics.GraphicsDevice).SetVertexBuffer(this.quadBuffer);
 		((this.GraphicsDevice).Textures)[0] = this.glowTexture;
 		((this.GraphicsDevice).SamplerStates)[0] = SamplerState.LinearWrap;

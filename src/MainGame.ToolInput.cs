@@ -247,11 +247,11 @@ public sealed partial class MainGame : Game
         {
             if (Panels[i] != null)
             {
-                if (Panels[i].bdm != null)
+                if (Panels[i].Tool != null)
                 {
-                    if (Panels[i].bdm.X == 9)
+                    if (Panels[i].Tool.X == 9)
                     {
-                        ChunkData senlist = Heroes[Panels[i].bdm.Y];
+                        ChunkData senlist = Heroes[Panels[i].Tool.Y];
                         if (senlist.Name.ToLower() == mat.ToLower())
                         {
                             selectedIndex = i;
@@ -363,9 +363,9 @@ public sealed partial class MainGame : Game
             {
                 if (@destColors.Faces[i] != null)
                 {
-                    if (@destColors.Faces[i].bxs != null)
+                    if (@destColors.Faces[i].Stack != null)
                     {
-                        if (@destColors.Faces[i].bxs.Kind == matType)
+                        if (@destColors.Faces[i].Stack.Kind == matType)
                         {
                             @destColors.Revision = (byte)i;
                         }
@@ -439,7 +439,7 @@ public sealed partial class MainGame : Game
         if (!handled_key)
         {
             // Assumes Panels[selectedIndex] is non-null, because only Binding is null-checked.
-            Coordinate action = Panels[selectedIndex].bdm;
+            Coordinate action = Panels[selectedIndex].Tool;
             if (action != null)
             {
                 // Binding.X is the tool id. Ids 1–6 share ApplyOperation and receive the id as
@@ -747,7 +747,7 @@ public sealed partial class MainGame : Game
 
         if (!handled_key)
         {
-            Coordinate action = Panels[selectedIndex].bdm;
+            Coordinate action = Panels[selectedIndex].Tool;
             if (action != null)
             {
                 switch (action.X)

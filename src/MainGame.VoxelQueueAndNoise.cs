@@ -74,8 +74,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 		int kind = 0;
 		// The light kind comes from the current face entry; with no entry, or kind 0, nothing is
 		// queued.
-		if (TopLeftLayout.Faces[TopLeftLayout.Revision].bxs != null)
-			kind = TopLeftLayout.Faces[TopLeftLayout.Revision].bxs.Kind;
+		if (TopLeftLayout.Faces[TopLeftLayout.Revision].Stack != null)
+			kind = TopLeftLayout.Faces[TopLeftLayout.Revision].Stack.Kind;
 		if (kind == 0) return;
 		ChunkCoord chunkCoord = VoxelToChunk(position);
 		ChunkColumn column = GetChunkAt(chunkCoord);
@@ -102,8 +102,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
 	void QueueLightSourceRemove(BlockPosition position, double intensity) {
 		int kind = 0;
-		if (TopLeftLayout.Faces[TopLeftLayout.Revision].bxs != null)
-			kind = TopLeftLayout.Faces[TopLeftLayout.Revision].bxs.Kind;
+		if (TopLeftLayout.Faces[TopLeftLayout.Revision].Stack != null)
+			kind = TopLeftLayout.Faces[TopLeftLayout.Revision].Stack.Kind;
 		if (kind == 0) return;
 		ChunkCoord chunkCoord = VoxelToChunk(position);
 		ChunkColumn column = GetChunkAt(chunkCoord);
@@ -140,8 +140,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
 	void SetVoxelKindInWorld(BlockPosition position, byte bank, byte a, byte b) {
 		ChunkSection section = GetBank(bank);
-		if (section.Faces[section.Revision].bxs != null) {
-			byte kind = section.Faces[section.Revision].bxs.Kind;
+		if (section.Faces[section.Revision].Stack != null) {
+			byte kind = section.Faces[section.Revision].Stack.Kind;
 			QueueVoxelEdit(position, bank, kind, a, b);
 		}
 	}
@@ -489,7 +489,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
                   noisePixelsA = new int[262144];
                   highScoreTable = new int[262144];
-                  byte[] texer = ReadCacheBytes(StringTable.bdx(328270477));
+                  byte[] texer = ReadCacheBytes(StringTable.GetUnsigned(328270477));
                   if (texer == null) {
                         {
                               // Four octaves of 4, 8, 16 and 32 random cells per side, each
@@ -523,7 +523,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                     texer[p+3] = p4;
                                     p += 4;
                               }
-                              SaveCacheBytes(StringTable.bdx(328270477), texer);
+                              SaveCacheBytes(StringTable.GetUnsigned(328270477), texer);
                         }
                   }
                   else {
@@ -538,7 +538,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                         }
                   }
 
-                  texer = ReadCacheBytes(StringTable.bdx(328270466));
+                  texer = ReadCacheBytes(StringTable.GetUnsigned(328270466));
                   if (texer == null) {
 
                         {
@@ -565,7 +565,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                     texer[p + 3] = p4;
                                     p += 4;
                               }
-                              SaveCacheBytes(StringTable.bdx(328270466), texer);
+                              SaveCacheBytes(StringTable.GetUnsigned(328270466), texer);
                         }
 
                   }
@@ -578,8 +578,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                         }
                   }
 
-            cloudTextureA = CreateMipmapTexture(StringTable.bdx(328270477), noisePixelsA, 512, true, false); 
-            cloudTextureB = CreateMipmapTexture(StringTable.bdx(328270466), highScoreTable, 512, true, false); 
+            cloudTextureA = CreateMipmapTexture(StringTable.GetUnsigned(328270477), noisePixelsA, 512, true, false); 
+            cloudTextureB = CreateMipmapTexture(StringTable.GetUnsigned(328270466), highScoreTable, 512, true, false); 
 
       }
       Texture2D CreateNormalMap()
@@ -613,7 +613,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                
             }
          }
-            return CreateMipmapTexture(StringTable.bdx(328270487), levelTable, sz, true, false); 
+            return CreateMipmapTexture(StringTable.GetUnsigned(328270487), levelTable, sz, true, false); 
       }
 
             void SaveColorCache(string name, int size, Microsoft.Xna.Framework.Color[] data) {

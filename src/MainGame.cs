@@ -340,7 +340,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	private List< ChunkColumn > chunks = new List< ChunkColumn >( );
 	private List< CellGrid > chunks2 = new List< CellGrid >( );
 	private LinkedList< ChunkColumn > activeItems = new LinkedList< ChunkColumn >( );
-	private LinkedList< ChunkColumn > any = new LinkedList< ChunkColumn >( );
+	private LinkedList< ChunkColumn > pendingColumns = new LinkedList< ChunkColumn >( );
 	public bool[] coveredCells = new bool[1089];
 	private int Brightness = 4;
 	private byte[] cornerTypes = new byte[8];
@@ -361,7 +361,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	private DoubleVector3 spawnPoint = new DoubleVector3( 0d, 0d, 0d );
 	private SingleVector3 cameraOffset = new SingleVector3( -1f, 1f, 1f );
 	private DoubleVector3 cameraPosition = new DoubleVector3( 430d, 16d, 175d );
-	private double arg = 1d;
+	private double health = 1d;
 	private double scaleY = 1d;
 	private double scaleZ = 1d;
 	private double maxValue = 1d;
@@ -575,7 +575,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 				this.RemoveChunk( column );
 			}
 			this.chunks.Clear( );
-			this.any.Clear( );
+			this.pendingColumns.Clear( );
 			this.activeItems.Clear( );
 			for ( int i = 0; i < this.cells2.Length; i++ )
 			{
@@ -603,11 +603,11 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	{
 		for ( int i = 0; i < section.Faces.Length; i++ )
 		{
-			section.Faces[ i ].bxs = null;
+			section.Faces[ i ].Stack = null;
 		}
 		for ( int j = 0; j < section.Cells.Length; j++ )
 		{
-			section.Cells[ j ].bxs = null;
+			section.Cells[ j ].Stack = null;
 		}
 	}
 	
@@ -629,18 +629,18 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 				if ( item != null && this.IsCellReady( kind, i ) )
 				{
 					bool add = true;
-					if ( slots[ i ] != null && slots[ i ].bxs != null && slots[ i ].bxs.Count > 0 )
+					if ( slots[ i ] != null && slots[ i ].Stack != null && slots[ i ].Stack.Count > 0 )
 					{
 						add = false;
 					}
 					if ( add )
 					{
 						GridCell3 cell = this.FindFreeSlot( section );
-						cell.bxs = new Occupancy( );
+						cell.Stack = new Occupancy( );
 						// The item id is stored as a byte, so this only works while a channel has
 						// at most 256 item entries; the item tables here are 256 long.
-						cell.bxs.Kind = ( byte )i;
-						cell.bxs.Count = 1;
+						cell.Stack.Kind = ( byte )i;
+						cell.Stack.Count = 1;
 					}
 				}
 			}
@@ -796,11 +796,11 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	{
 		for ( int i = 0; i < this.GridCells.Length; i++ )
 		{
-			this.GridCells[ i ].bdm = null;
+			this.GridCells[ i ].Tool = null;
 		}
 		for ( int j = 0; j < this.Panels.Length; j++ )
 		{
-			this.Panels[ j ].bdm = null;
+			this.Panels[ j ].Tool = null;
 		}
 	}
 	

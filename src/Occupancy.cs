@@ -15,7 +15,7 @@ public sealed class GridCell3
 	/// <summary>
 	/// Null until assigned, since nothing here creates an Occupancy.
 	/// </summary>
-	public Occupancy bxs;
+	public Occupancy Stack;
 }
 public sealed class Counter
 {

@@ -38,7 +38,7 @@ internal sealed class PerformanceTimer
         long count = 0L;
         if (QueryPerformanceCounter(ref count) == 0)
         {
-            throw new NotSupportedException(StringTable.bdx(328284969));
+            throw new NotSupportedException(StringTable.GetUnsigned(328284969));
         }
         return count;
     }
@@ -48,7 +48,7 @@ internal sealed class PerformanceTimer
         long value = 0L;
         if (QueryPerformanceFrequency(ref value) == 0)
         {
-            throw new NotSupportedException(StringTable.bdx(328284901));
+            throw new NotSupportedException(StringTable.GetUnsigned(328284901));
         }
         return value;
     }

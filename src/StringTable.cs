@@ -18,5 +18,5 @@ internal static class StringTable
 
     public static string Lookup(int id) { return Get(id); }
 
-    public static string bdx(uint id) { return Get((int)id); }
+    public static string GetUnsigned(uint id) { return Get((int)id); }
 }

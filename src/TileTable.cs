@@ -193,7 +193,7 @@ public sealed class TileTable {
         if (direction.Z == -1) {
             return 4;
         }
-        throw new System.Exception(StringTable.bdx(328284746));
+        throw new System.Exception(StringTable.GetUnsigned(328284746));
     }
     /// <summary>
     /// Faces 0 to 5 sit in Parts at their own face code. Part 6 holds the passed layout that
@@ -970,10 +970,10 @@ public sealed class TileTable {
                         // triangles. Each triangle shares the face normal.
                         for (int num = 0; num < list3.Count; num += 3) {
                             Triangle triangle = new Triangle();
-                            triangle.blz = list3[num].Position.ToSingleVector();
-                            triangle.bma = list3[num + 1].Position.ToSingleVector();
-                            triangle.bmb = list3[num + 2].Position.ToSingleVector();
-                            triangle.bmc = normal;
+                            triangle.VertexA = list3[num].Position.ToSingleVector();
+                            triangle.VertexB = list3[num + 1].Position.ToSingleVector();
+                            triangle.VertexC = list3[num + 2].Position.ToSingleVector();
+                            triangle.Normal = normal;
                             list2.Add(triangle);
                             list.Add(triangle);
                         }

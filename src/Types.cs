@@ -214,7 +214,7 @@ public struct ByteColor
         this.B = (byte)((scalar * 255) + 0.5f);
     }
 
-    public void byc(ref FloatColor src)
+    public void SetFromFloatColor(ref FloatColor src)
     {
         this.R = (byte)((src.R * 255) + 0.5f);
         this.G = (byte)((src.G * 255) + 0.5f);

@@ -23,11 +23,11 @@ internal static class Updater
             {
                 if (b < 16)
                 {
-                    hex = hex + StringTable.bdx(328274006) + b.ToString(StringTable.bdx(328274051));
+                    hex = hex + StringTable.GetUnsigned(328274006) + b.ToString(StringTable.GetUnsigned(328274051));
                 }
                 else
                 {
-                    hex += b.ToString(StringTable.bdx(328274051));
+                    hex += b.ToString(StringTable.GetUnsigned(328274051));
                 }
             }
             result = hex;
@@ -44,12 +44,12 @@ internal static class Updater
         try
         {
             string folder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            folder += StringTable.bdx(328279390);
+            folder += StringTable.GetUnsigned(328279390);
             if (!Directory.Exists(folder))
             {
                 Directory.CreateDirectory(folder);
             }
-            string file = folder + StringTable.bdx(328279129);
+            string file = folder + StringTable.GetUnsigned(328279129);
             if (File.Exists(file))
             {
                 File.Delete(file);
@@ -61,9 +61,9 @@ internal static class Updater
                 {
                     break;
                 }
-                string url = StringTable.bdx(328274030);
+                string url = StringTable.GetUnsigned(328274030);
                 url += options.GetUserName();
-                url += StringTable.bdx(328273960);
+                url += StringTable.GetUnsigned(328273960);
                 url += ComputeMd5(options.GetPassword());
                 bool accepted = false;
                 try
@@ -73,12 +73,12 @@ internal static class Updater
                     Stream stream = response.GetResponseStream();
                     StreamReader reader = new StreamReader(stream);
                     string answer = reader.ReadToEnd();
-                    if (answer == StringTable.bdx(328273977))
+                    if (answer == StringTable.GetUnsigned(328273977))
                     {
                         accepted = true;
                         MainGame.IsDebugMode = true;
                     }
-                    else if (answer == StringTable.bdx(328277960))
+                    else if (answer == StringTable.GetUnsigned(328277960))
                     {
                         accepted = true;
                         MainGame.IsDebugMode = false;
@@ -90,10 +90,10 @@ internal static class Updater
                 }
                 if (accepted)
                 {
-                    MainGame game = new MainGame(options.GetSelectedResolution().afe, options.GetSelectedResolution().aff, options.IsVsyncEnabled(), options.GetUserName(), options.IsCustomDisplay(), options.IsWindowedSelected(), options.GetCustomValue(), options.GetSelectedAntialias().wj, options.IsExtraOptionChecked());
+                    MainGame game = new MainGame(options.GetSelectedResolution().Width, options.GetSelectedResolution().Height, options.IsVsyncEnabled(), options.GetUserName(), options.IsCustomDisplay(), options.IsWindowedSelected(), options.GetCustomValue(), options.GetSelectedViewDistance().Radius, options.IsExtraOptionChecked());
                     try
                     {
-                        ((Form)Control.FromHandle(game.Window.Handle)).Icon = new Icon(StringTable.bdx(328277983));
+                        ((Form)Control.FromHandle(game.Window.Handle)).Icon = new Icon(StringTable.GetUnsigned(328277983));
                         game.Run();
                         break;
                     }
@@ -104,7 +104,7 @@ internal static class Updater
                 }
                 else
                 {
-                    MessageBox.Show(StringTable.bdx(328277998));
+                    MessageBox.Show(StringTable.GetUnsigned(328277998));
                 }
             }
         }

@@ -24,12 +24,12 @@ public struct VertexChannels
         Blue.SetGray(gray);
         Alpha.SetGray(gray);
     }
-    public void blp(ref FloatChannelSet source)
+    public void SetFromChannelSet(ref FloatChannelSet source)
     {
-        Red.byc(ref source.Red);
-        Green.byc(ref source.Green);
-        Blue.byc(ref source.Blue);
-        Alpha.byc(ref source.Alpha);
+        Red.SetFromFloatColor(ref source.Red);
+        Green.SetFromFloatColor(ref source.Green);
+        Blue.SetFromFloatColor(ref source.Blue);
+        Alpha.SetFromFloatColor(ref source.Alpha);
     }
     /// <summary>
     /// The four to six input overloads below each pass the same weight to every channel.

@@ -41,9 +41,9 @@ public class LauncherTests
         Assert.Equal("someone", next.GetUserName());
         Assert.Equal("", next.GetPassword());
         Assert.Equal("127.0.0.2", next.GetCustomValue());
-        Assert.Equal(800, next.GetSelectedResolution().afe);
-        Assert.Equal(600, next.GetSelectedResolution().aff);
-        Assert.Equal(7, next.GetSelectedAntialias().wj);
+        Assert.Equal(800, next.GetSelectedResolution().Width);
+        Assert.Equal(600, next.GetSelectedResolution().Height);
+        Assert.Equal(7, next.GetSelectedViewDistance().Radius);
         Assert.True(next.IsVsyncEnabled() && next.IsExtraOptionChecked() && next.IsCustomDisplay() && next.IsWindowedSelected());
     }
 }

@@ -113,7 +113,7 @@ public class SaveTests
     private static string Inventory(Player p)
     {
         ChunkSection bank = (ChunkSection)p.H.Get("TopLeftLayout");
-        return string.Join(" ", bank.Faces.Concat(bank.Cells).Select(c => c.bxs == null ? "-" : c.bxs.Kind + "x" + c.bxs.Count));
+        return string.Join(" ", bank.Faces.Concat(bank.Cells).Select(c => c.Stack == null ? "-" : c.Stack.Kind + "x" + c.Stack.Count));
     }
 
     [Fact]
@@ -123,9 +123,9 @@ public class SaveTests
         using (Player p = new Player())
         {
             ChunkSection bank = (ChunkSection)p.H.Get("TopLeftLayout");
-            Occupancy moved = bank.Faces[0].bxs;
-            bank.Faces[0].bxs = bank.Cells[10].bxs;
-            bank.Cells[10].bxs = moved;
+            Occupancy moved = bank.Faces[0].Stack;
+            bank.Faces[0].Stack = bank.Cells[10].Stack;
+            bank.Cells[10].Stack = moved;
             moved.Count = 7;
             BlockPosition at = p.PlaceBlock(moved.Kind);
             object[] block = p.Read(at);
@@ -147,7 +147,7 @@ public class SaveTests
             p.Press(Enter);
             p.H.Pass();
             Assert.True(File.Exists(slot.Caption));
-            Assert.Equal(StringTable.bdx(328271063), ((System.Collections.Generic.LinkedList<ItemSlot>)p.H.Get("TimedMessages")).First.Value.Label);
+            Assert.Equal(StringTable.GetUnsigned(328271063), ((System.Collections.Generic.LinkedList<ItemSlot>)p.H.Get("TimedMessages")).First.Value.Label);
             // The folder and the file name are hidden strings with no path separator (README), so the
             // file lands beside the save folder; it goes where the separator would have put it.
             string fileName = slot.Caption.Substring((folder + StringTable.Decode(328271595)).Length);
@@ -241,7 +241,7 @@ public class SaveTests
         string folder = SaveFolder();
         using (Player p = new Player())
         {
-            byte kind = ((ChunkSection)p.H.Get("TopLeftLayout")).Faces[0].bxs.Kind;
+            byte kind = ((ChunkSection)p.H.Get("TopLeftLayout")).Faces[0].Stack.Kind;
             DoubleVector3 camera = (DoubleVector3)p.H.Get("cameraPosition");
             BlockPosition at = (BlockPosition)p.H.Call("DoubleToVoxel", camera);
             at.X += 3;
@@ -256,7 +256,7 @@ public class SaveTests
                 p.H.Frame();
                 Assert.Equal(2, p.H.Get("GameState"));
                 Assert.Equal(new object[] { 1, 1234, 0, 200d }, new[] { p.H.Get("mode"), p.H.Get("BaseBlockId"), p.H.Get("CurrentLevel"), p.H.Get("ElapsedSeconds") });
-                Occupancy item = ((ChunkSection)p.H.Get("TopLeftLayout")).Faces[2].bxs;
+                Occupancy item = ((ChunkSection)p.H.Get("TopLeftLayout")).Faces[2].Stack;
                 Assert.Equal(kind + "x5", item.Kind + "x" + item.Count);
                 Assert.Equal(new object[] { (byte)2, kind }, p.Read(at).Take(2).ToArray());
             }
@@ -271,7 +271,7 @@ public class SaveTests
         if (Directory.Exists(folder)) Directory.Delete(folder, true);
         using (Player p = new Player())
         {
-            p.PlaceBlock(((ChunkSection)p.H.Get("TopLeftLayout")).Faces[0].bxs.Kind);
+            p.PlaceBlock(((ChunkSection)p.H.Get("TopLeftLayout")).Faces[0].Stack.Kind);
             p.Hold(0x11, true);
             p.Press('S');
             p.Hold(0x11, false);

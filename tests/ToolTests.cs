@@ -82,11 +82,11 @@ public class ToolTests : IDisposable
     /// <summary>Chooses the quick slot of the active bank that holds an item kind, with its key (T, Y, U, I, O, P).</summary>
     private void Pick(ChunkSection bank, byte kind)
     {
-        int face = Array.FindIndex(bank.Faces, f => f.bxs != null && f.bxs.Kind == kind);
+        int face = Array.FindIndex(bank.Faces, f => f.Stack != null && f.Stack.Kind == kind);
         if (face < 0)
         {
             // Not on a quick slot: drag it there from the bank's list on the inventory screen.
-            GridCell3 cell = Array.Find(bank.Cells, c => c.bxs != null && c.bxs.Kind == kind);
+            GridCell3 cell = Array.Find(bank.Cells, c => c.Stack != null && c.Stack.Kind == kind);
             Tap(Keys.E);
             Drag(cell.X, cell.Y + (int)h.Get("ScrollOffset"), bank.Faces[0].X, bank.Faces[0].Y);
             Tap(Keys.E);
@@ -107,11 +107,11 @@ public class ToolTests : IDisposable
     {
         Tap(Keys.E);
         Assert.Equal(4, h.Get("CurrentMode"));
-        Actor from = Array.Find(GridCells, a => a.bdm != null && a.bdm.X == tool);
+        Actor from = Array.Find(GridCells, a => a.Tool != null && a.Tool.X == tool);
         Drag(from.X, from.Y, Panels[1].X, Panels[1].Y);
         Tap(Keys.E);
         Tap(Keys.D2);
-        Assert.Equal(tool, Panels[1].bdm.X);
+        Assert.Equal(tool, Panels[1].Tool.X);
     }
 
     private void Drag(int fromX, int fromY, int toX, int toY)
@@ -125,8 +125,8 @@ public class ToolTests : IDisposable
     private static int Count(ChunkSection bank, byte kind)
     {
         int count = 0;
-        foreach (GridCell3 cell in bank.Faces) if (cell.bxs != null && cell.bxs.Kind == kind) count += cell.bxs.Count;
-        foreach (GridCell3 cell in bank.Cells) if (cell.bxs != null && cell.bxs.Kind == kind) count += cell.bxs.Count;
+        foreach (GridCell3 cell in bank.Faces) if (cell.Stack != null && cell.Stack.Kind == kind) count += cell.Stack.Count;
+        foreach (GridCell3 cell in bank.Cells) if (cell.Stack != null && cell.Stack.Kind == kind) count += cell.Stack.Count;
         return count;
     }
 
@@ -143,10 +143,10 @@ public class ToolTests : IDisposable
     public void ShapeToolBuildsAndClearsACubeAndTheClearedBlockIsCounted()
     {
         NewWorld(35);
-        Panels[0].bdm = new Coordinate(1); // tools 1-6 have no item anywhere in the game; bind the cube tool
+        Panels[0].Tool = new Coordinate(1); // tools 1-6 have no item anywhere in the game; bind the cube tool
         Tap(Keys.D1);
         ChunkSection bank = Bank("TopLeftLayout");
-        byte value = bank.Faces[bank.Revision].bxs.Kind;
+        byte value = bank.Faces[bank.Revision].Stack.Kind;
         AimTop(430, 7, 179);
         Click(false);
         Assert.Equal(((byte)2, value), h.Block(430, 8, 179));
@@ -162,25 +162,25 @@ public class ToolTests : IDisposable
     {
         NewWorld(35);
         Tap(Keys.E);
-        Actor plants = Array.Find(GridCells, a => a.bdm != null && a.bdm.X == 8);
+        Actor plants = Array.Find(GridCells, a => a.Tool != null && a.Tool.X == 8);
         Drag(plants.X, plants.Y, Panels[2].X, Panels[2].Y);
-        Assert.Equal(8, Panels[2].bdm.X);
-        Assert.Null(plants.bdm);
+        Assert.Equal(8, Panels[2].Tool.X);
+        Assert.Null(plants.Tool);
         Tap(Keys.E);
         Tap(Keys.D3); // the bank shown is the one of the selected tool
         Tap(Keys.E);
         ChunkSection bank = Bank("TopRightLayout");
-        Occupancy face = bank.Faces[0].bxs, cell = bank.Cells[0].bxs;
+        Occupancy face = bank.Faces[0].Stack, cell = bank.Cells[0].Stack;
         Drag(bank.Cells[0].X, bank.Cells[0].Y + (int)h.Get("ScrollOffset"), bank.Faces[0].X, bank.Faces[0].Y);
-        Assert.Same(cell, bank.Faces[0].bxs);
-        Assert.Same(face, bank.Cells[0].bxs);
+        Assert.Same(cell, bank.Faces[0].Stack);
+        Assert.Same(face, bank.Cells[0].Stack);
     }
 
     [Fact]
     public void PlantToolCoversABuiltBlockAndClearsIt()
     {
         NewWorld(35);
-        byte value = Bank("TopRightLayout").Faces[Bank("TopRightLayout").Revision].bxs.Kind;
+        byte value = Bank("TopRightLayout").Faces[Bank("TopRightLayout").Revision].Stack.Kind;
         Equip(8);
         AimTop(430, 7, 179);
         Click(false);
@@ -229,7 +229,7 @@ public class ToolTests : IDisposable
     {
         NewWorld(35);
         ChunkSection bank = Bank("BottomRightLayout");
-        byte layer = bank.Faces[bank.Revision].bxs.Kind;
+        byte layer = bank.Faces[bank.Revision].Stack.Kind;
         Equip(11);
         AimTop(430, 7, 179);
         Click(false);
@@ -283,7 +283,7 @@ public class ToolTests : IDisposable
     public void CKeyTurnsTheMatchingBuildIntoThePatternOutput()
     {
         NewWorld(35);
-        Panels[0].bdm = new Coordinate(1);
+        Panels[0].Tool = new Coordinate(1);
         Tap(Keys.D1);
         ChunkSection bank = Bank("TopLeftLayout");
         Pick(bank, 1);
@@ -302,7 +302,7 @@ public class ToolTests : IDisposable
     {
         NewWorld(35);
         Tap(Keys.D1); // the named objects go to the free toolbar slots first (FindFreeChunk)
-        Assert.Equal(9, Panels[0].bdm.X);
+        Assert.Equal(9, Panels[0].Tool.X);
         AimTop(430, 7, 180);
         Click(false);
         Assert.Equal(2, CountCells(1));
@@ -330,7 +330,7 @@ public class ToolTests : IDisposable
     {
         NewWorld(35);
         Tap(Keys.D2); // the other objects follow the named one on the toolbar (RebuildSlots)
-        Assert.Equal("gate", ((ChunkData[])h.Get("Heroes"))[Panels[1].bdm.Y].Name);
+        Assert.Equal("gate", ((ChunkData[])h.Get("Heroes"))[Panels[1].Tool.Y].Name);
         AimTop(430, 7, 180);
         Click(false);
         var closed = Cells(1); // the boxes of its first state (side 0)
@@ -352,7 +352,7 @@ public class ToolTests : IDisposable
     public void SurvivalPlacingNeedsAMinedBlock()
     {
         NewWorld(12);
-        Panels[0].bdm = new Coordinate(1);
+        Panels[0].Tool = new Coordinate(1);
         Tap(Keys.D1);
         ChunkSection bank = Bank("TopLeftLayout");
         DoubleVector3 eye = (DoubleVector3)h.Get("cameraPosition");
@@ -377,14 +377,14 @@ public class ToolTests : IDisposable
     public void MiningIntoAFullBankStopsTheGameLoop()
     {
         NewWorld(35);
-        Panels[0].bdm = new Coordinate(1);
+        Panels[0].Tool = new Coordinate(1);
         Tap(Keys.D1);
         ChunkSection bank = Bank("TopLeftLayout");
-        foreach (GridCell3 cell in bank.Faces) cell.bxs = cell.bxs ?? new Occupancy { Kind = 1, Count = 1 };
-        foreach (GridCell3 cell in bank.Cells) cell.bxs = cell.bxs ?? new Occupancy { Kind = 1, Count = 1 };
+        foreach (GridCell3 cell in bank.Faces) cell.Stack = cell.Stack ?? new Occupancy { Kind = 1, Count = 1 };
+        foreach (GridCell3 cell in bank.Cells) cell.Stack = cell.Stack ?? new Occupancy { Kind = 1, Count = 1 };
         byte ground = h.Block(430, 7, 179).value;
-        foreach (GridCell3 cell in bank.Faces) if (cell.bxs.Kind == ground) cell.bxs.Kind = 1;
-        foreach (GridCell3 cell in bank.Cells) if (cell.bxs.Kind == ground) cell.bxs.Kind = 1;
+        foreach (GridCell3 cell in bank.Faces) if (cell.Stack.Kind == ground) cell.Stack.Kind = 1;
+        foreach (GridCell3 cell in bank.Cells) if (cell.Stack.Kind == ground) cell.Stack.Kind = 1;
         AimTop(430, 7, 179);
         Button(true, true); h.Frame();
         Button(true, false); h.Frame();

@@ -25,8 +25,8 @@ namespace SPGame
         }
         public override string ToString()
         {
-            return X + StringTable.bdx(328279941) +
-                Y + StringTable.bdx(328279941) + Z;
+            return X + StringTable.GetUnsigned(328279941) +
+                Y + StringTable.GetUnsigned(328279941) + Z;
         }
         public static GridCell2 operator +(GridCell2 q, IntVector3 fd)
         {

@@ -24,8 +24,8 @@ namespace SPGame
 
         public override string ToString()
         {
-            return X + StringTable.bdx(328279941) +
-                Y + StringTable.bdx(328279941) + Z;
+            return X + StringTable.GetUnsigned(328279941) +
+                Y + StringTable.GetUnsigned(328279941) + Z;
         }
     }
 }

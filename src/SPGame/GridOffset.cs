@@ -16,8 +16,8 @@ namespace SPGame
         /// </summary>
         public override string ToString()
         {
-            return X + StringTable.bdx(328279941) +
-                Y + StringTable.bdx(328279941) + Z;
+            return X + StringTable.GetUnsigned(328279941) +
+                Y + StringTable.GetUnsigned(328279941) + Z;
         }
     }
 }

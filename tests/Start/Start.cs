@@ -13,9 +13,9 @@ internal static class Start
     private static void Main()
     {
         LaunchOptionsForm options = new LaunchOptionsForm();
-        MainGame game = new MainGame(options.GetSelectedResolution().afe, options.GetSelectedResolution().aff, options.IsVsyncEnabled(), options.GetUserName(), options.IsCustomDisplay(), options.IsWindowedSelected(), options.GetCustomValue(), options.GetSelectedAntialias().wj, options.IsExtraOptionChecked());
+        MainGame game = new MainGame(options.GetSelectedResolution().Width, options.GetSelectedResolution().Height, options.IsVsyncEnabled(), options.GetUserName(), options.IsCustomDisplay(), options.IsWindowedSelected(), options.GetCustomValue(), options.GetSelectedViewDistance().Radius, options.IsExtraOptionChecked());
         Form window = (Form)Control.FromHandle(game.Window.Handle);
-        window.Icon = new Icon(StringTable.bdx(328277983));
+        window.Icon = new Icon(StringTable.GetUnsigned(328277983));
         Monitor.Enter(AppLog.FileLock);
         // Game.Run ticks the timer between frames: by the second tick at least one frame was drawn.
         int ticks = 0;
