@@ -563,120 +563,120 @@ public sealed partial class MainGame : Game
         hitCell.Y = -1;
         hitCell.Z = -1;
         IntVector3 hitNormal = new IntVector3(1, 0, 0);
-        float second = 0f;
-        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, false, ref hitCell, ref hitNormal, ref second))
+        float hitDistance = 0f;
+        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, false, ref hitCell, ref hitNormal, ref hitDistance))
         {
-            DoubleVector3 third = cameraPosition + direction * (double)second;
+            DoubleVector3 hitPoint = cameraPosition + direction * (double)hitDistance;
             int width = 0;
             int height = 0;
             int depth = 0;
-            IntVector3 fourth, fifth, sixth, seventh, eighth;
-            DoubleVector3 ninth;
-            ResolveMovement(direction, hitNormal, ref third, @id, out fourth, out fifth, out width, out height, out depth, out sixth, out seventh, out eighth, out ninth);
-            ChunkData tenth = Heroes[id];
-            ChunkData eleventh = GetObjectVariant(id, Brightness);
-            IntVector3 twelth = eleventh.GetSize();
+            IntVector3 axisU, axisV, up, right, facing;
+            DoubleVector3 origin;
+            ResolveMovement(direction, hitNormal, ref hitPoint, @id, out axisU, out axisV, out width, out height, out depth, out up, out right, out facing, out origin);
+            ChunkData item = Heroes[id];
+            ChunkData variant = GetObjectVariant(id, Brightness);
+            IntVector3 size = variant.GetSize();
 
-            bool thirteen = false;
+            bool flipVertical = false;
             // With placement mode 1, looking upward flips the object vertically, which mirrors
             // both the Y offsets and the block ids below.
-            if (tenth.PlacementMode == 1)
+            if (item.PlacementMode == 1)
             {
                 if (direction.Y > 0)
                 {
-                    thirteen = true;
+                    flipVertical = true;
                 }
             }
 
             // Moving half a cell along each frame axis puts the anchor at the middle of a cell, so
             // Floor lands on the intended cell rather than on a boundary.
-            ninth = ninth + sixth.ToDoubleVector() * 0.5;
-            ninth = ninth + seventh.ToDoubleVector() * 0.5;
-            ninth = ninth + eighth.ToDoubleVector() * 0.5;
+            origin = origin + up.ToDoubleVector() * 0.5;
+            origin = origin + right.ToDoubleVector() * 0.5;
+            origin = origin + facing.ToDoubleVector() * 0.5;
 
-            BlockPosition fourteen = new BlockPosition((int)Math.Floor(ninth.X), (int)Math.Floor(ninth.Y), (int)Math.Floor(ninth.Z));
+            BlockPosition anchor = new BlockPosition((int)Math.Floor(origin.X), (int)Math.Floor(origin.Y), (int)Math.Floor(origin.Z));
 
-            if (eleventh.HasVariant())
+            if (variant.HasVariant())
             {
                 lock (lockObject)
                 {
-                    BlockPosition fifteen = new BlockPosition(fourteen.X, fourteen.Y, fourteen.Z);
-                    IntVector3 sixteen = twelth;
+                    BlockPosition startCorner = new BlockPosition(anchor.X, anchor.Y, anchor.Z);
+                    IntVector3 rotatedSize = size;
 
                     // A facing along X swaps the X and Z footprint, so a 3x1x5 volume becomes
                     // 5x1x3.
-                    if (eighth.X != 0)
+                    if (facing.X != 0)
                     {
-                        sixteen.X = twelth.Z;
-                        sixteen.Z = twelth.X;
+                        rotatedSize.X = size.Z;
+                        rotatedSize.Z = size.X;
                     }
                     // Shifts the start corner so the rotated volume still grows away from the
                     // anchor. For example, a facing of Z = -1 with size X = 3 and Z = 2 moves the
                     // corner 2 Left and 1 Back.
-                    if (eighth.Z == -1)
+                    if (facing.Z == -1)
                     {
-                        fifteen = fifteen + (IntVector3.Left * (twelth.X - 1));
-                        fifteen = fifteen + (IntVector3.Back * (twelth.Z - 1));
+                        startCorner = startCorner + (IntVector3.Left * (size.X - 1));
+                        startCorner = startCorner + (IntVector3.Back * (size.Z - 1));
                     }
-                    if (eighth.X == 1)
+                    if (facing.X == 1)
                     {
-                        fifteen = fifteen + (IntVector3.Back * (twelth.X - 1));
+                        startCorner = startCorner + (IntVector3.Back * (size.X - 1));
                     }
-                    if (eighth.X == -1)
+                    if (facing.X == -1)
                     {
-                        fifteen = fifteen + (IntVector3.Left * (twelth.Z - 1));
+                        startCorner = startCorner + (IntVector3.Left * (size.Z - 1));
                     }
-                    SetVoxelData(fifteen, sixteen, fourteen - fifteen, @id, eighth, seventh);
+                    SetVoxelData(startCorner, rotatedSize, anchor - startCorner, @id, facing, right);
                 }
             }
             else
             {
                 lock (lockObject)
                 {
-                    foreach (BlockEntry2 seventeen in eleventh.Boxes)
+                    foreach (BlockEntry2 box in variant.Boxes)
                     {
-                        SByteVector eighteen = seventeen.Extent;
+                        SByteVector offset = box.Extent;
 
-                        if (thirteen)
+                        if (flipVertical)
                         {
                             // Vertical mirror within the object's height. With height 4, Y offsets
                             // 0..3 map to 3..0.
-                            eighteen.Y = (sbyte)(-eighteen.Y + twelth.Y - 1);
+                            offset.Y = (sbyte)(-offset.Y + size.Y - 1);
                         }
 
-                        BlockPosition nineteen = new BlockPosition(fourteen.X, fourteen.Y, fourteen.Z);
+                        BlockPosition cell = new BlockPosition(anchor.X, anchor.Y, anchor.Z);
 
                         // Entry offsets are in object space and are mapped onto the world frame,
-                        // with X along seventh, Y along sixth and Z along eighth.
-                        nineteen = nineteen + seventh * (int)eighteen.X;
-                        nineteen = nineteen + sixth * (int)eighteen.Y;
-                        nineteen = nineteen + eighth * (int)eighteen.Z;
+                        // with X along right, Y along up and Z along facing.
+                        cell = cell + right * (int)offset.X;
+                        cell = cell + up * (int)offset.Y;
+                        cell = cell + facing * (int)offset.Z;
 
 
-                        byte twenty = seventeen.Layer;
+                        byte blockId = box.Layer;
                         // Block id 0 is not rotated, because 0 is treated as having no tile entry
                         // to rotate.
-                        if (seventeen.Layer != 0)
+                        if (box.Layer != 0)
                         {
-                            twenty = RotateBlock(seventeen.Layer, eighth);
+                            blockId = RotateBlock(box.Layer, facing);
                         }
 
 
-                        if (thirteen)
+                        if (flipVertical)
                         {
-                            twenty = GetMirroredBlock(twenty);
+                            blockId = GetMirroredBlock(blockId);
                         }
 
 
                         // Data packs two 4-bit fields, with the high nibble first, so 0x3A gives 3
                         // and 10. Entries with Extra go through the queued edit path.
-                        if (seventeen.Group != 0)
+                        if (box.Group != 0)
                         {
-                            QueueVoxelEdit(nineteen, twenty, seventeen.Group, (byte)(seventeen.Mask >> 4), (byte)(seventeen.Mask & 15));
+                            QueueVoxelEdit(cell, blockId, box.Group, (byte)(box.Mask >> 4), (byte)(box.Mask & 15));
                         }
                         else
                         {
-                            SetVoxelKindInWorld(nineteen, twenty, (byte)(seventeen.Mask >> 4), (byte)(seventeen.Mask & 15));
+                            SetVoxelKindInWorld(cell, blockId, (byte)(box.Mask >> 4), (byte)(box.Mask & 15));
                         }
                     }
                 }
@@ -959,7 +959,7 @@ public sealed partial class MainGame : Game
     /// Removes the whole object under the cursor. It builds a 2D mask over the face extended by one
     /// cell on each side, then peels layers inward until a layer touches an outside block.
     /// </summary>
-    private void SpawnObjectType(int @mP)
+    private void SpawnObjectType(int itemIndex)
     {
         DoubleVector3 direction = CreateCameraPosition();
         GridCell2 hitCell;
@@ -967,38 +967,38 @@ public sealed partial class MainGame : Game
         hitCell.Y = -1;
         hitCell.Z = -1;
         IntVector3 hitNormal = new IntVector3(1, 0, 0);
-        float second = 0f;
-        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, false, ref hitCell, ref hitNormal, ref second))
+        float hitDistance = 0f;
+        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, false, ref hitCell, ref hitNormal, ref hitDistance))
         {
-            DoubleVector3 third = cameraPosition + direction * (double)second;
-            ChunkData fourth = Heroes[@mP];
-            fourth.GetSize();
+            DoubleVector3 hitPoint = cameraPosition + direction * (double)hitDistance;
+            ChunkData item = Heroes[itemIndex];
+            item.GetSize();
             IntVector3 inward = -hitNormal;
-            IntVector3 along, across, sixth, seventh, eighth;
-            DoubleVector3 ninth;
+            IntVector3 along, across, up, right, facing;
+            DoubleVector3 origin;
             int width = 0, height = 0, depth = 0;
-            ResolveMovement(direction, hitNormal, ref third, @mP, out along, out across, out width, out height, out depth, out sixth, out seventh, out eighth, out ninth);
+            ResolveMovement(direction, hitNormal, ref hitPoint, itemIndex, out along, out across, out width, out height, out depth, out up, out right, out facing, out origin);
             // Moves from the face hit point to the footprint's low corner cell centre. Subtracting
             // half the width and height and then adding back half a cell centres the result within
             // the cell.
-            DoubleVector3 fifteen = third + -along.ToDoubleVector() * (double)width * 0.5;
-            fifteen = fifteen + -across.ToDoubleVector() * (double)height * 0.5;
-            fifteen = fifteen + along.ToDoubleVector() * 0.5;
-            fifteen = fifteen + across.ToDoubleVector() * 0.5;
-            fifteen = fifteen + hitNormal.ToDoubleVector() * 0.5;
-            IntVector3 seventeen = new IntVector3((int)Math.Floor(fifteen.X), (int)Math.Floor(fifteen.Y), (int)Math.Floor(fifteen.Z));
+            DoubleVector3 cornerCenter = hitPoint + -along.ToDoubleVector() * (double)width * 0.5;
+            cornerCenter = cornerCenter + -across.ToDoubleVector() * (double)height * 0.5;
+            cornerCenter = cornerCenter + along.ToDoubleVector() * 0.5;
+            cornerCenter = cornerCenter + across.ToDoubleVector() * 0.5;
+            cornerCenter = cornerCenter + hitNormal.ToDoubleVector() * 0.5;
+            IntVector3 maskOrigin = new IntVector3((int)Math.Floor(cornerCenter.X), (int)Math.Floor(cornerCenter.Y), (int)Math.Floor(cornerCenter.Z));
             // Adds a one-cell border on every side. The mask is (height+2) by (width+2) and is
-            // indexed as [j*op + i], with i across and j along.
-            int op = height + 2;
-            int ap = width + 2;
-            seventeen = seventeen + (-across);
-            seventeen = seventeen + (-along);
-            int[] ah = new int[op * ap];
-            for (int i = 0; i < op; i++)
+            // indexed as [j*acrossCount + i], with i across and j along.
+            int acrossCount = height + 2;
+            int alongCount = width + 2;
+            maskOrigin = maskOrigin + (-across);
+            maskOrigin = maskOrigin + (-along);
+            int[] mask = new int[acrossCount * alongCount];
+            for (int i = 0; i < acrossCount; i++)
             {
-                for (int j = 0; j < ap; j++)
+                for (int j = 0; j < alongCount; j++)
                 {
-                    BlockPosition cell = new BlockPosition(seventeen.X, seventeen.Y, seventeen.Z);
+                    BlockPosition cell = new BlockPosition(maskOrigin.X, maskOrigin.Y, maskOrigin.Z);
                     cell = cell + across * i;
                     cell = cell + along * j;
                     int kind = GetBlockType(cell);
@@ -1006,33 +1006,33 @@ public sealed partial class MainGame : Game
                     {
                         // A value of 2 marks a column blocked by something on the near side of the
                         // face. Those columns are never collected.
-                        ah[j * op + i] = 2;
+                        mask[j * acrossCount + i] = 2;
                     }
                     else
                     {
-                        ah[j * op + i] = 0;
+                        mask[j * acrossCount + i] = 0;
                     }
                 }
             }
-            seventeen = seventeen + inward;
-            for (int i = 0; i < op; i++)
+            maskOrigin = maskOrigin + inward;
+            for (int i = 0; i < acrossCount; i++)
             {
-                for (int j = 0; j < ap; j++)
+                for (int j = 0; j < alongCount; j++)
                 {
-                    BlockPosition probe = new BlockPosition(seventeen.X, seventeen.Y, seventeen.Z);
+                    BlockPosition probe = new BlockPosition(maskOrigin.X, maskOrigin.Y, maskOrigin.Z);
                     probe = probe + across * i;
                     probe = probe + along * j;
                     // On the first inward layer, interior solid cells become 1, meaning part of
                     // the object. Solid border cells become 2, because the object then touches
                     // surrounding blocks.
-                    if (i > 0 && j > 0 && i < op - 1 && j < ap - 1)
+                    if (i > 0 && j > 0 && i < acrossCount - 1 && j < alongCount - 1)
                     {
                         int innerKind = GetBlockType(probe);
                         if (innerKind != 0)
                         {
-                            if (ah[j * op + i] != 2)
+                            if (mask[j * acrossCount + i] != 2)
                             {
-                                ah[j * op + i] = 1;
+                                mask[j * acrossCount + i] = 1;
                             }
                         }
                     }
@@ -1041,7 +1041,7 @@ public sealed partial class MainGame : Game
                         int edgeKind = GetBlockType(probe);
                         if (edgeKind != 0)
                         {
-                            ah[j * op + i] = 2;
+                            mask[j * acrossCount + i] = 2;
                         }
                     }
                 }
@@ -1054,42 +1054,42 @@ public sealed partial class MainGame : Game
                 // into neighbours.
                 for (int i = 0; i < depth; i++)
                 {
-                    bool backup_path = false;
-                    for (int j = 0; j < op; j++)
+                    bool touchesNeighbour = false;
+                    for (int j = 0; j < acrossCount; j++)
                     {
-                        for (int k = 0; k < ap; k++)
+                        for (int k = 0; k < alongCount; k++)
                         {
-                            int jik = ah[k * op + j];
-                            if (jik != 2)
+                            int maskValue = mask[k * acrossCount + j];
+                            if (maskValue != 2)
                             {
-                                BlockPosition layerCell = new BlockPosition(seventeen.X, seventeen.Y, seventeen.Z);
+                                BlockPosition layerCell = new BlockPosition(maskOrigin.X, maskOrigin.Y, maskOrigin.Z);
                                 layerCell = layerCell + across * j;
                                 layerCell = layerCell + along * k;
                                 layerCell = layerCell + inward * i;
                                 int layerKind = GetBlockType(layerCell);
                                 if (layerKind != 0)
                                 {
-                                    if (ah[k * op + j] != 1)
+                                    if (mask[k * acrossCount + j] != 1)
                                     {
-                                        backup_path = true;
+                                        touchesNeighbour = true;
                                     }
                                 }
                             }
                         }
                     }
-                    if (!backup_path)
+                    if (!touchesNeighbour)
                     {
-                        for (int j = 0; j < op; j++)
+                        for (int j = 0; j < acrossCount; j++)
                         {
-                            for (int k = 0; k < ap; k++)
+                            for (int k = 0; k < alongCount; k++)
                             {
-                                BlockPosition outer_loop_is_bad = new BlockPosition(seventeen.X, seventeen.Y, seventeen.Z);
-                                if (ah[k * op + j] == 1)
+                                BlockPosition objectCell = new BlockPosition(maskOrigin.X, maskOrigin.Y, maskOrigin.Z);
+                                if (mask[k * acrossCount + j] == 1)
                                 {
-                                    outer_loop_is_bad = outer_loop_is_bad + across * j;
-                                    outer_loop_is_bad = outer_loop_is_bad + along * k;
-                                    outer_loop_is_bad = outer_loop_is_bad + inward * i;
-                                    cells.AddLast(outer_loop_is_bad);
+                                    objectCell = objectCell + across * j;
+                                    objectCell = objectCell + along * k;
+                                    objectCell = objectCell + inward * i;
+                                    cells.AddLast(objectCell);
                                 }
                             }
                         }
@@ -1101,55 +1101,55 @@ public sealed partial class MainGame : Game
                 }
             }
             // Sums the weight of floor blocks. The heaviest floor block, where the first one wins
-            // ties, chooses the sound. forty_one stays true only if every cell reports its flag.
+            // ties, chooses the sound. allFlagged stays true only if every cell reports its flag.
             int totalWeight = 0;
-            int thirty_nine = 0;
-            int forty = 1;
-            bool forty_one = true;
-            foreach (BlockPosition forty_two in cells)
+            int heaviestType = 0;
+            int heaviestWeight = 1;
+            bool allFlagged = true;
+            foreach (BlockPosition candidate in cells)
             {
-                byte forty_three;
-                byte forty_four;
-                bool forty_five;
-                ReadBlockFlags(forty_two, out forty_three, out forty_four, out forty_five);
-                if (!forty_five)
+                byte tileId;
+                byte tileMeta;
+                bool flagged;
+                ReadBlockFlags(candidate, out tileId, out tileMeta, out flagged);
+                if (!flagged)
                 {
-                    forty_one = false;
+                    allFlagged = false;
                 }
-                if (IsFloorBlock(forty_three, forty_four))
+                if (IsFloorBlock(tileId, tileMeta))
                 {
-                    if (forty_four != 0)
+                    if (tileMeta != 0)
                     {
-                        BlockType forty_six = blockTypes[forty_four];
-                        totalWeight += forty_six.Weight;
-                        if (thirty_nine == 0)
+                        BlockType blockType = blockTypes[tileMeta];
+                        totalWeight += blockType.Weight;
+                        if (heaviestType == 0)
                         {
-                            thirty_nine = forty_four;
-                            forty = forty_six.Weight;
+                            heaviestType = tileMeta;
+                            heaviestWeight = blockType.Weight;
                         }
                         else
                         {
-                            if (forty_six.Weight > forty)
+                            if (blockType.Weight > heaviestWeight)
                             {
-                                thirty_nine = forty_four;
-                                forty = forty_six.Weight;
+                                heaviestType = tileMeta;
+                                heaviestWeight = blockType.Weight;
                             }
                         }
                     }
                 }
             }
-            if (thirty_nine != 0)
+            if (heaviestType != 0)
             {
-                BlockType forty_seven = blockTypes[thirty_nine];
-                PlaySoundByIndex(forty_seven.Cost);
+                BlockType heaviestBlockType = blockTypes[heaviestType];
+                PlaySoundByIndex(heaviestBlockType.Cost);
             }
-            bool forty_eight = false;
+            bool shouldRemove = false;
             // Mode 1, or all cells flagged, always removes the object. Otherwise it removes with a
             // chance of about 1024/totalWeight out of the hash range, so a weight of 4 gives a
             // threshold of 256.
-            if (mode == 1 || forty_one)
+            if (mode == 1 || allFlagged)
             {
-                forty_eight = true;
+                shouldRemove = true;
             }
             else
             {
@@ -1157,22 +1157,22 @@ public sealed partial class MainGame : Game
                 {
                     totalWeight = 1;
                 }
-                float forty_nine = 1.0f / ((float)totalWeight) * 1024;
-                int fifty = (int)(forty_nine + 0.5);
+                float removeChance = 1.0f / ((float)totalWeight) * 1024;
+                int removeThreshold = (int)(removeChance + 0.5);
                 // The post-increment advances pendingJobs, so successive attempts draw different
                 // hash values.
-                if (PlankBlock.Hash1(pendingJobs++) < (fifty))
+                if (PlankBlock.Hash1(pendingJobs++) < (removeThreshold))
                 {
-                    forty_eight = true;
+                    shouldRemove = true;
                 }
             }
-            if (forty_eight)
+            if (shouldRemove)
             {
                 lock (lockObject)
                 {
-                    foreach (BlockPosition forty_nine in cells)
+                    foreach (BlockPosition releasedCell in cells)
                     {
-                        ReleaseCell(forty_nine);
+                        ReleaseCell(releasedCell);
                     }
                 }
             }
