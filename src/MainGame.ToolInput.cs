@@ -17,14 +17,14 @@ public sealed partial class MainGame : Game
         hitCell.X = -1;
         hitCell.Y = -1;
         hitCell.Z = -1;
-        IntVector3 @pos = new IntVector3(1, 0, 0);
-        float second = 0f;
-        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, false, ref hitCell, ref @pos, ref second))
+        IntVector3 hitNormal = new IntVector3(1, 0, 0);
+        float hitDistance = 0f;
+        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, false, ref hitCell, ref hitNormal, ref hitDistance))
         {
-            BlockPosition third = RelativeToVoxel(hitCell);
+            BlockPosition hitBlock = RelativeToVoxel(hitCell);
             // Offsetting by the hit normal moves from the solid cell that was hit to the empty
             // neighbour on the side the ray came from.
-            BlockPosition next_page = third + @pos;
+            BlockPosition target = hitBlock + hitNormal;
 
             lock (lockObject)
             {
@@ -33,7 +33,7 @@ public sealed partial class MainGame : Game
                     default:
                         break;
                     case 1:
-                        SpreadToNeighbor(next_page);
+                        SpreadToNeighbor(target);
                         break;
                     case 2:
                     case 4:
@@ -46,18 +46,18 @@ public sealed partial class MainGame : Game
                             {
                                 for (int k = 0; k < Brightness + 1; k++)
                                 {
-                                    BlockPosition thisPoint = next_page;
-                                    thisPoint.X = thisPoint.X + (i - Brightness / 2);
-                                    thisPoint.Y = thisPoint.Y + (j - Brightness / 2);
-                                    thisPoint.Z = thisPoint.Z + (k - Brightness / 2);
+                                    BlockPosition brushCell = target;
+                                    brushCell.X = brushCell.X + (i - Brightness / 2);
+                                    brushCell.Y = brushCell.Y + (j - Brightness / 2);
+                                    brushCell.Z = brushCell.Z + (k - Brightness / 2);
                                     // Keeps only cells inside a sphere of radius Brightness/2 +
                                     // 0.5. For Brightness 2 that radius is 1.5, so the centre, its
                                     // 6 face neighbours and its 12 edge neighbours pass (distances
                                     // 0, 1 and about 1.41), while the 8 corners (about 1.73) are
                                     // skipped.
-                                    if (thisPoint.DistanceTo(next_page) < Brightness / 2f + 0.5f)
+                                    if (brushCell.DistanceTo(target) < Brightness / 2f + 0.5f)
                                     {
-                                        SpreadToNeighbor(thisPoint);
+                                        SpreadToNeighbor(brushCell);
                                     }
                                 }
                             }
@@ -78,13 +78,13 @@ public sealed partial class MainGame : Game
         hitCell.X = -1;
         hitCell.Y = -1;
         hitCell.Z = -1;
-        IntVector3 @pos = new IntVector3(1, 0, 0);
-        float second = 0f;
+        IntVector3 hitNormal = new IntVector3(1, 0, 0);
+        float hitDistance = 0f;
 
-        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, true, ref hitCell, ref @pos, ref second))
+        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, true, ref hitCell, ref hitNormal, ref hitDistance))
         {
-            BlockPosition third = RelativeToVoxel(hitCell);
-            BlockPosition next_page = third + @pos;
+            BlockPosition hitBlock = RelativeToVoxel(hitCell);
+            BlockPosition target = hitBlock + hitNormal;
 
             lock (lockObject)
             {
@@ -93,7 +93,7 @@ public sealed partial class MainGame : Game
                     default:
                         break;
                     case 1:
-                        ValidateCellTint(next_page);
+                        ValidateCellTint(target);
                         break;
                     case 2:
                     case 4:
@@ -104,13 +104,13 @@ public sealed partial class MainGame : Game
                             {
                                 for (int k = 0; k < Brightness + 1; k++)
                                 {
-                                    BlockPosition thisPoint = next_page;
-                                    thisPoint.X = thisPoint.X + (i - Brightness / 2);
-                                    thisPoint.Y = thisPoint.Y + (j - Brightness / 2);
-                                    thisPoint.Z = thisPoint.Z + (k - Brightness / 2);
-                                    if (thisPoint.DistanceTo(next_page) < Brightness / 2f + 0.5f)
+                                    BlockPosition brushCell = target;
+                                    brushCell.X = brushCell.X + (i - Brightness / 2);
+                                    brushCell.Y = brushCell.Y + (j - Brightness / 2);
+                                    brushCell.Z = brushCell.Z + (k - Brightness / 2);
+                                    if (brushCell.DistanceTo(target) < Brightness / 2f + 0.5f)
                                     {
-                                        ValidateCellTint(thisPoint);
+                                        ValidateCellTint(brushCell);
                                     }
                                 }
                             }
@@ -131,36 +131,36 @@ public sealed partial class MainGame : Game
         normal.X = 1f;
         normal.Y = 0f;
         normal.Z = 0f;
-        float dist = 0f;
-        DoubleVector3 per = DoubleVector3.Zero;
-        DoubleVector3 noneText = DoubleVector3.Zero;
-        DoubleVector3 lineVects = DoubleVector3.Zero;
-        if (TraceChunks(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, ref normal, ref dist, ref per, ref noneText, ref lineVects))
+        float hitDistance = 0f;
+        DoubleVector3 vertexA = DoubleVector3.Zero;
+        DoubleVector3 vertexB = DoubleVector3.Zero;
+        DoubleVector3 vertexC = DoubleVector3.Zero;
+        if (TraceChunks(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, ref normal, ref hitDistance, ref vertexA, ref vertexB, ref vertexC))
         {
             // This is the exact hit point along the ray. It is only used to measure the distance
             // to each candidate and is then replaced by the winner.
-            DoubleVector3 linePage = cameraPosition + direction * (double)dist;
-            DoubleVector3 returnPerVec = per;
-            double newLineVec, nosenseVec;
-            DoubleVector3 l_avg = linePage - per;
-            newLineVec = l_avg.Length();
-            DoubleVector3 _mid = linePage - noneText;
-            nosenseVec = _mid.Length();
-            // Uses strict less-than, so on a tie the earlier candidate wins, in the order per,
-            // noneText, lineVects.
-            if (nosenseVec < newLineVec)
+            DoubleVector3 hitPoint = cameraPosition + direction * (double)hitDistance;
+            DoubleVector3 nearestVertex = vertexA;
+            double nearestDistance, candidateDistance;
+            DoubleVector3 toVertexA = hitPoint - vertexA;
+            nearestDistance = toVertexA.Length();
+            DoubleVector3 toVertexB = hitPoint - vertexB;
+            candidateDistance = toVertexB.Length();
+            // Uses strict less-than, so on a tie the earlier candidate wins, in the order vertexA,
+            // vertexB, vertexC.
+            if (candidateDistance < nearestDistance)
             {
-                newLineVec = nosenseVec;
-                returnPerVec = noneText;
+                nearestDistance = candidateDistance;
+                nearestVertex = vertexB;
             }
-            nosenseVec = (linePage - lineVects).Length();
-            if (nosenseVec < newLineVec)
+            candidateDistance = (hitPoint - vertexC).Length();
+            if (candidateDistance < nearestDistance)
             {
-                newLineVec = nosenseVec;
-                returnPerVec = lineVects;
+                nearestDistance = candidateDistance;
+                nearestVertex = vertexC;
             }
-            linePage = returnPerVec;
-            EmitLightAt(linePage);
+            hitPoint = nearestVertex;
+            EmitLightAt(hitPoint);
         }
     }
     /// <summary>
@@ -170,18 +170,18 @@ public sealed partial class MainGame : Game
     private bool TryFindSurfaceCell(BlockPosition cell, out BlockPosition origin)
     {
         origin = default(BlockPosition);
-        ChunkCoord @mid = VoxelToChunk(cell);
+        ChunkCoord centerChunk = VoxelToChunk(cell);
         ChunkCoord chunk;
 
         BlockPosition top;
         // The range is mid-1 up to mid, exclusive of mid+1, so only the containing chunk and the
         // chunk below it on each axis are searched (8 chunks). A blueprint that starts in a higher
         // chunk is not found.
-        for (chunk.X = @mid.X - 1; chunk.X < @mid.X + 1; chunk.X++)
+        for (chunk.X = centerChunk.X - 1; chunk.X < centerChunk.X + 1; chunk.X++)
         {
-            for (chunk.Y = @mid.Y - 1; chunk.Y < @mid.Y + 1; chunk.Y++)
+            for (chunk.Y = centerChunk.Y - 1; chunk.Y < centerChunk.Y + 1; chunk.Y++)
             {
-                for (chunk.Z = @mid.Z - 1; chunk.Z < @mid.Z + 1; chunk.Z++)
+                for (chunk.Z = centerChunk.Z - 1; chunk.Z < centerChunk.Z + 1; chunk.Z++)
                 {
                     ChunkColumn column = GetChunkAt(chunk);
                     if (column != null)
@@ -212,16 +212,16 @@ public sealed partial class MainGame : Game
     private bool TryFindCursorCell(out BlockPosition cell)
     {
         cell = default(BlockPosition);
-        DoubleVector3 avgSpace = CreateCameraPosition();
+        DoubleVector3 direction = CreateCameraPosition();
         GridCell2 hitCell;
         hitCell.X = -1;
         hitCell.Y = -1;
         hitCell.Z = -1;
         IntVector3 hitNormal = new IntVector3(1, 0, 0);
         float distance = 0f;
-        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)avgSpace.X, (float)avgSpace.Y, (float)avgSpace.Z, false, ref hitCell, ref hitNormal, ref distance))
+        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, false, ref hitCell, ref hitNormal, ref distance))
         {
-            DoubleVector3 @min_point = cameraPosition + avgSpace * (double)distance;
+            DoubleVector3 @min_point = cameraPosition + direction * (double)distance;
             @min_point -= hitNormal.ToDoubleVector() * 0.5;
             cell = DoubleToVoxel(@min_point);
             return true;
@@ -395,19 +395,19 @@ public sealed partial class MainGame : Game
     {
         KeyboardState @k = Keyboard.GetState();
         bool @handled_key = false;
-        BlockPosition @left;
-        if (TryFindCursorCell(out @left))
+        BlockPosition cursorCell;
+        if (TryFindCursorCell(out cursorCell))
         {
             // Alt-pick does not stop the Shift/else chain below. Without Shift, the else branch
             // still runs, but it skips its steps because handled_key is already true.
             if (k.IsKeyDown(Keys.LeftAlt))
             {
-                HandleSelectKey(@left);
+                HandleSelectKey(cursorCell);
                 handled_key = true;
             }
             if (k.IsKeyDown(Keys.LeftShift))
             {
-                if (CanSelectCell(@left))
+                if (CanSelectCell(cursorCell))
                 {
                     handled_key = true;
                 }
@@ -418,18 +418,18 @@ public sealed partial class MainGame : Game
                 // cell, and both take priority over the tool action.
                 if (!handled_key)
                 {
-                    BlockPosition rig;
-                    if (TryFindSurfaceCell(@left, out rig))
+                    BlockPosition blueprintCorner;
+                    if (TryFindSurfaceCell(cursorCell, out blueprintCorner))
                     {
-                        SetVoxelFlagTwo(rig);
+                        SetVoxelFlagTwo(blueprintCorner);
                         handled_key = true;
                     }
                 }
                 if (!handled_key)
                 {
-                    if (IsStructureCell(@left))
+                    if (IsStructureCell(cursorCell))
                     {
-                        QueueVoxelRefresh(@left);
+                        QueueVoxelRefresh(cursorCell);
                         handled_key = true;
                     }
                 }
@@ -725,21 +725,21 @@ public sealed partial class MainGame : Game
     private void ProcessSecondaryInput()
     {
         KeyboardState k = Keyboard.GetState();
-        BlockPosition x;
-        BlockPosition y;
+        BlockPosition blueprintCorner;
+        BlockPosition cursorCell;
         bool handled_key = false;
 
-        if (TryFindCursorCell(out y))
+        if (TryFindCursorCell(out cursorCell))
         {
-            if (TryFindSurfaceCell(y, out x))
+            if (TryFindSurfaceCell(cursorCell, out blueprintCorner))
             {
                 if (k.IsKeyDown(Keys.LeftShift))
                 {
-                    SetVoxelFlagOne(x);
+                    SetVoxelFlagOne(blueprintCorner);
                 }
                 else
                 {
-                    SetVoxelFlagTwo(x);
+                    SetVoxelFlagTwo(blueprintCorner);
                 }
                 handled_key = true;
             }
@@ -792,15 +792,15 @@ public sealed partial class MainGame : Game
         hitCell.X = -1;
         hitCell.Y = -1;
         hitCell.Z = -1;
-        IntVector3 @pos = new IntVector3(1, 0, 0);
-        float second = 0f;
-        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, false, ref hitCell, ref @pos, ref second))
+        IntVector3 hitNormal = new IntVector3(1, 0, 0);
+        float hitDistance = 0f;
+        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, false, ref hitCell, ref hitNormal, ref hitDistance))
         {
             // Unlike the primary brush, this works on the hit cell itself rather than on its
             // neighbour, and plays a sound on every hit.
             alertSound.Play();
-            BlockPosition third = RelativeToVoxel(hitCell);
-            BlockPosition next = third;
+            BlockPosition hitBlock = RelativeToVoxel(hitCell);
+            BlockPosition target = hitBlock;
             lock (lockObject)
             {
                 switch (Brightness)
@@ -808,7 +808,7 @@ public sealed partial class MainGame : Game
                     default:
                         break;
                     case 1:
-                        ClearCell(next);
+                        ClearCell(target);
                         break;
                     case 2:
                     case 4:
@@ -819,13 +819,13 @@ public sealed partial class MainGame : Game
                             {
                                 for (int k = 0; k < Brightness + 1; k++)
                                 {
-                                    BlockPosition thisPoint = next;
-                                    thisPoint.X = thisPoint.X + (i - Brightness / 2);
-                                    thisPoint.Y = thisPoint.Y + (j - Brightness / 2);
-                                    thisPoint.Z = thisPoint.Z + (k - Brightness / 2);
-                                    if (thisPoint.DistanceTo(next) < Brightness / 2f + 0.5f)
+                                    BlockPosition brushCell = target;
+                                    brushCell.X = brushCell.X + (i - Brightness / 2);
+                                    brushCell.Y = brushCell.Y + (j - Brightness / 2);
+                                    brushCell.Z = brushCell.Z + (k - Brightness / 2);
+                                    if (brushCell.DistanceTo(target) < Brightness / 2f + 0.5f)
                                     {
-                                        ClearCell(thisPoint);
+                                        ClearCell(brushCell);
                                     }
                                 }
                             }
@@ -842,12 +842,12 @@ public sealed partial class MainGame : Game
         hitCell.X = -1;
         hitCell.Y = -1;
         hitCell.Z = -1;
-        IntVector3 @pos = new IntVector3(1, 0, 0);
-        float second = 0f;
-        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, true, ref hitCell, ref @pos, ref second))
+        IntVector3 hitNormal = new IntVector3(1, 0, 0);
+        float hitDistance = 0f;
+        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, true, ref hitCell, ref hitNormal, ref hitDistance))
         {
-            BlockPosition third = RelativeToVoxel(hitCell);
-            BlockPosition next = third;
+            BlockPosition hitBlock = RelativeToVoxel(hitCell);
+            BlockPosition target = hitBlock;
             lock (lockObject)
             {
                 switch (Brightness)
@@ -855,7 +855,7 @@ public sealed partial class MainGame : Game
                     default:
                         break;
                     case 1:
-                        RedrawCell(next);
+                        RedrawCell(target);
                         break;
                     case 2:
                     case 4:
@@ -865,13 +865,13 @@ public sealed partial class MainGame : Game
                             {
                                 for (int k = 0; k < Brightness + 1; k++)
                                 {
-                                    BlockPosition thisPoint = next;
-                                    thisPoint.X = thisPoint.X + (i - Brightness / 2);
-                                    thisPoint.Y = thisPoint.Y + (j - Brightness / 2);
-                                    thisPoint.Z = thisPoint.Z + (k - Brightness / 2);
-                                    if (thisPoint.DistanceTo(next) < Brightness / 2f + 0.5f)
+                                    BlockPosition brushCell = target;
+                                    brushCell.X = brushCell.X + (i - Brightness / 2);
+                                    brushCell.Y = brushCell.Y + (j - Brightness / 2);
+                                    brushCell.Z = brushCell.Z + (k - Brightness / 2);
+                                    if (brushCell.DistanceTo(target) < Brightness / 2f + 0.5f)
                                     {
-                                        RedrawCell(thisPoint);
+                                        RedrawCell(brushCell);
                                     }
                                 }
                             }
@@ -888,33 +888,33 @@ public sealed partial class MainGame : Game
         normal.X = 1f;
         normal.Y = 0f;
         normal.Z = 0f;
-        float dist = 0f;
-        DoubleVector3 per = DoubleVector3.Zero;
-        DoubleVector3 noneText = DoubleVector3.Zero;
-        DoubleVector3 lineVects = DoubleVector3.Zero;
-        if (TraceChunks(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, ref normal, ref dist, ref per, ref noneText, ref lineVects))
+        float hitDistance = 0f;
+        DoubleVector3 vertexA = DoubleVector3.Zero;
+        DoubleVector3 vertexB = DoubleVector3.Zero;
+        DoubleVector3 vertexC = DoubleVector3.Zero;
+        if (TraceChunks(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, ref normal, ref hitDistance, ref vertexA, ref vertexB, ref vertexC))
         {
             alertSound.Play();
-            DoubleVector3 linePage = cameraPosition + direction * (double)dist;
-            DoubleVector3 returnPerVec = per;
-            double newLineVec, nosenseVec;
-            DoubleVector3 l_avg = linePage - per;
-            newLineVec = l_avg.Length();
-            DoubleVector3 _mid = linePage - noneText;
-            nosenseVec = _mid.Length();
-            if (nosenseVec < newLineVec)
+            DoubleVector3 hitPoint = cameraPosition + direction * (double)hitDistance;
+            DoubleVector3 nearestVertex = vertexA;
+            double nearestDistance, candidateDistance;
+            DoubleVector3 toVertexA = hitPoint - vertexA;
+            nearestDistance = toVertexA.Length();
+            DoubleVector3 toVertexB = hitPoint - vertexB;
+            candidateDistance = toVertexB.Length();
+            if (candidateDistance < nearestDistance)
             {
-                newLineVec = nosenseVec;
-                returnPerVec = noneText;
+                nearestDistance = candidateDistance;
+                nearestVertex = vertexB;
             }
-            nosenseVec = (linePage - lineVects).Length();
-            if (nosenseVec < newLineVec)
+            candidateDistance = (hitPoint - vertexC).Length();
+            if (candidateDistance < nearestDistance)
             {
-                newLineVec = nosenseVec;
-                returnPerVec = lineVects;
+                nearestDistance = candidateDistance;
+                nearestVertex = vertexC;
             }
-            linePage = returnPerVec;
-            EmitLightAroundPoint(linePage);
+            hitPoint = nearestVertex;
+            EmitLightAroundPoint(hitPoint);
         }
     }
     /// <summary>
@@ -944,14 +944,14 @@ public sealed partial class MainGame : Game
         hitCell.X = -1;
         hitCell.Y = -1;
         hitCell.Z = -1;
-        IntVector3 @pos = new IntVector3(1, 0, 0);
-        float second = 0f;
-        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, false, ref hitCell, ref @pos, ref second))
+        IntVector3 hitNormal = new IntVector3(1, 0, 0);
+        float hitDistance = 0f;
+        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, false, ref hitCell, ref hitNormal, ref hitDistance))
         {
-            BlockPosition third = RelativeToVoxel(hitCell);
+            BlockPosition hitBlock = RelativeToVoxel(hitCell);
             lock (lockObject)
             {
-                ReleaseCell(third);
+                ReleaseCell(hitBlock);
             }
         }
     }
