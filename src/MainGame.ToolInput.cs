@@ -1195,7 +1195,7 @@ public sealed partial class MainGame : Game
     /// Clears a Brightness-sized region at the cursor and records the elapsed time. Mode 6 clears a
     /// planar square aligned to a block's axes, and other modes clear a cube.
     /// </summary>
-    private void FillArea(int @rot)
+    private void FillArea(int tool)
     {
         PerformanceTimer timer = new PerformanceTimer();
         timer.Restart();
@@ -1204,65 +1204,65 @@ public sealed partial class MainGame : Game
         hitCell.X = -1;
         hitCell.Y = -1;
         hitCell.Z = -1;
-        IntVector3 @pos = new IntVector3(1, 1, 1);
-        float second = 0f;
-        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, false, ref hitCell, ref @pos, ref second))
+        IntVector3 hitNormal = new IntVector3(1, 1, 1);
+        float hitDistance = 0f;
+        if (TraceChunkSurfaces(chunks3, cameraPosition.X, cameraPosition.Y, cameraPosition.Z, (float)direction.X, (float)direction.Y, (float)direction.Z, false, ref hitCell, ref hitNormal, ref hitDistance))
         {
             alertSound.Play();
-            DoubleVector3 third = @pos.ToDoubleVector();
-            DoubleVector3 @FORWARD = cameraPosition + direction * (double)second;
+            DoubleVector3 normalVector = hitNormal.ToDoubleVector();
+            DoubleVector3 brushOrigin = cameraPosition + direction * (double)hitDistance;
             // Starts from the hit point, moved back along the normal by half a brush, so the cube
             // is centred against the face.
-            @FORWARD = @FORWARD - @pos.ToDoubleVector() * (double)(Brightness * 0.5f);
-            if (@rot == 6)
+            brushOrigin = brushOrigin - hitNormal.ToDoubleVector() * (double)(Brightness * 0.5f);
+            if (tool == 6)
             {
-                int @T = TileTable.GetDirectionCode(@pos);
-                BlendLayout @my_block = FindBlock((byte)2, (byte)@T);
-                DoubleVector3 @my_pos = cameraPosition - @FORWARD;
-                @my_pos.Normalize();
-                IntVector3 fourth = @my_block.AxisU;
-                IntVector3 fifth = @my_block.AxisV;
-                IntVector3 sixth = @my_block.SlopeAxis;
+                int faceCode = TileTable.GetDirectionCode(hitNormal);
+                BlendLayout layout = FindBlock((byte)2, (byte)faceCode);
+                DoubleVector3 toCamera = cameraPosition - brushOrigin;
+                toCamera.Normalize();
+                IntVector3 axisU = layout.AxisU;
+                IntVector3 axisV = layout.AxisV;
+                IntVector3 slopeAxis = layout.SlopeAxis;
                 // Uses whichever axis the view looks along more strongly to choose the plane, so
                 // the square lies facing the camera.
-                if (Math.Abs(@my_pos.Dot(@my_block.AxisU.ToDoubleVector())) > Math.Abs(@my_pos.Dot(@my_block.AxisV.ToDoubleVector())))
+                if (Math.Abs(toCamera.Dot(layout.AxisU.ToDoubleVector())) > Math.Abs(toCamera.Dot(layout.AxisV.ToDoubleVector())))
                 {
-                    fourth = @my_block.AxisV;
-                    fifth = @my_block.North;
+                    axisU = layout.AxisV;
+                    axisV = layout.North;
                 }
-                @FORWARD = cameraPosition + direction * (double)second;
-                DoubleVector3 blockCenter = @FORWARD - third * 0.5;
-                IntVector3 @block_pos = new IntVector3((int)Math.Floor(blockCenter.X), (int)Math.Floor(blockCenter.Y), (int)Math.Floor(blockCenter.Z));
+                brushOrigin = cameraPosition + direction * (double)hitDistance;
+                DoubleVector3 blockCenter = brushOrigin - normalVector * 0.5;
+                IntVector3 blockPosition = new IntVector3((int)Math.Floor(blockCenter.X), (int)Math.Floor(blockCenter.Y), (int)Math.Floor(blockCenter.Z));
                 // Absolute axes keep the dot products below from flipping the sign of the
                 // coordinates before rounding down.
-                if (fourth.X == -1)
+                if (axisU.X == -1)
                 {
-                    fourth.X = 1;
+                    axisU.X = 1;
                 }
-                if (fourth.Y == -1)
+                if (axisU.Y == -1)
                 {
-                    fourth.Y = 1;
+                    axisU.Y = 1;
                 }
-                if (fourth.Z == -1)
+                if (axisU.Z == -1)
                 {
-                    fourth.Z = 1;
+                    axisU.Z = 1;
                 }
-                if (sixth.X == -1)
+                if (slopeAxis.X == -1)
                 {
-                    sixth.X = 1;
+                    slopeAxis.X = 1;
                 }
-                if (sixth.Y == -1)
+                if (slopeAxis.Y == -1)
                 {
-                    sixth.Y = 1;
+                    slopeAxis.Y = 1;
                 }
-                if (sixth.Z == -1)
+                if (slopeAxis.Z == -1)
                 {
-                    sixth.Z = 1;
+                    slopeAxis.Z = 1;
                 }
 
-                int x = @block_pos.Dot(fourth);
-                int y = @block_pos.Dot(fifth);
-                int z = @block_pos.Dot(sixth);
+                int x = blockPosition.Dot(axisU);
+                int y = blockPosition.Dot(axisV);
+                int z = blockPosition.Dot(slopeAxis);
 
                 // Clearing the low bits snaps to a multiple of Brightness, and this is only exact
                 // when Brightness is a power of two. For example, with Brightness 4, 13 becomes
@@ -1272,7 +1272,7 @@ public sealed partial class MainGame : Game
                 x = x - (x & (Brightness - 1));
 
 
-                IntVector3 corner = fourth * x + fifth * y + sixth * z;
+                IntVector3 corner = axisU * x + axisV * y + slopeAxis * z;
 
                 lock (lockObject)
                 {
@@ -1280,9 +1280,9 @@ public sealed partial class MainGame : Game
                     {
                         for (int j = 0; j < Brightness; j++)
                         {
-                            int thisX = corner.X + fourth.X * j + sixth.X * i;
-                            int thisY = corner.Y + fourth.Y * j + sixth.Y * i;
-                            int thisZ = corner.Z + fourth.Z * j + sixth.Z * i;
+                            int thisX = corner.X + axisU.X * j + slopeAxis.X * i;
+                            int thisY = corner.Y + axisU.Y * j + slopeAxis.Y * i;
+                            int thisZ = corner.Z + axisU.Z * j + slopeAxis.Z * i;
 
                             ReleaseCell(new BlockPosition(thisX, thisY, thisZ));
                         }
@@ -1291,18 +1291,18 @@ public sealed partial class MainGame : Game
             }
             else
             {
-                int x = (int)Math.Floor(@FORWARD.X - Brightness * 0.5 + 0.5);
-                int y = (int)Math.Floor(@FORWARD.Y - Brightness * 0.5 + 0.5);
-                int z = (int)Math.Floor(@FORWARD.Z - Brightness * 0.5 + 0.5);
+                int x = (int)Math.Floor(brushOrigin.X - Brightness * 0.5 + 0.5);
+                int y = (int)Math.Floor(brushOrigin.Y - Brightness * 0.5 + 0.5);
+                int z = (int)Math.Floor(brushOrigin.Z - Brightness * 0.5 + 0.5);
                 // Grid snap aligns the cube to multiples of Brightness. Floor division keeps
                 // negative coordinates correct, so -1/4 gives the cell -4.
                 if (snapToGrid)
                 {
-                    @FORWARD = cameraPosition + direction * (double)second;
-                    @FORWARD = @FORWARD - @pos.ToDoubleVector() * 0.5;
-                    x = (int)Math.Floor(@FORWARD.X / Brightness);
-                    y = (int)Math.Floor(@FORWARD.Y / Brightness);
-                    z = (int)Math.Floor(@FORWARD.Z / Brightness);
+                    brushOrigin = cameraPosition + direction * (double)hitDistance;
+                    brushOrigin = brushOrigin - hitNormal.ToDoubleVector() * 0.5;
+                    x = (int)Math.Floor(brushOrigin.X / Brightness);
+                    y = (int)Math.Floor(brushOrigin.Y / Brightness);
+                    z = (int)Math.Floor(brushOrigin.Z / Brightness);
                     x *= Brightness;
                     y *= Brightness;
                     z *= Brightness;
