@@ -582,16 +582,16 @@ public sealed partial class MainGame : Game
     /// first so their byte length can precede them. ReadRecords depends on this length to stop at
     /// the block's end.
     /// </summary>
-    private void WriteRecord(BinaryWriter fs, ChunkColumn c)
+    private void WriteRecord(BinaryWriter writer, ChunkColumn column)
     {
-        fs.Write((ushort)2);
+        writer.Write((ushort)2);
         MemoryStream outdata = new MemoryStream();
 
-        BinaryWriter rd = new BinaryWriter(outdata);
+        BinaryWriter recordWriter = new BinaryWriter(outdata);
 
-        this.WriteRecordContents(rd, c);
-        fs.Write((Int32)outdata.Length);
-        outdata.WriteTo(fs.BaseStream);
+        this.WriteRecordContents(recordWriter, column);
+        writer.Write((Int32)outdata.Length);
+        outdata.WriteTo(writer.BaseStream);
     }
 
     /// <summary>
@@ -599,51 +599,51 @@ public sealed partial class MainGame : Game
     /// chunk of the 32 is written as tag 22, and each observer as tag 14. Both are length-prefixed
     /// by buffering the same way as the outer record.
     /// </summary>
-    private void WriteRecordContents(BinaryWriter rd, ChunkColumn c)
+    private void WriteRecordContents(BinaryWriter writer, ChunkColumn column)
     {
 
-        rd.Write((ushort)12);
-        rd.Write(12);
-        rd.Write(c.ChunkKey.X);
-        rd.Write(c.ChunkKey.Y);
-        rd.Write(c.ChunkKey.Z);
+        writer.Write((ushort)12);
+        writer.Write(12);
+        writer.Write(column.ChunkKey.X);
+        writer.Write(column.ChunkKey.Y);
+        writer.Write(column.ChunkKey.Z);
 
 
         for (int j = 0; j < 32; j++)
         {
-            TileChunk ss = c.GetChunk(j);
-            if(ss!=null)
+            TileChunk chunk = column.GetChunk(j);
+            if(chunk!=null)
             {
               
-                MemoryStream td = new MemoryStream();
-                BinaryWriter olo = new BinaryWriter(td);
-                rd.Write((ushort)22);
+                MemoryStream chunkData = new MemoryStream();
+                BinaryWriter chunkWriter = new BinaryWriter(chunkData);
+                writer.Write((ushort)22);
 
                 // The chunk index is written as a single byte, so the index j must stay below 256.
                 // The loop bound of 32 keeps it there.
-                olo.Write((byte)j);
-                ss.SaveTileWalls(olo);
+                chunkWriter.Write((byte)j);
+                chunk.SaveTileWalls(chunkWriter);
 
-                rd.Write((Int32)td.Length);
-                td.WriteTo(rd.BaseStream);
+                writer.Write((Int32)chunkData.Length);
+                chunkData.WriteTo(writer.BaseStream);
 
             }
 
 
         }
-        foreach (Blueprint r in c.Observers)
+        foreach (Blueprint r in column.Observers)
         {
-            rd.Write((ushort)14);
+            writer.Write((ushort)14);
 
 
-            MemoryStream td = new MemoryStream();
+            MemoryStream chunkData = new MemoryStream();
 
-            BinaryWriter tg = new BinaryWriter(td);
+            BinaryWriter blueprintWriter = new BinaryWriter(chunkData);
 
-            r.Save(tg);
+            r.Save(blueprintWriter);
 
-            rd.Write((Int32)td.Length);
-            td.WriteTo(rd.BaseStream);
+            writer.Write((Int32)chunkData.Length);
+            chunkData.WriteTo(writer.BaseStream);
 
         }
         
@@ -746,12 +746,12 @@ public sealed partial class MainGame : Game
     {
         int version = 1;
 
-        BinaryReader gao = new BinaryReader(fs);
+        BinaryReader reader = new BinaryReader(fs);
 
-        ushort hm = gao.ReadUInt16();
-        if (hm == 0)
+        ushort tag = reader.ReadUInt16();
+        if (tag == 0)
         {
-            version = gao.ReadInt32();
+            version = reader.ReadInt32();
 
         }
 
@@ -780,26 +780,26 @@ public sealed partial class MainGame : Game
 
         try
         {
-            BinaryReader gao = new BinaryReader(fs);
+            BinaryReader reader = new BinaryReader(fs);
 
             while (true)
             {
-                ushort hm = gao.ReadUInt16();
-                if (hm == 0)
+                ushort tag = reader.ReadUInt16();
+                if (tag == 0)
                 {
-                    Int32 length = gao.ReadInt32();
+                    Int32 length = reader.ReadInt32();
 
                 }
-                else if (hm == 3)
+                else if (tag == 3)
                 {
-                    Int32 length = gao.ReadInt32();
-                    nm = new string(gao.ReadChars(16));
+                    Int32 length = reader.ReadInt32();
+                    nm = new string(reader.ReadChars(16));
                     break;
                 }
                 else
                 {
-                    Int32 length = gao.ReadInt32();
-                    gao.BaseStream.Seek(length, SeekOrigin.Current);
+                    Int32 length = reader.ReadInt32();
+                    reader.BaseStream.Seek(length, SeekOrigin.Current);
                 }
 
             }
@@ -829,34 +829,34 @@ public sealed partial class MainGame : Game
 
         try
         {
-            BinaryReader gao = new BinaryReader(fs);
+            BinaryReader reader = new BinaryReader(fs);
 
             while (true)
             {
-                ushort hm = gao.ReadUInt16();
+                ushort tag = reader.ReadUInt16();
 
-                switch (hm)
+                switch (tag)
                 {
                     case 0:
-                        gao.ReadInt32();
+                        reader.ReadInt32();
                         break;
 
                     case 7:
-                        gao.ReadByte();
+                        reader.ReadByte();
                         break;
 
                     case 8:
-                        gao.ReadInt32();
+                        reader.ReadInt32();
                         break;
                     case 10:
-                        gao.ReadDouble();
+                        reader.ReadDouble();
                         break;
                     case 9:
-                        gao.ReadInt32();
+                        reader.ReadInt32();
                         break;
 
                     case 3:
-                        return new string(gao.ReadChars(16));
+                        return new string(reader.ReadChars(16));
 
                     default:
                         return StringTable.GetUnsigned(328271160);
@@ -892,12 +892,12 @@ public sealed partial class MainGame : Game
             CurrentLevel = 1;
             ElapsedSeconds = 45d;
 
-            BinaryReader gao = new BinaryReader(fs);
+            BinaryReader reader = new BinaryReader(fs);
 
-            ushort hm = gao.ReadUInt16();
-            if (hm == 0)
+            ushort tag = reader.ReadUInt16();
+            if (tag == 0)
             {
-                version = gao.ReadInt32();
+                version = reader.ReadInt32();
             }
 
             if (version >= 4)
@@ -927,7 +927,7 @@ public sealed partial class MainGame : Game
     /// </summary>
     private void ReadRecords(Stream fs, int size)
     {
-        BinaryReader gao = new BinaryReader(fs);
+        BinaryReader reader = new BinaryReader(fs);
         ChunkColumn c = null;
         int start = (int)fs.Position;
 
@@ -937,21 +937,21 @@ public sealed partial class MainGame : Game
             // run into the next top-level record.
             while (fs.Position < fs.Length && fs.Position - start < size)
             {
-                ushort hm = gao.ReadUInt16();
+                ushort tag = reader.ReadUInt16();
                 int length = 0;
 
-                switch (hm)
+                switch (tag)
                 {
                     // The length is read but not used to skip. The three Int32 coordinates are
                     // consumed directly, matching the 12 bytes WriteRecordContents declares.
                     case 12:
                         {
-                            length = gao.ReadInt32();
+                            length = reader.ReadInt32();
 
                             ChunkCoord key = new ChunkCoord();
-                            key.X = gao.ReadInt32();
-                            key.Y = gao.ReadInt32();
-                            key.Z = gao.ReadInt32();
+                            key.X = reader.ReadInt32();
+                            key.Y = reader.ReadInt32();
+                            key.Z = reader.ReadInt32();
 
                             c = new ChunkColumn(key);
                         }
@@ -959,48 +959,48 @@ public sealed partial class MainGame : Game
 
                     case 13:
                         {
-                            length = gao.ReadInt32();
+                            length = reader.ReadInt32();
 
-                            int id = gao.ReadByte();
+                            int id = reader.ReadByte();
 
-                            TileChunk mal = c.GetOrLoadChunk(id);
-                            mal.LoadTileData(gao);
+                            TileChunk chunk = c.GetOrLoadChunk(id);
+                            chunk.LoadTileData(reader);
 
-                            ClearInvalidCells(mal);
+                            ClearInvalidCells(chunk);
                         }
                         break;
 
                     case 22:
                         {
-                            length = gao.ReadInt32();
+                            length = reader.ReadInt32();
 
-                            int index = gao.ReadByte();
+                            int index = reader.ReadByte();
 
-                            TileChunk mal = c.GetOrLoadChunk(index);
-                            mal.LoadTileWalls(gao);
+                            TileChunk chunk = c.GetOrLoadChunk(index);
+                            chunk.LoadTileWalls(reader);
 
-                            ClearInvalidCells(mal);
+                            ClearInvalidCells(chunk);
                         }
                         break;
 
                     case 14:
                         {
-                            length = gao.ReadInt32();
+                            length = reader.ReadInt32();
 
-                            Blueprint rr = new Blueprint();
+                            Blueprint blueprint = new Blueprint();
                             // LoadParts receives the raw stream and the record length. The shared
                             // BinaryReader must not have buffered past this point for the stream
                             // position to stay correct.
-                            rr.LoadParts(fs, length);
-                            c.Observers.AddLast(rr);
+                            blueprint.LoadParts(fs, length);
+                            c.Observers.AddLast(blueprint);
                         }
                         break;
 
                     // An unknown tag is skipped by its declared length, so newer record kinds do
                     // not break older readers.
                     default:
-                        length = gao.ReadInt32();
-                        gao.BaseStream.Seek(length, SeekOrigin.Current);
+                        length = reader.ReadInt32();
+                        reader.BaseStream.Seek(length, SeekOrigin.Current);
                         break;
                 }
             }
@@ -1070,63 +1070,63 @@ public sealed partial class MainGame : Game
 
         try
         {
-            BinaryReader gao = new BinaryReader(fs);
+            BinaryReader reader = new BinaryReader(fs);
 
             while (fs.Position < fs.Length)
             {
-                ushort hm = gao.ReadUInt16();
+                ushort tag = reader.ReadUInt16();
                 Int32 length;
 
-                switch (hm)
+                switch (tag)
                 {
                     case 0:
-                        version = gao.ReadInt32();
+                        version = reader.ReadInt32();
                         break;
 
 
                     case 7:
-                        length = gao.ReadInt32();
-                        mode = gao.ReadByte();
+                        length = reader.ReadInt32();
+                        mode = reader.ReadByte();
                         break;
 
                     case 8:
-                        length = gao.ReadInt32();
-                        BaseBlockId = gao.ReadInt32();
+                        length = reader.ReadInt32();
+                        BaseBlockId = reader.ReadInt32();
                         break;
                     case 10:
-                        length = gao.ReadInt32();
-                        ElapsedSeconds = gao.ReadDouble();
+                        length = reader.ReadInt32();
+                        ElapsedSeconds = reader.ReadDouble();
                         break;
                     case 9:
-                        length = gao.ReadInt32();
-                        CurrentLevel = gao.ReadInt32();
+                        length = reader.ReadInt32();
+                        CurrentLevel = reader.ReadInt32();
 
                         break;
 
                     case 3:
-                        length = gao.ReadInt32();
+                        length = reader.ReadInt32();
 
-                        gao.ReadChars(16);
+                        reader.ReadChars(16);
                         break;
 
                     case 1:
-                        length = gao.ReadInt32();
+                        length = reader.ReadInt32();
 
                         if (version > 1)
                         {
 
 
-                            cameraPosition.X = gao.ReadDouble();
-                            cameraPosition.Y = gao.ReadDouble();
-                            cameraPosition.Z = gao.ReadDouble();
+                            cameraPosition.X = reader.ReadDouble();
+                            cameraPosition.Y = reader.ReadDouble();
+                            cameraPosition.Z = reader.ReadDouble();
 
                         }
                         else
 
                         {
-                            cameraPosition.X = gao.ReadSingle();
-                            cameraPosition.Y = gao.ReadSingle();
-                            cameraPosition.Z = gao.ReadSingle();
+                            cameraPosition.X = reader.ReadSingle();
+                            cameraPosition.Y = reader.ReadSingle();
+                            cameraPosition.Z = reader.ReadSingle();
 
 
 
@@ -1135,12 +1135,12 @@ public sealed partial class MainGame : Game
 
                     case 4:
                         {
-                            length = gao.ReadInt32();
-                            Int32 id = gao.ReadInt32();
+                            length = reader.ReadInt32();
+                            Int32 id = reader.ReadInt32();
 
-                            byte method = gao.ReadByte();
+                            byte method = reader.ReadByte();
 
-                            Int32 cid = gao.ReadInt32();
+                            Int32 cid = reader.ReadInt32();
 
                             // Only toolbar items whose definition is present, inactive and visible
                             // are restored. Unlike tag 5, the index id is not range-checked
@@ -1160,13 +1160,13 @@ public sealed partial class MainGame : Game
 
                         {
 
-                            length = gao.ReadInt32();
+                            length = reader.ReadInt32();
 
-                            Int32 index = gao.ReadInt32();
+                            Int32 index = reader.ReadInt32();
 
-                            byte method = gao.ReadByte();
+                            byte method = reader.ReadByte();
 
-                            Int32 cid = gao.ReadInt32();
+                            Int32 cid = reader.ReadInt32();
 
 
                             if (index < TopLeftLayout.Cells.Length && IsCellReady(1, method))
@@ -1182,14 +1182,14 @@ public sealed partial class MainGame : Game
                     // ReadRecords.
                     case 2:
 
-                        length = gao.ReadInt32();
+                        length = reader.ReadInt32();
 
                         this.ReadRecords(fs, length);
                         break;
 
                     default:
-                        length = gao.ReadInt32();
-                        gao.BaseStream.Seek(length, SeekOrigin.Current);
+                        length = reader.ReadInt32();
+                        reader.BaseStream.Seek(length, SeekOrigin.Current);
                         break;
                 }
 
@@ -1258,38 +1258,38 @@ public sealed partial class MainGame : Game
 
         try
         {
-            BinaryReader gao = new BinaryReader(fs);
+            BinaryReader reader = new BinaryReader(fs);
 
             while (true)
             {
-                ushort hm = gao.ReadUInt16();
+                ushort tag = reader.ReadUInt16();
 
-                switch (hm)
+                switch (tag)
                 {
                     case 0:
-                        version = gao.ReadInt32();
+                        version = reader.ReadInt32();
                         break;
 
                     case 7:
-                        mode = gao.ReadByte();
+                        mode = reader.ReadByte();
                         break;
 
                     case 8:
 
-                        BaseBlockId = gao.ReadInt32();
+                        BaseBlockId = reader.ReadInt32();
                         break;
                     case 10:
 
-                        ElapsedSeconds = gao.ReadDouble();
+                        ElapsedSeconds = reader.ReadDouble();
                         break;
                     case 9:
-                        CurrentLevel = gao.ReadInt32();
+                        CurrentLevel = reader.ReadInt32();
 
                         break;
 
                     case 3:
 
-                        gao.ReadChars(16);
+                        reader.ReadChars(16);
                         break;
 
                     case 1:
@@ -1298,17 +1298,17 @@ public sealed partial class MainGame : Game
                         {
 
 
-                            cameraPosition.X = gao.ReadDouble();
-                            cameraPosition.Y = gao.ReadDouble();
-                            cameraPosition.Z = gao.ReadDouble();
+                            cameraPosition.X = reader.ReadDouble();
+                            cameraPosition.Y = reader.ReadDouble();
+                            cameraPosition.Z = reader.ReadDouble();
 
                         }
                         else
 
                         {
-                            cameraPosition.X = gao.ReadSingle();
-                            cameraPosition.Y = gao.ReadSingle();
-                            cameraPosition.Z = gao.ReadSingle();
+                            cameraPosition.X = reader.ReadSingle();
+                            cameraPosition.Y = reader.ReadSingle();
+                            cameraPosition.Z = reader.ReadSingle();
 
 
 
@@ -1317,11 +1317,11 @@ public sealed partial class MainGame : Game
 
                     case 4:
                         {
-                            Int32 id = gao.ReadInt32();
+                            Int32 id = reader.ReadInt32();
 
-                            byte method = gao.ReadByte();
+                            byte method = reader.ReadByte();
 
-                            Int32 cid = gao.ReadInt32();
+                            Int32 cid = reader.ReadInt32();
 
                             if (IsCellReady(1, method))
                             {
@@ -1338,11 +1338,11 @@ public sealed partial class MainGame : Game
 
                         {
 
-                            Int32 index = gao.ReadInt32();
+                            Int32 index = reader.ReadInt32();
 
-                            byte method = gao.ReadByte();
+                            byte method = reader.ReadByte();
 
-                            Int32 cid = gao.ReadInt32();
+                            Int32 cid = reader.ReadInt32();
 
 
                             if (index < TopLeftLayout.Cells.Length)
@@ -1364,33 +1364,33 @@ public sealed partial class MainGame : Game
                     case 2:
                         {
                             ChunkCoord key = new ChunkCoord();
-                            key.X = gao.ReadInt32();
-                            key.Y = gao.ReadInt32();
-                            key.Z = gao.ReadInt32();
+                            key.X = reader.ReadInt32();
+                            key.Y = reader.ReadInt32();
+                            key.Z = reader.ReadInt32();
 
                             ChunkColumn c = new ChunkColumn(key);
 
-                            byte chr = gao.ReadByte();
+                            byte chr = reader.ReadByte();
 
                             for (int chi = 0; chi < chr; chi++)
                             {
 
-                                byte id = gao.ReadByte();
-                                TileChunk mal = c.GetOrLoadChunk(id);
-                                mal.LoadTileData(gao);
-                                ClearInvalidCells(mal);
+                                byte id = reader.ReadByte();
+                                TileChunk chunk = c.GetOrLoadChunk(id);
+                                chunk.LoadTileData(reader);
+                                ClearInvalidCells(chunk);
                             }
 
                             // Observer lists appear in column records only from version 3 onward.
                             if (version > 2)
                             {
-                                Int32 mch = gao.ReadInt32();
+                                Int32 mch = reader.ReadInt32();
                                 for (int ichi = 0; ichi < mch; ichi++)
                                 {
 
-                                    Blueprint rr = new Blueprint();
-                                    rr.Load(gao);
-                                    c.Observers.AddLast(rr);
+                                    Blueprint blueprint = new Blueprint();
+                                    blueprint.Load(reader);
+                                    c.Observers.AddLast(blueprint);
 
                                 }
 
