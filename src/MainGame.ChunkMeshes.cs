@@ -182,17 +182,17 @@ public sealed partial class MainGame : Game
                     for (int j = 0; j < chunkColumn.Entries.Length; j++)
                     {
                         // get chunk
-                        EntityRecord p_chunk = chunkColumn.Entries[j];
-                        if (p_chunk != null && p_chunk.Entries != null)
+                        EntityRecord record = chunkColumn.Entries[j];
+                        if (record != null && record.Entries != null)
                         {
-                            FaceData pvertlist = p_chunk.Entries[ik];
+                            FaceData face = record.Entries[ik];
                             // Merging relies on bfz stamps set in MergeCellFaces. passStamp must
                             // have been advanced before this call, or cells stamped in an earlier
                             // build are wrongly skipped.
-                            if (pvertlist != null && pvertlist.IsFluidFace > 0 && ik == 1 && p_chunk.Cell.GetLevel() == 1)
+                            if (face != null && face.IsFluidFace > 0 && ik == 1 && record.Cell.GetLevel() == 1)
                             {
                                 // make shadow mesh
-                                this.MergeCellFaces(m.Column, p_chunk, TileTable.Meshes[2]);
+                                this.MergeCellFaces(m.Column, record, TileTable.Meshes[2]);
                                 m.Column.NeedsRebuild = true;
                             }
                         }
@@ -519,48 +519,48 @@ public sealed partial class MainGame : Game
         {
             for (int j = 31; j >= 0; j--)
             {
-                TileChunk p_chunkm = m.Column.GetChunk(j);
+                TileChunk chunk = m.Column.GetChunk(j);
 
-                if (p_chunkm != null && p_chunkm.Entries != null)
+                if (chunk != null && chunk.Entries != null)
                 {
-                    for (int i = 0; i < p_chunkm.Entries.Length; i++)
+                    for (int i = 0; i < chunk.Entries.Length; i++)
                     {
-                        EntityRecord p_chunk = p_chunkm.Entries[i];
+                        EntityRecord record = chunk.Entries[i];
                         // for each chunk
-                        if (p_chunk != null)
+                        if (record != null)
                         {
                             // build for EACH face level
-                            if (CellInfo.IsKnownKind(p_chunk.Cell.GetKind()))
+                            if (CellInfo.IsKnownKind(record.Cell.GetKind()))
                             {
-                                Chunk bp = TileTable.Tiles[p_chunk.Cell.GetKind()];
+                                Chunk bp = TileTable.Tiles[record.Cell.GetKind()];
                                 // Index 0 marks tile-built blocks; a nonzero Index is a prebuilt
                                 // cube handled in the second sweep.
                                 if (bp.Index == 0)
                                 {
-                                    if (p_chunk.Entries != null)
+                                    if (record.Entries != null)
                                     {
                                         for (ik = 0; ik < 8; ik++)
                                         {
-                                            BlendLayout s = FindBlock(p_chunk.Cell.GetKind(), (byte)ik);
+                                            BlendLayout s = FindBlock(record.Cell.GetKind(), (byte)ik);
                                             if (s != null)
                                             {
-                                                FaceData pvertlist = p_chunk.Entries[ik];
-                                                if (pvertlist != null)
+                                                FaceData face = record.Entries[ik];
+                                                if (face != null)
                                                 {
-                                                    CellList guchunk = null;
-                                                    guchunk = TileTable.Meshes[ik];
-                                                    if (IsFloorBlock(p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue()) && !this.IsFaceVisible(p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue()))
+                                                    CellList mesh = null;
+                                                    mesh = TileTable.Meshes[ik];
+                                                    if (IsFloorBlock(record.Cell.GetKind(), record.Cell.GetValue()) && !this.IsFaceVisible(record.Cell.GetKind(), record.Cell.GetValue()))
                                                     {
                                                         switch (s.Shape)
                                                         {
                                                             case 0:
-                                                                this.CollectEightByEightFaces(mi, m, p_chunk.Header.X, p_chunk.Header.Y, p_chunk.Header.Z, p_chunk, ik, pvertlist, p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue(), guchunk);
+                                                                this.CollectEightByEightFaces(mi, m, record.Header.X, record.Header.Y, record.Header.Z, record, ik, face, record.Cell.GetKind(), record.Cell.GetValue(), mesh);
                                                                 break;
                                                             case 5:
-                                                                CollectDirectionalFaces(mi, m, p_chunk.Header.X, p_chunk.Header.Y, p_chunk.Header.Z, p_chunk, ik, pvertlist, p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue(), guchunk);
+                                                                CollectDirectionalFaces(mi, m, record.Header.X, record.Header.Y, record.Header.Z, record, ik, face, record.Cell.GetKind(), record.Cell.GetValue(), mesh);
                                                                 break;
                                                             case 8://four level block
-                                                                AppendBlockGeometry(mi, m, p_chunk.Header.X, p_chunk.Header.Y, p_chunk.Header.Z, p_chunk, ik, pvertlist, p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue(), guchunk);
+                                                                AppendBlockGeometry(mi, m, record.Header.X, record.Header.Y, record.Header.Z, record, ik, face, record.Cell.GetKind(), record.Cell.GetValue(), mesh);
                                                                 break;
                                                         }
                                                     }
@@ -578,41 +578,41 @@ public sealed partial class MainGame : Game
 
         for (int j = 31; j >= 0; j--)
         {
-            TileChunk p_chunkm = m.Column.GetChunk(j);
-            if (p_chunkm != null && p_chunkm.Entries != null)
+            TileChunk chunk = m.Column.GetChunk(j);
+            if (chunk != null && chunk.Entries != null)
             {
-                for (int i = 0; i < p_chunkm.Entries.Length; i++)
+                for (int i = 0; i < chunk.Entries.Length; i++)
                 {
-                    EntityRecord p_chunk = p_chunkm.Entries[i];
+                    EntityRecord record = chunk.Entries[i];
                     // for each chunk
-                    if (p_chunk != null)
+                    if (record != null)
                     {
-                        if (IsFloorBlock(p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue()) && !this.IsFaceVisible(p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue()))
+                        if (IsFloorBlock(record.Cell.GetKind(), record.Cell.GetValue()) && !this.IsFaceVisible(record.Cell.GetKind(), record.Cell.GetValue()))
                         {
-                            Chunk bp = TileTable.Tiles[p_chunk.Cell.GetKind()];
+                            Chunk bp = TileTable.Tiles[record.Cell.GetKind()];
                             if (bp.Index != 0)
                             {
                                 // do geometry process
-                                this.EmitCubeFaces(p_chunk, TileTable.Meshes[6], bp.Index, bp.PositionC, bp.PositionA, bp.PositionB, 0);
+                                this.EmitCubeFaces(record, TileTable.Meshes[6], bp.Index, bp.PositionC, bp.PositionA, bp.PositionB, 0);
                             }
-                            else if (p_chunk.Entries != null)
+                            else if (record.Entries != null)
                             {
                                 for (ik = 0; ik < 8; ik++)
                                 {
-                                    BlendLayout s = FindBlock(p_chunk.Cell.GetKind(), (byte)ik);
+                                    BlendLayout s = FindBlock(record.Cell.GetKind(), (byte)ik);
                                     if (s != null)
                                     {
-                                        FaceData pvertlist = p_chunk.Entries[ik];
+                                        FaceData face = record.Entries[ik];
                                         // Faces already stamped with passStamp were emitted by the
                                         // merged collectors in the first sweep and are skipped
                                         // here, so they are not drawn twice.
-                                        if (pvertlist != null && pvertlist.Stamp != passStamp)
+                                        if (face != null && face.Stamp != passStamp)
                                         {
-                                            CellList guchunk = null;
-                                            guchunk = TileTable.Meshes[ik];
-                                            if (IsFloorBlock(p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue()) && !this.IsFaceVisible(p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue()))
+                                            CellList mesh = null;
+                                            mesh = TileTable.Meshes[ik];
+                                            if (IsFloorBlock(record.Cell.GetKind(), record.Cell.GetValue()) && !this.IsFaceVisible(record.Cell.GetKind(), record.Cell.GetValue()))
                                             {
-                                                this.AppendVoxelFaces(m, mi, p_chunk, 1, 1, ik, pvertlist, p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue(), guchunk);
+                                                this.AppendVoxelFaces(m, mi, record, 1, 1, ik, face, record.Cell.GetKind(), record.Cell.GetValue(), mesh);
                                             }
                                         }
                                     }
@@ -642,7 +642,7 @@ public sealed partial class MainGame : Game
         {
             int ik = 0;
 
-            CellGrid temporary_iv3 = GetTile(m.Column.ChunkKey);
+            CellGrid grid = GetTile(m.Column.ChunkKey);
             // Must come before any stamping: every merge check compares against this new value.
             passStamp++;
             BuildBlockMeshes(m, state);
@@ -651,38 +651,38 @@ public sealed partial class MainGame : Game
                 TileTable.Meshes[i].Clear();
             for (int j = 31; j >= 0; j--)
             {
-                TileChunk p_chunkm = m.Column.GetChunk(j);
-                if (p_chunkm != null && p_chunkm.Entries != null)
+                TileChunk chunk = m.Column.GetChunk(j);
+                if (chunk != null && chunk.Entries != null)
                 {
-                    for (int i = 0; i < p_chunkm.Entries.Length; i++)
+                    for (int i = 0; i < chunk.Entries.Length; i++)
                     {
-                        EntityRecord p_chunk = p_chunkm.Entries[i];
+                        EntityRecord record = chunk.Entries[i];
                         // for each chunk
-                        if (p_chunk != null && IsTallGrassBlock(p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue()))
+                        if (record != null && IsTallGrassBlock(record.Cell.GetKind(), record.Cell.GetValue()))
                         {
-                            Chunk bp = TileTable.Tiles[p_chunk.Cell.GetKind()];
+                            Chunk bp = TileTable.Tiles[record.Cell.GetKind()];
                             if (bp.Index != 0)
                             {
                                 // do geometry process
-                                this.EmitCubeFaces(p_chunk, TileTable.Meshes[6], bp.Index, bp.PositionC, bp.PositionA, bp.PositionB, 0);
+                                this.EmitCubeFaces(record, TileTable.Meshes[6], bp.Index, bp.PositionC, bp.PositionA, bp.PositionB, 0);
                             }
                             else
                             {
                                 for (ik = 0; ik < 8; ik++)
                                 {
-                                    BlendLayout s = FindBlock(p_chunk.Cell.GetKind(), (byte)ik);
-                                    if (s != null && p_chunk.Entries != null)
+                                    BlendLayout s = FindBlock(record.Cell.GetKind(), (byte)ik);
+                                    if (s != null && record.Entries != null)
                                     {
-                                        FaceData pvertlist = p_chunk.Entries[ik];
-                                        if (pvertlist != null)
+                                        FaceData face = record.Entries[ik];
+                                        if (face != null)
                                         {
-                                            CellList guchunk = null;
-                                            guchunk = TileTable.Meshes[6];
+                                            CellList mesh = null;
+                                            mesh = TileTable.Meshes[6];
                                             // Repeats the outer tall-grass test, so it always
                                             // holds here.
-                                            if (IsTallGrassBlock(p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue()))
+                                            if (IsTallGrassBlock(record.Cell.GetKind(), record.Cell.GetValue()))
                                             {
-                                                this.AppendVoxelFaces(m, temporary_iv3, p_chunk, 1, 1, ik, pvertlist, p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue(), guchunk);
+                                                this.AppendVoxelFaces(m, grid, record, 1, 1, ik, face, record.Cell.GetKind(), record.Cell.GetValue(), mesh);
                                             }
                                         }
                                     }
@@ -698,28 +698,28 @@ public sealed partial class MainGame : Game
                 TileTable.Meshes[j].Clear();
             for (int j = 31; j >= 0; j--)
             {
-                TileChunk p_chunkm = m.Column.GetChunk(j);
-                if (p_chunkm != null && p_chunkm.Entries != null)
+                TileChunk chunk = m.Column.GetChunk(j);
+                if (chunk != null && chunk.Entries != null)
                 {
                     for (ik = 0; ik < 8; ik++)
                     {
-                        for (int i = 0; i < p_chunkm.Entries.Length; i++)
+                        for (int i = 0; i < chunk.Entries.Length; i++)
                         {
-                            EntityRecord p_chunk = p_chunkm.Entries[i];
+                            EntityRecord record = chunk.Entries[i];
                             // for each chunk
-                            if (p_chunk != null)
+                            if (record != null)
                             {
-                                BlendLayout s = FindBlock(p_chunk.Cell.GetKind(), (byte)ik);
-                                if (s != null && p_chunk.Entries != null)
+                                BlendLayout s = FindBlock(record.Cell.GetKind(), (byte)ik);
+                                if (s != null && record.Entries != null)
                                 {
-                                    FaceData pvertlist = p_chunk.Entries[ik];
-                                    if (pvertlist != null)
+                                    FaceData face = record.Entries[ik];
+                                    if (face != null)
                                     {
-                                        CellList guchunk = null;
-                                        guchunk = TileTable.Meshes[0];
-                                        if (this.IsPlantBlock(p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue()))
+                                        CellList mesh = null;
+                                        mesh = TileTable.Meshes[0];
+                                        if (this.IsPlantBlock(record.Cell.GetKind(), record.Cell.GetValue()))
                                         {
-                                            this.AppendVoxelFaces(m, temporary_iv3, p_chunk, 1, 1, ik, pvertlist, p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue(), guchunk);
+                                            this.AppendVoxelFaces(m, grid, record, 1, 1, ik, face, record.Cell.GetKind(), record.Cell.GetValue(), mesh);
                                         }
                                     }
                                 }
@@ -734,26 +734,26 @@ public sealed partial class MainGame : Game
                 TileTable.Meshes[j].Clear();
             for (int j = 31; j >= 0; j--)
             {
-                TileChunk p_chunkm = m.Column.GetChunk(j);
-                if (p_chunkm != null && p_chunkm.Entries != null)
+                TileChunk chunk = m.Column.GetChunk(j);
+                if (chunk != null && chunk.Entries != null)
                 {
-                    for (int i = 0; i < p_chunkm.Entries.Length; i++)
+                    for (int i = 0; i < chunk.Entries.Length; i++)
                     {
-                        EntityRecord p_chunk = p_chunkm.Entries[i];
+                        EntityRecord record = chunk.Entries[i];
                         // for each chunk
-                        if (p_chunk != null && IsLiquid(p_chunk.Cell.GetKind()))
+                        if (record != null && IsLiquid(record.Cell.GetKind()))
                         {
                             // Liquid value 1 takes the neighbour-face builder; every other value
                             // is built as an oriented block.
-                            if (p_chunk.Cell.GetValue() == 1)
+                            if (record.Cell.GetValue() == 1)
                             {
                                 // do geometry process
-                                this.EmitNeighborFaces(m, p_chunk, p_chunk.Cell.GetKind(), TileTable.Meshes[0]);
+                                this.EmitNeighborFaces(m, record, record.Cell.GetKind(), TileTable.Meshes[0]);
                             }
                             else
                             {
                                 // do geometry process
-                                this.EmitOrientedBlock(m, p_chunk, p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue(), TileTable.Meshes[0]);
+                                this.EmitOrientedBlock(m, record, record.Cell.GetKind(), record.Cell.GetValue(), TileTable.Meshes[0]);
                             }
                         }
                     }
@@ -765,29 +765,29 @@ public sealed partial class MainGame : Game
                 TileTable.Meshes[j].Clear();
             for (int j = 31; j >= 0; j--)
             {
-                TileChunk p_chunkm = m.Column.GetChunk(j);
-                if (p_chunkm != null && p_chunkm.Entries != null)
+                TileChunk chunk = m.Column.GetChunk(j);
+                if (chunk != null && chunk.Entries != null)
                 {
                     // for each level
                     for (ik = 0; ik < 8; ik++)
                     {
                         // for each chunk
-                        for (int i = 0; i < p_chunkm.Entries.Length; i++)
+                        for (int i = 0; i < chunk.Entries.Length; i++)
                         {
-                            EntityRecord p_chunk = p_chunkm.Entries[i];
-                            if (p_chunk != null)
+                            EntityRecord record = chunk.Entries[i];
+                            if (record != null)
                             {
-                                BlendLayout s = FindBlock(p_chunk.Cell.GetKind(), (byte)ik);
-                                if (s != null && p_chunk.Entries != null)
+                                BlendLayout s = FindBlock(record.Cell.GetKind(), (byte)ik);
+                                if (s != null && record.Entries != null)
                                 {
-                                    FaceData pvertlist = p_chunk.Entries[ik];
-                                    if (pvertlist != null)
+                                    FaceData face = record.Entries[ik];
+                                    if (face != null)
                                     {
-                                        CellList guchunk = null;
-                                        guchunk = TileTable.Meshes[0];
-                                        if (this.IsCeilingBlock(p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue()))
+                                        CellList mesh = null;
+                                        mesh = TileTable.Meshes[0];
+                                        if (this.IsCeilingBlock(record.Cell.GetKind(), record.Cell.GetValue()))
                                         {
-                                            this.AppendVoxelFaces(m, temporary_iv3, p_chunk, 1, 1, ik, pvertlist, p_chunk.Cell.GetKind(), p_chunk.Cell.GetValue(), guchunk);
+                                            this.AppendVoxelFaces(m, grid, record, 1, 1, ik, face, record.Cell.GetKind(), record.Cell.GetValue(), mesh);
                                         }
                                     }
                                 }
@@ -797,7 +797,7 @@ public sealed partial class MainGame : Game
                 }
             }
             this.UploadVertices(ref state.Overlays[2], TileTable.Meshes[0].GetItems(), TileTable.Meshes[0].GetCount());
-            this.BuildChunkMesh(temporary_iv3, m, state);
+            this.BuildChunkMesh(grid, m, state);
             // Runs last because it clears four of the shared buffers itself.
             this.BuildChunkMeshes(m, state);
         }
@@ -845,21 +845,21 @@ public sealed partial class MainGame : Game
         }
     }
 
-    private bool IsFaceVisible(byte ec, byte type_dat, byte thissolid, byte watersolid)
+    private bool IsFaceVisible(byte kind, byte value, byte shape, byte subLevel)
     {
         // Shapes 1 to 5 count as visible unless the kind is 2, and then only when the sub-level is
         // nonzero. IsFaceExposed is the same check without shape 1.
-        if (thissolid == 2 || thissolid == 3 || thissolid == 4 || thissolid == 5 || thissolid == 1)
-            if (ec != 2)
-                return watersolid > 0;
+        if (shape == 2 || shape == 3 || shape == 4 || shape == 5 || shape == 1)
+            if (kind != 2)
+                return subLevel > 0;
         return false;
     }
 
-    private bool IsFaceExposed(byte ec, byte type_dat, byte thissolid, byte watersolid)
+    private bool IsFaceExposed(byte kind, byte value, byte shape, byte subLevel)
     {
-        if (thissolid == 2 || thissolid == 3 || thissolid == 4 || thissolid == 5)
-            if (ec != 2)
-                return watersolid > 0;
+        if (shape == 2 || shape == 3 || shape == 4 || shape == 5)
+            if (kind != 2)
+                return subLevel > 0;
         return false;
     }
 
@@ -867,34 +867,34 @@ public sealed partial class MainGame : Game
     /// Returns false for shape 1 when the sub-level is nonzero, and for kind 2; everything else
     /// counts as solid.
     /// </summary>
-    private bool IsSolidNeighbor(byte ec, byte type_dat, byte thissolid, byte watersolid)
+    private bool IsSolidNeighbor(byte kind, byte value, byte shape, byte subLevel)
     {
-        if (thissolid == 1)
-            if (watersolid > 0)
+        if (shape == 1)
+            if (subLevel > 0)
                 return false;
 
-        if (ec == 2)
+        if (kind == 2)
             return false;
 
         return true;
     }
 
     /// <summary>
-    /// True only for kind 0 when either the float value or the level is zero.
+    /// True only for kind 0 when either subLevel or shape is zero.
     /// </summary>
-    private bool IsFaceLit(byte ec, byte type_dat, byte thissolid, float watersolid)
+    private bool IsFaceLit(byte kind, byte value, byte shape, float subLevel)
     {
-        if (ec == 0)
-            if (watersolid == 0 || thissolid == 0)
+        if (kind == 0)
+            if (subLevel == 0 || shape == 0)
                 return true;
         return false;
     }
 
-    private bool IsFaceShaded(byte ec, byte type_dat, byte thissolid, float watersolid)
+    private bool IsFaceShaded(byte kind, byte value, byte shape, float subLevel)
     {
-        if (ec == 2)
+        if (kind == 2)
             return true;
-        if (watersolid == 1 && thissolid > 0)
+        if (subLevel == 1 && shape > 0)
             return true;
         return false;
     }
@@ -968,14 +968,14 @@ public sealed partial class MainGame : Game
     /// and 1 and 3 reject each other, as do 2 and 4. Layouts 5 to 13 and unknown values always
     /// connect.
     /// </summary>
-    private bool CanConnect(BlendLayout type, BlendLayout type_dat2)
+    private bool CanConnect(BlendLayout type, BlendLayout otherLayout)
     {
         bool flagIndicator = true;
         switch (type.Shape)
         {
             case (byte)0:
                 {
-                    if (type_dat2.Shape == 0)
+                    if (otherLayout.Shape == 0)
                     {
                         flagIndicator = false;
                     }
@@ -983,7 +983,7 @@ public sealed partial class MainGame : Game
                 break;
             case (byte)3:
                 {
-                    if (type_dat2.Shape == 1 || type_dat2.Shape == 0)
+                    if (otherLayout.Shape == 1 || otherLayout.Shape == 0)
                     {
                         flagIndicator = false;
                     }
@@ -991,7 +991,7 @@ public sealed partial class MainGame : Game
                 break;
             case (byte)1:
                 {
-                    if (type_dat2.Shape == 3 || type_dat2.Shape == 0)
+                    if (otherLayout.Shape == 3 || otherLayout.Shape == 0)
                     {
                         flagIndicator = false;
                     }
@@ -999,7 +999,7 @@ public sealed partial class MainGame : Game
                 break;
             case (byte)4:
                 {
-                    if (type_dat2.Shape == 2 || type_dat2.Shape == 0)
+                    if (otherLayout.Shape == 2 || otherLayout.Shape == 0)
                     {
                         flagIndicator = false;
                     }
@@ -1007,7 +1007,7 @@ public sealed partial class MainGame : Game
                 break;
             case (byte)2:
                 {
-                    if (type_dat2.Shape == 4 || type_dat2.Shape == 0)
+                    if (otherLayout.Shape == 4 || otherLayout.Shape == 0)
                     {
                         flagIndicator = false;
                     }
@@ -1036,20 +1036,20 @@ public sealed partial class MainGame : Game
     /// IsFluidFace 1 unless a neighbour blocks it. The entity is created lazily, so it stays null when
     /// shape is 0 or no face survives.
     /// </summary>
-    private EntityRecord BuildCellFaces(ChunkContext context, SByteVector wp, byte lookup55, byte height)
+    private EntityRecord BuildCellFaces(ChunkContext context, SByteVector wp, byte shape, byte height)
     {
-        EntityRecord chunkm = null;
+        EntityRecord record = null;
 
-        if (lookup55 != 0)
+        if (shape != 0)
         {
             // check if the sides are clear too
             for (int p = 0; p < 8; p++)
             {
-                BlendLayout textest2 = this.GetBlock((byte)0, lookup55, (float)height, (byte)p);
-                if (textest2 != null)
+                BlendLayout layout = this.GetBlock((byte)0, shape, (float)height, (byte)p);
+                if (layout != null)
                 {
                     bool flag1 = true;
-                    switch (lookup55)
+                    switch (shape)
                     {
                         case 1:
                         case 2:
@@ -1057,23 +1057,23 @@ public sealed partial class MainGame : Game
                         case 4:
                         case 5:
                             {
-                                ChunkContext chunkm3 = context;
+                                ChunkContext neighborContext = context;
                                 SByteVector pos10 = wp;
                                 // The neighbour offset comes from the layout's SlopeAxis vector and is
                                 // narrowed to sbyte before it is added.
-                                pos10.X += (sbyte)textest2.SlopeAxis.X;
-                                pos10.Y += (sbyte)textest2.SlopeAxis.Y;
-                                pos10.Z += (sbyte)textest2.SlopeAxis.Z;
+                                pos10.X += (sbyte)layout.SlopeAxis.X;
+                                pos10.Y += (sbyte)layout.SlopeAxis.Y;
+                                pos10.Z += (sbyte)layout.SlopeAxis.Z;
 
                                 // make pos10
-                                this.WrapToChunk(ref chunkm3, ref pos10);
-                                if (chunkm3 != null)
+                                this.WrapToChunk(ref neighborContext, ref pos10);
+                                if (neighborContext != null)
                                 {
                                     byte typ;
                                     byte dat;
                                     byte layer;
                                     byte nodat;
-                                    chunkm3.Column.GetBlockQuad(pos10, out dat, out typ, out layer, out nodat);
+                                    neighborContext.Column.GetBlockQuad(pos10, out dat, out typ, out layer, out nodat);
                                     if (dat == 2)
                                     {
                                         flag1 = false;
@@ -1114,24 +1114,24 @@ public sealed partial class MainGame : Game
 
                     if (flag1)
                     {
-                        if (chunkm == null)
+                        if (record == null)
                         {
-                            chunkm = Registry.Parsers.Rent();
-                            chunkm.Code = -1;
-                            chunkm.Flags = 0;
-                            chunkm.Cell = default(CellInfo);
-                            chunkm.Header = wp;
-                            chunkm.Entries = Registry.Validators.RentArray(8);
+                            record = Registry.Parsers.Rent();
+                            record.Code = -1;
+                            record.Flags = 0;
+                            record.Cell = default(CellInfo);
+                            record.Header = wp;
+                            record.Entries = Registry.Validators.RentArray(8);
                         }
-                        FaceData pv31 = Registry.Importers.Rent();
-                        pv31.RawLight = default(VertexChannels);
-                        pv31.IsFluidFace = 1;
-                        chunkm.Entries[p] = pv31;
+                        FaceData face = Registry.Importers.Rent();
+                        face.RawLight = default(VertexChannels);
+                        face.IsFluidFace = 1;
+                        record.Entries[p] = face;
                     }
                 }
             }
         }
-        return chunkm;
+        return record;
     }
     #endregion
     #endregion
