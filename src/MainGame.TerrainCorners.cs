@@ -251,37 +251,37 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 				}
 			}
 		}
-		int Yeets =0;
+		int filledCount =0;
 		for(int WW = 0; WW < 8; WW++)
 		{
 			// Shifting right by 7 adds 1 for any byte of 128 or more. The pattern tests below,
 			// however, match exactly 128, so a counted corner with some other high value falls
 			// through to shape 2.
-			Yeets += Z[WW]>>7;
+			filledCount += Z[WW]>>7;
 		}
-		byte Bye = 1;
-		switch(Yeets)
+		byte shape = 1;
+		switch(filledCount)
 		{
 			// No filled corners gives shape 0. Shape 2 is the fallback for every count or pattern
 			// that has no dedicated code.
 			case 0: {
-				Bye = 0;
+				shape = 0;
 			} break;
 			case 1: {
 				// With a single filled corner, the first match in this order wins. For example,
 				// only Z[3] set gives 12, and only Z[6] set gives 15.
-				if(Z[0]==128){ Bye =14;} else if(Z[3]==128){Bye =12;} else if(Z[1]==128){Bye =13;}
-				else if(Z[2]==128){Bye =11;} else if(Z[4]==128){Bye =18;} else if(Z[7]==128){Bye =16;}
-				else if(Z[5]==128){Bye =17;} else if(Z[6]==128){Bye =15;} else {Bye =2;}
+				if(Z[0]==128){ shape =14;} else if(Z[3]==128){shape =12;} else if(Z[1]==128){shape =13;}
+				else if(Z[2]==128){shape =11;} else if(Z[4]==128){shape =18;} else if(Z[7]==128){shape =16;}
+				else if(Z[5]==128){shape =17;} else if(Z[6]==128){shape =15;} else {shape =2;}
 			} break;
 			case 2: {
 				// Bottom pairs give 3–6, top pairs give 7–10, and vertical pairs (one corner with
 				// the corner directly above it) give 27–30.
-				if(Z[0]==128 && Z[1]==128){Bye =4;} else if(Z[3]==128 && Z[2]==128){Bye =3;} else if(Z[1]==128 && Z[2]==128){Bye =5;}
-				else if(Z[0]==128 && Z[3]==128){Bye =6;} else if(Z[4]==128 && Z[5]==128){Bye =8;} else if(Z[7]==128 && Z[6]==128){Bye =7;}
-				else if(Z[5]==128 && Z[6]==128){Bye =9;} else if(Z[4]==128 && Z[7]==128){Bye =10;} else if(Z[5]==128 && Z[1]==128){Bye =27;}
-				else if(Z[6]==128 && Z[2]==128){Bye =28;} else if(Z[7]==128 && Z[3]==128){Bye =29;} else if(Z[4]==128 && Z[0]==128){Bye =30;}
-				else {Bye =2;}
+				if(Z[0]==128 && Z[1]==128){shape =4;} else if(Z[3]==128 && Z[2]==128){shape =3;} else if(Z[1]==128 && Z[2]==128){shape =5;}
+				else if(Z[0]==128 && Z[3]==128){shape =6;} else if(Z[4]==128 && Z[5]==128){shape =8;} else if(Z[7]==128 && Z[6]==128){shape =7;}
+				else if(Z[5]==128 && Z[6]==128){shape =9;} else if(Z[4]==128 && Z[7]==128){shape =10;} else if(Z[5]==128 && Z[1]==128){shape =27;}
+				else if(Z[6]==128 && Z[2]==128){shape =28;} else if(Z[7]==128 && Z[3]==128){shape =29;} else if(Z[4]==128 && Z[0]==128){shape =30;}
+				else {shape =2;}
 			} break;
 			case 3: {
 				int NearSE =0;
@@ -303,24 +303,24 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 				if(Z[5]==128){NearNE++; NearUDW++; NearUDS++; NearUDE++;}
 				if(Z[7]==128){NearSW++; NearUDN++; NearUDW++; NearUDS++;}
 				if(Z[6]==128){NearNW++; NearUDN++; NearUDW++; NearUDE++;}
-				if(NearNW == 3){Bye =19;} else if(NearSW == 3){Bye =20;} else if(NearNE == 3){Bye =21;}
-				else if(NearSE == 3){Bye =22;} else if(NearUDW == 3){Bye =23;} else if(NearUDN == 3){Bye =24;}
-				else if(NearUDE == 3){Bye =25;} else if(NearUDS == 3){Bye =26;} else {Bye =2;}
+				if(NearNW == 3){shape =19;} else if(NearSW == 3){shape =20;} else if(NearNE == 3){shape =21;}
+				else if(NearSE == 3){shape =22;} else if(NearUDW == 3){shape =23;} else if(NearUDN == 3){shape =24;}
+				else if(NearUDE == 3){shape =25;} else if(NearUDS == 3){shape =26;} else {shape =2;}
 			} break;
 			case 4: {
 				// Four filled corners map to the same codes as three when the fourth completes
 				// that group. For example, 0, 1, 3 and 4 give 22.
-				if(Z[0]==128 && Z[1]==128 && Z[3]==128 && Z[4]==128){Bye =22;} else if(Z[0]==128 && Z[3]==128 && Z[2]==128 && Z[7]==128){Bye =20;}
-				else if(Z[0]==128 && Z[1]==128 && Z[2]==128 && Z[5]==128){Bye =21;} else if(Z[3]==128 && Z[1]==128 && Z[2]==128 && Z[6]==128){Bye =19;}
-				else if(Z[0]==128 && Z[4]==128 && Z[5]==128 && Z[7]==128){Bye =26;} else if(Z[3]==128 && Z[4]==128 && Z[6]==128 && Z[7]==128){Bye =24;}
-				else if(Z[1]==128 && Z[4]==128 && Z[5]==128 && Z[6]==128){Bye =25;} else if(Z[2]==128 && Z[5]==128 && Z[6]==128 && Z[7]==128){Bye =23;}
-				else {Bye =2;}
+				if(Z[0]==128 && Z[1]==128 && Z[3]==128 && Z[4]==128){shape =22;} else if(Z[0]==128 && Z[3]==128 && Z[2]==128 && Z[7]==128){shape =20;}
+				else if(Z[0]==128 && Z[1]==128 && Z[2]==128 && Z[5]==128){shape =21;} else if(Z[3]==128 && Z[1]==128 && Z[2]==128 && Z[6]==128){shape =19;}
+				else if(Z[0]==128 && Z[4]==128 && Z[5]==128 && Z[7]==128){shape =26;} else if(Z[3]==128 && Z[4]==128 && Z[6]==128 && Z[7]==128){shape =24;}
+				else if(Z[1]==128 && Z[4]==128 && Z[5]==128 && Z[6]==128){shape =25;} else if(Z[2]==128 && Z[5]==128 && Z[6]==128 && Z[7]==128){shape =23;}
+				else {shape =2;}
 			} break;
 			default:
-				Bye =2;
+				shape =2;
 				break;
 		}
-		return Bye;
+		return shape;
 	}
 	public int ComputeCellIndex(ChunkColumn Origin, SByteVector BiomePos)
 	{
@@ -514,16 +514,16 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 	/// </summary>
 	private void PickCornerShape(bool CornerTopLeft, bool CornerTopRight, bool CornerBottomLeft, bool CornerBottomRight, ref byte Biome_Flip_Areas, ref byte Biome_Flip, byte Type)
 	{
-		int JungusJoe=0;
+		int filledCount=0;
 		if(CornerTopLeft)
-			JungusJoe++;
+			filledCount++;
 		if(CornerTopRight)
-			JungusJoe++;
+			filledCount++;
 		if(CornerBottomLeft)
-			JungusJoe++;
+			filledCount++;
 		if(CornerBottomRight)
-			JungusJoe++;
-		switch(JungusJoe)
+			filledCount++;
+		switch(filledCount)
 		{
 				default: return;
 			// No corners uses group 8 with the given Type. All four corners sets group 0 and
@@ -643,31 +643,31 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 				break;
 		}
 	}
-	private void ClassifyEdgeCase(float Value1, float Value2, float Value3, float Value4, float IsMG, byte RootType, ref byte Random_Areas_Divider, ref byte Flip_Random_Areas_Divider) {
-		int flipLol = 0;
-		int flipLol2 = 0;
-		int flipLol3 = 0;
-		int flipLol4 = 0;
-		int flipLol5 = 0;
-		// Counts the values that are strictly above IsMG, so a value equal to the threshold counts
+	private void ClassifyEdgeCase(float Value1, float Value2, float Value3, float Value4, float threshold, byte RootType, ref byte Random_Areas_Divider, ref byte Flip_Random_Areas_Divider) {
+		int above1 = 0;
+		int above2 = 0;
+		int above3 = 0;
+		int above4 = 0;
+		int aboveCount = 0;
+		// Counts the values that are strictly above threshold, so a value equal to the threshold counts
 		// as below.
-		if(Value1 > IsMG) {
-			flipLol = 1;
-			flipLol5++;
+		if(Value1 > threshold) {
+			above1 = 1;
+			aboveCount++;
 		}
-		if(Value2 > IsMG) {
-			flipLol2 = 1;
-			flipLol5++;
+		if(Value2 > threshold) {
+			above2 = 1;
+			aboveCount++;
 		}
-		if(Value3 > IsMG) {
-			flipLol3 = 1;
-			flipLol5++;
+		if(Value3 > threshold) {
+			above3 = 1;
+			aboveCount++;
 		}
-		if(Value4 > IsMG) {
-			flipLol4 = 1;
-			flipLol5++;
+		if(Value4 > threshold) {
+			above4 = 1;
+			aboveCount++;
 		}
-		switch(flipLol5)
+		switch(aboveCount)
 		{
 			default: return;
 			case 0:
@@ -677,15 +677,15 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 			// Flip_Random_Areas_Divider, because no branch assigns 0.
 			case 1:
 				Random_Areas_Divider = 1;
-				if((flipLol2)==1)
+				if((above2)==1)
 				{
 					Flip_Random_Areas_Divider =1;
 				}
-				if((flipLol3)==1)
+				if((above3)==1)
 				{
 					Flip_Random_Areas_Divider =2;
 				}
-				if((flipLol4)==1)
+				if((above4)==1)
 				{
 					Flip_Random_Areas_Divider =3;
 					return;
@@ -694,22 +694,22 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 			case 2:
 				// Only adjacent pairs in the cycle 1-2-3-4 match. If Value1 and Value3 are above,
 				// or Value2 and Value4, both outputs are left unchanged.
-				if((flipLol+flipLol4)==2)
+				if((above1+above4)==2)
 				{
 					Random_Areas_Divider = 2;
 					Flip_Random_Areas_Divider = 0;
 				}
-				if((flipLol2+flipLol)==2)
+				if((above2+above1)==2)
 				{
 					Random_Areas_Divider = 2;
 					Flip_Random_Areas_Divider = 1;
 				}
-				if((flipLol3+flipLol2)==2)
+				if((above3+above2)==2)
 				{
 					Random_Areas_Divider = 2;
 					Flip_Random_Areas_Divider = 2;
 				}
-				if((flipLol4+flipLol3)==2)
+				if((above4+above3)==2)
 				{
 					Random_Areas_Divider = 2;
 					Flip_Random_Areas_Divider = 3;
@@ -717,22 +717,22 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 				}
 				break;
 			case 3:
-				if((flipLol4+flipLol+flipLol2)==3)
+				if((above4+above1+above2)==3)
 				{
 					Random_Areas_Divider = 4;
 					Flip_Random_Areas_Divider = 0;
 				}
-				if((flipLol+flipLol2+flipLol3)==3)
+				if((above1+above2+above3)==3)
 				{
 					Random_Areas_Divider = 4;
 					Flip_Random_Areas_Divider = 1;
 				}
-				if((flipLol2+flipLol3+flipLol4)==3)
+				if((above2+above3+above4)==3)
 				{
 					Random_Areas_Divider = 4;
 					Flip_Random_Areas_Divider = 2;
 				}
-				if((flipLol3+flipLol4+flipLol)==3)
+				if((above3+above4+above1)==3)
 				{
 					Random_Areas_Divider = 4;
 					Flip_Random_Areas_Divider = 3;
