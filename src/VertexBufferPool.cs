@@ -34,50 +34,50 @@ public sealed class VertexBufferPool
     /// </summary>
     public BufferSlot Allocate(int length)
     {
-        uint pwoerN2 = 0;
+        uint level = 0;
         // (1<<n)>>1 is 2^(n-1), and 0 when n is 0, so a length of 0 uses level 0 with size 0.
-        while (length > (1 << ((int)pwoerN2) >> 1))
-            pwoerN2++;
-        int finalLength = (1 << ((int)pwoerN2)) >> 1;
+        while (length > (1 << ((int)level) >> 1))
+            level++;
+        int finalLength = (1 << ((int)level)) >> 1;
 
-        BufferSlot bufref;
+        BufferSlot reusedSlot;
         
         // A freed buffer at the same level is reused instead of allocating a new one.
-        if (FreeSlots[(int)pwoerN2].Count > 0)
+        if (FreeSlots[(int)level].Count > 0)
         {
-            bufref.BufferIndex = FreeSlots[(int)pwoerN2].Pop();
+            reusedSlot.BufferIndex = FreeSlots[(int)level].Pop();
         
-            bufref.Level = (int)pwoerN2;
-            bufref.RequestedSize = length;
-            return bufref;
+            reusedSlot.Level = (int)level;
+            reusedSlot.RequestedSize = length;
+            return reusedSlot;
         }
         else
         {
             
             VertexBuffer vbuffer = new VertexBuffer(device, vertexDeclaration, finalLength,BufferUsage.None);
             Buffers.Add(vbuffer);
-            BufferSlot ret;
-            ret.BufferIndex = NextIndex;
-            ret.Level = (int)pwoerN2;
-            ret.RequestedSize = length;
+            BufferSlot newSlot;
+            newSlot.BufferIndex = NextIndex;
+            newSlot.Level = (int)level;
+            newSlot.RequestedSize = length;
             NextIndex++;
             // Capacity only grows, because returned buffers are kept for reuse.
             TotalCapacity += finalLength;
-            return ret;
+            return newSlot;
         }
     }
     /// <summary>
     /// Clears the caller's slot so a second Release does nothing.
     /// </summary>
-    public void Release(ref BufferSlot bufref)
+    public void Release(ref BufferSlot slot)
     {
-        if (bufref.BufferIndex > 0)
+        if (slot.BufferIndex > 0)
         {
-            FreeSlots[bufref.Level].Push(bufref.BufferIndex);
+            FreeSlots[slot.Level].Push(slot.BufferIndex);
         }
-        bufref.BufferIndex = 0;
-        bufref.RequestedSize = 0;
-        bufref.Level = 0;
+        slot.BufferIndex = 0;
+        slot.RequestedSize = 0;
+        slot.Level = 0;
     }
     public void Reserve()
     {
