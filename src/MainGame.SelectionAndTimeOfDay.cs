@@ -36,7 +36,7 @@ public sealed partial class MainGame : Game
 				cursorPosition = d;
 				cursorX = min_dist;
 				
-				DoubleVector3 sideOffset = cameraPosition + ray_dir * (double)min_dist;
+				DoubleVector3 hitPoint = cameraPosition + ray_dir * (double)min_dist;
 				DoubleVector3 dir_sign = new DoubleVector3(d.X, d.Y, d.Z);
 				
 				int side = TileTable.GetDirectionCode(d);
@@ -45,7 +45,7 @@ public sealed partial class MainGame : Game
 				
 				// The selection is pushed 0.01 along the face normal so it does not z-fight with
 				// the block surface it lies on.
-				DoubleVector3 v3_3 = sideOffset + dir_sign * 0.01;
+				DoubleVector3 v3_3 = hitPoint + dir_sign * 0.01;
 				
 				// This offset centres a width-sized cursor on the hit point. Width 4 gives 1.5, so
 				// the square starts 1.5 cells before the hit.
@@ -54,10 +54,10 @@ public sealed partial class MainGame : Game
 				switch (num)
 				{
 					case 6:
-						BuildSurfaceQuad(sideOffset, face, v3_3, width);
+						BuildSurfaceQuad(hitPoint, face, v3_3, width);
 						break;
 					case 9:
-						BuildPlacementQuad(ray_dir, d, sideOffset, width, phase);
+						BuildPlacementQuad(ray_dir, d, hitPoint, width, phase);
 						break;
 					default:
 						
@@ -339,7 +339,7 @@ public sealed partial class MainGame : Game
 	{
 		BlockPosition abi = DoubleToVoxel(light.Position);
 		
-		EntityRecord active_ws = null;
+		EntityRecord bestRecord = null;
 		
 		BlockPosition active_block_q = default(BlockPosition);
 		
@@ -378,9 +378,9 @@ public sealed partial class MainGame : Game
 								
 								double dist_m2 = (cameraPosition - p1).Length();
 	
-								if(active_ws == null || dist_m2 < dist_m)
+								if(bestRecord == null || dist_m2 < dist_m)
 								{
-									active_ws = ws;
+									bestRecord = ws;
 									dist_m = dist_m2;
 									d_octant = oct_ctr;
 									active_block_q = abj;
@@ -392,7 +392,7 @@ public sealed partial class MainGame : Game
 			}
 		}
 		
-		if (active_ws != null)
+		if (bestRecord != null)
 		{
 			light.Mesh = active_block_q;
 			light.Layer = d_octant;
@@ -434,7 +434,7 @@ public sealed partial class MainGame : Game
 		EntityRecord ws;
 		byte block;
 		BlendLayout layout;
-		Matrix set_me;
+		Matrix lookMatrix;
 		
 		foreach (LightSource poso in QueuedEffects)
 		{
@@ -481,9 +481,9 @@ public sealed partial class MainGame : Game
 			
 			if(poso.IsEnabled)
 			{
-				BuildLookMatrix(out set_me, SingleVector3.Up, poso.DiffuseColor);
+				BuildLookMatrix(out lookMatrix, SingleVector3.Up, poso.DiffuseColor);
 				
-				poso.World = set_me;
+				poso.World = lookMatrix;
 			}
 			else
 			{
@@ -871,7 +871,7 @@ public sealed partial class MainGame : Game
 
 		BlockPosition b3 = DoubleToVoxel(cameraPosition);
 		
-		ChunkCoord tmp_c3_for_Man = VoxelToChunk(b3);
+		ChunkCoord cameraChunk = VoxelToChunk(b3);
 		
 		// Scans the 3x3x3 chunks around the camera. It records the nearest chunk centre (origin +
 		// 16) for rebuild-flagged chunks and, separately, for loaded chunks.
@@ -882,20 +882,20 @@ public sealed partial class MainGame : Game
 				for (int x = 0; x < 3; x++)
 				{
 					ChunkCoord b4;
-					b4.X = tmp_c3_for_Man.X + z - 1;
-					b4.Y = tmp_c3_for_Man.Y + y - 1;
-					b4.Z = tmp_c3_for_Man.Z + x - 1;
-					ChunkColumn tmpws = GetChunkAt(b4);
+					b4.X = cameraChunk.X + z - 1;
+					b4.Y = cameraChunk.Y + y - 1;
+					b4.Z = cameraChunk.Z + x - 1;
+					ChunkColumn column = GetChunkAt(b4);
 
-					if(tmpws != null)
+					if(column != null)
 					{
-						if (tmpws.NeedsRebuild == true)
+						if (column.NeedsRebuild == true)
 						{
-							BlockPosition l_cpos = ChunkToVoxelOrigin(tmpws.ChunkKey);
+							BlockPosition l_cpos = ChunkToVoxelOrigin(column.ChunkKey);
 							
-							DoubleVector3 ie_ = l_cpos.ToVector() + 16.0;
+							DoubleVector3 chunkCenter = l_cpos.ToVector() + 16.0;
 							
-							DoubleVector3 n_v3 = cameraPosition - ie_;
+							DoubleVector3 n_v3 = cameraPosition - chunkCenter;
 
 							double l_dist2 = n_v3.Length();
 							
@@ -905,11 +905,11 @@ public sealed partial class MainGame : Game
 								last_two = l_dist2;
 							}
 						}
-						if (tmpws.IsLoaded == true)
+						if (column.IsLoaded == true)
 						{
-							DoubleVector3 ie_ = ChunkToVoxelOrigin(tmpws.ChunkKey).ToVector() + 16.0;
+							DoubleVector3 chunkCenter = ChunkToVoxelOrigin(column.ChunkKey).ToVector() + 16.0;
 							
-							double l_dist2 = (cameraPosition - ie_).Length();
+							double l_dist2 = (cameraPosition - chunkCenter).Length();
 							
 							if(toNotMod == false || l_dist2 < last_two_N)
 							{
