@@ -103,20 +103,20 @@ public sealed class AdjacencyRule
     /// Values are stored by position: the first pair goes to OffsetX/OffsetY, the second to
     /// SizeX/SizeY, and the third to Tint/Alpha. Both textures get the same values.
     /// </summary>
-    public AdjacencyRule(byte _Xsize, byte _Ysize, byte _XoffS, byte _YoffS, byte _XoffE, byte _YoffE)
+    public AdjacencyRule(byte offsetX, byte offsetY, byte sizeX, byte sizeY, byte tint, byte alpha)
     {
-        this.Primary.OffsetX = _Xsize;
-        this.Primary.OffsetY = _Ysize;
-        this.Secondary.OffsetX = _Xsize;
-        this.Secondary.OffsetY = _Ysize;
-        this.Primary.SizeX = _XoffS;
-        this.Primary.SizeY = _YoffS;
-        this.Secondary.SizeX = _XoffS;
-        this.Secondary.SizeY = _YoffS;
-        this.Primary.Tint = _XoffE;
-        this.Primary.Alpha = _YoffE;
-        this.Secondary.Tint = _XoffE;
-        this.Secondary.Alpha = _YoffE;
+        this.Primary.OffsetX = offsetX;
+        this.Primary.OffsetY = offsetY;
+        this.Secondary.OffsetX = offsetX;
+        this.Secondary.OffsetY = offsetY;
+        this.Primary.SizeX = sizeX;
+        this.Primary.SizeY = sizeY;
+        this.Secondary.SizeX = sizeX;
+        this.Secondary.SizeY = sizeY;
+        this.Primary.Tint = tint;
+        this.Primary.Alpha = alpha;
+        this.Secondary.Tint = tint;
+        this.Secondary.Alpha = alpha;
     }
 
     /// <summary>

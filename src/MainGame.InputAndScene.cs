@@ -16,9 +16,9 @@ using Microsoft.Xna.Framework.Graphics.PackedVector;
         /// Runs while the text-entry screen (mode 6) is open. The text is capped at 16 characters
         /// and kept in upper case.
         /// </summary>
-        void UpdateTextEntry(KeyboardState state, GameTime currentTimeState)
+        void UpdateTextEntry(KeyboardState state, GameTime gameTime)
         {
-            UpdateTextInput(state, ref statusText, 16, currentTimeState);
+            UpdateTextInput(state, ref statusText, 16, gameTime);
             statusText = statusText.ToUpper();
             
             // Each key reacts only on the frame it goes down. This relies on PreviousKeyboard
@@ -42,7 +42,7 @@ using Microsoft.Xna.Framework.Graphics.PackedVector;
             }
         }
 
-        void UpdateInput(GameTime currentTimeState)
+        void UpdateInput(GameTime gameTime)
         {
             KeyboardState currentkeystate = Keyboard.GetState();
             // Only the listed modes react to keys; any other mode reads the keyboard but ignores
@@ -59,9 +59,9 @@ using Microsoft.Xna.Framework.Graphics.PackedVector;
                 case 11:
                     UpdateMainMenuKeys(currentkeystate); break;
                 case 6:
-                    UpdateTextEntry(currentkeystate,currentTimeState); break;
+                    UpdateTextEntry(currentkeystate,gameTime); break;
                 case 9:
-                    UpdateKeyboard(currentkeystate, currentTimeState); break;
+                    UpdateKeyboard(currentkeystate, gameTime); break;
             }
 
             // This must come after the dispatch, or the pressed-this-frame checks would never see
@@ -640,7 +640,7 @@ using Microsoft.Xna.Framework.Graphics.PackedVector;
         /// Draws the sky layers without depth testing, so later geometry always covers them. Depth
         /// is turned back on only for the final pass.
         /// </summary>
-        void DrawSky(GameTime currentTimeState, bool colorOnly)
+        void DrawSky(GameTime gameTime, bool colorOnly)
         {
 
             GraphicsDevice.DepthStencilState = DepthStencilState.None;

@@ -769,30 +769,30 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
     private bool IsLitAt(ChunkContext world, SByteVector abspos)
     {
-        byte cx;
-        byte bits3;
-        byte gvy;
-        byte pso;
+        byte kind;
+        byte value;
+        byte level;
+        byte subLevel;
 
-        this.ReadChunkData(world, abspos, out cx, out bits3, out gvy, out pso);
-        return IsFaceLit(cx, bits3, gvy, (float)pso);
+        this.ReadChunkData(world, abspos, out kind, out value, out level, out subLevel);
+        return IsFaceLit(kind, value, level, (float)subLevel);
     }
 
     /// <summary>
     /// All four outputs stay 0 when no section resolves.
     /// </summary>
-    private void ReadChunkData(ChunkContext world, SByteVector abspos, out byte cx, out byte bits3, out byte gvy, out byte pso)
+    private void ReadChunkData(ChunkContext world, SByteVector abspos, out byte kind, out byte value, out byte level, out byte subLevel)
     {
-        cx = 0;
-        bits3 = 0;
-        gvy = 0;
-        pso = 0;
+        kind = 0;
+        value = 0;
+        level = 0;
+        subLevel = 0;
 
         this.WrapToChunk(ref world, ref abspos);
 
         if (world != null)
         {
-            world.Column.GetBlockQuad(abspos, out cx, out bits3, out gvy, out pso);
+            world.Column.GetBlockQuad(abspos, out kind, out value, out level, out subLevel);
         }
     }
 
