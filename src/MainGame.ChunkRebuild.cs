@@ -642,9 +642,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         switch (kind)
         {
             case 1:
-                // Height below turnRate, scaled so that 32 or more cells of depth gives full
+                // Height below lowHeight, scaled so that 32 or more cells of depth gives full
                 // weight 1.
-                float depth = ((float)tuning.turnRate) - position.Y;
+                float depth = ((float)tuning.lowHeight) - position.Y;
                 if (depth > 0)
                 {
                     depth /= 32;
@@ -682,9 +682,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 }
                 break;
             case 19:
-                // Coverage is turnRate/8 held to 0..1; at 1 the chance becomes 0 and the result is
+                // Coverage is lowHeight/8 held to 0..1; at 1 the chance becomes 0 and the result is
                 // always 1.
-                float coverage = tuning.turnRate / 8.0f;
+                float coverage = tuning.lowHeight / 8.0f;
                 if (coverage > 1)
                 {
                     coverage = 1;

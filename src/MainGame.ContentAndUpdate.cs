@@ -574,7 +574,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
         CellGrid grid = this.GetTile(SelectedTarget);
         // LightLevel keeps its previous value when there is no tile.
         if (grid != null) {
-            LightLevel = grid.CellAt(CameraCell.X, CameraCell.Z).regeneration;
+            LightLevel = grid.CellAt(CameraCell.X, CameraCell.Z).temperature;
         }
         // The across edge is always one block wide. Only the along edge uses length.
         DoubleVector3 cornerAcross = corner + axisAcross * 1.0f;

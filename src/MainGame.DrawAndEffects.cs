@@ -96,8 +96,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
 			CellGrid grid = GetTile(SelectedTarget);
 			if (grid != null) {
 				float density = SampleDensity(PlayerData.X, PlayerData.Y, PlayerData.Z);
-				DrawTextLine(0, oy, StringTable.Get(328274413) + grid.CellAt(CameraCell.X, CameraCell.Z).damage.ToString(StringTable.Get(328274428))
-					+ StringTable.Get(328274421) + grid.CellAt(CameraCell.X, CameraCell.Z).mass.ToString(StringTable.Get(328274428))
+				DrawTextLine(0, oy, StringTable.Get(328274413) + grid.CellAt(CameraCell.X, CameraCell.Z).groundHeight.ToString(StringTable.Get(328274428))
+					+ StringTable.Get(328274421) + grid.CellAt(CameraCell.X, CameraCell.Z).humidity.ToString(StringTable.Get(328274428))
 					+ StringTable.Get(328274313) + density.ToString(StringTable.Get(328284843)));
 				oy += spacing;
 			}

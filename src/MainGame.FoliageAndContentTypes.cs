@@ -133,8 +133,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     BlockPosition worldPos = ToVoxelPosition(inChunk.Column.ChunkKey, cellPos);
                     // Density and SurfaceY come from the column at (x, z) and are the same for
                     // every y; only worldPos.Y changes the faded result.
-                    float height = grid.CellAt(x, z).weight;
-                    float value = grid.CellAt(x, z).damage;
+                    float height = grid.CellAt(x, z).detail;
+                    float value = grid.CellAt(x, z).groundHeight;
                     if (worldPos.Y > 128)
                     {
                         // Above world height 128 density fades linearly to fully negative over 64
@@ -242,7 +242,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         {
             return;
         }
-        float pick = GrassBlock.Random3(worldPos.X, worldPos.Y, worldPos.Z) * 0.5f + grid.CellAt(cellPos.X, cellPos.Z).mass * 0.25f + density * 0.25f;
+        float pick = GrassBlock.Random3(worldPos.X, worldPos.Y, worldPos.Z) * 0.5f + grid.CellAt(cellPos.X, cellPos.Z).humidity * 0.25f + density * 0.25f;
         int value = 1 + (int)(pick * 3f);
         if (value > 3)
         {

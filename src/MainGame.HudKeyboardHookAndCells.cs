@@ -348,19 +348,19 @@ public sealed class EntityRecord
 public sealed class TuningParameters
 {
   public float baseSpeed;
-  public float maxSpeed;
-  public float acceleration;
-  public float friction;
-  public float turnRate;
-  public float mass;
+  public float rainfall;
+  public float blend;
+  public float shapedHeight;
+  public float lowHeight;
+  public float humidity;
   public float range;
-  public float cooldown;
-  public float damage;
-  public float armor;
+  public float midHeight;
+  public float groundHeight;
+  public float highHeight;
   public float health;
-  public float stamina;
-  public float regeneration;
-  public float weight;
+  public float riverMask;
+  public float temperature;
+  public float detail;
   public float[] offsets = new float[3];
   public float[] scales = new float[3];
 

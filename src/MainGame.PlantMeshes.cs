@@ -492,7 +492,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             {
                 EntityRecord entity = chunk.Entries[i];
                 if (entity == null || !CellInfo.IsKnownKind(entity.Cell.GetKind()) || !IsFaceVisible(entity.Cell.GetKind(), entity.Cell.GetValue()) || entity.Entries == null) continue;
-                float density = grid.CellAt(entity.Header.X, entity.Header.Z).weight;
+                float density = grid.CellAt(entity.Header.X, entity.Header.Z).detail;
                 for (int faceIndex = 0; faceIndex < entity.Entries.Length; faceIndex++)
                 {
                     BlendLayout layout = FindBlock(entity.Cell.GetKind(), (byte)faceIndex);

@@ -95,7 +95,7 @@ public sealed partial class MainGame : Game
 						
 						if (q != null)
 						{
-							LightLevel = q.CellAt(CameraCell.X, CameraCell.Z).regeneration;
+							LightLevel = q.CellAt(CameraCell.X, CameraCell.Z).temperature;
 						}
 						
 						ToIntTriple(ii);

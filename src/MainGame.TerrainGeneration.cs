@@ -768,78 +768,75 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             {
                 float biomeMapZ = grid.Owner.Y * 32 + c;
 
-                float maxSpeed = 0f;
-                float acceleration = 0f;
-                float turnRate = 0f;
-                float cooldown = 0f;
-                float armor = 0f;
+                float rainfall = 0f;
+                float blend = 0f;
+                float lowHeight = 0f;
+                float midHeight = 0f;
+                float highHeight = 0f;
                 float range = 0f;
-                float regeneration = 0f;
-                float weight = 0f;
-                float friction = 0f;
-                float stamina = 0f;
+                float temperature = 0f;
+                float detail = 0f;
+                float shapedHeight = 0f;
+                float riverMask = 0f;
 
                 TuningParameters cell = grid.CellAt(i, c);
-                float damage;
+                float groundHeight;
                 int level = CurrentLevel;
 
                 if (level == 2)
                 {
-                    // The positional refs map lowHeight→turnRate, midHeight→cooldown,
-                    // humidity→mass, falloff→range, riverMask→stamina, temperature→regeneration,
-                    // blend→acceleration, rainfall→maxSpeed, detail→weight, highHeight→armor and
-                    // shapedHeight→friction. ResolveCellState relies on this mapping.
+                    // The biome's falloff goes to range. ResolveCellState relies on these fields.
                     ComputeBiomeColumn(
                         biomeMapX, biomeMapZ,
-                        ref turnRate,
-                        ref cooldown,
-                        ref cell.mass,
+                        ref lowHeight,
+                        ref midHeight,
+                        ref cell.humidity,
                         cell.offsets,
                         ref range,
                         cell.scales,
-                        ref stamina,
-                        ref regeneration,
-                        ref acceleration,
-                        ref maxSpeed,
-                        ref weight,
-                        ref armor,
-                        ref friction);
+                        ref riverMask,
+                        ref temperature,
+                        ref blend,
+                        ref rainfall,
+                        ref detail,
+                        ref highHeight,
+                        ref shapedHeight);
                 }
                 else
                 {
                     // The same mapping, except that shapedHumidity→range and
-                    // humidityScale→scales[0]. friction stays 0 on this path.
+                    // humidityScale→scales[0]. shapedHeight stays 0 on this path.
                     ComputeTerrainColumn(
                         biomeMapX, biomeMapZ,
-                        ref turnRate,
-                        ref cooldown,
-                        ref cell.mass,
+                        ref lowHeight,
+                        ref midHeight,
+                        ref cell.humidity,
                         ref range,
                         ref cell.scales[0],
-                        ref stamina,
-                        ref regeneration,
-                        ref acceleration,
-                        ref maxSpeed,
-                        ref weight,
-                        ref armor);
+                        ref riverMask,
+                        ref temperature,
+                        ref blend,
+                        ref rainfall,
+                        ref detail,
+                        ref highHeight);
                 }
 
-                // damage is the larger of the low and middle heights.
-                damage = cooldown;
-                if (turnRate > damage)
-                    damage = turnRate;
+                // groundHeight is the larger of the low and middle heights.
+                groundHeight = midHeight;
+                if (lowHeight > groundHeight)
+                    groundHeight = lowHeight;
 
-                cell.friction = friction;
-                cell.damage = damage;
-                cell.maxSpeed = maxSpeed;
-                cell.acceleration = acceleration;
-                cell.cooldown = cooldown;
-                cell.armor = armor;
-                cell.stamina = stamina;
-                cell.turnRate = turnRate;
+                cell.shapedHeight = shapedHeight;
+                cell.groundHeight = groundHeight;
+                cell.rainfall = rainfall;
+                cell.blend = blend;
+                cell.midHeight = midHeight;
+                cell.highHeight = highHeight;
+                cell.riverMask = riverMask;
+                cell.lowHeight = lowHeight;
                 cell.range = range;
-                cell.regeneration = regeneration;
-                cell.weight = weight;
+                cell.temperature = temperature;
+                cell.detail = detail;
             }
         }
     }
@@ -949,25 +946,25 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             byte block = 0;
             TuningParameters cell = grid.CellAt(xx, zz);
 
-            float regeneration = cell.regeneration;
-            float weight = cell.weight;
-            float maxSpeed = cell.maxSpeed;
-            float turnRate = cell.turnRate;
-            float cooldown = cell.cooldown;
-            float stamina = cell.stamina;
+            float temperature = cell.temperature;
+            float detail = cell.detail;
+            float rainfall = cell.rainfall;
+            float lowHeight = cell.lowHeight;
+            float midHeight = cell.midHeight;
+            float riverMask = cell.riverMask;
             float range = cell.range;
 
             float realY = ch.ChunkKey.Y * 32 + yy;
 
             // The return value is 1 for solid and 0 for air. meta carries the block id. Above all
             // three heights the cell is air. Below lowHeight it is block 1.
-            if (realY > turnRate && realY > cooldown && realY > range)
+            if (realY > lowHeight && realY > midHeight && realY > range)
             {
                 solid = 0;
             }
-            else if (realY < turnRate)
+            else if (realY < lowHeight)
             {
-                if (realY < turnRate)
+                if (realY < lowHeight)
                 {
                     block = 1;
                 }
@@ -977,13 +974,13 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 }
                 solid = 1;
             }
-            else if (realY < cooldown)
+            else if (realY < midHeight)
             {
                 block = 10;
                 // Between low and mid height, the default block 10 becomes 3 in any of these
                 // cases: cold (temperature below -0.5), wet (rainfall above 40), below
                 // TileTable.HalfUnit, or the middle height under (detail·0.5 + 0.5)·riverMask·4.
-                if (regeneration < -0.5 || maxSpeed > 40f)
+                if (temperature < -0.5 || rainfall > 40f)
                 {
                     block = 3;
                 }
@@ -991,7 +988,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 {
                     block = 3;
                 }
-                else if (cooldown < (weight * 0.5 + 0.5) * stamina * 4.0)
+                else if (midHeight < (detail * 0.5 + 0.5) * riverMask * 4.0)
                 {
                     block = 3;
                 }
@@ -1140,13 +1137,13 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             for (int z = 0; z < 32; z++)
             {
                 TuningParameters cell = grid.CellAt(x, z);
-                heights[0] = cell.turnRate;
-                heights[1] = cell.cooldown;
+                heights[0] = cell.lowHeight;
+                heights[1] = cell.midHeight;
                 heights[2] = TileTable.HalfUnit;
                 surface[0] = 1;
                 surface[1] = 10;
                 surface[2] = 0;
-                if (climate && (cell.regeneration < -0.5 || cell.maxSpeed > 40f || cell.cooldown < (cell.weight * 0.5 + 0.5) * cell.stamina * 4.0))
+                if (climate && (cell.temperature < -0.5 || cell.rainfall > 40f || cell.midHeight < (cell.detail * 0.5 + 0.5) * cell.riverMask * 4.0))
                 {
                     surface[1] = 3;
                 }
@@ -1262,7 +1259,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             float realY = column.ChunkKey.Y * 32 + yy;
             float realZ = column.ChunkKey.Z * 32 + zz;
             int cave = 0;
-            if (realY < grid.CellAt(xx, zz).damage - 4f)
+            if (realY < grid.CellAt(xx, zz).groundHeight - 4f)
             {
                 float a = CoalBlock.Sample3DLinear(realX / 48f, realY / 32f, realZ / 48f);
                 float b = IronBlock.Sample3DLinear(realX / 48f, realY / 32f, realZ / 48f);
