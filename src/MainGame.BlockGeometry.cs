@@ -407,7 +407,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                         // Samples the height field at the four face corners (origin, +V, +U+V, +U)
                         // and lets ClassifyEdgeCase pick an edge tile and rotation with threshold
                         // 0.2.
-                        ClassifyEdgeCase(SampleAveragedHeight(GlassBlock, corner, 2.22f, 2), SampleAveragedHeight(GlassBlock, cornerAlongV, 2.22f, 2), SampleAveragedHeight(GlassBlock, cornerDiagonal, 2.22f, 2), SampleAveragedHeight(GlassBlock, cornerAlongU, 2.22f, 2), 0.2f, noiseRotation, ref edgeTile, ref edgeRotation);
+                        ClassifyEdgeCase(SampleAveragedHeight(plantShapeNoise, corner, 2.22f, 2), SampleAveragedHeight(plantShapeNoise, cornerAlongV, 2.22f, 2), SampleAveragedHeight(plantShapeNoise, cornerDiagonal, 2.22f, 2), SampleAveragedHeight(plantShapeNoise, cornerAlongU, 2.22f, 2), 0.2f, noiseRotation, ref edgeTile, ref edgeRotation);
                         decalU = edgeTile;
                         decalRotation = edgeRotation;
                         decalV = 63;
@@ -415,7 +415,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     case 2:
                         // Height scaled by 9 and rounded picks the decal column, for example 0.5
                         // gives 4.5 and column 5; values not above 0 leave decal column 0.
-                        float density = SampleAveragedHeight(GlassBlock, corner, 2.22f, 1) * 9f;
+                        float density = SampleAveragedHeight(plantShapeNoise, corner, 2.22f, 1) * 9f;
                         if (density > 0)
                         {
                             decalU = (byte)(density + 0.5f);

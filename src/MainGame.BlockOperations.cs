@@ -22,7 +22,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 				// Hash3 is masked to two bits, so the index is always 0 to 3. Cases 0 and 1 share
 				// the footstep sound, which makes it the cue for about half of all cells. The same
 				// cell always gives the same sound.
-				int soundIndex = MainGame.GoldBlock.Hash3(hitCell.X, hitCell.Y, hitCell.Z) & 3;
+				int soundIndex = MainGame.plantTiltNoise.Hash3(hitCell.X, hitCell.Y, hitCell.Z) & 3;
 				switch (soundIndex)
 				{
 					case 0:

@@ -614,7 +614,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     private float SampleDensity(int x, int y, int z)
     {
         // Maps noise from -1..1 to 0..1, sampled at one unit per 64 cells.
-        return (MushroomBlock.Sample3DLinear(x / 64.0f, y / 64.0f, z / 64.0f) * 0.5f + 0.5f);
+        return (densityNoise.Sample3DLinear(x / 64.0f, y / 64.0f, z / 64.0f) * 0.5f + 0.5f);
     }
 
     private byte PickVariantByNoise(int x, int y, int z)
@@ -652,13 +652,13 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     {
                         depth = 1;
                     }
-                    float noise = LampBlock.Sample3DLinear(position.X / 64.0f, position.Y / 64.0f, position.Z / 64.0f);
+                    float noise = depthVariantNoise.Sample3DLinear(position.X / 64.0f, position.Y / 64.0f, position.Z / 64.0f);
                     if (noise < 0)
                     {
                         // The sine peaks in the middle of each noise band, so variants fade in and
                         // out smoothly instead of cutting off at band edges.
                         float weight = (float)Math.Sin((noise + 1) * Math.PI) * depth;
-                        if (((this.SampleAveragedHeight(TorchBlock, position, 2, 4)) * weight) > 0.4)
+                        if (((this.SampleAveragedHeight(depthPatchNoise, position, 2, 4)) * weight) > 0.4)
                         {
                             result = 17;
                         }
@@ -666,7 +666,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     else if (noise > 0.5)
                     {
                         float weight = (float)Math.Sin((noise - 0.5) * 2 * Math.PI) * depth;
-                        if (((this.SampleAveragedHeight(TorchBlock, position, 2, 4)) * weight) > 0.35)
+                        if (((this.SampleAveragedHeight(depthPatchNoise, position, 2, 4)) * weight) > 0.35)
                         {
                             result = 15;
                         }
@@ -674,7 +674,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     else
                     {
                         float weight = (float)Math.Sin(noise * 2 * Math.PI) * depth;
-                        if (((this.SampleAveragedHeight(TorchBlock, position, 2, 4)) * weight) > 0.35)
+                        if (((this.SampleAveragedHeight(depthPatchNoise, position, 2, 4)) * weight) > 0.35)
                         {
                             result = 16;
                         }
@@ -693,7 +693,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 {
                     coverage = 0;
                 }
-                float chance = ((FlowerBlock.Sample3DLinear(position.X / 64.0f, position.Y / 64.0f, position.Z / 64.0f) * 0.5f + 0.5f));
+                float chance = ((coverChanceNoise.Sample3DLinear(position.X / 64.0f, position.Y / 64.0f, position.Z / 64.0f) * 0.5f + 0.5f));
                 chance = (1 - coverage) * chance;
                 if (chance > 0.5)
                 {

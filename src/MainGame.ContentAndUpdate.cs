@@ -258,38 +258,38 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game {
         // yields the same set of tables. Two tables sharing an offset would produce identical
         // output.
         heightNoise = new NoiseTable(BaseBlockId);
-        DirtBlock = new NoiseTable(BaseBlockId + 1);
-        StoneBlock = new NoiseTable(BaseBlockId + 2);
+        heightNoise2 = new NoiseTable(BaseBlockId + 1);
+        detailNoise = new NoiseTable(BaseBlockId + 2);
         SandBlock = new NoiseTable(BaseBlockId + 3);
         WaterBlock = new NoiseTable(BaseBlockId + 6);
-        LeafBlock = new NoiseTable(BaseBlockId + 7);
-        GrassBlock = new NoiseTable(BaseBlockId + 8);
-        SnowBlock = new NoiseTable(BaseBlockId + 9);
-        IceBlock = new NoiseTable(BaseBlockId + 10);
-        GravelBlock = new NoiseTable(BaseBlockId + 11);
-        ClayBlock = new NoiseTable(BaseBlockId + 12);
-        CoalBlock = new NoiseTable(BaseBlockId + 13);
-        IronBlock = new NoiseTable(BaseBlockId + 14);
-        GoldBlock = new NoiseTable(BaseBlockId + 20);
-        DiamondBlock = new NoiseTable(BaseBlockId + 21);
-        RedstoneBlock = new NoiseTable(BaseBlockId + 22);
-        LapisBlock = new NoiseTable(BaseBlockId + 25);
-        WoodVariants[0] = new NoiseTable(BaseBlockId + 30);
-        WoodVariants[1] = new NoiseTable(BaseBlockId + 31);
-        WoodVariants[2] = new NoiseTable(BaseBlockId + 32);
+        forestNoise = new NoiseTable(BaseBlockId + 7);
+        foliageVariantNoise = new NoiseTable(BaseBlockId + 8);
+        humidityNoise = new NoiseTable(BaseBlockId + 9);
+        humidityNoise2 = new NoiseTable(BaseBlockId + 10);
+        humidityNoise3 = new NoiseTable(BaseBlockId + 11);
+        foliageHash = new NoiseTable(BaseBlockId + 12);
+        caveNoise = new NoiseTable(BaseBlockId + 13);
+        caveNoise2 = new NoiseTable(BaseBlockId + 14);
+        plantTiltNoise = new NoiseTable(BaseBlockId + 20);
+        riverNoise = new NoiseTable(BaseBlockId + 21);
+        temperatureNoise = new NoiseTable(BaseBlockId + 22);
+        continentNoise = new NoiseTable(BaseBlockId + 25);
+        treeNoise[0] = new NoiseTable(BaseBlockId + 30);
+        treeNoise[1] = new NoiseTable(BaseBlockId + 31);
+        treeNoise[2] = new NoiseTable(BaseBlockId + 32);
         StairVariants[0] = new NoiseTable(BaseBlockId + 40);
         StairVariants[1] = new NoiseTable(BaseBlockId + 41);
         StairVariants[2] = new NoiseTable(BaseBlockId + 42);
         SlabVariants[0] = new NoiseTable(BaseBlockId + 50);
         SlabVariants[1] = new NoiseTable(BaseBlockId + 51);
         SlabVariants[2] = new NoiseTable(BaseBlockId + 52);
-        GlassBlock = new NoiseTable(BaseBlockId + 60);
-        BrickBlock = new NoiseTable(BaseBlockId + 61);
-        PlankBlock = new NoiseTable(BaseBlockId + 70);
-        TorchBlock = new NoiseTable(BaseBlockId + 80);
-        LampBlock = new NoiseTable(BaseBlockId + 81);
-        FlowerBlock = new NoiseTable(BaseBlockId + 82);
-        MushroomBlock = new NoiseTable(BaseBlockId + 83);
+        plantShapeNoise = new NoiseTable(BaseBlockId + 60);
+        plantOffsetNoise = new NoiseTable(BaseBlockId + 61);
+        rainfallNoise = new NoiseTable(BaseBlockId + 70);
+        depthPatchNoise = new NoiseTable(BaseBlockId + 80);
+        depthVariantNoise = new NoiseTable(BaseBlockId + 81);
+        coverChanceNoise = new NoiseTable(BaseBlockId + 82);
+        densityNoise = new NoiseTable(BaseBlockId + 83);
     }
     protected override void LoadContent() {
         // Create a new SpriteBatch, which can be used to draw textures.

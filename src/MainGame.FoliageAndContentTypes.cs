@@ -201,7 +201,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                                     int chance = (int)(height * 3f + 1f);
                                     // The hash of the world position makes the result the same
                                     // every time the chunk is rebuilt.
-                                    if ((ClayBlock.Hash3(worldPos.X, worldPos.Y, worldPos.Z) & 1023) < chance)
+                                    if ((foliageHash.Hash3(worldPos.X, worldPos.Y, worldPos.Z) & 1023) < chance)
                                     {
                                         this.PlaceFoliage(worldPos, cellPos, grid, height);
                                     }
@@ -242,7 +242,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         {
             return;
         }
-        float pick = GrassBlock.Random3(worldPos.X, worldPos.Y, worldPos.Z) * 0.5f + grid.CellAt(cellPos.X, cellPos.Z).humidity * 0.25f + density * 0.25f;
+        float pick = foliageVariantNoise.Random3(worldPos.X, worldPos.Y, worldPos.Z) * 0.5f + grid.CellAt(cellPos.X, cellPos.Z).humidity * 0.25f + density * 0.25f;
         int value = 1 + (int)(pick * 3f);
         if (value > 3)
         {
@@ -252,7 +252,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     }
 
     /// <summary>
-    /// Grows trees on the top block-10 cells above the water height, where LeafBlock noise makes forest. They may reach one chunk into
+    /// Grows trees on the top block-10 cells above the water height, where forestNoise noise makes forest. They may reach one chunk into
     /// the neighbours, which is why this runs on the 5×5×5 block before those are finished. The
     /// trunk is block 4, 8, 39 or 41 and the leaves the block after it.
     /// </summary>
@@ -264,8 +264,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             {
                 int worldX = context.Column.ChunkKey.X * 32 + x;
                 int worldZ = context.Column.ChunkKey.Z * 32 + z;
-                float forest = LeafBlock.Sample2DCubic(worldX / 128f, worldZ / 128f);
-                if (WoodVariants[0].Random2(worldX, worldZ) * 100f >= forest * 2f)
+                float forest = forestNoise.Sample2DCubic(worldX / 128f, worldZ / 128f);
+                if (treeNoise[0].Random2(worldX, worldZ) * 100f >= forest * 2f)
                 {
                     continue;
                 }
@@ -280,8 +280,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                     if (flags == CellInfo.SignBit && kind == 1 && value == 10 && context.Column.ChunkKey.Y * 32 + y > TileTable.HalfUnit)
                     {
                         byte[] trunks = { 4, 8, 39, 41 };
-                        byte trunk = trunks[(int)(WoodVariants[1].Random2(worldX, worldZ) * 4f) & 3];
-                        int height = 4 + (int)(WoodVariants[2].Random2(worldX, worldZ) * 3f);
+                        byte trunk = trunks[(int)(treeNoise[1].Random2(worldX, worldZ) * 4f) & 3];
+                        int height = 4 + (int)(treeNoise[2].Random2(worldX, worldZ) * 3f);
                         for (int dy = height - 2; dy <= height; dy++)
                         {
                             int reach = dy == height ? 1 : 3;

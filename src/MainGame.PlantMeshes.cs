@@ -97,7 +97,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         v3.Value29 = (byte)(info.BaseLevel + 1); v3.Value30 = info.BaseLimit;
 
         // Only the low 8 bits of the hash are kept, and all four corners share the value.
-        byte strength = (byte)(GlassBlock.Hash3((int)entity.Header.X, (int)entity.Header.Y, (int)entity.Header.Z) & 255);
+        byte strength = (byte)(plantShapeNoise.Hash3((int)entity.Header.X, (int)entity.Header.Y, (int)entity.Header.Z) & 255);
         v0.Value31 = strength;
         v1.Value31 = strength;
         v2.Value31 = strength;
@@ -105,7 +105,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
         // w = 0.75 + 0.24 * sample. The quad is lifted by 2w so that its lower edge (-w) sits w
         // above the cell's base.
-        float w = 0.75f + GlassBlock.Sample3DLinear((float)entity.Header.X, (float)entity.Header.Y, (float)entity.Header.Z) * 0.24f;
+        float w = 0.75f + plantShapeNoise.Sample3DLinear((float)entity.Header.X, (float)entity.Header.Y, (float)entity.Header.Z) * 0.24f;
         SingleVector3 vv0 = new SingleVector3(w, -w, 0);
         SingleVector3 vv1 = new SingleVector3(w, w, 0);
         SingleVector3 vv2 = new SingleVector3(-w, w, 0);
@@ -115,8 +115,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         relpos2 += new SingleVector3(0.5f, w * 2, 0.5f);
         // The X and Z offsets sample noise at (X, Z) with different third coordinates, so the two
         // axes get independent jitter from one field.
-        relpos2.X += GlassBlock.Sample3DLinear((float)entity.Header.X, (float)entity.Header.Z, 1f) * 0.25f;
-        relpos2.Z += GlassBlock.Sample3DLinear((float)entity.Header.X, (float)entity.Header.Z, 2f) * 0.25f;
+        relpos2.X += plantShapeNoise.Sample3DLinear((float)entity.Header.X, (float)entity.Header.Z, 1f) * 0.25f;
+        relpos2.Z += plantShapeNoise.Sample3DLinear((float)entity.Header.X, (float)entity.Header.Z, 2f) * 0.25f;
 
         EncodeVertexCorner(ref v0, relpos2, vv0);
         EncodeVertexCorner(ref v1, relpos2, vv1);
@@ -168,9 +168,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         SingleVector3 vv3 = new SingleVector3(0.5f, 0, -0.5f);
         // The yaw covers 0..360 times Random3. The tilt is centered, covering -30..30 times the
         // same scale, and the size factor is 0.5 + 0.5 * Random3.
-        float xr = GlassBlock.Random3(abspos.X, 1, abspos.Z) * 360;
-        float xry = GlassBlock.Random3(abspos.X, 2, abspos.Z) * 60 - 30;
-        float s = GlassBlock.Random3(abspos.X, 10, abspos.Z) * 0.5f + 0.5f;
+        float xr = plantShapeNoise.Random3(abspos.X, 1, abspos.Z) * 360;
+        float xry = plantShapeNoise.Random3(abspos.X, 2, abspos.Z) * 60 - 30;
+        float s = plantShapeNoise.Random3(abspos.X, 10, abspos.Z) * 0.5f + 0.5f;
         // The order is scale, then lift by one, then tilt about X, then yaw. Because the lift
         // comes before the tilt, the quad swings around the cell base instead of around its own
         // center.
@@ -191,9 +191,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         vv2.RotateDegrees(0, xr, 0);
         vv3.RotateDegrees(0, xr, 0);
         SingleVector3 tv = new SingleVector3(
-                     BrickBlock.Random3(abspos.X, 1, abspos.Z) * 0.5f - 0.25f,
+                     plantOffsetNoise.Random3(abspos.X, 1, abspos.Z) * 0.5f - 0.25f,
                      0,
-                     BrickBlock.Random3(abspos.X, 2, abspos.Z) * 0.5f - 0.25f);
+                     plantOffsetNoise.Random3(abspos.X, 2, abspos.Z) * 0.5f - 0.25f);
         // Jitter plus cell center, with Y left at the cell floor.
         SingleVector3 relpos2 = new SingleVector3(entity.Header.X + 0.5f, (float)entity.Header.Y, entity.Header.Z + 0.5f);
         tv += relpos2;
@@ -218,7 +218,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         vv1 = new SingleVector3(-0.5f, 0, 0.5f);
         vv2 = new SingleVector3(0.5f, 0, 0.5f);
         vv3 = new SingleVector3(0.5f, 0, -0.5f);
-        float xrx = GlassBlock.Random3(abspos.X, 3, abspos.Z) * 60 - 30;
+        float xrx = plantShapeNoise.Random3(abspos.X, 3, abspos.Z) * 60 - 30;
         vv0.RotateDegrees(xrx, 0, 0);
         vv1.RotateDegrees(xrx, 0, 0);
         vv2.RotateDegrees(xrx, 0, 0);
@@ -309,7 +309,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         SingleVector3 vv2 = new SingleVector3(1, 4, 0);
         SingleVector3 vv3 = new SingleVector3(1, 0, 0);
         // s is 0.9 + 0.1 * Random3, so blade heights vary only slightly.
-        float s = GlassBlock.Random3(abspos.X, 10, abspos.Z) * 0.1f + 0.9f;
+        float s = plantShapeNoise.Random3(abspos.X, 10, abspos.Z) * 0.1f + 0.9f;
         float tilt = 0;
 
         switch (interior)
@@ -334,10 +334,10 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                 break;
         }
 
-        float xr = GlassBlock.Random3(abspos.X, 1, abspos.Z) * 360;
+        float xr = plantShapeNoise.Random3(abspos.X, 1, abspos.Z) * 360;
         // A tilt of 60 gives a lean centered on zero, from -30 to 30 times the random scale. With
         // tilt 0 the blade stays vertical.
-        float xry = GlassBlock.Random3(abspos.X, 2, abspos.Z) * tilt - tilt / 2;
+        float xry = plantShapeNoise.Random3(abspos.X, 2, abspos.Z) * tilt - tilt / 2;
         vv1.RotateDegrees(xry, 0, 0);
         vv2.RotateDegrees(xry, 0, 0);
         vv0.RotateDegrees(0, xr, 0);
@@ -346,9 +346,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         vv3.RotateDegrees(0, xr, 0);
 
         SingleVector3 tv = new SingleVector3(
-                     BrickBlock.Random3(abspos.X, 1, abspos.Z) * 0.5f - 0.25f,
+                     plantOffsetNoise.Random3(abspos.X, 1, abspos.Z) * 0.5f - 0.25f,
                      0,
-                     BrickBlock.Random3(abspos.X, 2, abspos.Z) * 0.5f - 0.25f);
+                     plantOffsetNoise.Random3(abspos.X, 2, abspos.Z) * 0.5f - 0.25f);
         SingleVector3 relpos2 = new SingleVector3(entity.Header.X + 0.5f, (float)entity.Header.Y, entity.Header.Z + 0.5f);
         tv += relpos2;
         if (bright) tv.Y -= 0.5f;
@@ -586,9 +586,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
         // Roll ±20, tilt 0..20 and yaw ±5 degrees times the random scale. They apply in that
         // order, and the normal is rotated identically.
-        float zr = (GlassBlock.Random4(abspos.X, abspos.Y, abspos.Z, variant) * 2 - 1) * 20;
-        float xr = GoldBlock.Random4(abspos.X, abspos.Y, abspos.Z, variant) * 20;
-        float yr = (BrickBlock.Random4(abspos.X, abspos.Y, abspos.Z, variant) * 2 - 1) * 5;
+        float zr = (plantShapeNoise.Random4(abspos.X, abspos.Y, abspos.Z, variant) * 2 - 1) * 20;
+        float xr = plantTiltNoise.Random4(abspos.X, abspos.Y, abspos.Z, variant) * 20;
+        float yr = (plantOffsetNoise.Random4(abspos.X, abspos.Y, abspos.Z, variant) * 2 - 1) * 5;
 
         vv0.RotateDegrees(0, 0, zr);
         vv1.RotateDegrees(0, 0, zr);
@@ -681,10 +681,10 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             rollRange = 5;
         }
 
-        float zr = (GlassBlock.Random3(abspos.X, abspos.Y, abspos.Z) * 2 - 1) * rollRange;
+        float zr = (plantShapeNoise.Random3(abspos.X, abspos.Y, abspos.Z) * 2 - 1) * rollRange;
         // The tilt starts at 30 degrees, so the plant never lies flat against the face.
-        float xr = GoldBlock.Random3(abspos.X, abspos.Y, abspos.Z) * tiltRange + 30;
-        float yr = (BrickBlock.Random3(abspos.X, abspos.Y, abspos.Z) * 2 - 1) * yawRange;
+        float xr = plantTiltNoise.Random3(abspos.X, abspos.Y, abspos.Z) * tiltRange + 30;
+        float yr = (plantOffsetNoise.Random3(abspos.X, abspos.Y, abspos.Z) * 2 - 1) * yawRange;
 
         vv0.RotateDegrees(0, 0, zr);
         vv1.RotateDegrees(0, 0, zr);

@@ -56,16 +56,16 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         val += heightNoise.Sample2DCubic(x / 263.23f, z / 263.765f) * 11.100f;
         // Octaves alternate between two noise sources so that neighbouring octaves are not
         // correlated.
-        val += DirtBlock.Sample2DCubic(x / 157.43f, z / 157.456f) * 5.000f;
+        val += heightNoise2.Sample2DCubic(x / 157.43f, z / 157.456f) * 5.000f;
         val += heightNoise.Sample2DCubic(x / 83.0f, z / 83.0f) * 2.600f;
-        val += DirtBlock.Sample2DCubic(x / 37.0f, z / 37.0f) * 1.34f;
+        val += heightNoise2.Sample2DCubic(x / 37.0f, z / 37.0f) * 1.34f;
         return val;
     }
 
     private float SampleMoistureRange(float x, float z, float d)
     {
         // Maps a sample in [-1, 1] to [0, 1], then to [8, 72.78]. The d argument is not read.
-        float mod = GravelBlock.Sample2DCubic(x / 131.232f, z / 131.232f) * 0.5f + 0.5f;
+        float mod = humidityNoise3.Sample2DCubic(x / 131.232f, z / 131.232f) * 0.5f + 0.5f;
         float prod = mod * 64.78f + 8f;
         return prod;
     }
@@ -74,7 +74,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     {
         // Same shape as the moisture range, but offset to [10, 74.78] and drawn from a different
         // noise source and period.
-        float mod = IceBlock.Sample2DCubic(x / 121.232f, z / 121.232f) * 0.5f + 0.5f;
+        float mod = humidityNoise2.Sample2DCubic(x / 121.232f, z / 121.232f) * 0.5f + 0.5f;
         float prod = mod * 64.78f + 10f;
         return prod;
     }
@@ -83,9 +83,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     {
         // 33.131 is the sum of the three weights (32 + 0.81 + 0.321), so the sum is normalised to
         // [-1, 1] before the curve.
-        float val = DiamondBlock.Sample2DCubic(x / 512f, z / 512f) * 32f;
-        val += DiamondBlock.Sample2DCubic(x / 16.16f, z / 16.16f) * 0.81f;
-        val += DiamondBlock.Sample2DCubic(x / 8.8f, z / 8.8f) * 0.321f;
+        float val = riverNoise.Sample2DCubic(x / 512f, z / 512f) * 32f;
+        val += riverNoise.Sample2DCubic(x / 16.16f, z / 16.16f) * 0.81f;
+        val += riverNoise.Sample2DCubic(x / 8.8f, z / 8.8f) * 0.321f;
         val /= 33.131f;
         // The curve 1 - (1 - |v|)^4, then squared, keeps values near 0 flat and pushes the rest
         // toward 1. For example, |v| = 0.5 gives 1 - 0.0625 = 0.9375, which squares to about 0.88.
@@ -146,8 +146,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         // Continent weights are 2 and 1, so dividing by 3 keeps the sum in [-1, 1]. It is then
         // mapped to [0, 1] and pushed by 1 - (1 - c^4)^2 so that most cells sit near 0 and blend
         // toward the c = 1 shape only inland.
-        float continent = LapisBlock.Sample2DCubic(x / 1000.1f, z / 1000.1f) * 2f;
-        continent += LapisBlock.Sample2DCubic(x / 600.6f, z / 600.6f);
+        float continent = continentNoise.Sample2DCubic(x / 1000.1f, z / 1000.1f) * 2f;
+        continent += continentNoise.Sample2DCubic(x / 600.6f, z / 600.6f);
         continent /= 3f;
         continent = continent * 0.5f + 0.5f;
         continent = continent * continent * continent * continent;
@@ -156,24 +156,24 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         continent = 1f - continent;
         blend = continent;
 
-        float a512 = DiamondBlock.Sample2DCubic(x / 512.512f, z / 512.512f);
-        float a256 = DiamondBlock.Sample2DCubic(x / 256.256f, z / 256.256f);
-        float a128 = DiamondBlock.Sample2DCubic(x / 128.128f, z / 128.128f);
-        float a64 = DiamondBlock.Sample2DCubic(x / 64.64f, z / 64.64f);
-        float a32 = DiamondBlock.Sample2DCubic(x / 32.32f, z / 32.32f);
-        float a16 = DiamondBlock.Sample2DCubic(x / 16.16f, z / 16.16f);
-        float a8 = DiamondBlock.Sample2DCubic(x / 8.8f, z / 8.8f);
+        float a512 = riverNoise.Sample2DCubic(x / 512.512f, z / 512.512f);
+        float a256 = riverNoise.Sample2DCubic(x / 256.256f, z / 256.256f);
+        float a128 = riverNoise.Sample2DCubic(x / 128.128f, z / 128.128f);
+        float a64 = riverNoise.Sample2DCubic(x / 64.64f, z / 64.64f);
+        float a32 = riverNoise.Sample2DCubic(x / 32.32f, z / 32.32f);
+        float a16 = riverNoise.Sample2DCubic(x / 16.16f, z / 16.16f);
+        float a8 = riverNoise.Sample2DCubic(x / 8.8f, z / 8.8f);
         // ridge is near 1 where the broadest octave crosses zero. It damps the finer river octaves
         // away from those lines.
         float ridge = 1f - Math.Abs(a512);
         ridge *= ridge;
 
-        float t512 = RedstoneBlock.Sample2DCubic(x / 512.512f, z / 512.512f);
-        float t256 = RedstoneBlock.Sample2DCubic(x / 256.256f, z / 256.256f);
-        float t128 = RedstoneBlock.Sample2DCubic(x / 128.128f, z / 128.128f);
-        float t4 = RedstoneBlock.Sample2DCubic(x / 4.4f, z / 4.4f);
-        float t2 = RedstoneBlock.Sample2DCubic(x / 2.2f, z / 2.2f);
-        float t0 = RedstoneBlock.Random2((int)x, (int)z) * 2f - 1f;
+        float t512 = temperatureNoise.Sample2DCubic(x / 512.512f, z / 512.512f);
+        float t256 = temperatureNoise.Sample2DCubic(x / 256.256f, z / 256.256f);
+        float t128 = temperatureNoise.Sample2DCubic(x / 128.128f, z / 128.128f);
+        float t4 = temperatureNoise.Sample2DCubic(x / 4.4f, z / 4.4f);
+        float t2 = temperatureNoise.Sample2DCubic(x / 2.2f, z / 2.2f);
+        float t0 = temperatureNoise.Random2((int)x, (int)z) * 2f - 1f;
         // The weights 68+46+30+20+13+9+6+4+2.7+1 sum to 199.7. That is the divisor below, so
         // temperature stays in [-1, 1] before the curve.
         temperature = t512 * 68f;
@@ -222,7 +222,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         }
         riv1 -= 0.02f;
 
-        float riv2 = DirtBlock.Sample2DCubic(x / 256.256f, z / 256.256f);
+        float riv2 = heightNoise2.Sample2DCubic(x / 256.256f, z / 256.256f);
         float riv2orig = riv2;
         // Each step applies 1 - (1 - m)^2 to the mask, so finer octaves are damped less than
         // coarser ones.
@@ -244,7 +244,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             riv3 *= riverMask;
         }
 
-        float riv4 = DirtBlock.Sample2DCubic(x / 64.64f, z / 64.64f);
+        float riv4 = heightNoise2.Sample2DCubic(x / 64.64f, z / 64.64f);
         float riv4orig = riv4;
         riverMask = 1f - riverMask;
         riverMask = riverMask * riverMask;
@@ -261,7 +261,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             riv5 *= riverMask;
         }
 
-        float riv6 = DirtBlock.Sample2DCubic(x / 16.6f, z / 16.6f);
+        float riv6 = heightNoise2.Sample2DCubic(x / 16.6f, z / 16.6f);
         float riv6orig = riv6;
         if (riv6 > 0f)
         {
@@ -272,15 +272,15 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
         // The weights 512+256+128+64+32+16+8+4+1 sum to 1021, the divisor below. The x+1000 offset
         // decorrelates it from the other 512-period samples.
-        rainfall = PlankBlock.Sample2DCubic((x + 1000f) / 512f, (z + 1000f) / 512f) * 512f;
+        rainfall = rainfallNoise.Sample2DCubic((x + 1000f) / 512f, (z + 1000f) / 512f) * 512f;
         rainfall = rainfall + t256 * 256f;
         rainfall = rainfall + a128 * 128f;
         rainfall = rainfall + riv4orig * 64f;
         rainfall = rainfall + riv5orig * 32f;
         rainfall = rainfall + riv6orig * 16f;
         rainfall = rainfall + a8 * 8f;
-        rainfall = rainfall + PlankBlock.Sample2DCubic(x / 4.141f, z / 4.141f) * 4f;
-        rainfall = rainfall + (PlankBlock.Random2((int)x, (int)z) * 2f - 1f);
+        rainfall = rainfall + rainfallNoise.Sample2DCubic(x / 4.141f, z / 4.141f) * 4f;
+        rainfall = rainfall + (rainfallNoise.Random2((int)x, (int)z) * 2f - 1f);
         rainfall = rainfall / 1021f;
         rainfall = ApplyGammaCurve(rainfall * 0.5f + 0.5f) * 2f - 1f;
         // This shifts the range to [-0.5, 1.5]. Then positive values scale by 34 and negative by
@@ -305,10 +305,10 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         humidityBase *= riverScale;
         humidityBase /= 4f;
         float humidityValue = humidityBase + 5f;
-        float vv1 = SnowBlock.Sample2DCubic(x / 64.4f, z / 64.4f);
-        float vv2 = IceBlock.Sample2DCubic(x / 32.2f, z / 32.2f);
-        float vv3 = GravelBlock.Sample2DCubic(x / 16.6f, z / 16.6f);
-        float vv4 = SnowBlock.Sample2DCubic(x / 8.8f, z / 8.8f);
+        float vv1 = humidityNoise.Sample2DCubic(x / 64.4f, z / 64.4f);
+        float vv2 = humidityNoise2.Sample2DCubic(x / 32.2f, z / 32.2f);
+        float vv3 = humidityNoise3.Sample2DCubic(x / 16.6f, z / 16.6f);
+        float vv4 = humidityNoise.Sample2DCubic(x / 8.8f, z / 8.8f);
         humidityValue += vv1 * 64f;
         humidityValue += vv2 * 16f;
         humidityValue += vv3 * 4.1f;
@@ -319,16 +319,16 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         humidityValue /= humidityRange;
         humidityValue = humidityValue * 0.5f + 0.5f;
 
-        humidityScale = (IceBlock.Sample2DCubic(x / 256.256f, z / 256.256f) * 0.5f + 0.5f) * 128f;
-        humidityScale = humidityScale + (IceBlock.Sample2DCubic(x / 128.128f, z / 128.128f) * 0.5f + 0.5f) * 64f;
+        humidityScale = (humidityNoise2.Sample2DCubic(x / 256.256f, z / 256.256f) * 0.5f + 0.5f) * 128f;
+        humidityScale = humidityScale + (humidityNoise2.Sample2DCubic(x / 128.128f, z / 128.128f) * 0.5f + 0.5f) * 64f;
         // hashigh -1 gives a threshold of 0.575. humidityScale lies in [0, 192], so shapedHumidity
         // is 0 below the threshold and about humidityScale above it.
         shapedHumidity = ShapeBlend(humidityValue, -1f, humidityScale);
 
         detail = vv1 * 20f;
-        detail = detail + StoneBlock.Sample2DCubic(x / 32.32f, z / 32.32f) * 14f;
+        detail = detail + detailNoise.Sample2DCubic(x / 32.32f, z / 32.32f) * 14f;
         detail = detail + vv3 * 9f;
-        detail = detail + StoneBlock.Sample2DCubic(x / 8.8f, z / 8.8f) * 6f;
+        detail = detail + detailNoise.Sample2DCubic(x / 8.8f, z / 8.8f) * 6f;
         detail = detail + t4 * 4f;
         detail = detail / 53f;
 
@@ -415,8 +415,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     /// </summary>
     private static void ComputeBiomeColumn(float x, float z, ref float lowHeight, ref float midHeight, ref float humidity, float[] temperatureBands, ref float falloff, float[] rainfallBands, ref float riverMask, ref float temperature, ref float blend, ref float rainfall, ref float detail, ref float highHeight, ref float shapedHeight)
     {
-        float rBase = LapisBlock.Sample2DCubic(x / 1000.1f, z / 1000.1f) * 2f;
-        rBase += LapisBlock.Sample2DCubic(x / 600.6f, z / 600.6f);
+        float rBase = continentNoise.Sample2DCubic(x / 1000.1f, z / 1000.1f) * 2f;
+        rBase += continentNoise.Sample2DCubic(x / 600.6f, z / 600.6f);
         rBase /= 3f;
         rBase = rBase * 0.5f + 0.5f;
         // The continent value here is curved and then raised to the 4th power, not passed through
@@ -426,21 +426,21 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         rBase *= rBase;
         blend = rBase;
 
-        float a512 = DiamondBlock.Sample2DCubic(x / 512.512f, z / 512.512f);
-        float a256 = DiamondBlock.Sample2DCubic(x / 256.256f, z / 256.256f);
-        float a128 = DiamondBlock.Sample2DCubic(x / 128.128f, z / 128.128f);
-        float a64 = DiamondBlock.Sample2DCubic(x / 64.64f, z / 64.64f);
-        float a32 = DiamondBlock.Sample2DCubic(x / 32.32f, z / 32.32f);
-        float a16 = DiamondBlock.Sample2DCubic(x / 16.16f, z / 16.16f);
-        float a8 = DiamondBlock.Sample2DCubic(x / 8.8f, z / 8.8f);
-        float a4 = DiamondBlock.Sample2DCubic(x / 4.4f, z / 4.4f);
+        float a512 = riverNoise.Sample2DCubic(x / 512.512f, z / 512.512f);
+        float a256 = riverNoise.Sample2DCubic(x / 256.256f, z / 256.256f);
+        float a128 = riverNoise.Sample2DCubic(x / 128.128f, z / 128.128f);
+        float a64 = riverNoise.Sample2DCubic(x / 64.64f, z / 64.64f);
+        float a32 = riverNoise.Sample2DCubic(x / 32.32f, z / 32.32f);
+        float a16 = riverNoise.Sample2DCubic(x / 16.16f, z / 16.16f);
+        float a8 = riverNoise.Sample2DCubic(x / 8.8f, z / 8.8f);
+        float a4 = riverNoise.Sample2DCubic(x / 4.4f, z / 4.4f);
 
-        float t512 = RedstoneBlock.Sample2DCubic(x / 512.512f, z / 512.512f);
-        float t256 = RedstoneBlock.Sample2DCubic(x / 256.256f, z / 256.256f);
-        float t128 = RedstoneBlock.Sample2DCubic(x / 128.128f, z / 128.128f);
-        float t4 = RedstoneBlock.Sample2DCubic(x / 4.4f, z / 4.4f);
-        float t2 = RedstoneBlock.Sample2DCubic(x / 2.2f, z / 2.2f);
-        float t0 = RedstoneBlock.Random2((int)x, (int)z) * 2f - 1f;
+        float t512 = temperatureNoise.Sample2DCubic(x / 512.512f, z / 512.512f);
+        float t256 = temperatureNoise.Sample2DCubic(x / 256.256f, z / 256.256f);
+        float t128 = temperatureNoise.Sample2DCubic(x / 128.128f, z / 128.128f);
+        float t4 = temperatureNoise.Sample2DCubic(x / 4.4f, z / 4.4f);
+        float t2 = temperatureNoise.Sample2DCubic(x / 2.2f, z / 2.2f);
+        float t0 = temperatureNoise.Random2((int)x, (int)z) * 2f - 1f;
         temperature = t512 * 68f;
         temperature = temperature + t256 * 46f;
         temperature = temperature + t128 * 30f;
@@ -499,7 +499,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         }
         riv1 -= 0.04f;
 
-        float riv2 = DirtBlock.Sample2DCubic(x / 256.256f, z / 256.256f);
+        float riv2 = heightNoise2.Sample2DCubic(x / 256.256f, z / 256.256f);
         float riv2orig = riv2;
         riverMask = 1f - riverMask;
         riverMask = riverMask * riverMask;
@@ -518,7 +518,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             riv3 *= riverMask;
         }
 
-        float riv4 = DirtBlock.Sample2DCubic(x / 64.64f, z / 64.64f);
+        float riv4 = heightNoise2.Sample2DCubic(x / 64.64f, z / 64.64f);
         float riv4orig = riv4;
         riverMask = 1f - riverMask;
         riverMask = riverMask * riverMask;
@@ -535,7 +535,7 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             riv5 *= riverMask;
         }
 
-        float riv6 = DirtBlock.Sample2DCubic(x / 16.6f, z / 16.6f);
+        float riv6 = heightNoise2.Sample2DCubic(x / 16.6f, z / 16.6f);
         float riv6orig = riv6;
         if (riv6 > 0f)
         {
@@ -573,15 +573,15 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             riv6 = riv6 * (1f - origRatio) + riv6orig * origRatio;
         }
 
-        rainfall = PlankBlock.Sample2DCubic((x + 1000f) / 512f, (z + 1000f) / 512f) * 512f;
+        rainfall = rainfallNoise.Sample2DCubic((x + 1000f) / 512f, (z + 1000f) / 512f) * 512f;
         rainfall = rainfall + t256 * 256f;
         rainfall = rainfall + a128 * 128f;
         rainfall = rainfall + riv4orig * 64f;
         rainfall = rainfall + riv5orig * 32f;
         rainfall = rainfall + riv6orig * 16f;
         rainfall = rainfall + a8 * 8f;
-        rainfall = rainfall + PlankBlock.Sample2DCubic(x / 4.141f, z / 4.141f) * 4f;
-        rainfall = rainfall + (PlankBlock.Random2((int)x, (int)z) * 2f - 1f);
+        rainfall = rainfall + rainfallNoise.Sample2DCubic(x / 4.141f, z / 4.141f) * 4f;
+        rainfall = rainfall + (rainfallNoise.Random2((int)x, (int)z) * 2f - 1f);
         rainfall = rainfall / 1021f;
         rainfall = ApplyGammaCurve(rainfall * 0.5f + 0.5f) * 2f - 1f;
         rainfall = rainfall + 0.5f;
@@ -600,12 +600,12 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
         // These two results are discarded. Removing the calls changes nothing shown here, but they
         // are noise samples whose cost or state is not visible.
-        SnowBlock.Sample2DCubic(x / 256.2f, z / 256.2f);
-        SnowBlock.Sample2DCubic(x / 128.8f, z / 128.8f);
-        float vv1 = SnowBlock.Sample2DCubic(x / 64.4f, z / 64.4f);
-        float vv2 = IceBlock.Sample2DCubic(x / 32.2f, z / 32.2f);
-        float vv3 = GravelBlock.Sample2DCubic(x / 16.6f, z / 16.6f);
-        float vv4 = SnowBlock.Sample2DCubic(x / 8.8f, z / 8.8f);
+        humidityNoise.Sample2DCubic(x / 256.2f, z / 256.2f);
+        humidityNoise.Sample2DCubic(x / 128.8f, z / 128.8f);
+        float vv1 = humidityNoise.Sample2DCubic(x / 64.4f, z / 64.4f);
+        float vv2 = humidityNoise2.Sample2DCubic(x / 32.2f, z / 32.2f);
+        float vv3 = humidityNoise3.Sample2DCubic(x / 16.6f, z / 16.6f);
+        float vv4 = humidityNoise.Sample2DCubic(x / 8.8f, z / 8.8f);
 
         // The divisor 1226 is 738 + 256 + 128 + 64 + 26 + 10 + 4, the largest possible magnitude
         // of this sum.
@@ -644,18 +644,18 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
 
         // Each band's weights are 128+42+14+4 = 188. With each term in [0, 1], a band lies in [0,
         // 188] and becomes [0, 47] after /188·47.
-        rainfallBands[0] = (SnowBlock.Sample2DCubic(x / 128.128f, z / 128.128f) * 0.5f + 0.5f) * 128f;
-        rainfallBands[0] += (SnowBlock.Sample2DCubic(x / 64.128f, z / 64.128f) * 0.5f + 0.5f) * 42f;
-        rainfallBands[0] += (SnowBlock.Sample2DCubic(x / 32.128f, z / 32.128f) * 0.5f + 0.5f) * 14f;
-        rainfallBands[0] += (SnowBlock.Sample2DCubic(x / 16.128f, z / 16.128f) * 0.5f + 0.5f) * 4f;
-        rainfallBands[1] = (IceBlock.Sample2DCubic(x / 128.128f, z / 128.128f) * 0.5f + 0.5f) * 128f;
-        rainfallBands[1] += (IceBlock.Sample2DCubic(x / 64.128f, z / 64.128f) * 0.5f + 0.5f) * 42f;
-        rainfallBands[1] += (IceBlock.Sample2DCubic(x / 32.128f, z / 32.128f) * 0.5f + 0.5f) * 14f;
-        rainfallBands[1] += (IceBlock.Sample2DCubic(x / 16.128f, z / 16.128f) * 0.5f + 0.5f) * 4f;
-        rainfallBands[2] = (GravelBlock.Sample2DCubic(x / 128.128f, z / 128.128f) * 0.5f + 0.5f) * 128f;
-        rainfallBands[2] += (GravelBlock.Sample2DCubic(x / 64.128f, z / 64.128f) * 0.5f + 0.5f) * 42f;
-        rainfallBands[2] += (GravelBlock.Sample2DCubic(x / 32.128f, z / 32.128f) * 0.5f + 0.5f) * 14f;
-        rainfallBands[2] += (GravelBlock.Sample2DCubic(x / 16.128f, z / 16.128f) * 0.5f + 0.5f) * 4f;
+        rainfallBands[0] = (humidityNoise.Sample2DCubic(x / 128.128f, z / 128.128f) * 0.5f + 0.5f) * 128f;
+        rainfallBands[0] += (humidityNoise.Sample2DCubic(x / 64.128f, z / 64.128f) * 0.5f + 0.5f) * 42f;
+        rainfallBands[0] += (humidityNoise.Sample2DCubic(x / 32.128f, z / 32.128f) * 0.5f + 0.5f) * 14f;
+        rainfallBands[0] += (humidityNoise.Sample2DCubic(x / 16.128f, z / 16.128f) * 0.5f + 0.5f) * 4f;
+        rainfallBands[1] = (humidityNoise2.Sample2DCubic(x / 128.128f, z / 128.128f) * 0.5f + 0.5f) * 128f;
+        rainfallBands[1] += (humidityNoise2.Sample2DCubic(x / 64.128f, z / 64.128f) * 0.5f + 0.5f) * 42f;
+        rainfallBands[1] += (humidityNoise2.Sample2DCubic(x / 32.128f, z / 32.128f) * 0.5f + 0.5f) * 14f;
+        rainfallBands[1] += (humidityNoise2.Sample2DCubic(x / 16.128f, z / 16.128f) * 0.5f + 0.5f) * 4f;
+        rainfallBands[2] = (humidityNoise3.Sample2DCubic(x / 128.128f, z / 128.128f) * 0.5f + 0.5f) * 128f;
+        rainfallBands[2] += (humidityNoise3.Sample2DCubic(x / 64.128f, z / 64.128f) * 0.5f + 0.5f) * 42f;
+        rainfallBands[2] += (humidityNoise3.Sample2DCubic(x / 32.128f, z / 32.128f) * 0.5f + 0.5f) * 14f;
+        rainfallBands[2] += (humidityNoise3.Sample2DCubic(x / 16.128f, z / 16.128f) * 0.5f + 0.5f) * 4f;
         float a = 0f;
         for (ii = 0; ii < 3; ii++)
         {
@@ -678,9 +678,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
         }
 
         detail = vv1 * 20f;
-        detail = detail + StoneBlock.Sample2DCubic(x / 32.32f, z / 32.32f) * 14f;
+        detail = detail + detailNoise.Sample2DCubic(x / 32.32f, z / 32.32f) * 14f;
         detail = detail + vv3 * 9f;
-        detail = detail + StoneBlock.Sample2DCubic(x / 8.8f, z / 8.8f) * 6f;
+        detail = detail + detailNoise.Sample2DCubic(x / 8.8f, z / 8.8f) * 6f;
         detail = detail + t4 * 4f;
         detail = detail / 53f;
         detail = ApplyGammaCurve(detail * 0.5f + 0.5f) * 2f - 1f;
@@ -1261,8 +1261,8 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
             int cave = 0;
             if (realY < grid.CellAt(xx, zz).groundHeight - 4f)
             {
-                float a = CoalBlock.Sample3DLinear(realX / 48f, realY / 32f, realZ / 48f);
-                float b = IronBlock.Sample3DLinear(realX / 48f, realY / 32f, realZ / 48f);
+                float a = caveNoise.Sample3DLinear(realX / 48f, realY / 32f, realZ / 48f);
+                float b = caveNoise2.Sample3DLinear(realX / 48f, realY / 32f, realZ / 48f);
                 if (a * a + b * b < 0.01f)
                 {
                     cave = 1;

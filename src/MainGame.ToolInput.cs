@@ -1161,7 +1161,7 @@ public sealed partial class MainGame : Game
                 int removeThreshold = (int)(removeChance + 0.5);
                 // The post-increment advances pendingJobs, so successive attempts draw different
                 // hash values.
-                if (PlankBlock.Hash1(pendingJobs++) < (removeThreshold))
+                if (rainfallNoise.Hash1(pendingJobs++) < (removeThreshold))
                 {
                     shouldRemove = true;
                 }
