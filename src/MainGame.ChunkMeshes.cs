@@ -464,8 +464,7 @@ public sealed partial class MainGame : Game
         if (countof > 0)
         {
             // build the solid verts
-            CellList temporarysolidvertbuffer = null;
-            temporarysolidvertbuffer = TileTable.Meshes[6];
+            CellList temporarysolidvertbuffer = TileTable.Meshes[6];
             temporarysolidvertbuffer.Clear();
 
             for (int i = 0; i < countof; i++)
@@ -547,8 +546,7 @@ public sealed partial class MainGame : Game
                                                 FaceData face = record.Entries[ik];
                                                 if (face != null)
                                                 {
-                                                    CellList mesh = null;
-                                                    mesh = TileTable.Meshes[ik];
+                                                    CellList mesh = TileTable.Meshes[ik];
                                                     if (IsFloorBlock(record.Cell.GetKind(), record.Cell.GetValue()) && !this.IsFaceVisible(record.Cell.GetKind(), record.Cell.GetValue()))
                                                     {
                                                         switch (s.Shape)
@@ -608,8 +606,7 @@ public sealed partial class MainGame : Game
                                         // here, so they are not drawn twice.
                                         if (face != null && face.Stamp != passStamp)
                                         {
-                                            CellList mesh = null;
-                                            mesh = TileTable.Meshes[ik];
+                                            CellList mesh = TileTable.Meshes[ik];
                                             if (IsFloorBlock(record.Cell.GetKind(), record.Cell.GetValue()) && !this.IsFaceVisible(record.Cell.GetKind(), record.Cell.GetValue()))
                                             {
                                                 this.AppendVoxelFaces(m, mi, record, 1, 1, ik, face, record.Cell.GetKind(), record.Cell.GetValue(), mesh);
@@ -676,8 +673,7 @@ public sealed partial class MainGame : Game
                                         FaceData face = record.Entries[ik];
                                         if (face != null)
                                         {
-                                            CellList mesh = null;
-                                            mesh = TileTable.Meshes[6];
+                                            CellList mesh = TileTable.Meshes[6];
                                             // Repeats the outer tall-grass test, so it always
                                             // holds here.
                                             if (IsTallGrassBlock(record.Cell.GetKind(), record.Cell.GetValue()))
@@ -715,8 +711,7 @@ public sealed partial class MainGame : Game
                                     FaceData face = record.Entries[ik];
                                     if (face != null)
                                     {
-                                        CellList mesh = null;
-                                        mesh = TileTable.Meshes[0];
+                                        CellList mesh = TileTable.Meshes[0];
                                         if (this.IsPlantBlock(record.Cell.GetKind(), record.Cell.GetValue()))
                                         {
                                             this.AppendVoxelFaces(m, grid, record, 1, 1, ik, face, record.Cell.GetKind(), record.Cell.GetValue(), mesh);
@@ -783,8 +778,7 @@ public sealed partial class MainGame : Game
                                     FaceData face = record.Entries[ik];
                                     if (face != null)
                                     {
-                                        CellList mesh = null;
-                                        mesh = TileTable.Meshes[0];
+                                        CellList mesh = TileTable.Meshes[0];
                                         if (this.IsCeilingBlock(record.Cell.GetKind(), record.Cell.GetValue()))
                                         {
                                             this.AppendVoxelFaces(m, grid, record, 1, 1, ik, face, record.Cell.GetKind(), record.Cell.GetValue(), mesh);

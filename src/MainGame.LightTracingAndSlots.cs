@@ -732,8 +732,7 @@ public sealed partial class MainGame : Game
     /// </summary>
     private Actor FindRegionByName(string name)
     {
-        Actor actor = null;
-        actor = this.FindByName(this.GridCells, name);
+        Actor actor = this.FindByName(this.GridCells, name);
         if (actor != null)
         {
             return actor;
