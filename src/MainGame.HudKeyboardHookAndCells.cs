@@ -230,10 +230,10 @@ public sealed class KeyboardHook : IDisposable
       switch ((KeyboardHook.WindowMessage) msg.Msg)
       {
         case KeyboardHook.WindowMessage.WM_KEYDOWN:
-          this.OnKeyUp(new KeyEventArgs((Keys) (int) msg.WParam));
+          this.OnKeyDown(new KeyEventArgs((Keys) (int) msg.WParam));
           break;
         case KeyboardHook.WindowMessage.WM_KEYUP:
-          this.OnKeyDown(new KeyEventArgs((Keys) (int) msg.WParam));
+          this.OnKeyUp(new KeyEventArgs((Keys) (int) msg.WParam));
           break;
         case KeyboardHook.WindowMessage.WM_CHAR:
           this.OnKeyPress(new KeyPressEventArgs((char) (int) msg.WParam));

@@ -24,11 +24,15 @@ public class StartTests
     }
 
     [Fact]
-    public void KeyboardHookGetsTypedTextOnlyWhileCapturing()
+    public void KeyboardHookReportsKeysInOrderAndTypedTextOnlyWhileCapturing()
     {
         using (KeyboardHook hook = new KeyboardHook(IntPtr.Zero))
         {
+            string events = "";
+            hook.AddKeyDownHandler((sender, e) => events += "down " + e.KeyCode + ",");
+            hook.AddKeyUpHandler((sender, e) => events += "up " + e.KeyCode + ",");
             Press(Keys.X, 'x');
+            Assert.Equal("down X,up X,", events);
             hook.StartCapture();
             Send(0x100, (int)Keys.ShiftKey);
             Press(Keys.H, 'H');
