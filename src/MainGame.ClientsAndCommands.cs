@@ -248,6 +248,11 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                         {
                             isReady = true;
                         }
+                        else
+                        {
+                            // Still generating: queued again so that its edits run once it is done.
+                            actionQueue.AddLast(request);
+                        }
                     }
                 }
                 if (!isReady)

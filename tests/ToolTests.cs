@@ -148,7 +148,14 @@ public class ToolTests : IDisposable
         ChunkSection bank = Bank("TopLeftLayout");
         byte value = bank.Faces[bank.Revision].Stack.Kind;
         AimTop(430, 7, 179);
-        Click(false);
+        Button(false, true); h.Frame();
+        Button(false, false); h.Frame();
+        // The loop takes the edit while its chunk is still being generated: the edit waits for the chunk.
+        ChunkColumn column = (ChunkColumn)h.Call("GetChunkAt", h.Call("VoxelToChunk", new BlockPosition(430, 8, 179)));
+        column.Generation = 3;
+        h.Call("ApplyQueuedActions");
+        column.Generation = 20;
+        for (int i = 0; i < 6; i++) h.Pass();
         Assert.Equal(((byte)2, value), h.Block(430, 8, 179));
         int before = Count(bank, value);
         AimTop(430, 8, 179);
