@@ -445,12 +445,11 @@ public sealed partial class MainGame : Game {
 		BlendLayout layout = FindBlock(record.Cell.GetKind(), (byte)face);
 		ChunkContext neighbor = context;
 		WrapToChunk(ref neighbor, ref position);
+		if (neighbor==null)
+			return 0f;
 		EntityRecord neighborRecord;
 		byte neighborBlock;
 		neighbor.Column.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
-		// neighbor.Column has already been read above, so this check comes after the first use.
-		if (neighbor==null)
-			return 0f;
 		// Neighbours with a different LastIndex are treated as absent so that no light is blended
 		// across them.
 		if (neighbor.Column.LastIndex != context.Column.LastIndex)
@@ -507,11 +506,11 @@ public sealed partial class MainGame : Game {
 		BlendLayout layout = FindBlock(record.Cell.GetKind(), (byte)face);
 		ChunkContext neighbor = context;
 		WrapToChunk(ref neighbor, ref position);
+		if (neighbor == null)
+			return 0f;
 		EntityRecord neighborRecord;
 		byte neighborBlock;
 		neighbor.Column.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
-		if (neighbor == null)
-			return 0f;
 		if (neighbor.Column.LastIndex != context.Column.LastIndex)
 			return 0f;
 		bool facing = true;
@@ -548,11 +547,11 @@ public sealed partial class MainGame : Game {
 		BlendLayout layout = FindBlock(record.Cell.GetKind(), (byte)face);
 		ChunkContext neighbor = context;
 		WrapToChunk(ref neighbor, ref position);
+		if (neighbor == null)
+			return 0f;
 		EntityRecord neighborRecord;
 		byte neighborBlock;
 		neighbor.Column.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
-		if (neighbor == null)
-			return 0f;
 		if (neighbor.Column.LastIndex != context.Column.LastIndex)
 			return 0f;
 		bool facing = true;
@@ -587,11 +586,11 @@ public sealed partial class MainGame : Game {
 		FindBlock(record.Cell.GetKind(), (byte)face);
 		ChunkContext neighbor = context;
 		WrapToChunk(ref neighbor, ref position);
+		if (neighbor==null)
+			return 0f;
 		EntityRecord neighborRecord;
 		byte neighborBlock;
 		neighbor.Column.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
-		if (neighbor==null)
-			return 0f;
 		if (neighbor.Column.LastIndex != context.Column.LastIndex)
 			return 0f;
 		switch (neighborBlock) {
@@ -621,6 +620,8 @@ public sealed partial class MainGame : Game {
 		SByteVector position = record.Header + offset;
 		ChunkContext neighbor = context;
 		WrapToChunk(ref neighbor, ref position);
+		if (neighbor==null)
+			return 0f;
 		EntityRecord neighborRecord;
 		byte neighborBlock = 0;
 		byte neighborMeta, variant, variantLevel;
@@ -651,11 +652,11 @@ public sealed partial class MainGame : Game {
 	float ApplyLightSample(ChunkContext context, EntityRecord record, int face, SByteVector position, ref FloatChannelSet light, float weight) {
 		ChunkContext neighbor = context;
 		WrapToChunk(ref neighbor, ref position);
+		if (neighbor==null)
+			return 0f;
 		EntityRecord neighborRecord;
 		byte neighborBlock = 0;
 		neighbor.Column.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
-		if (neighbor==null)
-			return 0f;
 		if (neighbor.Column.LastIndex != context.Column.LastIndex)
 			return 0f;
 		if (neighborBlock != 0) {
@@ -672,6 +673,8 @@ public sealed partial class MainGame : Game {
 		SByteVector position = record.Header + offset;
 		ChunkContext neighbor = context;
 		WrapToChunk(ref neighbor, ref position);
+		if (neighbor==null)
+			return 0f;
 		EntityRecord neighborRecord;
 		byte neighborBlock = 0;
 		neighbor.Column.GetBlockModelOut(position, out neighborBlock, out neighborRecord);
