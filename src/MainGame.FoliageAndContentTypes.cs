@@ -33,10 +33,13 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
                         if (height == 0 || (height == 128 && shape == 11))
                         {
                             // The neighbor is re-resolved because stepping down can cross into the
-                            // chunk below; the result is used without a null check, unlike the
-                            // first resolve.
+                            // chunk below, and is checked like the first resolve.
                             neighborPos += IntVector3.Down;
                             WrapToChunk(ref neighbor, ref neighborPos);
+                            if (neighbor == null)
+                            {
+                                continue;
+                            }
                             neighbor.Column.ReadBlockLevels(neighborPos, out height, out tex, out shape);
                             if (height == 128)
                             {
