@@ -10,10 +10,9 @@ public sealed partial class MainGame : Microsoft.Xna.Framework.Game
     public void DiamondSquare(float[] map, int offsetX, int offsetZ, int size, int stride)
     {
         int step = size;
-        while (step > 0)
+        while (step > 1)
         {
-            // Once step reaches 1, halfSize is 0 and the pass writes the average back onto a
-            // corner. The loop ends when integer halving takes step from 1 to 0.
+            // The last pass has step 2, whose centres and midpoints are the remaining single cells.
             int halfSize = step / 2;
 
             // Square step: the centre of each step-sized square gets the mean of its four corners.
